@@ -1,0 +1,21 @@
+using Belrelin.Common;
+
+namespace Belrelin.CLI
+{
+    /// <summary>
+    /// Grouping node under DUT for OTP NVDS subcommands. Running it does nothing.
+    /// </summary>
+    [CliCmdDesc("OTPNVDS",  typeof(CliCmd_APT_DUT),  CliCmdStatus.Active)]
+    internal class CliCmd_APT_DUT_OTPNVDS : CliCmd_Base
+    {
+        public override SetParamRetVar SetParameter(string[] param, int arg_start_index)
+        {
+            return new SetParamRetVar { msg = "success", ret = CommandStatus.Success, next_task_start_index = arg_start_index + 1 };
+        }
+
+        public override ReturnVar<CommandStatus> Run()
+        {
+            return new ReturnVar<CommandStatus> { msg = "success", ret = CommandStatus.Success };
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Belrelin.MPTool
+{
+    /// <summary>
+    /// Selects which kind of stored factory data is used.
+    /// </summary>
+    public enum FactoryDataType
+    {
+        NVDS,
+        NVS
+    }
+}

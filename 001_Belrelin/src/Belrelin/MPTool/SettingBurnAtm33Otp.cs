@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+using System.Windows.Forms;
+using System.ComponentModel.DataAnnotations;
+using System.Drawing.Design;
+using System.Windows;
+using System.Windows.Documents;
+using NLog;
+using RennoDor;
+using RennoDor.Source;
+namespace Belrelin.MPTool
+{
+    /// <summary>
+    /// Settings for burning one-time-programmable bits. The bit positions are edited in a modal
+    /// dialog, and the grid shows them as a comma-joined string.
+    /// </summary>
+    public class SettingBurnAtm33Otp : TestSettingVariable
+    {
+        /// <summary>
+        /// This setter assigns the list directly, so replacing it raises no change notification,
+        /// unlike the flags below.
+        /// </summary>
+        [DisplayName]
+        [Display(Order = 0)]
+        [Browsable(true)]
+        [Editor(typeof(OpenPairsOTPEditor), typeof(UITypeEditor))]
+        [TypeConverter(typeof(IEmumerableConverter))]
+        public List<int> Atm33Otp { get => _Atm33Otp; set => _Atm33Otp = value; }
+
+        [DisplayName]
+        [Display(Order = 0)]
+        [Browsable(true)]
+        public bool is_log_before_burn { get => _is_log_before_burn; set => SetToFieldAndNotifyChanged(ref _is_log_before_burn, value); }
+
+        [DisplayName]
+        [Display(Order = 0)]
+        [Browsable(true)]
+        public bool is_log_after_burn { get => _is_log_after_burn; set => SetToFieldAndNotifyChanged(ref _is_log_after_burn, value); }
+
+        [DisplayName]
+        [Display(Order = 0)]
+        [Browsable(true)]
+        public bool is_log_after_reset { get => _is_log_after_reset; set => SetToFieldAndNotifyChanged(ref _is_log_after_reset, value); }
+
+        private List<int> _Atm33Otp = new List<int>();
+
+        private bool _is_log_before_burn = false;
+        private bool _is_log_after_burn = false;
+        private bool _is_log_after_reset = false;
+
+        /// <summary>
+        /// Burning starts switched off and must be turned on explicitly.
+        /// </summary>
+        public SettingBurnAtm33Otp()
+        {
+            IsTest = false;
+        }
+
+        public void Update()
+        {
+            // Shows or hides every property except IsTest according to IsTest, so the switch
+            // itself stays visible.
+            MPUtil.SetRrowsableExcept(typeof(SettingBurnAtm33Otp), IsTest, "IsTest");
+        }
+
+    }
+}
