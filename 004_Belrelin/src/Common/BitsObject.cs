@@ -147,7 +147,7 @@ namespace Belrelin.Common
                 return true;
             }
 
-            if (a == null || b == null)
+            if ((object)a == null || (object)b == null)
             {
                 return false;
             }
