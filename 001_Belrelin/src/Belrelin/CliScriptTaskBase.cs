@@ -14,25 +14,14 @@ namespace Belrelin
 
             // cliser.exe run script_name xxx.xml
             public static string INTERFACE_FILE_PARAM = string.Format("{0} {1}", CliScriptGeneral.CMD, "run <xml_file_path>");
+        }
 
-            /// <summary>
-            /// Each script does its work here after its members have been filled from the script
-            /// parameters.
-            /// </summary>
-            public abstract ReturnVar<CommandStatus> run();
-
-            /// <summary>
-            /// The running command calls this and SetDevid before it assigns any script parameter.
-            /// </summary>
-            public void SetScriptPath(string script_path)
-            {
-                this.script_path = script_path;
-            }
-
-            public void SetDevid(ushort devid)
-            {
-                this.devid = devid;
-            }
+        /// <summary>
+        /// The command word of the script commands (CliCmd_SCRIPT).
+        /// </summary>
+        public static class CliScriptGeneral
+        {
+            public const string CMD = "SCRIPT";
         }
     }
 }

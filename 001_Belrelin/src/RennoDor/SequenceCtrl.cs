@@ -1,11 +1,11 @@
 using Belrelin.GUI;
-using Belrelin.MPTool;
+using Belrelin.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-namespace RennoDor
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Holds one SequenceCtrl per SequenceType, created the first time it is asked for.

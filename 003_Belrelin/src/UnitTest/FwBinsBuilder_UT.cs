@@ -50,10 +50,10 @@ namespace Belrelin.UnitTest
                 fw_file_path = "test.atm",
                 raw_bins = rawBins,
                 bare_metal_nvds_slot = nvdsSlot,
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 atm_file_info = new AtmFile { is_zephyr = false }, // Bare metal !!
                 bins_pending_burn = new List<ProgramInfo>(),
-                user_bin_from = UserBinFileFrom.PROGRAM_ENTRY
+                user_bin_from = UserBinFileFrom.Atm
             };
 
             var infos = new List<OpenocdInfo>();
@@ -61,7 +61,7 @@ namespace Belrelin.UnitTest
             var builder = new FwBinsBuilder();
 
             // Act
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             // Assert
             Assert.True(error.is_pass);
@@ -97,10 +97,10 @@ namespace Belrelin.UnitTest
                 fw_file_path = "zephyr.atm",
                 raw_bins = rawBins,
                 zephyr_factory_data_slot = factorySlot,
-                dev_data_type = VolatileDeviceDataType.PROTOCOL_LAYER,
+                dev_data_type = VolatileDeviceDataType.Zephyr_NVS,
                 atm_file_info = new AtmFile { is_zephyr = true }, // Zephyr !!
                 bins_pending_burn = new List<ProgramInfo>(),
-                user_bin_from = UserBinFileFrom.PROGRAM_ENTRY
+                user_bin_from = UserBinFileFrom.Atm
             };
 
             var infos = new List<OpenocdInfo>();
@@ -108,7 +108,7 @@ namespace Belrelin.UnitTest
             var builder = new FwBinsBuilder();
 
             // Act
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             // Assert
             Assert.True(error.is_pass);
@@ -138,10 +138,10 @@ namespace Belrelin.UnitTest
                 fw_file_path = "test.mpbin",
                 raw_bins = rawBins,
                 bare_metal_nvds_slot = nvdsSlot,
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 // atm_file_info intentionally NOT set — null means is_mpbin = true
                 bins_pending_burn = new List<ProgramInfo>(),
-                user_bin_from = UserBinFileFrom.PROGRAM_ENTRY
+                user_bin_from = UserBinFileFrom.Atm
             };
 
             var infos = new List<OpenocdInfo>();
@@ -149,7 +149,7 @@ namespace Belrelin.UnitTest
             var builder = new FwBinsBuilder();
 
             // Act
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             // Assert
             Assert.True(error.is_pass);
@@ -176,10 +176,10 @@ namespace Belrelin.UnitTest
             {
                 fw_file_path = "test.atm",
                 raw_bins = rawBins,
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 atm_file_info = new AtmFile { is_zephyr = false },
                 bins_pending_burn = new List<ProgramInfo> { extraBin },
-                user_bin_from = UserBinFileFrom.PROGRAM_ENTRY
+                user_bin_from = UserBinFileFrom.Atm
             };
 
             var infos = new List<OpenocdInfo>();
@@ -187,7 +187,7 @@ namespace Belrelin.UnitTest
             var builder = new FwBinsBuilder();
 
             // Act
-            builder.build(context, infos, outputInfo: outputInfo);
+            builder.build(context, infos, output: outputInfo);
 
             // Assert: both FW bins and the extra burn bin appear in the final list.
             Assert.Equal(2, infos.Count);
@@ -202,15 +202,15 @@ namespace Belrelin.UnitTest
         [Fact]
         public void build_user_bin_not_exist_returns_user_bin_not_exist_error()
         {
-            // Arrange: user_bin_from = OUTSIDE_USER_BIN with a non-existent file path.
+            // Arrange: user_bin_from = UserBinSettingFile with a non-existent file path.
             var context = new ProgramDeviceContext
             {
                 fw_file_path = "test.atm",
                 raw_bins = new List<ProgramInfo>(),
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 atm_file_info = new AtmFile { is_zephyr = false },
                 bins_pending_burn = new List<ProgramInfo>(),
-                user_bin_from = UserBinFileFrom.OUTSIDE_USER_BIN,
+                user_bin_from = UserBinFileFrom.UserBinSettingFile,
                 user_bin_file_path = @"C:\nonexistent_userbin_12345.xml"
             };
 
@@ -219,7 +219,7 @@ namespace Belrelin.UnitTest
             var builder = new FwBinsBuilder();
 
             // Act
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             // Assert
             Assert.True(error.is_fail);

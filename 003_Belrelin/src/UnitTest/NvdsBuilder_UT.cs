@@ -33,7 +33,7 @@ namespace Belrelin.UnitTest
             var nvdsFile = new NVDSFile();
             // Writing one DEV_NAME tag makes the NVDS file non-empty; an empty NVDSFile is
             // skipped, as the empty pending burn test shows.
-            var cdc = new TLV(NvdsTags.NVDS_TAG_DEV_NAME, 6, new byte[] { (byte)'T', (byte)'e', (byte)'s', (byte)'t' });
+            var cdc = new TLV(NvdsTags.DEVNAME, 6, new byte[] { (byte)'T', (byte)'e', (byte)'s', (byte)'t' });
             nvdsFile.OverwriteTag(cdc);
 
             var slot = new ProgramInfo
@@ -48,12 +48,12 @@ namespace Belrelin.UnitTest
             // Prepare context for bare_metal
             var context = new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 bare_metal_nvds_slot = slot,         // explicit BMA slot
                 nvds_pending_burn = nvdsFile,        // associate with a fake nvds NvdsFile structure
-                rom_version = ROM_VERSION.Perth_A0,
+                rom_version = ROM_VERSION.Perth,
                 is_write_devname = false,
-                flash_nvds_method = GetInforMethod.openocd
+                flash_nvds_method = GetInforMethod.DISABLE
             };
 
             var infos = new List<OpenocdInfo>();
@@ -61,7 +61,7 @@ namespace Belrelin.UnitTest
             var builder = new NvdsBuilder();
 
             // Act
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             // Assert
             Assert.True(error.is_pass);
@@ -88,7 +88,7 @@ namespace Belrelin.UnitTest
             // Initialize context (no slot, no pending burn)
             var context = new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.OPENOCD
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS
             };
             // Only the OPENOCD path is taken here, and with a null slot and an empty pending NVDS
             // file nothing is added.
@@ -99,7 +99,7 @@ namespace Belrelin.UnitTest
             var outputInfo = new NvdsBuilderOutput();
             var builder = new NvdsBuilder();
 
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             Assert.True(error.is_pass);
             Assert.False(outputInfo.is_nvds_added);
@@ -113,14 +113,14 @@ namespace Belrelin.UnitTest
             // slot and NVDS state.
             var context = new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.PROTOCOL_LAYER // Not OPENOCD
+                dev_data_type = VolatileDeviceDataType.Zephyr_NVS // Not OPENOCD
             };
 
             var infos = new List<OpenocdInfo>();
             var outputInfo = new NvdsBuilderOutput();
             var builder = new NvdsBuilder();
 
-            builder.build(context, infos, outputInfo: outputInfo);
+            builder.build(context, infos, output: outputInfo);
 
             Assert.Empty(infos);
             Assert.False(outputInfo.is_nvds_added);
@@ -142,17 +142,17 @@ namespace Belrelin.UnitTest
             // The slot exists, but an empty pending NVDS file means nothing is burned.
             var context = new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 bare_metal_nvds_slot = slot,
                 nvds_pending_burn = new NVDSFile(),
-                rom_version = ROM_VERSION.Perth_A0
+                rom_version = ROM_VERSION.Perth
             };
 
             var infos = new List<OpenocdInfo>();
             var outputInfo = new NvdsBuilderOutput();
             var builder = new NvdsBuilder();
 
-            builder.build(context, infos, outputInfo: outputInfo);
+            builder.build(context, infos, output: outputInfo);
 
             // Assert: NVDS burn was skipped — no NVDS ProgramInfo in output.
             Assert.Empty(infos.OfType<ProgramInfo>().Where(x => x.bin_name == "NVDS"));
@@ -164,20 +164,20 @@ namespace Belrelin.UnitTest
         {
             // Arrange
             var nvdsFile = new NVDSFile();
-            var cdc = new TLV(NvdsTags.NVDS_TAG_DEV_NAME, 6, new byte[] { (byte)'T', (byte)'e', (byte)'s', (byte)'t' });
+            var cdc = new TLV(NvdsTags.DEVNAME, 6, new byte[] { (byte)'T', (byte)'e', (byte)'s', (byte)'t' });
             nvdsFile.OverwriteTag(cdc);
 
             // With no slot and an empty fw_file_path, the address and region come from nvds_start
             // and nvds_size instead.
             var context = new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 bare_metal_nvds_slot = null,
                 fw_file_path = "",
                 nvds_pending_burn = nvdsFile,
                 nvds_start = 0x78000, // Region start address of NVDS region
                 nvds_size = 0x8000,   // Region size of NVDS region
-                rom_version = ROM_VERSION.Perth_A0
+                rom_version = ROM_VERSION.Perth
             };
 
             var infos = new List<OpenocdInfo>();
@@ -185,7 +185,7 @@ namespace Belrelin.UnitTest
             var builder = new NvdsBuilder();
 
             // Act
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             // Assert
             Assert.True(error.is_pass);
@@ -214,7 +214,7 @@ namespace Belrelin.UnitTest
         {
             // Arrange
             var nvdsFile = new NVDSFile();
-            var cdc = new TLV(NvdsTags.NVDS_TAG_DEV_NAME, 6, new byte[] { (byte)'T', (byte)'e', (byte)'s', (byte)'t' });
+            var cdc = new TLV(NvdsTags.DEVNAME, 6, new byte[] { (byte)'T', (byte)'e', (byte)'s', (byte)'t' });
             nvdsFile.OverwriteTag(cdc);
 
             var slot = new ProgramInfo
@@ -228,7 +228,7 @@ namespace Belrelin.UnitTest
 
             var context = new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.OPENOCD,
+                dev_data_type = VolatileDeviceDataType.BareMetal_NVDS,
                 bare_metal_nvds_slot = slot,
                 nvds_pending_burn = nvdsFile,
                 rom_version = ROM_VERSION.Paris_B0
@@ -239,7 +239,7 @@ namespace Belrelin.UnitTest
             var builder = new NvdsBuilder();
 
             // Act
-            var error = builder.build(context, infos, outputInfo: outputInfo);
+            var error = builder.build(context, infos, output: outputInfo);
 
             // Assert
             Assert.True(error.is_pass);

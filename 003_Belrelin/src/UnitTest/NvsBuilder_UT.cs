@@ -32,14 +32,14 @@ namespace Belrelin.UnitTest
         {
             return new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.Zephyr,
+                dev_data_type = VolatileDeviceDataType.Zephyr_NVS,
                 atm_file_info = new AtmFile
                 {
                     is_zephyr = true,
                     partition_map = new Dictionary<string, string>(_std_pmap),
                 },
                 volatile_dev_data_helper  = helper ?? A.Fake<VolatileDeviceDataHelper>(),
-                flash_nvds_method = GetInforMethod.ObtainedFromGUI,
+                flash_nvds_method = GetInforMethod.BY_UI,
                 is_write_devname = false
             };
         }
@@ -49,7 +49,7 @@ namespace Belrelin.UnitTest
         {
             // Bare-metal builds carry no factory data storage, so nothing else on the context is
             // set.
-            ProgramDeviceContext        ctx   = new ProgramDeviceContext { dev_data_type = VolatileDeviceDataType.BareMetal };
+            ProgramDeviceContext        ctx   = new ProgramDeviceContext { dev_data_type = VolatileDeviceDataType.BareMetal_NVDS };
             List<OpenocdInfo>           out_l = new List<OpenocdInfo>();
             NvsBuilderOutput            output = new NvsBuilderOutput();
             NvsBuilder                  target = new NvsBuilder();
@@ -67,11 +67,11 @@ namespace Belrelin.UnitTest
             // empty map build returns before touching it.
             var ctx = new ProgramDeviceContext
             {
-                dev_data_type             = VolatileDeviceDataType.Zephyr,
+                dev_data_type             = VolatileDeviceDataType.Zephyr_NVS,
                 zephyr_factory_data_slot  = null,
                 atm_file_info             = new AtmFile { is_zephyr = true, partition_map = new Dictionary<string, string>() },
                 volatile_dev_data_helper  = new VolatileDeviceDataHelper((NLog.ILogger)null),
-                flash_nvds_method         = GetInforMethod.ObtainedFromGUI,
+                flash_nvds_method         = GetInforMethod.BY_UI,
                 is_write_devname          = false
             };
             var out_l   = new List<OpenocdInfo>();
@@ -114,11 +114,11 @@ namespace Belrelin.UnitTest
 
             var ctx = new ProgramDeviceContext
             {
-                dev_data_type             = VolatileDeviceDataType.Zephyr,
+                dev_data_type             = VolatileDeviceDataType.Zephyr_NVS,
                 zephyr_factory_data_slot  = factory_data_slot,
                 atm_file_info             = new AtmFile { is_zephyr = true, partition_map = partition_map },
                 volatile_dev_data_helper  = helper,
-                flash_nvds_method         = GetInforMethod.ObtainedFromGUI,
+                flash_nvds_method         = GetInforMethod.BY_UI,
                 is_write_devname          = false
             };
             var out_l   = new List<OpenocdInfo>();
@@ -180,7 +180,7 @@ namespace Belrelin.UnitTest
             A.CallTo(() => helper.to_nvs_file(A<string>.Ignored, A<uint>.Ignored, A<uint>.Ignored)).Returns(true);
 
             var ctx = make_zephyr_ctx(helper);
-            ctx.flash_nvds_method = GetInforMethod.ObtainedFromGUI;
+            ctx.flash_nvds_method = GetInforMethod.BY_UI;
             ctx.is_write_devname  = true;
             ctx.devname           = "Belrelin";
 
@@ -200,7 +200,7 @@ namespace Belrelin.UnitTest
             // No helper is set; validation of the map must fail before any helper call.
             var ctx = new ProgramDeviceContext
             {
-                dev_data_type  = VolatileDeviceDataType.Zephyr,
+                dev_data_type  = VolatileDeviceDataType.Zephyr_NVS,
                 atm_file_info  = new AtmFile
                 {
                     is_zephyr     = true,
@@ -262,7 +262,7 @@ namespace Belrelin.UnitTest
 
             var ctx = new ProgramDeviceContext
             {
-                dev_data_type = VolatileDeviceDataType.Zephyr,
+                dev_data_type = VolatileDeviceDataType.Zephyr_NVS,
                 atm_file_info = new AtmFile
                 {
                     is_zephyr     = true,

@@ -75,7 +75,7 @@ namespace Belrelin.UnitTest
                 lna_tia_cali_result = null,
                 addition_permanent_nvds = new List<TLV>(),
                 secjrnl_rule = new SecJrnlRules(),
-                chip_type = ROM_VERSION.ROM_D_0
+                chip_type = ROM_VERSION.Paris_B0
             };
             var tags = new List<OpenocdInfo>();
             var output = new SecJrnlTagBuilderOutput();
@@ -89,11 +89,11 @@ namespace Belrelin.UnitTest
             // The cast fails the test if the builder emits any other OpenocdInfo subtype for the
             // trim value.
             var jrnlTag = (ProgramSecureJournalTag)tags[0];
-            // For ROM_D_0 the trim goes under tag 0xBD. The test for ROM_ATM_c34 expects 0xC2 for
+            // For Paris_B0 the trim goes under tag 0xBD. The test for Perth expects 0xC2 for
             // the same inputs, so the tag choice depends on chip_type.
             Assert.Equal(0xBD, jrnlTag.tag);
             // The payload length is fixed at 8 bytes for both chip types, whatever fixed_cap holds
-            // (0x42 here, 0x30 in the ROM_ATM_c34 case).
+            // (0x42 here, 0x30 in the Perth case).
             Assert.Equal(8, jrnlTag.data.Length);
         }
 
@@ -160,7 +160,7 @@ namespace Belrelin.UnitTest
                 lna_tia_cali_result = null,
                 addition_permanent_nvds = new List<TLV>(),
                 secjrnl_rule = new SecJrnlRules(),
-                chip_type = ROM_VERSION.ROM_ATM_c34
+                chip_type = ROM_VERSION.Perth
             };
             var tags = new List<OpenocdInfo>();
             var output = new SecJrnlTagBuilderOutput();

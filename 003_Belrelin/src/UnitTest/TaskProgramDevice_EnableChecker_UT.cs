@@ -21,7 +21,7 @@ namespace Belrelin.UnitTest
         {
             // Defaults that do not cause is_enabled() to return true
             MPSetting.Inst.storage.programming.FlashFwPath = "";
-            MPSetting.Inst.storage.programming.user_bin_file_from = UserBinFileFrom.FromFlash;
+            MPSetting.Inst.storage.programming.user_bin_file_from = UserBinFileFrom.Atm;
             MPSetting.Inst.storage.FlashNvdsTags.Method = GetInforMethod.FromJLink;
             MPSetting.Inst.storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.No;
             MPSetting.Inst.test.XtalCal.IsTest = false;
@@ -62,7 +62,7 @@ namespace Belrelin.UnitTest
         [Fact]
         public void user_bin_merge__returns_true()
         {
-            MPSetting.Inst.storage.programming.user_bin_file_from = UserBinFileFrom.Merged;
+            MPSetting.Inst.storage.programming.user_bin_file_from = UserBinFileFrom.MergeUserBinAndAtmFile;
 
             var checker = new TaskEnableChecker();
             Assert.True(checker.is_enabled());
@@ -71,7 +71,7 @@ namespace Belrelin.UnitTest
         [Fact]
         public void user_bin_setting_file__returns_true()
         {
-            MPSetting.Inst.storage.programming.user_bin_file_from = UserBinFileFrom.FromFile;
+            MPSetting.Inst.storage.programming.user_bin_file_from = UserBinFileFrom.UserBinSettingFile;
 
             var checker = new TaskEnableChecker();
             Assert.True(checker.is_enabled());

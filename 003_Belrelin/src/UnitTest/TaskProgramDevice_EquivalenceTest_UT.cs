@@ -83,14 +83,14 @@ namespace Belrelin.UnitTest
             public ushort device_id = 1;
         }
 
-        private TestInputs make_base_inputs(ROM_VERSION rom_version = ROM_VERSION.EISES3_A, string fw_ext = ".atm")
+        private TestInputs make_base_inputs(ROM_VERSION rom_version = ROM_VERSION.Perth, string fw_ext = ".atm")
         {
             string fw = make_temp_fw_file(fw_ext);
 
             var st_storage = new MPStStorage();
             st_storage.programming.FlashFwPath = fw;
             st_storage.programming.UserBinFilePath = "";
-            st_storage.programming.user_bin_file_from = UserBinFileFrom.Bootloader;
+            st_storage.programming.user_bin_file_from = UserBinFileFrom.Atm;
             st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Close;
 
             var shared_context = new SharedContext(null, A.Fake<ISharedContextNotifier>());
@@ -111,19 +111,19 @@ namespace Belrelin.UnitTest
             };
         }
 
-        private TestInputs make_fw_only_inputs(ROM_VERSION rom_version = ROM_VERSION.EISES3_A, string fw_ext = ".atm")
+        private TestInputs make_fw_only_inputs(ROM_VERSION rom_version = ROM_VERSION.Perth, string fw_ext = ".atm")
         {
             var inputs = make_base_inputs(rom_version, fw_ext);
             inputs.shared_context.nvds_pending_burn = new NVDSFile();
             return inputs;
         }
 
-        private TestInputs make_nvds_only_inputs(ROM_VERSION rom_version = ROM_VERSION.EISES3_A)
+        private TestInputs make_nvds_only_inputs(ROM_VERSION rom_version = ROM_VERSION.Perth)
         {
             var st_storage = new MPStStorage();
             st_storage.programming.FlashFwPath = "";
             st_storage.programming.UserBinFilePath = "";
-            st_storage.programming.user_bin_file_from = UserBinFileFrom.Bootloader;
+            st_storage.programming.user_bin_file_from = UserBinFileFrom.Atm;
             st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Close;
             st_storage.programming.TypingNvdsStart = 0x00078000;
             st_storage.programming.TypingNvdsSize = 0;
@@ -730,7 +730,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("01_atm_fw_nvds_baseline", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.shared_context.cap = 0x42;
                 inputs.shared_context.bd_address = new byte[] { 1, 2, 3, 4, 5, 6 };
                 inputs.st_test.XtalCal.IsTest = true;
@@ -750,7 +750,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("02_atm_fw_nvds_paris_b0", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_B, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Paris_B0, ".atm");
                 inputs.shared_context.cap = 0x30;
                 inputs.shared_context.bd_address = new byte[] { 0xaa, 0xbb, 0xcc, 0xdd, 0xee, 0xff };
                 inputs.st_test.XtalCal.IsTest = true;
@@ -767,7 +767,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("18_atm_fw_nvds_extnvds_rules", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.shared_context.addition_permanent_nvds.Add(
                     new TLV(NvdsTags.DEVICE_NAME, 6, new byte[] { 0x54, 0x65, 0x73, 0x74 }));
                 inputs.shared_context.lna_tia_cali_result = new byte[48];
@@ -821,12 +821,12 @@ namespace Belrelin.UnitTest
         {
             setup_clib_mock();
             override_zephyr_no_factory_data_mock();
-            var inputs_a = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+            var inputs_a = make_base_inputs(ROM_VERSION.Perth, ".atm");
             var infos_a = run_path_a(inputs_a);
 
             setup_clib_mock();
             override_zephyr_no_factory_data_mock();
-            var inputs_b = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+            var inputs_b = make_base_inputs(ROM_VERSION.Perth, ".atm");
             var infos_b = run_path_b(inputs_b);
 
             write_equivalence_report("13_atm_zephyr_perth_no_factory_data", inputs_b, infos_a, infos_b);
@@ -881,12 +881,12 @@ namespace Belrelin.UnitTest
         {
             setup_clib_mock();
             override_zephyr_erase_factory_data_mock();
-            var inputs_a = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+            var inputs_a = make_base_inputs(ROM_VERSION.Perth, ".atm");
             var infos_a = run_path_a(inputs_a);
 
             setup_clib_mock();
             override_zephyr_erase_factory_data_mock();
-            var inputs_b = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+            var inputs_b = make_base_inputs(ROM_VERSION.Perth, ".atm");
             var infos_b = run_path_b(inputs_b);
 
             write_equivalence_report("14_atm_zephyr_erase_factory_data_with_map", inputs_b, infos_a, infos_b);
@@ -898,7 +898,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("09_mpbin_fw_nvds_baseline", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".mpbin");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".mpbin");
                 inputs.shared_context.cap = 0x55;
                 inputs.shared_context.bd_address = new byte[] { 0x10, 0x20, 0x30, 0x40, 0x50, 0x60 };
                 inputs.st_test.XtalCal.IsTest = true;
@@ -917,7 +917,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("17_atm_fw_nvds_ts_dead_gate", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.st_storage.calibration.IsWriteTimeStamp = true;
                 return inputs;
             });
@@ -928,7 +928,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("20_atm_fw_nvds_combo_max", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.shared_context.cap = 0x77;
                 inputs.shared_context.bd_address = new byte[] { 0xde, 0xad, 0xbe, 0xef, 0xca, 0xfe };
                 inputs.shared_context.lna_tia_cali_result = new byte[48];
@@ -959,7 +959,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("03_atm_fw_nvds_secjrnldata_off", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.st_test.XtalCal.IsTest = false;
                 MPSetting.Inst.test.XtalCal.IsTest = false;
                 MPSetting.Inst.test.XtalCal.WriteToCaliData = false;
@@ -972,7 +972,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("04_atm_fw_nvds_erase_full", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.st_test.XtalCal.IsTest = true;
                 inputs.st_test.XtalCal.WriteToCaliData = true;
                 MPSetting.Inst.test.XtalCal.IsTest = true;
@@ -987,7 +987,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("05_atm_fw_nvds_ram_code", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.st_test.XtalCal.IsTest = true;
                 inputs.st_test.XtalCal.WriteToCaliData = true;
                 MPSetting.Inst.test.XtalCal.IsTest = true;
@@ -1002,7 +1002,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("06_atm_fw_nvds_fixed_cap", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.st_test.XtalCal.IsTest = true;
                 inputs.st_test.XtalCal.WriteToCaliData = true;
                 inputs.st_test.XtalCal.CalibrationOrWriteFixed = TestXtalCalibration.XtalAction.WriteFixed;
@@ -1020,7 +1020,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("07_atm_fw_only", () =>
             {
-                return make_fw_only_inputs(ROM_VERSION.EISES3_A, ".atm");
+                return make_fw_only_inputs(ROM_VERSION.Perth, ".atm");
             });
         }
 
@@ -1029,7 +1029,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("08_atm_fw_only_hwotp", () =>
             {
-                var inputs = make_fw_only_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_fw_only_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.st_test.burn_hw_otp.IsTest = true;
                 inputs.st_test.burn_hw_otp.HwOtp.Add(0x18);
                 return inputs;
@@ -1041,7 +1041,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("10_mpbin_fw_only_battery_noop", () =>
             {
-                var inputs = make_fw_only_inputs(ROM_VERSION.EISES3_A, ".mpbin");
+                var inputs = make_fw_only_inputs(ROM_VERSION.Perth, ".mpbin");
                 inputs.st_others.battery_setting = BatterySetting.Fixed1v8;
                 return inputs;
             });
@@ -1052,7 +1052,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("12_nvds_only_parisB0", () =>
             {
-                return make_nvds_only_inputs(ROM_VERSION.EISES3_B);
+                return make_nvds_only_inputs(ROM_VERSION.Paris_B0);
             });
         }
 
@@ -1061,7 +1061,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("15_atm_fw_nvds_bda_only", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.shared_context.bd_address = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 };
                 inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.FROM_BDADDRESS;
                 MPSetting.Inst.test.XtalCal.IsTest = false;
@@ -1074,7 +1074,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("16_atm_fw_nvds_secjrnlfile_skip_existing", () =>
             {
-                var inputs = make_base_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 string sec_file = make_temp_sec_jrnl_file(
                     sec_jrnl_entry(NvdsTags.RSSI_BIG_REC_TCTRAND, new byte[] { 0x01, 0x02, 0x03, 0x04 }));
                 inputs.st_test.burn_sec_jrnl_file.IsTest = true;
@@ -1104,7 +1104,7 @@ namespace Belrelin.UnitTest
         {
             assert_paths_equivalent("19_atm_fw_only_secjrnlfile", () =>
             {
-                var inputs = make_fw_only_inputs(ROM_VERSION.EISES3_A, ".atm");
+                var inputs = make_fw_only_inputs(ROM_VERSION.Perth, ".atm");
                 string sec_file = make_temp_sec_jrnl_file(
                     sec_jrnl_entry(NvdsTags.BDADDRESS, new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 }));
                 inputs.st_test.burn_sec_jrnl_file.IsTest = true;

@@ -216,7 +216,7 @@ namespace Belrelin.UnitTest {
 				6, new byte[] { 0x54 }));
 			var setting = make_setting ("test.atm",
 				nvds_pending_burn: nvds,
-				rom_version: ROM_VERSION.CHIPA_V2);
+				rom_version: ROM_VERSION.Paris_B0);
 
 			var task = new TaskProgramDevice ();
 			task.shared_context = make_shared_context (nvds_pending_burn: nvds);
@@ -231,7 +231,7 @@ namespace Belrelin.UnitTest {
 		private SettingObjectForParallelTask make_setting (
 			string fw_file_path,
 			NVDSFile nvds_pending_burn = null,
-			ROM_VERSION rom_version = ROM_VERSION.CHIPA_V1,
+			ROM_VERSION rom_version = ROM_VERSION.Perth,
 			bool hw_otp_enabled = false,
 			List<int> hw_otp_indexes = null,
 			bool is_write_bdaddress_to_cali_area = false) {
@@ -495,7 +495,7 @@ namespace Belrelin.UnitTest {
 				test = new MPStTest (),
 				runtime = new RuntimeSettings {
 					device = new DeviceInfoForTask {
-						device_id = 1, chip_type = ROM_VERSION.CHIPA_V1
+						device_id = 1, chip_type = ROM_VERSION.Perth
 					}
 				}
 			};
@@ -532,7 +532,7 @@ namespace Belrelin.UnitTest {
 				test = new MPStTest (),
 				runtime = new RuntimeSettings {
 					device = new DeviceInfoForTask {
-						device_id = 1, chip_type = ROM_VERSION.CHIPA_V1
+						device_id = 1, chip_type = ROM_VERSION.Perth
 					}
 				}
 			};

@@ -310,7 +310,7 @@ namespace Belrelin.Common
         private static string GetDeviceCliTimeFilePath(ushort devid)
         {
             // Device 7 maps to 0007_Cli_Time.txt in the base directory.
-            return AppDomain.CurrentDomain.BaseDirectory + "\\" + devid.ToString("D4") + "_Cli_Time.txt";
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, devid.ToString("D4") + "_Cli_Time.txt");
         }
 
 
@@ -319,7 +319,7 @@ namespace Belrelin.Common
         /// Concatenating the type gives its full name, so this file also matches the *_Cli_Time.txt
         /// search below.
         /// </summary>
-        private static string CliNLogLoggerTimeFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\" + typeof(MPLoggerService) + "_Cli_Time.txt";
+        private static string CliNLogLoggerTimeFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, typeof(MPLoggerService) + "_Cli_Time.txt");
         /// <summary>
         /// With ALL_DEVICE the global file is written and then rewritten by the loop together with
         /// every device time file, so all devices share one timestamp. Any other id only touches

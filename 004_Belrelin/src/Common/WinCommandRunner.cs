@@ -19,15 +19,18 @@ namespace Belrelin.Common
         }
 
         public string WorkingDirectory { get; set; }
+
+        private static readonly bool IS_WINDOWS = Path.DirectorySeparatorChar == '\\';
+        private static readonly string SHELL = IS_WINDOWS ? "cmd.exe" : "/bin/sh";
         public virtual int run(string cmd, int timeout_ms = -1)
         {
             char[] cmd_output_buffer = new char[MAX_CMD_OUTPUT_SIZE];
             using (Process myProcess = new())
             {
-                myProcess.StartInfo.FileName = "cmd.exe";
+                myProcess.StartInfo.FileName = SHELL;
                 // The command is wrapped in quotes, so cmd /c receives it as one string and strips
-                // the outer quotes.
-                myProcess.StartInfo.Arguments = "/c " + '"' + cmd + '"';
+                // the outer quotes; sh -c gets it as one argument, its own quotes escaped.
+                myProcess.StartInfo.Arguments = IS_WINDOWS ? "/c " + '"' + cmd + '"' : "-c \"" + cmd.Replace("\"", "\\\"") + "\"";
                 myProcess.StartInfo.UseShellExecute = false;
                 myProcess.StartInfo.WorkingDirectory = WorkingDirectory;
                 myProcess.StartInfo.RedirectStandardOutput = true;
@@ -36,7 +39,7 @@ namespace Belrelin.Common
                 // produced.
                 myProcess.StartInfo.EnvironmentVariables["PYTHONUNBUFFERED"] = "1"; // Environment values will be passed to child process.
 
-                logger.Info("Prepare call [cmd.exe " + myProcess.StartInfo.Arguments + "]");
+                logger.Info("Prepare call [" + SHELL + " " + myProcess.StartInfo.Arguments + "]");
                 logger.Info("Working directory: " + WorkingDirectory);
 
                 //https://stackoverflow.com/questions/8605165/starting-a-process-with-output-redirection-with-modelsim-based-file
@@ -77,7 +80,7 @@ namespace Belrelin.Common
                 {
                     // Kill process
                     this.KillProcessById(myProcess.Id);
-                    logger.Error("Call [cmd.exe " + myProcess.StartInfo.Arguments + "] timeout");
+                    logger.Error("Call [" + SHELL + " " + myProcess.StartInfo.Arguments + "] timeout");
                 }
                 else
                 {
@@ -102,8 +105,8 @@ namespace Belrelin.Common
             {
                 var start_info = new ProcessStartInfo
                 {
-                    FileName = "cmd.exe",
-                    Arguments = $"/c taskkill /PID {processId} /T /F",
+                    FileName = SHELL,
+                    Arguments = IS_WINDOWS ? $"/c taskkill /PID {processId} /T /F" : $"-c \"pkill -KILL -P {processId}; kill -KILL {processId}\"",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     RedirectStandardOutput = true

@@ -44,9 +44,12 @@ namespace Belrelin.Lib
         /// Retrieves the bytes of the xtal_cal object.
         /// </summary>
         /// <returns>The bytes of the xtal_cal object.</returns>
-        public byte[] get_bytes()
+        public byte[] bytes
         {
-            return DataConverter.ToBytes(xtal_cal);
+            get
+            {
+                return DataConverter.ToBytes(xtal_cal);
+            }
         }
     }
 }

@@ -779,7 +779,7 @@ namespace Belrelin.Lib
             string chip_type_str;
             if (!AtmChipTypeStr(DevId, out chip_type_str, out is_flash_protecting, EnableHWReset, EnableSWDWakeup))
             {
-                RomVer = ROM_VERSION.UNKNOWON;
+                RomVer = ROM_VERSION.ROM_not_CHECK;
                 return false;
             }
             RomVer = convert_to_chip_type(chip_type_str);
@@ -822,24 +822,24 @@ namespace Belrelin.Lib
         }
         /// <summary>
         /// The checks run in order and the first substring that matches wins. Any string with no
-        /// known marker maps to UNKNOWON.
+        /// known marker maps to ROM_not_CHECK.
         /// </summary>
         public static ROM_VERSION convert_to_chip_type(string chip_type_str)
         {
             if (chip_type_str.Contains("X0X"))
-                return ROM_VERSION.SYDENY_2_3;
+                return ROM_VERSION.Sydney2_2;
 
             if (chip_type_str.Contains("X1X"))
-                return ROM_VERSION.CONEY_ISLAND;
+                return ROM_VERSION.Sydney2_3;
 
             if (chip_type_str.Contains("33XX-5"))
-                return ROM_VERSION.ATM33;
+                return ROM_VERSION.Paris_B0;
 
             if (chip_type_str.Contains("34XX-5"))
-                return ROM_VERSION.ATM34;
+                return ROM_VERSION.Perth;
 
 
-            return ROM_VERSION.UNKNOWON;
+            return ROM_VERSION.ROM_not_CHECK;
         }
 
         /// <summary>

@@ -6,13 +6,14 @@ using System.Text;
 using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.Lib;
+
+// The unit tests fake the internal virtual members of CLib.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("MPTool.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DynamicProxyGenAssembly2")]
 namespace Belrelin.Lib
 {
     using System.Globalization;
-    using Belrelin.AtmFormat;
     using Belrelin.XML;
-
-    using OpenocdInfo = CLibXmlReflectionExtension.OpenocdInfo;
 
     public class CLib
     {
@@ -34,7 +35,7 @@ namespace Belrelin.Lib
             return CLibDllImport.Atm_MpProgramMpRegion(DevId, mp_region_file, region_address, region_size, lock_size) == 1 ? true : false;
         }
         public virtual bool MpProgramAtm(UInt16 DevId, string FileName, string UserBinFileName, UserBinFileFrom user_bin_from,
-            bool is_erase_update_data, bool use_chip_erase, string nvds_file,bool is_normal_boot_when_finished,bool is_fast_download,string secure_debug_pem, bool is_verify_after_programming, bool is_need_check_vbat_level)
+            bool is_erase_update_data, bool use_chip_erase, string nvds_file,bool is_normal_boot_when_finished,bool is_fast_download,string secure_debug_pem, bool is_verify_after_programming = true, bool is_need_check_vbat_level = false)
         {
             return CLibDllImport.Atm_MpProgramAtm_openocd(DevId, FileName, UserBinFileName,
                 (uint)user_bin_from, is_erase_update_data, use_chip_erase, nvds_file, is_normal_boot_when_finished, is_fast_download,secure_debug_pem, is_verify_after_programming, is_need_check_vbat_level) == 1 ? true : false;
@@ -89,7 +90,7 @@ namespace Belrelin.Lib
         /// storage line.
         /// </summary>
         public virtual bool MpProgramBins(UInt16 DevId, List<ProgramInfo> infos, bool is_normal_boot_when_finished, bool is_fast_load
-            , bool use_chip_erase, string secure_debug_pem, bool is_verify_after_programming, bool is_need_check_vbat_level) 
+            , bool use_chip_erase, string secure_debug_pem, bool is_verify_after_programming = true, bool is_need_check_vbat_level = false) 
         {
             List<OpenocdInfo> openocd_infos = new List<OpenocdInfo>();
             foreach (ProgramInfo prog_info in infos)
@@ -100,7 +101,7 @@ namespace Belrelin.Lib
                 , use_chip_erase, secure_debug_pem, is_verify_after_programming, is_need_check_vbat_level);
         }
         public virtual bool MpProgramBins(UInt16 DevId, List<OpenocdInfo> infos, bool is_normal_boot_when_finished, bool is_fast_load,
-            bool use_chip_erase, string secure_debug_pem, bool is_verify_after_programming, bool is_need_check_vbat_level)
+            bool use_chip_erase, string secure_debug_pem, bool is_verify_after_programming = true, bool is_need_check_vbat_level = false)
         {
             return CLibDllImport.Atm_MpProgramBinsToDUT(DevId, opencod_infos_to_str(infos), is_normal_boot_when_finished,
                     is_fast_load, use_chip_erase, secure_debug_pem, is_verify_after_programming, is_need_check_vbat_level) == 1 ? true : false;
@@ -511,29 +512,29 @@ namespace Belrelin.Lib
         }
         /// <summary>
         /// The checks run in order and the first match wins, so a string containing both "X0X" and
-        /// "X1X" maps to the 10X version. No match, or a failed read, gives ROM_VERSION_MAX.
+        /// "X1X" maps to Sydney2_2. No match, or a failed read, gives ROM_not_CHECK.
         /// </summary>
         public static ROM_VERSION convert_to_chip_type(String chip_type_str)
         {
             if (chip_type_str.Contains("X0X"))
             {
-                return ROM_VERSION.ROM_VERSION_10X;
+                return ROM_VERSION.Sydney2_2;
             }
             else if (chip_type_str.Contains("X1X"))
             {
-                return ROM_VERSION.ROM_VERSION_11X;
+                return ROM_VERSION.Sydney2_3;
             }
             else if (chip_type_str.Contains("33XX-5"))
             {
-                return ROM_VERSION.ROM_VERSION_33XX5;
+                return ROM_VERSION.Paris_B0;
             }
             else if (chip_type_str.Contains("34XX-5"))
             {
-                return ROM_VERSION.ROM_VERSION_34XX5;
+                return ROM_VERSION.Perth;
             }
             else
             {
-                return ROM_VERSION.ROM_VERSION_MAX;
+                return ROM_VERSION.ROM_not_CHECK;
             }
         }
         //! return the actual chip type
@@ -546,7 +547,7 @@ namespace Belrelin.Lib
             rom_version.Append('\0', 256);
             if (CLibDllImport.Atm_MpChipInfo(DevId, true, false, rom_version, rom_version.Capacity, out isFlashProtecting) != 1)
             {
-                return ROM_VERSION.ROM_VERSION_MAX;
+                return ROM_VERSION.ROM_not_CHECK;
             }
             String full_rom_version = rom_version.ToString().TrimEnd('\0');
             return convert_to_chip_type(full_rom_version);

@@ -1,5 +1,5 @@
 using Belrelin.Common;
-using AtmMeasure;
+using static Belrelin.Lib.AtmMeasure;
 using System;
 using System.Runtime.InteropServices;
 

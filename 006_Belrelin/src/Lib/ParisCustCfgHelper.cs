@@ -35,15 +35,18 @@ namespace Belrelin.Lib
             return helper;
         }
 
-        public byte[] get_cust_cfg_bytes()
+        public byte[] cust_cfg_bytes
         {
-            var datas = DataConverter.ToBytes(cust_cfg);
+            get
+            {
+                var datas = DataConverter.ToBytes(cust_cfg);
 
-            // Serializes the whole struct, then trims it to the loaded layout: the full size, or
-            // the full size minus 4.
-            int byte_count = is_has_pmu_top_pmu2 ? full_cust_cfg_size : (full_cust_cfg_size - pmu_top_pmu2_size);
-            Array.Resize(ref datas, byte_count);
-            return datas;
+                // Serializes the whole struct, then trims it to the loaded layout: the full size, or
+                // the full size minus 4.
+                int byte_count = is_has_pmu_top_pmu2 ? full_cust_cfg_size : (full_cust_cfg_size - pmu_top_pmu2_size);
+                Array.Resize(ref datas, byte_count);
+                return datas;
+            }
         }
     }
 }

@@ -46,31 +46,34 @@ namespace Belrelin.Lib
             return helper;
         }
 
-        public byte[] get_cust_cfg_bytes()
+        public byte[] cust_cfg_bytes
         {
-            var datas = DataConverter.ToBytes(cust_cfg);
+            get
+            {
+                var datas = DataConverter.ToBytes(cust_cfg);
 
-            int byte_count = 0;
-            // Layouts are checked from the longest down, so the largest flag wins: N, N-4, N-6 or
-            // N-8 bytes.
-            if (is_has_pmu_top_pmu2)
-            {
-                byte_count = full_cust_cfg_size;
+                int byte_count = 0;
+                // Layouts are checked from the longest down, so the largest flag wins: N, N-4, N-6 or
+                // N-8 bytes.
+                if (is_has_pmu_top_pmu2)
+                {
+                    byte_count = full_cust_cfg_size;
+                }
+                else if (is_has_rtt_offset)
+                {
+                    byte_count = full_cust_cfg_size - pmu_top_pmu2_size;
+                }
+                else if (is_has_pbr_offset)
+                {
+                    byte_count = full_cust_cfg_size - pmu_top_pmu2_size - rtt_offset_size;
+                }
+                else
+                {
+                    byte_count = full_cust_cfg_size - pmu_top_pmu2_size - rtt_offset_size - pbr_offset_size;
+                }
+                Array.Resize(ref datas, byte_count);
+                return datas;
             }
-            else if (is_has_rtt_offset)
-            {
-                byte_count = full_cust_cfg_size - pmu_top_pmu2_size;
-            }
-            else if (is_has_pbr_offset)
-            {
-                byte_count = full_cust_cfg_size - pmu_top_pmu2_size - rtt_offset_size;
-            }
-            else
-            {
-                byte_count = full_cust_cfg_size - pmu_top_pmu2_size - rtt_offset_size - pbr_offset_size;
-            }
-            Array.Resize(ref datas, byte_count);
-            return datas;
         }
     }
 }

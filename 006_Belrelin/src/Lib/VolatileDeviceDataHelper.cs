@@ -1,6 +1,6 @@
 using Belrelin.Common;
 using Belrelin.DI;
-using Belrelin.DI.SysFunc;
+using static Belrelin.DI.SysFunc;
 using NLog;
 using System.Windows.Forms;
 using System.Collections.Generic;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-namespace Belrelin.MPTool
+namespace Belrelin.Common
 {
-    public class DataConverter
+    public static partial class DataConverter
     {
         public static byte[] HexStringToByteArray(string hex_string)
         {

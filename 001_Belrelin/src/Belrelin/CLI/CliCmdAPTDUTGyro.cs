@@ -74,7 +74,7 @@ namespace Belrelin.CLI
             string calibartionValue = "";
             string message = "";
             // The returned value is still printed when the test fails, provided it is not empty.
-            if (!AtmMeasure.PrisaRenMiscGyroCalibartionTest(this.devid, ATM_ROLE.ATM_BLE_CENTRAL, out calibartionValue))
+            if (!AtmMeasure.PrisaRenMiscGyroCalibartionTest(this.devid, ATM_ROLE.DUT, out calibartionValue))
             {
                 returnVar.ret = CommandStatus.Fail;
                 returnVar.msg = "Gyro calibration test failed";
@@ -147,7 +147,7 @@ namespace Belrelin.CLI
             string selfTestValue = "";
             string message = "";
             string[] powerState = new string[] { "acc", "acc_plus", "gyro", "gyro_bias", "acc_minus", "gyro_avg" };
-            if (!AtmMeasure.PrisaRenMiscGyroSelfTest(this.devid, ATM_ROLE.ATM_BLE_CENTRAL, out selfTestValue))
+            if (!AtmMeasure.PrisaRenMiscGyroSelfTest(this.devid, ATM_ROLE.DUT, out selfTestValue))
             {
                 returnVar.ret = CommandStatus.Fail;
                 returnVar.msg = "Gyro self test failed";

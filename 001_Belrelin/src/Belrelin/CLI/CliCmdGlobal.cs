@@ -84,14 +84,14 @@ namespace Belrelin.CLI
                 // ATM2 and ATM3 both map to the same ROM_VERSION value.
                 case "ATM2":
                 case "ATM3":
-                    this.rom_version = ROM_VERSION.ATM3_ATM2;
+                    this.rom_version = ROM_VERSION.Sydney2_3;
                     break;
                 case "ATM33":
-                    this.rom_version = ROM_VERSION.ATM33;
+                    this.rom_version = ROM_VERSION.Paris_B0;
                     break;
                 // ATM34 is accepted here even though support_chip_type does not list it.
                 case "ATM34":
-                    this.rom_version = ROM_VERSION.ATM34;
+                    this.rom_version = ROM_VERSION.Perth;
                     break;
                 default:
                     setParamRetVar.msg = $"Chip type need ";

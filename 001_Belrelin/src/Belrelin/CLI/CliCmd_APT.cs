@@ -1,9 +1,7 @@
 using Belrelin.Common;
 using Belrelin.Lib;
-using Belrelin.Test;
 using Belrelin.XML;
 using NLog.Config;
-using NLog.Windows.Forms;
 using System;
 using System.Linq;
 using NLog;
@@ -67,19 +65,19 @@ namespace Belrelin.CLI
             string format = string.Format("({0:d4})", dev_id);
 
             Logger logger = MPLoggerService.LOG(format);
-            if (level == Level.AP_LOG_LEVEL_DEBUG)
+            if (level == Level.ATM_LOG_LV_DEBUG)
             {
                 logger.Debug(ctx_prefix + msg);
             }
-            else if (level == Level.AP_LOG_LEVEL_INFO)
+            else if (level == Level.ATM_LOG_LV_INFO)
             {
                 logger.Info(ctx_prefix + msg);
             }
-            else if (level == Level.AP_LOG_LEVEL_WARNING)
+            else if (level == Level.ATM_LOG_LV_WARN)
             {
                 logger.Warn(ctx_prefix + msg);
             }
-            else if (level == Level.AP_LOG_LEVEL_ERROR)
+            else if (level == Level.ATM_LOG_LV_ERROR)
             {
                 logger.Error(ctx_prefix + msg);
             }
@@ -90,7 +88,7 @@ namespace Belrelin.CLI
 
             // Only messages at INFO level or below reach the console, and only those from the
             // SEGGER or UART contexts.
-            if (level <= Level.AP_LOG_LEVEL_INFO)
+            if (level <= Level.ATM_LOG_LV_INFO)
             {
                 if(log_context_type == LogContextType.LOG_CTX_SEGGER)
                 {
@@ -130,9 +128,9 @@ namespace Belrelin.CLI
         /// </summary>
         private bool can_use_uart_loader()
         {
-            if ((CliGlobalValue.Inst.rom_version == ROM_VERSION.PARA_ATM33) ||
-                (CliGlobalValue.Inst.rom_version == ROM_VERSION.PARIS_1_0) ||
-                (CliGlobalValue.Inst.rom_version == ROM_VERSION.SYDNEY_1_1))
+            if ((CliGlobalValue.Inst.rom_version == ROM_VERSION.Paris_B0) ||
+                (CliGlobalValue.Inst.rom_version == ROM_VERSION.Sydney2_2) ||
+                (CliGlobalValue.Inst.rom_version == ROM_VERSION.Sydney2_3))
             {
                 MPLoggerService.LOG(devid).Debug("Older chip cannot use UART loader");
                 return false;
@@ -156,7 +154,7 @@ namespace Belrelin.CLI
             // The callback and level are registered before the logger is added, so messages from
             // the device checks below are already captured.
             AtmMeasure.PrisaRenMiscLogCbReg(log_cb, log_cb);
-            AtmMeasure.PrisaRenMiscLogLevelSet(Level.AP_LOG_LEVEL_DEBUG);
+            AtmMeasure.PrisaRenMiscLogLevelSet(Level.ATM_LOG_LV_DEBUG);
             MPLoggerService.AddNLogLogger(devid, target);
             MPLoggerService.LOG(format).Info("===== CMD APT: [" + full_param_str + "] =====");
 
@@ -253,7 +251,7 @@ namespace Belrelin.CLI
             // otherwise the board keeps its own default.
             if (CliGlobalValue.Inst.is_explicit_ag_chip)
             {
-                if (AtmMeasure.Atm_SetAgRomVersion(CliGlobalValue.Inst.rom_version) == 0)
+                if (AtmMeasure.Atm_SetAgRomVersion(CliGlobalValue.Inst.ag_rom_version) == 0)
                 {
                     ret.ret = CommandStatus.Fail;
                     ret.msg = "Set AG ROM version failed";
@@ -261,7 +259,6 @@ namespace Belrelin.CLI
                 }
             }
 
-            // Logs ag_rom_version, although the value set above is rom_version.
             MPLoggerService.LOG(devid).Info("Set AG chip type to {0}", CliGlobalValue.Inst.ag_rom_version);
             return new ReturnVar<CommandStatus>()
             {
@@ -278,7 +275,7 @@ namespace Belrelin.CLI
                 msg = "no error",
             };
 
-            if (!AtmMeasure.PrisaRenBoardInit(devid, ATM_ROLE.DL, CliGlobalValue.Resolve().baudrate, CliGlobalValue.Resolve().uart_hard_flowcontrol))
+            if (!AtmMeasure.PrisaRenBoardInit(devid, ATM_ROLE.DUT, CliGlobalValue.Resolve().baudrate, CliGlobalValue.Resolve().uart_hard_flowcontrol))
             {
                 ret.ret = CommandStatus.Fail;
                 ret.msg = "Init DUT board's UART failed.";

@@ -3,7 +3,6 @@ using System.IO;
 using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.Lib;
-using Belrelin.Type;
 using Belrelin.XML;
 
 namespace Belrelin.CLI
@@ -219,7 +218,7 @@ namespace Belrelin.CLI
                 case ".ATM":
                     // Fast-download and verify flags from SetParameter are passed through to the
                     // ATM programmer, as they are for .mpbin.
-                    r = ProgrammingRouter.Resolve().program_atm(this.devid, cur.filepath, "", UserBinFileFrom.XML_DIRECTLY, false, false, "", true, is_fast_download, "", is_verify_after_programming, false);
+                    r = ProgrammingRouter.Resolve().program_atm(this.devid, cur.filepath, "", UserBinFileFrom.SkipUserData, false, false, "", true, is_fast_download, "", is_verify_after_programming, false);
                     break;
 
                 default:
@@ -235,8 +234,8 @@ namespace Belrelin.CLI
                 return ret;
             }
             // Recorded only after a successful download so later steps know which ROM version's
-            // test code is loaded; it is not saved with save_values here.
-            CliGlobalValue.Inst.test_code_rom_version = version;
+            // test code is loaded; the setter saves it as the global ROM version.
+            CliGlobalValue.Inst.set_test_code_rom_version(version);
 
             return ret;
         }

@@ -379,7 +379,7 @@ namespace Belrelin.CLI
                 }
                 // The NVDS file goes to the same call as the ATM image, so both are written in one
                 // programming pass.
-                if (!DIMgr.get<CLib>().MpProgramAtm(this.devid, this.filename, "", UserBinFileFrom.NONE, this.erase_upgrade_data, this.use_chip_erase, this.nvds_filename, true, this.is_use_ram_code, GlobalValue.NO_SECURE_DEBUG_FILE, true, false))
+                if (!DIMgr.get<CLib>().MpProgramAtm(this.devid, this.filename, "", UserBinFileFrom.SkipUserData, this.erase_upgrade_data, this.use_chip_erase, this.nvds_filename, true, this.is_use_ram_code, GlobalValue.NO_SECURE_DEBUG_FILE, true, false))
                 {
                     ret.ret = CommandStatus.Fail;
                     ret.msg = "Write ATM & NVDS failed.";

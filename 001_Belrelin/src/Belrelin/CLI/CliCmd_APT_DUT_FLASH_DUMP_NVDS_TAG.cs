@@ -83,8 +83,8 @@ namespace Belrelin.CLI
                 return ret;
             }
             var f = NVDSFile.load_flash_rram_nvds_file(filepath.Path);
-            // An exact tag match is required here, unlike the partial match used for OTP.
-            var tlv =  f.FindTag((NvdsTags)tag, partial: false);
+            // The first valid record of the tag is taken, unlike OTP, where the last one counts.
+            var tlv =  f.FindTag((NvdsTags)tag, from_end: false);
             if (tlv == null)
             {
                 ret.ret = CommandStatus.Fail;
@@ -93,13 +93,13 @@ namespace Belrelin.CLI
             }
             // The value is cloned so that reversing the bytes does not touch the parsed record.
             var bin = tlv.Value.Clone() as byte[];
-            if (tag == (uint)NvdsTags.SYS_CLK) // big endian
+            if (tag == (uint)NvdsTags.BDADDR) // big endian
             {
                 Array.Reverse(bin);
             }
             // DEVICE_TYPE prints as ASCII text. Every other tag prints as uppercase hex. For
             // example, bytes 12 AB print as "12AB".
-            string s = tag == (uint)NvdsTags.DEVICE_TYPE ? Encoding.ASCII.GetString(bin): ByteArrayToHexString(bin).ToUpper();
+            string s = tag == (uint)NvdsTags.DEVNAME ? Encoding.ASCII.GetString(bin): ByteArrayToHexString(bin).ToUpper();
             System.Console.WriteLine(string.Format("\nNVDS({0:X2}): ", tag) + s);
             return ret;
         }

@@ -191,7 +191,7 @@ namespace Belrelin.CLI
                 // Empty strings are passed for the unused paths, and the user binary is taken from
                 // the file.
                 if (!DI.DIMgr.get<CLib>().MpProgramAtm(devid, filename, "",
-                    UserBinFileFrom.USER_BIN_FROM_FILE,
+                    UserBinFileFrom.Atm,
                     erase_upgrade_data, use_chip_erase, "",
                     true, is_use_ram_code, GlobalValue.NO_SECURE_DEBUG_FILE, true, false))
                 {

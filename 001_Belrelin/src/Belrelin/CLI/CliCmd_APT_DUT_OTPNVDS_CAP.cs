@@ -45,12 +45,12 @@ namespace Belrelin.CLI
                 return r;
             }
             var f = NVDSFile.load_otp_nvds_file(filepath.Path);
-            // Here the tag lookup allows a partial match.
-            var tlv = f.FindTag(NvdsTags.CUST_CFG, partial: true);
+            // OTP records are only appended, so the last valid record of the tag is taken.
+            var tlv = f.FindTag(NvdsTags.CUST_CFG, from_end: true);
             if (tlv == null)
             {
                 r.ret = CommandStatus.Fail;
-                r.msg = string.Format("NVDS has no tag 0x{0:X2}", NvdsTags.CUST_CFG);
+                r.msg = string.Format("NVDS has no tag 0x{0:X2}", (byte)NvdsTags.CUST_CFG);
                 return r;
             }
             // Takes bits 1 to 5 of the first value byte. For example, 0x2C gives (0x2C >> 1) &

@@ -50,7 +50,7 @@ namespace Belrelin.CLI {
             };
             ushort pvValue = 0;
             // start pv test
-            if (!AtmMeasure.PrisaRenMiscPVTest(this.devid, ATM_ROLE.ATM_BLE_CENTRAL, this.test_times, ref pvValue)) {
+            if (!AtmMeasure.PrisaRenMiscPVTest(this.devid, ATM_ROLE.DUT, this.test_times, ref pvValue)) {
                 returnVar.ret = CommandStatus.Fail;
                 returnVar.msg = "Get PV count failed";
             }

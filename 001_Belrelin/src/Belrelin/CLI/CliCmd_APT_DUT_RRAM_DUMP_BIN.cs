@@ -1,7 +1,6 @@
 using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.Lib;
-using Belrelin.Type;
 using Belrelin.XML;
 
 namespace Belrelin.CLI

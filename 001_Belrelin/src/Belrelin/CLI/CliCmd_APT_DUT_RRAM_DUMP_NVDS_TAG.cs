@@ -83,8 +83,8 @@ namespace Belrelin.CLI
                 return ret;
             }
             var f = NVDSFile.load_flash_rram_nvds_file(filepath.Path);
-            // An exact tag match is required. A missing tag is reported in hex as a failure.
-            var tlv = f.FindTag((NvdsTags)tag, partial: false);
+            // The first valid record of the tag is taken. A missing tag is reported in hex as a failure.
+            var tlv = f.FindTag((NvdsTags)tag, from_end: false);
             if (tlv == null)
             {
                 ret.ret = CommandStatus.Fail;
@@ -93,12 +93,12 @@ namespace Belrelin.CLI
             }
             // The copy protects the parsed record from the in-place reverse of SYS_CLK.
             var bin = tlv.Value.Clone() as byte[];
-            if (tag == (uint)NvdsTags.SYS_CLK) // big endian
+            if (tag == (uint)NvdsTags.BDADDR) // big endian
             {
                 Array.Reverse(bin);
             }
             // DEVICE_TYPE prints as ASCII. Other tags print as uppercase hex.
-            string s = tag == (uint)NvdsTags.DEVICE_TYPE ? Encoding.ASCII.GetString(bin) : ByteArrayToHexString(bin).ToUpper();
+            string s = tag == (uint)NvdsTags.DEVNAME ? Encoding.ASCII.GetString(bin) : ByteArrayToHexString(bin).ToUpper();
             System.Console.WriteLine(string.Format("\nNVDS({0:X2}): ", tag) + s);
             return ret;
         }

@@ -1,12 +1,10 @@
 using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.Lib;
-using MPLibDotNet;
 using System;
 using System.Linq;
 using System.Text;
 using Belrelin.XML;
-using Belrelin.Script;
 
 namespace Belrelin.CLI
 {
@@ -62,7 +60,7 @@ namespace Belrelin.CLI
             ROM_VERSION rom_type = AtmMeasure.convert_to_chip_type(chip_info_str.ToString());
             // On PARIS both CAP values come from CUST_CFG, so a missing tag means neither can be
             // shown. That case still returns Success.
-            if (rom_type == ROM_VERSION.PARIS)
+            if (rom_type == ROM_VERSION.Paris_B0)
             {
                 TLV cust_cfg_tag_value = sec_jrnl.FindTag(NvdsTags.CUST_CFG);
                 if (cust_cfg_tag_value == null)
@@ -75,7 +73,7 @@ namespace Belrelin.CLI
                 Console.WriteLine("\nSecure journal(CAP): " + string.Format("0x{0:X2}({1})", cust_cfg.Cap, cust_cfg.Cap));
                 Console.WriteLine("Secure journal(32K CAP): " + string.Format("0x{0:X2}({1})", cust_cfg.Cap32K, cust_cfg.Cap32K));
             }
-            else if (rom_type == ROM_VERSION.PERTH)
+            else if (rom_type == ROM_VERSION.Perth)
             {
                 TLV xtal_cal_tag_value = sec_jrnl.FindTag(NvdsTags.XTAL_CAL);
                 if (xtal_cal_tag_value != null)

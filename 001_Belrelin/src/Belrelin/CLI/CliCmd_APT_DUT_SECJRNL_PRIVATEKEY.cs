@@ -1,9 +1,7 @@
 using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.Lib;
-using Belrelin.Script;
 using Belrelin.XML;
-using MPLibDotNet;
 using System;
 
 namespace Belrelin.CLI

@@ -1,12 +1,10 @@
 using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.Lib;
-using MPLibDotNet;
 using System;
 using System.IO;
 using System.Linq;
 using Belrelin.XML;
-using Belrelin.Script;
 using System.Text;
 
 namespace Belrelin.CLI

@@ -50,14 +50,14 @@ namespace Belrelin.CLI
             // The board type picks the power path. Taro boards drive two IO pins directly, and
             // every other board goes through the FTDI router.
             var boardtype = AtmMeasure.PrisaRenBoardCheckType(devid);
-            if (boardtype == ATM_BOARD_TYPE.TARO_BOARD)
+            if (boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMFG)
             {
                 // Taro
                 byte value = 1;
                 MPLoggerService.LOG(this.devid).Info("Setup level shift pin to output");
                 // Both pins are configured as outputs first (value 1 here is the setup argument),
                 // so that the later writes actually drive them.
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_SETUP, MPConst.APT_LSIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SETUP, MPConst.APT_LSIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Setup level shift pin to output failed";
@@ -65,7 +65,7 @@ namespace Belrelin.CLI
                 }
 
                 MPLoggerService.LOG(this.devid).Info("Setup VBat pin to output");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_SETUP, MPConst.APT_BATTIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SETUP, MPConst.APT_BATTIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Setup VBat pin to output failed";
@@ -76,7 +76,7 @@ namespace Belrelin.CLI
                 // so a failed run can leave the pins half set.
                 value = 0;
                 MPLoggerService.LOG(this.devid).Info("Set level shift pin to low");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_WRITE, MPConst.APT_LSIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SET, MPConst.APT_LSIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Set level shift pin low failed";
@@ -84,7 +84,7 @@ namespace Belrelin.CLI
                 }
 
                 MPLoggerService.LOG(this.devid).Info("Set VBat pin to low");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_WRITE, MPConst.APT_BATTIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SET, MPConst.APT_BATTIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Set VBat pin low failed";

@@ -43,7 +43,7 @@ namespace Belrelin.CLI
         {
             var r = new ReturnVar<CommandStatus> { ret = CommandStatus.Success, msg = "no error" };
             var boardtype = AtmMeasure.PrisaRenBoardCheckType(devid);
-            if (boardtype == ATM_BOARD_TYPE.TARO_BOARD)
+            if (boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMFG)
             {
                 // The value starts at 1 for the setup calls, then goes to 0 for the low writes and
                 // back to 1 for the high writes. The same byte is reused by reference.
@@ -53,7 +53,7 @@ namespace Belrelin.CLI
                 // Setup IO As Output
 
                 MPLoggerService.LOG(this.devid).Info("Setup level shift pin to output");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_SETUP, MPConst.APT_LSIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SETUP, MPConst.APT_LSIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Setup level shift pin to output failed";
@@ -61,7 +61,7 @@ namespace Belrelin.CLI
                 }
 
                 MPLoggerService.LOG(this.devid).Info("Setup VBat pin to output");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_SETUP, MPConst.APT_BATTIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SETUP, MPConst.APT_BATTIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Setup VBat pin to output failed";
@@ -72,7 +72,7 @@ namespace Belrelin.CLI
                 // asserting high.
                 value = 0;
                 MPLoggerService.LOG(this.devid).Info("Set level shift pin to low");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_WRITE, MPConst.APT_LSIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SET, MPConst.APT_LSIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Set level shift pin low failed";
@@ -80,7 +80,7 @@ namespace Belrelin.CLI
                 }
 
                 MPLoggerService.LOG(this.devid).Info("Set VBat pin to low");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_WRITE, MPConst.APT_BATTIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SET, MPConst.APT_BATTIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Set VBat pin low failed";
@@ -90,7 +90,7 @@ namespace Belrelin.CLI
                 // Level shift is raised before VBat, the same pin order as the low phase.
                 value = 1;
                 MPLoggerService.LOG(this.devid).Info("Set level shift pin to high");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_WRITE, MPConst.APT_LSIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SET, MPConst.APT_LSIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Set level shift pin high failed";
@@ -98,7 +98,7 @@ namespace Belrelin.CLI
                 }
 
                 MPLoggerService.LOG(this.devid).Info("Set VBat pin to high");
-                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.ATM_ROLE_DUT, ATM_IO_CTL.ATM_IO_CTL_WRITE, MPConst.APT_BATTIO, ref value))
+                if (!AtmMeasure.PrisaRenMiscIoCtrl(devid, ATM_ROLE.DUT, ATM_IO_CTL.SET, MPConst.APT_BATTIO, ref value))
                 {
                     r.ret = CommandStatus.Fail;
                     r.msg = "Set VBat pin high failed";

@@ -2,7 +2,6 @@ using Belrelin.DI;
 using Belrelin.XML;
 using Belrelin.Common;
 using Belrelin.Lib;
-using MPLibDotNet;
 
 namespace Belrelin.CLI
 {

@@ -1,6 +1,6 @@
 using Belrelin.Common;
 using Belrelin.DI;
-using Belrelin.Script;
+using Belrelin.Lib;
 using Belrelin.XML;
 
 namespace Belrelin.CLI

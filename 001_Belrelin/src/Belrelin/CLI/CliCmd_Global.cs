@@ -5,7 +5,7 @@ namespace Belrelin.CLI
 {
     //<Command Syntax="Atm CLI" Name="Global" Description="Some global settings that will be not saved in 'settings.xml'."/>
 
-    [CliCmdDesc("GLOBAL")]
+    [CliCmdDesc("GLOBAL", null)]
     class CliCmd_Global : CliCmd_Base
     {
         /// <summary>

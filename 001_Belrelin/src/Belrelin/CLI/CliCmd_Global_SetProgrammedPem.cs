@@ -1,6 +1,5 @@
 using Belrelin.Common;
 using Belrelin.DI;
-using Belrelin.Script;
 using Belrelin.XML;
 
 namespace Belrelin.CLI

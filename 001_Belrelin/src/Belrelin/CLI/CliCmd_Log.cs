@@ -2,8 +2,6 @@ using Belrelin.DI;
 using Belrelin.XML;
 using Belrelin.Common;
 using Belrelin.Lib;
-using MPLibDotNet;
-using Belrelin.Script;
 
 namespace Belrelin.CLI
 {
@@ -12,7 +10,7 @@ namespace Belrelin.CLI
     //    <Option name="CONSOLE [ ENABLE | DISABLE ]" description="Enable or disable show log in calling console such as Shell."/>
     //</Command>
 
-    [CliCmdDesc("LOG")]
+    [CliCmdDesc("LOG", null)]
     class CliCmd_Log : CliCmd_Base
     {
         /// <summary>

@@ -1,4 +1,3 @@
-using Belrelin.CliCommon;
 using Belrelin.Common;
 using Belrelin.XML;
 using System;

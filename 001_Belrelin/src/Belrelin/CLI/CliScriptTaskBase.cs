@@ -4,7 +4,7 @@ using System.IO;
 
 namespace Belrelin.CLI
 {
-    public abstract class CliScriptTaskBase
+    public abstract partial class CliScriptTaskBase
     {
         /// <summary>
         /// Shared instance returned by every task on success; callers must not modify it.

@@ -18,10 +18,10 @@ namespace Belrelin.CLI
         [CliScriptParamDesc("nvds", "The path of the nvds of the *.bin file.")]
         public string independent_nvds_file = "";
 
-        [CliScriptParamDesc("nvds_start", "The address of the nvds. If the atm file has NVDS address, this parameter will be ignored.", typeof(BoolConverter))]
+        [CliScriptParamDesc("nvds_start", "The address of the nvds. If the atm file has NVDS address, this parameter will be ignored.", typeof(UIntConverter))]
         public UInt32 nvds_start = 0;
 
-        [CliScriptParamDesc("nvds_size", "The size of the nvds. If the atm file has NVDS size, this parameter will be ignored.", typeof(BoolConverter))]
+        [CliScriptParamDesc("nvds_size", "The size of the nvds. If the atm file has NVDS size, this parameter will be ignored.", typeof(UIntConverter))]
         public UInt32 nvds_size = 0;
 
         [CliScriptParamDesc("replaced_user_data", "The path of the independent user data of the *.xml file.")]
@@ -145,21 +145,21 @@ namespace Belrelin.CLI
 
             // Priority: replaced xml, then merged xml, then user data from the atm unless skipped;
             // with none of these, no user data is programmed.
-            Lib.UserBinFileFrom user_data_from = Lib.UserBinFileFrom.from_nothing;
+            Lib.UserBinFileFrom user_data_from = Lib.UserBinFileFrom.SkipUserData;
             string user_data_xml = "";
             if (independent_user_data_xml != "")
             {
-                user_data_from = Lib.UserBinFileFrom.from_independent_xml;
+                user_data_from = Lib.UserBinFileFrom.UserBinSettingFile;
                 user_data_xml = independent_user_data_xml;
             }
             else if (merged_user_data_xml != "")
             {
-                user_data_from = Lib.UserBinFileFrom.from_merged_xml;
+                user_data_from = Lib.UserBinFileFrom.MergeUserBinAndAtmFile;
                 user_data_xml = merged_user_data_xml;
             }
             else if (!skip_atm_user_data)
             {
-                user_data_from = Lib.UserBinFileFrom.from_atm;
+                user_data_from = Lib.UserBinFileFrom.Atm;
             }
 
             // The marker value is passed unless the global secure-debug setting asks for the PEM
@@ -171,10 +171,10 @@ namespace Belrelin.CLI
                 Common.MPLoggerService.LOG(devid).Info("Using secure debug PEM after programmed: {0}", Belrelin.XML.CliGlobalValue.Inst.secure_debug.runtime_programmed_pemfile);
             }
 
-            // Fast download is on unless disable_fast_download is set; OTP protection is always
-            // checked.
+            // Fast download is on unless disable_fast_download is set; the image is always
+            // verified after programming, as by the FLASH commands.
             if (!DI.DIMgr.get<Lib.CLib>().MpProgramAtm(devid, atm_file_path, user_data_xml, user_data_from, true, true, nvds_file.Path, false, !disable_fast_download,
-                secure_pem_path, check_otp_protected: true))
+                secure_pem_path, is_verify_after_programming: true, is_need_check_vbat_level: false))
             {
                 return new ReturnVar<CommandStatus>() { ret = CommandStatus.Fail, msg = "Program failed." };
             }

@@ -8,7 +8,6 @@ using System.IO;
 using NLog.Targets;
 using static Belrelin.Lib.AtmMeasure;
 using static Belrelin.Common.AttributeUtils;
-using static Belrelin.Common.CommandLib;
 using static Belrelin.CLI.RF_MODE;
 using static Belrelin.Lib.ATM_PHY;
 using System.ComponentModel;
@@ -228,7 +227,7 @@ namespace Belrelin.CLI
                     Console.WriteLine("\n* Add TAG to OTP file:");
                     Console.WriteLine("FILE OTP otp_nvds.nvm TAG ADD 01 001122334455 otp_new.nvm");
                     Console.WriteLine("\n* Merge two OTP files:");
-                    Console.WriteLine("FILE OTP otp_nvds.nvm TAG MERGE added.nvm otp_new.nvm");
+                    Console.WriteLine("FILE OTP otp_nvds.nvm MERGE added.nvm otp_new.nvm");
                     break;
 
                 case "LOG":
@@ -277,9 +276,9 @@ namespace Belrelin.CLI
                 return ret ? CommandStatus.Success : CommandStatus.Fail;
             }
 
-            ATM_PHY phy = ATM_PHY.PHY_1M;
+            ATM_PHY phy = ATM_PHY.LE_1M;
             uint freq = 0;
-            ATM_PKTTYPE pkt_type = ATM_PKTTYPE.PKT_TYPE_PRBS9;
+            ATM_PKTTYPE pkt_type = ATM_PKTTYPE.ATM_PKT_TYPE_PRBS9;
             uint len = 0;
             uint time_ms = 0;// forever
 
@@ -437,13 +436,13 @@ namespace Belrelin.CLI
             ATM_ROLE ag_role = ATM_ROLE.AG;
             // On an APT board the AG sits on the same board and uses the AG_ON_APT role. Otherwise
             // it is the standalone AG. PER, FOS and CAL all choose this way.
-            if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.APT)
+            if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
             {
-                ag_role = ATM_ROLE.AG_ON_APT;
+                ag_role = ATM_ROLE.APTP_AG;
             }
             // PER runs in both directions: AG to DUT first, then DUT to AG, which reuses the same
             // count and RSSI buffers. A failure in the first direction skips the second.
-            ret = AtmMeasure.PrisaRenAptPerTest(pkt_dev_id, ag_role, ATM_ROLE.DUT_BLE_STACK, phy, freq, pkt_type, len, time_ms, ref tx_cnt, ref pkt_rx_cnt, rssi, (uint)rssi_cnt);
+            ret = AtmMeasure.PrisaRenAptPerTest(pkt_dev_id, ag_role, ATM_ROLE.DUT, phy, freq, pkt_type, len, time_ms, ref tx_cnt, ref pkt_rx_cnt, rssi, (uint)rssi_cnt);
             if (!ret)
                 return CommandStatus.Fail;
 
@@ -461,7 +460,7 @@ namespace Belrelin.CLI
             Console.Write("\n[AVG RSSI] {0}\n", rssi_sum);
 
 
-            ret = AtmMeasure.PrisaRenAptPerTest(pkt_dev_id, ATM_ROLE.DUT_BLE_STACK, ag_role, phy, freq, pkt_type, len, time_ms, ref tx_cnt, ref pkt_rx_cnt, rssi, (uint)rssi_cnt);
+            ret = AtmMeasure.PrisaRenAptPerTest(pkt_dev_id, ATM_ROLE.DUT, ag_role, phy, freq, pkt_type, len, time_ms, ref tx_cnt, ref pkt_rx_cnt, rssi, (uint)rssi_cnt);
             if (!ret)
                 return CommandStatus.Fail;
 
@@ -492,19 +491,19 @@ namespace Belrelin.CLI
 
             // The current crystal value is only shown before calibration. A failed read does not
             // stop calibration, and the same variable then receives the new value.
-            ret = AtmMeasure.PrisaRenUnitCalRead(pkt_dev_id, ATM_ROLE.DUT_BLE_STACK, ref dut_xtal_val);
+            ret = AtmMeasure.PrisaRenUnitCalRead(pkt_dev_id, ATM_ROLE.DUT, ref dut_xtal_val);
             if (ret)
             {
                 Console.Write("\n[DUT] Current Cal. 0x{0:x2}\n", dut_xtal_val);
             }
             ATM_ROLE ag_role = ATM_ROLE.AG;
-            if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.APT)
+            if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
             {
-                ag_role = ATM_ROLE.AG_ON_APT;
+                ag_role = ATM_ROLE.APTP_AG;
             }
             // Calibration always has the DUT transmit and the AG receive, at the given gain index
             // and channel.
-            RfTestRoles roles = new RfTestRoles() { Tx = ATM_ROLE.DUT_BLE_STACK, Rx = ag_role };
+            RfTestRoles roles = new RfTestRoles() { Tx = ATM_ROLE.DUT, Rx = ag_role };
 
             RfTestParam param = new RfTestParam() { Gain = g_idx, Channel = channel };
 
@@ -554,12 +553,12 @@ namespace Belrelin.CLI
  
             int freq_offset = 0;
             ATM_ROLE ag_role = ATM_ROLE.AG;
-            if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.APT)
+            if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
             {
-                ag_role = ATM_ROLE.AG_ON_APT;
+                ag_role = ATM_ROLE.APTP_AG;
             }
             // The frequency offset is measured with the DUT transmitting and the AG receiving.
-            ret = AtmMeasure.PrisaRenAptFosTest(pkt_dev_id, ATM_ROLE.DUT_BLE_STACK, ag_role, phy, freq, pkt_type, len, ref freq_offset);
+            ret = AtmMeasure.PrisaRenAptFosTest(pkt_dev_id, ATM_ROLE.DUT, ag_role, phy, freq, pkt_type, len, ref freq_offset);
             if (ret)
             {
                 Console.WriteLine("\n\n[RF FOS Test] DUT --> AG");
@@ -892,7 +891,8 @@ namespace Belrelin.CLI
                                     }
                                     else if (args[4].ToUpper() == "SET_CAP")
                                     {
-                                        CliCmd_Base cmd = new CliCmd_FILE_OTP_SET_CAP();
+                                        // SET_CAP reads the file path from FILE <type> <file>, two levels up.
+                                        CliCmd_Base cmd = new CliCmd_FILE_OTP_SET_CAP() { parent = new CliCmd_FILE_OTP_TAG() { parent = new CliCmd_FILE_OTP() { file_path = args[2] } } };
                                         var is_set = cmd.SetParameter(args, 0);
                                         if (is_set.ret != CommandStatus.Success)
                                         {
@@ -1018,7 +1018,7 @@ namespace Belrelin.CLI
 
             // The DUT UART is opened with the global baud rate and flow-control settings before
             // any chip type is applied.
-            if (!AtmMeasure.PrisaRenBoardInit(device_id, ATM_ROLE.DUT_BLE_STACK, CliGlobalValue.Inst.baudrate, CliGlobalValue.Inst.uart_hard_flowcontrol))
+            if (!AtmMeasure.PrisaRenBoardInit(device_id, ATM_ROLE.DUT, CliGlobalValue.Inst.baudrate, CliGlobalValue.Inst.uart_hard_flowcontrol))
             {
                 Console.Write("Init DUT board's UART failed.");
                 return CommandStatus.UnknownCommand;
@@ -1103,7 +1103,7 @@ namespace Belrelin.CLI
             // string. This keeps a per-device log.
             FileTarget log_target = MPLoggerService.GetCliNLogLogger(device_id_str);
             AtmMeasure.PrisaRenMiscLogCbReg(new LogDelegate(CliCmd_APT.log_cb), new WLogDelegate(CliCmd_APT.log_cb));
-            AtmMeasure.PrisaRenMiscLogLevelSet(Level.DEBUG);
+            AtmMeasure.PrisaRenMiscLogLevelSet(Level.ATM_LOG_LV_DEBUG);
 
             MPLoggerService.AddNLogLogger(device_id, log_target);
             MPLoggerService.LOG(device_id_str).Info("===== CMD APT: [" + string.Join(",", full_args.Skip(1)) + "] =====");
@@ -1181,9 +1181,9 @@ namespace Belrelin.CLI
             // Any word other than "AG" in this position is treated as DUT.
             if (args[0].ToUpper() == "AG")
             {
-                if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.APT)
+                if (AtmMeasure.PrisaRenBoardCheckType(devid) == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
                 {
-                    role = ATM_ROLE.AG_ON_APT;
+                    role = ATM_ROLE.APTP_AG;
                 }
                 else
                 {
@@ -1192,7 +1192,7 @@ namespace Belrelin.CLI
             }
             else
             {
-                role = ATM_ROLE.DUT_BLE_STACK;
+                role = ATM_ROLE.DUT;
             }
             // AG_ON_APT is not equal to AG, so an AG hosted on an APT board is initialised through
             // init_device with the DUT settings. Only a standalone AG uses init_ag.
@@ -1218,7 +1218,7 @@ namespace Belrelin.CLI
                     #region ROM_VERSION block
                     case "ROM_VERSION":
                         {
-                            if (role != ATM_ROLE.DUT_BLE_STACK)
+                            if (role != ATM_ROLE.DUT)
                             {
                                 Console.Write("ROM version command only support DUT");
                                 return CommandStatus.UnknownCommand;
@@ -1257,7 +1257,7 @@ namespace Belrelin.CLI
                             {
                                 return CommandStatus.Fail;
                             }
-                            M2_VERSION dev_version = M2_VERSION.EN_MAX;
+                            M2_VERSION dev_version = M2_VERSION.ATM_CHIP_UNKNOW;
                             ret = AtmMeasure.PrisaRenMiscChipVerGet(devid, role, ref dev_version);
                             Console.WriteLine(string.Format("{0} version is {1}", role, dev_version));
                         }
@@ -1290,7 +1290,7 @@ namespace Belrelin.CLI
                             // being addressed.
                             switch (CliGlobalValue.Inst.rom_version)
                             {
-                                case ROM_VERSION.ATK60:
+                                case ROM_VERSION.Sydney2_3:
                                     MaxGain = 7;
                                     break;
                             }
@@ -1498,7 +1498,7 @@ namespace Belrelin.CLI
                         }
                         // FLASH sub-commands run only for the DUT role. For AG the switch is
                         // skipped and the command ends with Fail because ret is false.
-                        if (role == ATM_ROLE.DUT_BLE_STACK)
+                        if (role == ATM_ROLE.DUT)
                         {
 
                             switch (args[2].ToUpper())
@@ -1536,7 +1536,7 @@ namespace Belrelin.CLI
                                         #region console version
                                         else
                                         {
-                                            if (devc_rom_version != ROM_VERSION.ATK50 && devc_rom_version != ROM_VERSION.ATK60)
+                                            if (devc_rom_version != ROM_VERSION.Sydney2_2 && devc_rom_version != ROM_VERSION.Sydney2_3)
                                             {
                                                 err_msg = "Please type in the filepath and start address";
                                                 ret = false;
@@ -1544,7 +1544,7 @@ namespace Belrelin.CLI
                                             }
                                             // The default RAM code is looked up under the ATK60
                                             // description for both ATK50 and ATK60 chips.
-                                            string description = AttributeUtils.GetDescription(ROM_VERSION.ATK60);
+                                            string description = AttributeUtils.GetDescription(ROM_VERSION.Sydney2_3);
                                             if (CliXmlSetting.Inst.test_code_map.ContainsKey(description) == false)
                                             {
                                                 err_msg = "No default test ram code in the setting file.";
@@ -1764,14 +1764,14 @@ namespace Belrelin.CLI
                                     {
                                         // NSWD and N32C each program a single OTP hardware bit and
                                         // take no further arguments.
-                                        ret = AtmMeasure.PrisaRenOtpProgramHwBits(devid, OTP_HW_BIT_INDEX.NON_SWD_RESET_BIT);
+                                        ret = AtmMeasure.PrisaRenOtpProgramHwBits(devid, OTP_HW_BIT_INDEX.BIT_INDEX_OF_SWD_DISABLE);
                                         break;
                                     }
                                 #endregion
                                 #region case N32C.
                                 case "N32C":
                                     {
-                                        ret = AtmMeasure.PrisaRenOtpProgramHwBits(devid, OTP_HW_BIT_INDEX.CRP_BIT);
+                                        ret = AtmMeasure.PrisaRenOtpProgramHwBits(devid, OTP_HW_BIT_INDEX.BIT_INDEX_OF_NO_32KHZ_XTAL_ON_BOARD);
                                         break;
                                     }
                                 #endregion
@@ -1874,7 +1874,7 @@ namespace Belrelin.CLI
         private static bool check_explicit_chip(ushort devid, ATM_ROLE role)
         {
             // Only DUT and standalone AG are checked. AG_ON_APT always passes here.
-            if (role == ATM_ROLE.DUT_BLE_STACK)
+            if (role == ATM_ROLE.DUT)
             {
                 if (!CliGlobalValue.Inst.is_explicit_chip)
                 {
@@ -1999,6 +1999,10 @@ namespace Belrelin.CLI
             // finishes. The key is posted before the flag is cleared, so a command typed in that
             // window still runs once.
             PostMessage(ConsoleWindowHnd, WM_KEYDOWN, VK_RETURN, 0);
+            // Without a console window nothing wakes ReadLine, so the loop must not keep the
+            // process alive.
+            if (ConsoleWindowHnd == IntPtr.Zero && cli != null)
+                cli.IsBackground = true;
             isRunning = false;
         }
         public static float String2Float(string str)
@@ -2137,7 +2141,7 @@ namespace Belrelin.CLI
             // file.
             FileTarget log_target = MPLoggerService.GetCliNLogLogger("main");
             AtmMeasure.PrisaRenMiscLogCbReg(new LogDelegate(CliCmd_APT.log_cb), new WLogDelegate(CliCmd_APT.log_cb));
-            AtmMeasure.PrisaRenMiscLogLevelSet(Level.DEBUG);
+            AtmMeasure.PrisaRenMiscLogLevelSet(Level.ATM_LOG_LV_DEBUG);
             MPLoggerService.AddCliLogger("main", log_target);
             CommandStatus ret = CommandStatus.UnknownCommand;
             string err_msg = "";
@@ -2271,8 +2275,10 @@ namespace Belrelin.CLI
             while (isRunning)
             {
                 Console.Write("MP > ");
-                // ReadLine returns null at end of input, and then Split throws on the loop thread.
+                // ReadLine returns null at end of input (or with no console at all); the loop ends.
                 string input = Console.ReadLine();
+                if (input == null)
+                    break;
 
                 // Split the string by space
                 char[] split = { ' ' };

@@ -161,7 +161,7 @@ namespace Belrelin.GUI {
             AddLogTitle("OTPBit");
             AddLogTitle("OTPBit_Value");
 
-            var external_tasks = GuiXmlSetting.Inst.gui_test_items.ExternalTask;
+            var external_tasks = GuiXmlSetting.Inst.gui_test_items.items.Where(t => t.name == GuiTestItemName.ExternalProcess.ToString()).ToArray();
             var max_count = 5;
             // Always 5 external slots are laid out even if fewer tasks are configured, so column
             // positions stay fixed for unused slots.
@@ -173,8 +173,8 @@ namespace Belrelin.GUI {
                 if (i < external_tasks.Length) {
                     // An empty configured name keeps the default title; a null name is not "" and
                     // replaces the title with null.
-                    if (external_tasks[i].name != "") {
-                        external_title = external_tasks[i].name;
+                    if (external_tasks[i].topic != "") {
+                        external_title = external_tasks[i].topic;
                     }
                     if (!string.IsNullOrEmpty(external_tasks[i].log_topics)) {
                         log_topics = external_tasks[i].log_topics.Split(',').ToList();

@@ -9,8 +9,6 @@ using Belrelin.Lib;
 using Belrelin.Common;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Media.Animation;
 namespace Belrelin.GUI
 {
     /// <summary>

@@ -187,6 +187,8 @@ namespace Belrelin.GUI
             setting.storage = MPSetting.Inst.storage;
             setting.test = MPSetting.Inst.test;
             setting.runtime = runtime_settings;
+            setting.start_click_time = runtime_settings.test_flow_start_time;
+            setting.test_item_start_time = start;
             ErrorContext set_param_ret = set_parameter(setting);
             return set_param_ret;
         }
@@ -257,7 +259,7 @@ namespace Belrelin.GUI
         public ErrorContext ERROR(
             int error_code,
             ErrorContextVariable variables = null,
-            [CallerMemberName] string error_occur_function = "",
+            [CallerMemberName] string msg = "",
             [CallerLineNumber] int error_occur_line = 0
             )
         {
@@ -267,7 +269,12 @@ namespace Belrelin.GUI
             {
                 test_item_name = DIMgr.get<MpTaskRegistry>().found_test_item_for_class(GetType().Name);
             }
-            return ErrorContext.create_error_context(test_item_name, error_code, variables, error_occur_function, error_occur_line);
+            return ErrorContext.create_error_context(test_item_name, error_code, variables, msg, error_occur_line);
+        }
+
+        public ErrorContext ERROR(Enum error_code, ErrorContextVariable variables = null, [CallerMemberName] string msg = "", [CallerLineNumber] int error_occur_line = 0)
+        {
+            return ERROR(Convert.ToInt32(error_code), variables, msg, error_occur_line);
         }
 
         public ErrorContext ERROR(InnerErrorContext inner_error)
@@ -464,5 +471,18 @@ namespace Belrelin.GUI
             var frame = stack.GetFrame(1);
             DLog(frame.GetMethod().Name, LogLevel.Fatal, log);
         }
+    }
+
+    /// <summary>
+    /// The settings handed to a registry task's set_parameter.
+    /// </summary>
+    public class SettingObjectForParallelTask
+    {
+        public MPStOthers others;
+        public MPStStorage storage;
+        public MPStTest test;
+        public RuntimeSettings runtime;
+        public DateTime start_click_time;
+        public DateTime test_item_start_time;
     }
 }

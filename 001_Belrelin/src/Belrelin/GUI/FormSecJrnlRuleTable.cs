@@ -1,8 +1,6 @@
 using Belrelin.Lib;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace Belrelin.GUI
 {
@@ -36,7 +34,7 @@ namespace Belrelin.GUI
         {
             if (enabled_bits.Count != 0)
             {
-                System.Windows.MessageBox.Show(
+                System.Windows.Forms.MessageBox.Show(
                     string.Format(MPUtil.GetResourceString("SELECT_OTP_NOTICE"), string.Join(",", enabled_bits)),
                     MPUtil.GetResourceString("SELECT_OTP_NOTICE_TITLE")
                     );
@@ -77,7 +75,7 @@ namespace Belrelin.GUI
         {
             if (enabled_bits.Count != 0)
             {
-                System.Windows.MessageBox.Show(
+                System.Windows.Forms.MessageBox.Show(
                     string.Format(MPUtil.GetResourceString("SELECT_OTP_NOTICE"), string.Join(",", enabled_bits)),
                     MPUtil.GetResourceString("SELECT_OTP_NOTICE_TITLE")
                     );

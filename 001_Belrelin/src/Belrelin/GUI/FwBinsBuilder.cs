@@ -46,14 +46,14 @@ namespace Belrelin.GUI
             }
 
             // Handle user bins
-            if (ctx.user_bin_from == Belrelin.Lib.UserBinFileFrom.XML || ctx.user_bin_from == Belrelin.Lib.UserBinFileFrom.XML_FW)
+            if (ctx.user_bin_from == Belrelin.Lib.UserBinFileFrom.UserBinSettingFile || ctx.user_bin_from == Belrelin.Lib.UserBinFileFrom.MergeUserBinAndAtmFile)
             {
                 // A missing user bin file fails the whole build, but bins already copied from
                 // raw_bins stay in the list.
                 if (!File.Exists(ctx.user_bin_file_path))
                 {
                     return InnerErrorContext.create_inner_error_context(
-                        (int)SpecializedErrorId.USER_BIN_FILE_PATH_NOT_FOUND,
+                        (int)TaskProgramDeviceErrorCode.USER_BIN_NOT_EXIST,
                         variables: new ErrorContextVariable { { "user_bin_file_path", ctx.user_bin_file_path } });
                 }
                 Belrelin.XML.UserBins userBins = Belrelin.XML.UserBins.Load(ctx.user_bin_file_path);

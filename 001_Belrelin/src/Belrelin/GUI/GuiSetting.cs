@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Windows;
+using System.Windows.Forms;
 using Belrelin.XML;
 
 namespace Belrelin.GUI {

@@ -36,7 +36,7 @@ namespace Belrelin.GUI
             }
 
             // Build battery OTP bits
-            if (ctx.battery_setting != BatterySetting.NONE && ctx.battery_setting != BatterySetting.EXPERIMENT)
+            if (ctx.battery_setting != BatterySetting.NOT_SELECT && ctx.battery_setting != BatterySetting.EXPERIMENT)
             {
                 List<byte> batteryIndexes = get_battery_otp_bits(ctx.battery_setting);
                 if (batteryIndexes.Count > 0)

@@ -248,7 +248,7 @@ namespace Belrelin.GUI
 
         public void measure_each_device_current()
         {
-            MpppDevice device;
+            MPItemCollection device;
             UInt16 dev_id;
             MPLoggerService.LOG("main").Info("Measure each device current");
             /* Power off all device before measure */
@@ -351,9 +351,9 @@ namespace Belrelin.GUI
             is_retry_fail_device = is_retry_device;
             this.st_others = st_others;
             
-            // Hardware reset is turned off only by the Disnable setting. Any other value turns it
+            // Hardware reset is turned off only by the VM setting. Any other value turns it
             // on.
-            enable_hw_reset = (st_others._hw_reset_setting == MPHWReset.Disnable) ? false : true;
+            enable_hw_reset = (st_others._hw_reset_setting == HWResetCtrl.VM) ? false : true;
 
             device_count = (MPFactory.Inst.Devices != null) ? MPFactory.Inst.Devices.Length : 0x00;
             if (is_retry_device)
@@ -361,7 +361,7 @@ namespace Belrelin.GUI
                 retry_device.Clear();
                 for (int devicefinder = 0x00; devicefinder < device_count; devicefinder++)
                 {
-                    MpppDevice device = MPFactory.Inst.Devices[devicefinder];
+                    MPItemCollection device = MPFactory.Inst.Devices[devicefinder];
                     UInt16 dev_id = device.DevId;
                     // A retry expects waiting_devices to hold every current device from an earlier
                     // non-retry Start. Failed devices go back to not_ready and their stored

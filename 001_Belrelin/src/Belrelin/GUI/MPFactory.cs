@@ -67,7 +67,7 @@ namespace Belrelin.GUI
         EventWaitHandle EventDutOut = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
         EventWaitHandle EventExit = new EventWaitHandle(false, EventResetMode.ManualReset);
         public MPItemCollection[] Devices = null;
-        public ATM_BOARD_TYPE boardtype = ATM_BOARD_TYPE.BELRELIN_INVALID;
+        public ATM_BOARD_TYPE boardtype = ATM_BOARD_TYPE.ATM_BOARD_INVALID;
         private static string kill_all_openocd_batch = "C:\\BelrelinMP\\kill_all_openocd.bat";
         private static int OTP_BIT_SECURE_DEBUG = 61;
         public List<ThreadStart> RunningTasks = new List<ThreadStart>();
@@ -583,7 +583,7 @@ namespace Belrelin.GUI
                 }
             }
 
-            if (GuiXmlSetting.Inst.chip_family != CHIP_FAMILY.NOT_SET)
+            if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.NOT_SET)
             {
                 BatterySetting battery_setting = others.battery_setting;
                 string filepath = storage.programming.FlashFwPath;
@@ -634,6 +634,13 @@ namespace Belrelin.GUI
 
         public static bool run_kill_all_openocd_bat()
         {
+            // Without the batch file (no openocd installed, as off Windows) there is nothing to
+            // kill.
+            if (!File.Exists(kill_all_openocd_batch))
+            {
+                MPLoggerService.Main.Debug($"{kill_all_openocd_batch} not found, no openocd to kill.");
+                return true;
+            }
             ProcessStartInfo processInfo = new ProcessStartInfo(kill_all_openocd_batch)
             {
                 CreateNoWindow = true,
@@ -950,7 +957,7 @@ namespace Belrelin.GUI
         private bool init_aptp_ag()
         {
             ushort dev_id = APTP_AG_DEVICE_ID;
-            if (!AtmMeasure.PrisaRenBoardInit(dev_id, ATM_ROLE.AUDIO_GENIE, GuiXmlSetting.Inst.AG_baudrate, true))
+            if (!AtmMeasure.PrisaRenBoardInit(dev_id, ATM_ROLE.APTP_AG, GuiXmlSetting.Inst.AG_baudrate, true))
             {
                 MPLoggerService.LOG("main").Error("Initial APT+ AG failed");
                 return false;
@@ -973,7 +980,7 @@ namespace Belrelin.GUI
         {
             ushort dev_id = APTP_AG_DEVICE_ID;
 
-            sbyte ret = AtmMeasure.Atm_NormalReset(dev_id);
+            int ret = AtmMeasure.Atm_NormalReset(dev_id);
             if (ret != 1)
             {
                 MPLoggerService.Main.Error($"Reset APT+ AG failed");
@@ -1440,22 +1447,22 @@ namespace Belrelin.GUI
                 concreated_logger = MPLoggerService.LOG("main");
             }
 
-            var prefix = (log_context_type == LogContextType.LUA) ? "[CLib]" : "[OCD]";
+            var prefix = (log_context_type == LogContextType.LOG_CTX_CLIB) ? "[CLib]" : "[OCD]";
             switch (level)
             {
-                case Level.DEBUG:
+                case Level.ATM_LOG_LV_DEBUG:
                     concreated_logger.Debug(prefix + msg);
                     break;
-                case Level.INFO:
+                case Level.ATM_LOG_LV_INFO:
                     concreated_logger.Info(prefix + msg);
                     break;
-                case Level.WARN:
+                case Level.ATM_LOG_LV_WARN:
                     concreated_logger.Warn(prefix + msg);
                     break;
-                case Level.ERROR:
+                case Level.ATM_LOG_LV_ERROR:
                     concreated_logger.Error(prefix + msg);
                     break;
-                case Level.FATAL:
+                case Level.ATM_LOG_LV_FATAL:
                 default:
                     concreated_logger.Fatal(prefix + msg);
                     break;
@@ -1466,7 +1473,7 @@ namespace Belrelin.GUI
         public (MPSetting, MPItemCollection[]) Init(InitParam parms)
         {
             AtmMeasure.PrisaRenMiscLogCbReg(cb, wcb);
-            AtmMeasure.PrisaRenMiscLogLevelSet(Level.DEBUG);
+            AtmMeasure.PrisaRenMiscLogLevelSet(Level.ATM_LOG_LV_DEBUG);
             resources = new ResourceManager(parms.resource, Assembly.GetExecutingAssembly());
 
             this._MyMruList = new TaskSettingFilePathHelper($"MPTool", parms.cfgfilenum);
@@ -1526,7 +1533,7 @@ namespace Belrelin.GUI
                 return false;
             }
 
-            ATM_BOARD_TYPE global_board_type = ATM_BOARD_TYPE.BELRELIN_INVALID;
+            ATM_BOARD_TYPE global_board_type = ATM_BOARD_TYPE.ATM_BOARD_INVALID;
             foreach (var id in dev_id)
             {
                 ATM_BOARD_TYPE cur_devive_type = AtmMeasure.PrisaRenBoardCheckType(id);
@@ -1536,13 +1543,13 @@ namespace Belrelin.GUI
                     continue;
                 }
 
-                if (cur_devive_type == ATM_BOARD_TYPE.BELRELIN_INVALID)
+                if (cur_devive_type == ATM_BOARD_TYPE.ATM_BOARD_INVALID)
                 {
                     MPLoggerService.LOG("main").Error("Found" + $" board {id} without MFx driver installed.");
                     return false;
                 }
 
-                if (global_board_type == ATM_BOARD_TYPE.BELRELIN_INVALID)
+                if (global_board_type == ATM_BOARD_TYPE.ATM_BOARD_INVALID)
                 {
                     global_board_type = cur_devive_type;
                 }
@@ -1554,7 +1561,7 @@ namespace Belrelin.GUI
                 }
             }
             this.boardtype = global_board_type;
-            if (boardtype == ATM_BOARD_TYPE.APT_BOARD)
+            if (boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMFG)
             {
                 this.has_apt = true;
             }

@@ -81,7 +81,7 @@ namespace Belrelin.GUI
                 devidname = String.Format(String.Format("({0:d4})", this.DevId));
             }
         }
-        public ATM_BOARD_TYPE boardtype = ATM_BOARD_TYPE.DEFAULT;
+        public ATM_BOARD_TYPE boardtype = ATM_BOARD_TYPE.ATM_BOARD_INVALID;
         public MPStOthers st_others = null;
         public MPStStorage st_storage = null;
         public MPStTest st_test = null;
@@ -103,15 +103,15 @@ namespace Belrelin.GUI
             // made outputs and then driven to 1. The first failing step returns false and leaves
             // the rest unchanged. Other boards use the FTDI power call, which reports success as
             // 1.
-            if (boardtype == ATM_BOARD_TYPE.APT2)
+            if (boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
             {
                 byte data = 1;
                 byte val = 1;
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_SETOUT, MPConst.APT_LSIO, ref data)) return false;
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_SETOUT, MPConst.APT_BATTIO, ref data)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SETUP, MPConst.APT_LSIO, ref data)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SETUP, MPConst.APT_BATTIO, ref data)) return false;
 
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_WR, MPConst.APT_LSIO, ref val)) return false;
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_WR, MPConst.APT_BATTIO, ref val)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SET, MPConst.APT_LSIO, ref val)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SET, MPConst.APT_BATTIO, ref val)) return false;
             }
             else
             {
@@ -128,16 +128,16 @@ namespace Belrelin.GUI
         public bool power_off_dut()
         {
             // Same sequence as power_on_dut, driving both lines to 0.
-            if (boardtype == ATM_BOARD_TYPE.APT2)
+            if (boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
             {
                 byte out_ = 0x01; // 0x01 for set out
                 byte zero = 0x00;
 
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_SETOUT, MPConst.APT_LSIO, ref out_)) return false;
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_SETOUT, MPConst.APT_BATTIO, ref out_)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SETUP, MPConst.APT_LSIO, ref out_)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SETUP, MPConst.APT_BATTIO, ref out_)) return false;
 
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_WR, MPConst.APT_LSIO, ref zero)) return false;
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_WR, MPConst.APT_BATTIO, ref zero)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SET, MPConst.APT_LSIO, ref zero)) return false;
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SET, MPConst.APT_BATTIO, ref zero)) return false;
             }
             else
             {
@@ -196,7 +196,7 @@ namespace Belrelin.GUI
 
         private ushort _devid = 0;
         private Dictionary<string, string> _csv_log = new Dictionary<string, string>();
-        public ROM_VERSION RomVersion = ROM_VERSION.ATM_UNKOWN;
+        public ROM_VERSION RomVersion = ROM_VERSION.ROM_not_CHECK;
         /// <summary>
         /// A random address acquired but not yet consumed by a passing run; the next run reuses it.
         /// </summary>
@@ -220,21 +220,21 @@ namespace Belrelin.GUI
         /// </summary>
         public bool Init()
         {
-            if (false == AtmMeasure.PrisaRenBoardInit(DevId, ATM_ROLE.ATM_DUT, GuiXmlSetting.Inst.baudrate, GuiXmlSetting.Inst.uart_hard_flowcontrol))
+            if (false == AtmMeasure.PrisaRenBoardInit(DevId, ATM_ROLE.DUT, GuiXmlSetting.Inst.baudrate, GuiXmlSetting.Inst.uart_hard_flowcontrol))
             {
                 MError(String.Format("Initial board {0} fail.", DevId));
                 return false;
             }
             AtmMeasure.PrisaRenMiscDutToutSet(DevId, 2000);
-            if (boardtype == ATM_BOARD_TYPE.APT2)
+            if (boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
             {
                 byte out_ = 0x01;
                 byte zero = 0x00;
                 AtmMeasure.PrisaRenMiscAgToutSet(DevId, 2000);
-                AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.ATM_APT);
+                AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.APTP_AG);
                 // The first IO command doubles as a probe. If the APT rejects it, IOCmdSupport
                 // stays false and the remaining pin setup is skipped.
-                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_SETOUT, MPConst.APT_LSIO, ref out_))
+                if (false == AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SETUP, MPConst.APT_LSIO, ref out_))
                 {
                     IOCmdSupport = false;
                     MError("Power control failed, please reconnect APT "+ String.Format("{0}", DevId));
@@ -246,11 +246,11 @@ namespace Belrelin.GUI
 
                 if (IOCmdSupport)
                 {
-                    AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_SETOUT, MPConst.APT_BATTIO, ref out_);
+                    AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SETUP, MPConst.APT_BATTIO, ref out_);
 
                     // Both lines are driven low, so the DUT stays unpowered until power_on_dut.
-                    AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_WR, MPConst.APT_LSIO, ref zero);
-                    AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.ATM_APT, ATM_IO_CTL.APT_IO_WR, MPConst.APT_BATTIO, ref zero);
+                    AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SET, MPConst.APT_LSIO, ref zero);
+                    AtmMeasure.PrisaRenMiscIoCtrl(DevId, ATM_ROLE.APTP_AG, ATM_IO_CTL.SET, MPConst.APT_BATTIO, ref zero);
                 }
             }
             AtmMeasure.Atm_FtdiAllPinLow(DevId);
@@ -380,7 +380,7 @@ namespace Belrelin.GUI
         /// </summary>
         public bool is_main_storage_rram(ROM_VERSION rom)
         {
-            if (rom != ROM_VERSION.ATM_GEN2_V5 && rom != ROM_VERSION.ATM_GEN2_V6)
+            if (rom != ROM_VERSION.Sydney2_2 && rom != ROM_VERSION.Sydney2_3)
             {
                 return true;
             }
@@ -422,7 +422,7 @@ namespace Belrelin.GUI
             bool is_swd_wakeup_needed = (bool)ti.Param[2];
             string ic_type;
             DTrace("Call AtmChipRomVersion");
-            if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ROM_SYDNEY)
+            if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ATM2_ATM3)
             {
                 // Non-Sydney families read the chip context into a temp file. The secure journal
                 // loaded from it is used later by add_secure_journal.
@@ -435,7 +435,7 @@ namespace Belrelin.GUI
                 RomVersion = AtmMeasure.convert_to_chip_type(ic_type);
                 this.shared_context.chip_type = RomVersion;
                 DTrace ("Check revison");
-                if (RomVersion == ROM_VERSION.ATM_UNKOWN)
+                if (RomVersion == ROM_VERSION.ROM_not_CHECK)
                 {
                     return InnerErrorContext.create_inner_error_context(3, new ErrorContextVariable() { { "chip_type_str", ic_type } });
                 }
@@ -450,7 +450,7 @@ namespace Belrelin.GUI
                 bool is_rflock;
                 if (false == AtmMeasure.AtmChipTypeStr(DevId, out ic_type, out is_rflock, is_full_erase, is_swd_wakeup_needed)) // get via smart query method
                 {
-                    RomVersion = ROM_VERSION.ATM_UNKOWN;
+                    RomVersion = ROM_VERSION.ROM_not_CHECK;
                     // A failed query leaves the DUT power-cycled before the item reports failure.
                     DutPowerReset();
                     return InnerErrorContext.create_inner_error_context(1);
@@ -468,7 +468,7 @@ namespace Belrelin.GUI
                 RomVersion = AtmMeasure.convert_to_chip_type(ic_type);
                 this.shared_context.chip_type = RomVersion;
                 DTrace("Check revison");
-                if (RomVersion == ROM_VERSION.ATM_UNKOWN)
+                if (RomVersion == ROM_VERSION.ROM_not_CHECK)
                 {
                     return InnerErrorContext.create_inner_error_context(3, new ErrorContextVariable() { { "chip_type_str", ic_type } });
                 }
@@ -496,23 +496,23 @@ namespace Belrelin.GUI
             DInfo("Chip rom version: " + nametmp);
             // Each known ROM must match the selected chip family. Any other ROM value throws, so a
             // new ROM_VERSION needs a branch here.
-            if (RomVersion == ROM_VERSION.ATM_GEN2_V5 || RomVersion == ROM_VERSION.ATM_GEN2_V6)
+            if (RomVersion == ROM_VERSION.Sydney2_2 || RomVersion == ROM_VERSION.Sydney2_3)
             {
-                if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ROM_SYDNEY)
+                if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ATM2_ATM3)
                 {
                     return InnerErrorContext.create_inner_error_context(4, new ErrorContextVariable() { { "device_type", nametmp }, { "name_in_menu", GuiSetting.Inst.selected_tool_setting.name } });
                 }
             }
-            else if (RomVersion == ROM_VERSION.ATM34_V2)
+            else if (RomVersion == ROM_VERSION.Paris_B0)
             {
-                if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ROM_ATM3S)
+                if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ATM33)
                 {
                     return InnerErrorContext.create_inner_error_context(4, new ErrorContextVariable() { { "device_type", nametmp }, { "name_in_menu", GuiSetting.Inst.selected_tool_setting.name } });
                 }
             }
-            else if (RomVersion == ROM_VERSION.ATM34_P_V1)
+            else if (RomVersion == ROM_VERSION.Perth)
             {
-                if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ROM_PERTH)
+                if (GuiXmlSetting.Inst.chip_family != ROM_GROUP.ATM34)
                 {
                     return InnerErrorContext.create_inner_error_context(4, new ErrorContextVariable() { { "device_type", nametmp }, { "name_in_menu", GuiSetting.Inst.selected_tool_setting.name } });
                 }
@@ -532,7 +532,7 @@ namespace Belrelin.GUI
                     DTrace("Call GetAtmFileInfor");
                     AtmFile af = DIMgr.get<CLib>().GetAtmFileInfor(st_storage.programming.FlashFwPath);
                     DTrace("Check chip name");
-                    if (af.chip_type == ROM_VERSION.ATM_UNKOWN)
+                    if (af.chip_type == ROM_VERSION.ROM_not_CHECK)
                     {
                         return InnerErrorContext.create_inner_error_context(5, new ErrorContextVariable() { { "family", af.family.ToString() }, { "name", af.name.ToString() } });
                     }
@@ -545,9 +545,9 @@ namespace Belrelin.GUI
                 {
                     DInfo("It's mpbin file, skip check.");
                 }
-                else if (firmwareExt == "ELF")
+                else if (firmwareExt == ".ELF")
                 {
-                    if (RomVersion != ROM_VERSION.ATM_GEN2_V5)
+                    if (RomVersion != ROM_VERSION.Sydney2_2)
                     {
                         return InnerErrorContext.create_inner_error_context(7, new ErrorContextVariable() { { "chip_type", nametmp } });
                     }
@@ -572,7 +572,7 @@ namespace Belrelin.GUI
             {
                 if (AtmMeasure.Atm_CheckMpRegionExists(DevId, st_storage.programming.MpRegionStart) != 1)
                 {
-                    return InnerErrorContext.create_inner_error_context(8, new ErrorContextVariable() { { "address", st_storage.programming.MpRegionStart.ToString("X8") } });
+                    return InnerErrorContext.create_inner_error_context(10, new ErrorContextVariable() { { "address", st_storage.programming.MpRegionStart.ToString("X8") } });
                 }
 
                 DInfo($"This IC has MP region at 0x{st_storage.programming.MpRegionStart:x}.");
@@ -654,11 +654,11 @@ namespace Belrelin.GUI
             if (ag == null || ag.IsTest == false) return null;
             if (ag.isValid() == false) return null;
             // Only LE1M is measured for frequency offset; settings without LE1M give no task.
-            if (ag.Phy.Inst(TESTPHYS.E.LE1M) == false) return null;
+            if (ag.Phy.Inst(TESTPHYS.E.PHY_1M) == false) return null;
 
             return new MPItem[]
                     {
-                        AddNewTestFosByAG(ItemTopic.FosLE, ATM_PHY.ATM_PHY_LE1M, ag)
+                        AddNewTestFosByAG(ItemTopic.FosLE, ATM_PHY.LE_1M, ag)
                     };
 
             MPItem AddNewTestFosByAG(ItemTopic tp, ATM_PHY phy, TestFosByAG fos_setting)
@@ -738,13 +738,13 @@ namespace Belrelin.GUI
 
             // One task per selected PHY, each with its own criteria arrays.
             List<MPItem> tasks = new List<MPItem>();
-            if (ag.Phy.Inst(TESTPHYS.E.LE1M))
+            if (ag.Phy.Inst(TESTPHYS.E.PHY_1M))
                 tasks.Add(
-                    AddNewTestRxByAG(ItemTopic.RxLE1M, ATM_PHY.ATM_PHY_LE1M)
+                    AddNewTestRxByAG(ItemTopic.RxLE1M, ATM_PHY.LE_1M)
                     );
-            if (ag.Phy.Inst(TESTPHYS.E.LE2M))
+            if (ag.Phy.Inst(TESTPHYS.E.PHY_2M))
                 tasks.Add(
-                    AddNewTestRxByAG(ItemTopic.RxLE2M, ATM_PHY.ATM_PHY_LE2M)
+                    AddNewTestRxByAG(ItemTopic.RxLE2M, ATM_PHY.LE_2M)
                     );
 
             return tasks.Count > 0 ? tasks.ToArray(): null;
@@ -799,13 +799,13 @@ namespace Belrelin.GUI
             if (ag.isValid() == false) return null;
 
             List<MPItem> tasks = new List<MPItem>();
-            if (ag.Phy.Inst(TESTPHYS.E.LE1M))
+            if (ag.Phy.Inst(TESTPHYS.E.PHY_1M))
                 tasks.Add(
-                    AddNewTestTxByAG(ItemTopic.TxLE1M, ATM_PHY.ATM_PHY_LE1M)
+                    AddNewTestTxByAG(ItemTopic.TxLE1M, ATM_PHY.LE_1M)
                     );
-            if (ag.Phy.Inst(TESTPHYS.E.LE2M))
+            if (ag.Phy.Inst(TESTPHYS.E.PHY_2M))
                 tasks.Add(
-                    AddNewTestTxByAG(ItemTopic.TxLE2M, ATM_PHY.ATM_PHY_LE2M)
+                    AddNewTestTxByAG(ItemTopic.TxLE2M, ATM_PHY.LE_2M)
                     );
 
             return tasks.Count > 0 ? tasks.ToArray() : null;
@@ -1089,7 +1089,7 @@ namespace Belrelin.GUI
         bool wurx_test_once(ref MPItem ti, ref string report_string)
         {
             DTrace("call AtmWuRxResetRx");
-            bool result = AtmMeasure.AtmWuRxResetRx(DevId, ATM_ROLE.ATM_DUT);
+            bool result = AtmMeasure.AtmWuRxResetRx(DevId, ATM_ROLE.DUT);
             if (!result)
             {
                 report_string = "Reset Rx count failed!";
@@ -1100,10 +1100,10 @@ namespace Belrelin.GUI
             DTrace("call AtmWuRxSendTxPacket");
             // The wake-up packet comes from the APT on APT2 boards and from the golden unit
             // otherwise. The board type is queried at run time.
-            ATM_ROLE send_role = ATM_ROLE.ATM_GOLDEN;
-            if (AtmMeasure.PrisaRenBoardCheckType(DevId) == ATM_BOARD_TYPE.APT2)
+            ATM_ROLE send_role = ATM_ROLE.AG;
+            if (AtmMeasure.PrisaRenBoardCheckType(DevId) == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT)
             {
-                send_role = ATM_ROLE.ATM_APT;
+                send_role = ATM_ROLE.APTP_AG;
             }
             result = AtmMeasure.AtmWuRxSendTxPacket(DevId, send_role);
             if (!result)
@@ -1114,7 +1114,7 @@ namespace Belrelin.GUI
             }
 
             DTrace("call AtmWuRxCheckRxCount");
-            result = AtmMeasure.AtmWuRxCheckRxCount(DevId, ATM_ROLE.ATM_DUT, 0, 0);
+            result = AtmMeasure.AtmWuRxCheckRxCount(DevId, ATM_ROLE.DUT, 0, 0);
             if (!result)
             {
                 report_string = "Check packet failed!";
@@ -1263,8 +1263,8 @@ namespace Belrelin.GUI
                 string msg = "DUT:RX, " + ch_desc;
                 DInfo("RX Setting: " + ch_desc + " Power:" + AttributeUtils.GetDescription(ag.Gain));
 
-                ATM_ROLE ag_role = boardtype == ATM_BOARD_TYPE.APT2 ? ATM_ROLE.ATM_APT : ATM_ROLE.ATM_GOLDEN;
-                if (ag_role == ATM_ROLE.ATM_APT)
+                ATM_ROLE ag_role = boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT ? ATM_ROLE.APTP_AG : ATM_ROLE.AG;
+                if (ag_role == ATM_ROLE.APTP_AG)
                 {
                     // The APT is shared between fixtures, so on APT2 boards each measurement is
                     // serialized through the APTP_AG permission.
@@ -1273,10 +1273,10 @@ namespace Belrelin.GUI
                         return InnerErrorContext.create_inner_error_context(1);
                     }
                 }
-                var subrun = subrunning_per_test(ag_role, ATM_ROLE.ATM_DUT, ch, phy, (byte)ag.Gain, ag.PacketType, ag.PacketLength, (uint)ag.TestTime, ref tx_count, ref rx_count, ref rssi);
+                var subrun = subrunning_per_test(ag_role, ATM_ROLE.DUT, ch, phy, (byte)ag.Gain, ag.PacketType, ag.PacketLength, (uint)ag.TestTime, ref tx_count, ref rx_count, ref rssi);
                 // The permission is released before the result is checked, so a failing
                 // measurement does not keep other fixtures waiting.
-                if (ag_role == ATM_ROLE.ATM_APT)
+                if (ag_role == ATM_ROLE.APTP_AG)
                 {
                     SequenceCtrlMgr.Inst[SequenceType.APTP_AG].release_permission();
                 }
@@ -1424,16 +1424,16 @@ namespace Belrelin.GUI
                 msg = "DUT: TX, " + ch_desc;
                 DInfo("TX  : " + ch_desc + ", " + AttributeUtils.GetDescription(ag.Gain));
 
-                ATM_ROLE ag_role = boardtype == ATM_BOARD_TYPE.APT2 ? ATM_ROLE.ATM_APT : ATM_ROLE.ATM_GOLDEN;
-                if (ag_role == ATM_ROLE.ATM_APT)
+                ATM_ROLE ag_role = boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT ? ATM_ROLE.APTP_AG : ATM_ROLE.AG;
+                if (ag_role == ATM_ROLE.APTP_AG)
                 {
                     if (false == SequenceCtrlMgr.Inst[SequenceType.APTP_AG].wait_permission(DevId, 40000))
                     {
                         return InnerErrorContext.create_inner_error_context(1);
                     }
                 }
-                var subrun = subrunning_per_test(ATM_ROLE.ATM_DUT, ag_role, ch, phy, (byte)ag.Gain, ag.PacketType, ag.PacketLength, (uint)ag.TestTime, ref tx_count, ref rx_count, ref rssi);
-                if (ag_role == ATM_ROLE.ATM_APT)
+                var subrun = subrunning_per_test(ATM_ROLE.DUT, ag_role, ch, phy, (byte)ag.Gain, ag.PacketType, ag.PacketLength, (uint)ag.TestTime, ref tx_count, ref rx_count, ref rssi);
+                if (ag_role == ATM_ROLE.APTP_AG)
                 {
                     SequenceCtrlMgr.Inst[SequenceType.APTP_AG].release_permission();
                 }
@@ -1516,7 +1516,7 @@ namespace Belrelin.GUI
         private InnerErrorContext burn_atm2_atm3_vbat_test_ram_code(MPItem ti)
         {
             DTrace("Start");
-            if (RomVersion == ROM_VERSION.ATM_UNKOWN)
+            if (RomVersion == ROM_VERSION.ROM_not_CHECK)
             {
                 return InnerErrorContext.create_inner_error_context(1);
             }
@@ -1569,7 +1569,7 @@ namespace Belrelin.GUI
                     return InnerErrorContext.create_inner_error_context(4, new ErrorContextVariable() { { "ext", Path.GetExtension(ram_code_info.path) } });
             }
             DTrace("Call PrisaRenBoardReset");
-            if (false == AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.ATM_DUT))
+            if (false == AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.DUT))
             {
                 DWarn("HCI Reset is not work, download ram failed, or please check UART pin setting");
                 return InnerErrorContext.create_inner_error_context(5);
@@ -1587,11 +1587,11 @@ namespace Belrelin.GUI
             AtmMeasure.RamCodeInfo info = new AtmMeasure.RamCodeInfo();
             switch (RomVersion)
             {
-                case ROM_VERSION.ATM_GEN2_V6:
+                case ROM_VERSION.Sydney2_3:
                     info.path = st_test.burn_test_code_atm2.runtime_test_code_path;
                     info.program_address = st_test.burn_test_code_atm2.runtime_program_address;
                     break;
-                case ROM_VERSION.ATM34_V2:
+                case ROM_VERSION.Paris_B0:
                     info.path = st_test.burn_test_code.runtime_test_code_path;
                     break;
                 default:
@@ -1610,10 +1610,10 @@ namespace Belrelin.GUI
 
             ti.LogResult = new string[] { "fail", "XX", "XX" };
             
-            ATM_ROLE ag_role = boardtype == ATM_BOARD_TYPE.APT2 ? ATM_ROLE.ATM_APT : ATM_ROLE.ATM_GOLDEN;
+            ATM_ROLE ag_role = boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT ? ATM_ROLE.APTP_AG : ATM_ROLE.AG;
 
             // Here only the golden role is serialized through the shared permission.
-            if (ag_role == ATM_ROLE.ATM_GOLDEN)
+            if (ag_role == ATM_ROLE.AG)
             {
                 if (false == SequenceCtrlMgr.Inst[SequenceType.APTP_AG].wait_permission(DevId, 40000))
                 {
@@ -1623,7 +1623,7 @@ namespace Belrelin.GUI
             int fos = 0;
             var subrun = subrunning_fostest(ag_role, ch, (byte)gain, phy, ag.PacketType, ag.PacketLength, ref fos);
 
-            if (ag_role == ATM_ROLE.ATM_GOLDEN)
+            if (ag_role == ATM_ROLE.AG)
             {
                 SequenceCtrlMgr.Inst[SequenceType.APTP_AG].release_permission();
             }
@@ -1666,21 +1666,21 @@ namespace Belrelin.GUI
             {
                 return InnerErrorContext.create_inner_error_context(2);
             }
-            r = AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.ATM_DUT);
+            r = AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.DUT);
             if (r == false)
             {
                 return InnerErrorContext.create_inner_error_context(3);
             }
             DDebug(String.Format("Start CH{0}", ch));
             DTrace("Call PrisaRenUnitRfTxGainSet");
-            r = AtmMeasure.PrisaRenUnitRfTxGainSet(DevId, ATM_ROLE.ATM_DUT, gain);
+            r = AtmMeasure.PrisaRenUnitRfTxGainSet(DevId, ATM_ROLE.DUT, gain);
             if (r == false)
             {
                 return InnerErrorContext.create_inner_error_context(4);
             }
             DTrace("Call PrisaRenAptFosTest");
             
-            r = AtmMeasure.PrisaRenAptFosTest(DevId, ATM_ROLE.ATM_DUT, ag_role, phy, ch, packet_type, packet_length, ref fos);     
+            r = AtmMeasure.PrisaRenAptFosTest(DevId, ATM_ROLE.DUT, ag_role, phy, ch, packet_type, packet_length, ref fos);     
             if (r == false)
             {
                 return InnerErrorContext.create_inner_error_context(5);
@@ -1914,7 +1914,7 @@ namespace Belrelin.GUI
             ti.LogResult = new string[] { "fail" };
 
             // Board init and then power on; codes 1 and 2 tell which of the two failed.
-            if (!AtmMeasure.PrisaRenBoardInit(DevId, ATM_ROLE.ATM_DUT, GuiXmlSetting.Inst.baudrate, GuiXmlSetting.Inst.uart_hard_flowcontrol)) return InnerErrorContext.create_inner_error_context(1);
+            if (!AtmMeasure.PrisaRenBoardInit(DevId, ATM_ROLE.DUT, GuiXmlSetting.Inst.baudrate, GuiXmlSetting.Inst.uart_hard_flowcontrol)) return InnerErrorContext.create_inner_error_context(1);
 
             // Hard Reset
             if (!power_on_dut()) return InnerErrorContext.create_inner_error_context(2);
@@ -2583,8 +2583,8 @@ namespace Belrelin.GUI
             {
                 customizationnvds_bin.OverwriteTag(tlv, false);
             }
-            // TxPower GAIN_8 leaves the beacon power in the file unchanged.
-            if (customizationnvds_bin.Tags.CheckBeacon() && st_storage.FlashNvdsTags.TxPower != GAIN.GAIN_8)
+            // TxPower D0DB leaves the beacon power in the file unchanged.
+            if (customizationnvds_bin.Tags.CheckBeacon() && st_storage.FlashNvdsTags.TxPower != GAIN.D0DB)
             {
                 customizationnvds_bin.ReplaceBeaconPower(st_storage.FlashNvdsTags.TxPower);
             }
@@ -2803,7 +2803,7 @@ namespace Belrelin.GUI
         /// </summary>
         byte[] get_atm2_atm3_cust_cfg_array(ref bool push_nvds, uint new_cap_value, TLV old_cust_cfg_nvds)
         {
-            int cust_cfg_need_write_len = RomVersion == ROM_VERSION.ATM_GEN2_V6 ? CUST_CFG_NEED_WRITE_LEN_2_3 : CUST_CFG_NEED_WRITE_LEN_2_2;
+            int cust_cfg_need_write_len = RomVersion == ROM_VERSION.Sydney2_3 ? CUST_CFG_NEED_WRITE_LEN_2_3 : CUST_CFG_NEED_WRITE_LEN_2_2;
 
             byte[] cust_cfg_value_arr = new byte[cust_cfg_need_write_len];
             if (old_cust_cfg_nvds != null)
@@ -2843,7 +2843,7 @@ namespace Belrelin.GUI
         /// </summary>
         bool fix_x0x_pmu2_reg_addr(ref byte[] cust_cfg_value_arr, ref string finalmsg)
         { 
-            if (RomVersion != ROM_VERSION.ATM_GEN2_V5)
+            if (RomVersion != ROM_VERSION.Sydney2_2)
             {
                 return false;
             }
@@ -2938,7 +2938,7 @@ namespace Belrelin.GUI
             // This checks PMU_WKUP and CUST_CFG in OTP, writes fixed values where they are missing
             // or zero, and then reads OTP back to see what is really stored. GEN2_V6 skips the
             // whole step. Columns: original PMU1, original PMU2, final PMU1, final PMU2.
-            if (RomVersion == ROM_VERSION.ATM_GEN2_V6)
+            if (RomVersion == ROM_VERSION.Sydney2_3)
             {
                 DInfo("Sydney 2.3 skip this task.");
                 return InnerErrorContext.PASS(null);
@@ -3280,7 +3280,7 @@ namespace Belrelin.GUI
             var r = st_test.VbatTest; // record data
 
             DTrace("Call PrisaRenMiscGadcChStart");
-            var ret = AtmMeasure.PrisaRenMiscGadcChStart(DevId, ATM_ROLE.ATM_DUT, (byte)0, (byte)0);
+            var ret = AtmMeasure.PrisaRenMiscGadcChStart(DevId, ATM_ROLE.DUT, (byte)0, (byte)0);
             if (ret == false)
             {
                 // The short code in the value column marks which step failed.
@@ -3288,7 +3288,7 @@ namespace Belrelin.GUI
                 return InnerErrorContext.create_inner_error_context(6);
             }
             DTrace("Call PrisaRenMiscGadcChResultGet");
-            ret = AtmMeasure.PrisaRenMiscGadcChResultGet(DevId, ATM_ROLE.ATM_DUT, (byte)0, ref miu, ref gadc, ref reg);
+            ret = AtmMeasure.PrisaRenMiscGadcChResultGet(DevId, ATM_ROLE.DUT, (byte)0, ref miu, ref gadc, ref reg);
             if (ret == false)
             {
                 ti.LogResult[1] = "GGF";
@@ -3305,14 +3305,14 @@ namespace Belrelin.GUI
                 DInfo("recalibrating..");
                 DTrace("Call PrisaRenMiscGadcCaliSetting");
 
-                ret = AtmMeasure.PrisaRenMiscGadcCaliSetting(DevId, ATM_ROLE.ATM_DUT, r.Volt, r.Ratio);
+                ret = AtmMeasure.PrisaRenMiscGadcCaliSetting(DevId, ATM_ROLE.DUT, r.Volt, r.Ratio);
                 if (ret == false)
                 {
                     ti.LogResult[1] = "KSF";
                     return InnerErrorContext.create_inner_error_context(8);
                 }
                 DTrace("Call PrisaRenMiscGadcCaliStart");
-                ret = AtmMeasure.PrisaRenMiscGadcCaliStart(DevId, ATM_ROLE.ATM_DUT, (byte)0, (byte)0);
+                ret = AtmMeasure.PrisaRenMiscGadcCaliStart(DevId, ATM_ROLE.DUT, (byte)0, (byte)0);
                 if (ret == false)
                 {
                     ti.LogResult[1] = "KF";
@@ -3321,7 +3321,7 @@ namespace Belrelin.GUI
                 uint cali = 0;
                 Thread.Sleep(10);
                 DTrace("Call PrisaRenMiscGadcCaliResultGet");
-                ret = AtmMeasure.PrisaRenMiscGadcCaliResultGet(DevId, ATM_ROLE.ATM_DUT, (byte)0, ref cali);
+                ret = AtmMeasure.PrisaRenMiscGadcCaliResultGet(DevId, ATM_ROLE.DUT, (byte)0, ref cali);
                 if (ret == false)
                 {
                     ti.LogResult[1] = "KGF";
@@ -3531,14 +3531,14 @@ namespace Belrelin.GUI
             DTrace("call GenerateNvdsFromBarText");
 
             // The alignment argument is 4096 only for ATM34_V2 here; 0 is used otherwise.
-            string mpbin = shared_context.nvds_pending_burn.ToTmpFile(null, RomVersion == ROM_VERSION.ATM34_V2 ? 4096 : 0);
+            string mpbin = shared_context.nvds_pending_burn.ToTmpFile(null, RomVersion == ROM_VERSION.Paris_B0 ? 4096 : 0);
 
             ti.LogResult = new String[] { "fail", Path.GetFileName(mpbin) };
 
             uint programming_nvds_length = st_storage.programming.TypingNvdsSize;
             uint nvdsaddr = st_storage.programming.TypingNvdsStart;
             DInfo($"Programming 0x{nvdsaddr:x} 0x{programming_nvds_length:x}...");
-            if (RomVersion == ROM_VERSION.ATM_GEN2_V5 || RomVersion == ROM_VERSION.ATM_GEN2_V6)
+            if (RomVersion == ROM_VERSION.Sydney2_2 || RomVersion == ROM_VERSION.Sydney2_3)
             {
                 DTrace("call PrisaRenFlashNvdsProgram");
                 ret = DIMgr.get<CLib>().PrisaRenFlashNvdsProgram(DevId, mpbin, nvdsaddr, programming_nvds_length);
@@ -3690,7 +3690,7 @@ namespace Belrelin.GUI
             if (subrslt.is_fail) return subrslt;
 
             // update infos if user_bin_from is NONE or FWBIN
-            if (user_bin_from == UserBinFileFrom.NONE || user_bin_from == UserBinFileFrom.FWBIN)
+            if (user_bin_from == UserBinFileFrom.SkipUserData || user_bin_from == UserBinFileFrom.UserBinSettingFile)
             {
                 // Every ProgramInfo of write type Flash is collected here and removed below. With
                 // FWBIN the bins from the user bin file are then added in their place.
@@ -3713,7 +3713,7 @@ namespace Belrelin.GUI
                 }
             }
 
-            if (user_bin_from == UserBinFileFrom.SEL_DATA || user_bin_from == UserBinFileFrom.FWBIN)
+            if (user_bin_from == UserBinFileFrom.MergeUserBinAndAtmFile || user_bin_from == UserBinFileFrom.UserBinSettingFile)
             {
                 // User bins are always written as Flash with storage base 0, and their paths are
                 // resolved relative to the XML file.
@@ -3771,7 +3771,7 @@ namespace Belrelin.GUI
 
         private void add_hw_otp_bits(List<OpenocdInfo> infos)
         {
-            if (this.st_others.battery_setting != BatterySetting.NONE && this.st_others.battery_setting != BatterySetting.EXPERIMENT)
+            if (this.st_others.battery_setting != BatterySetting.NOT_SELECT && this.st_others.battery_setting != BatterySetting.EXPERIMENT)
             {
                 bool sydney_issue_g1_recharge_v_tie_v_con = false;
                 bool sydney_issue_le1_recharge_v_tie_v_con = false;
@@ -3834,7 +3834,7 @@ namespace Belrelin.GUI
         {
             switch (shared_context.chip_type)
             {
-                case ROM_VERSION.ATM34_P_V1: add_secure_journal_atm34(infos); break;
+                case ROM_VERSION.Perth: add_secure_journal_atm34(infos); break;
                 default: break;
             }
         }
@@ -4058,7 +4058,7 @@ namespace Belrelin.GUI
         public void prepare_nvs_data_from_gui()
         {
             if (st_storage.FlashNvdsTags.Method == GetInforMethod.BY_UI && st_storage.FlashNvdsTags.IsWriteDevname) {
-                shared_context.volatile_dev_data_helper.add_data("02", Encoding.ASCII.GetBytes(st_storage.FlashNvdsTags.AcquireName()).Reverse().ToArray());
+                shared_context.volatile_dev_data_helper.add_data("02", Encoding.ASCII.GetBytes(st_storage.FlashNvdsTags.AcquireName()).AsEnumerable().Reverse().ToArray());
             }
         }
 
@@ -4085,7 +4085,7 @@ namespace Belrelin.GUI
             {
                 return InnerErrorContext.create_inner_error_context(2);
             }
-            ret = AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.ATM_DUT);
+            ret = AtmMeasure.PrisaRenBoardReset(DevId, ATM_ROLE.DUT);
             if (!ret)
             {
                 return InnerErrorContext.create_inner_error_context(3);
@@ -4095,14 +4095,14 @@ namespace Belrelin.GUI
             Thread.Sleep(500);
             DTrace("Call PrisaRenUnitCalRead");
             byte current_cap = 0;
-            ret = AtmMeasure.PrisaRenUnitCalRead(DevId, ATM_ROLE.ATM_DUT, ref current_cap);
+            ret = AtmMeasure.PrisaRenUnitCalRead(DevId, ATM_ROLE.DUT, ref current_cap);
             if (!ret)
             {
                 return InnerErrorContext.create_inner_error_context(4);
             }
             DDebug($"Current Cap: {current_cap}");
             DTrace("Call PrisaRenAptXtalCal");
-            AtmMeasure.RfTestRoles roles = new AtmMeasure.RfTestRoles() { Tx = ATM_ROLE.ATM_DUT, Rx = golden_role };
+            AtmMeasure.RfTestRoles roles = new AtmMeasure.RfTestRoles() { Tx = ATM_ROLE.DUT, Rx = golden_role };
             AtmMeasure.RfTestParam rf_param = new AtmMeasure.RfTestParam() { Gain = gain, Channel = ch };
             ret = AtmMeasure.PrisaRenAptXtalCal(DevId, roles, rf_param, ref trim_cap, ref fdelta);
             DDebug($"Trim Cap: {trim_cap}, fdelta: {fdelta}");
@@ -4123,8 +4123,8 @@ namespace Belrelin.GUI
                 byte gain = (byte)st_test.XtalCal.Gain;
                 byte trimcap = 0;
                 int fdelta = 0;
-                ATM_ROLE GoldenRole = boardtype == ATM_BOARD_TYPE.APT2 ? ATM_ROLE.ATM_APT : ATM_ROLE.ATM_GOLDEN;
-                if (GoldenRole == ATM_ROLE.ATM_GOLDEN)
+                ATM_ROLE GoldenRole = boardtype == ATM_BOARD_TYPE.ATM_BOARD_ATMAPT ? ATM_ROLE.APTP_AG : ATM_ROLE.AG;
+                if (GoldenRole == ATM_ROLE.AG)
                 {
                     if (false == SequenceCtrlMgr.Inst[SequenceType.APTP_AG].wait_permission(DevId, 40000))
                     {
@@ -4132,7 +4132,7 @@ namespace Belrelin.GUI
                     }
                 }
                 var ret = subrunning_xtalcal(GoldenRole, gain, ch, ref trimcap, ref fdelta);
-                if (GoldenRole == ATM_ROLE.ATM_GOLDEN)
+                if (GoldenRole == ATM_ROLE.AG)
                 {
                     SequenceCtrlMgr.Inst[SequenceType.APTP_AG].release_permission();
                 }
@@ -4164,7 +4164,7 @@ namespace Belrelin.GUI
                 // run.
                 byte trimcap;
                 trimcap = (byte)st_test.XtalCal.fixed_cap;
-                if (0 == AtmMeasure.Atm_SetCap(DevId, ATM_ROLE.ATM_DUT, trimcap))
+                if (0 == AtmMeasure.Atm_SetCap(DevId, ATM_ROLE.DUT, trimcap))
                 {
                     return InnerErrorContext.create_inner_error_context(7, new ErrorContextVariable() { { "cap", trimcap.ToString("X2") } });
                 }
@@ -4196,7 +4196,7 @@ namespace Belrelin.GUI
             }
 
             DTrace("Call PrisaRenMiscPVTestStart");
-            ret = AtmMeasure.PrisaRenMiscPVTest(DevId, ATM_ROLE.ATM_DUT, expectedCount, ref count);
+            ret = AtmMeasure.PrisaRenMiscPVTest(DevId, ATM_ROLE.DUT, expectedCount, ref count);
             
             if (false == ret)
             {
@@ -4250,7 +4250,7 @@ namespace Belrelin.GUI
             if (selftest)
             {
                 DTrace("Call PrisaRenMiscGyroSelfTestStart");
-                runExec = AtmMeasure.PrisaRenMiscGyroSelfTest(DevId, ATM_ROLE.ATM_DUT, out selfTestData);
+                runExec = AtmMeasure.PrisaRenMiscGyroSelfTest(DevId, ATM_ROLE.DUT, out selfTestData);
                 
                 if (selfTestData != "")
                 {
@@ -4341,7 +4341,7 @@ namespace Belrelin.GUI
             if (calibrationtest)
             {
                 DTrace("Call PrisaRenMiscGyroCalibrationTestStart");
-                runExec = AtmMeasure.PrisaRenMiscGyroCalibartionTest(DevId, ATM_ROLE.ATM_DUT, out calibrationData);
+                runExec = AtmMeasure.PrisaRenMiscGyroCalibartionTest(DevId, ATM_ROLE.DUT, out calibrationData);
                 byte[] datbuf = null;
                 if (calibrationData != "")
                 {
@@ -4403,7 +4403,7 @@ namespace Belrelin.GUI
 
             short temp_value = 0;
             var ret = AtmMeasure.Atm_Get_LMP6DSOP_Temperature(DevId, 5, ref temp_value);
-            if (ret != AtmMeasure.CLibGetTempResult.CLIB_GET_TEMP_SUCCESS)
+            if (ret != AtmMeasure.CLibGetTempResult.Success)
             {
                 return InnerErrorContext.create_inner_error_context(1);
             }
@@ -4418,7 +4418,7 @@ namespace Belrelin.GUI
             }
             else if (temp_value < lower_limit)
             {
-                return InnerErrorContext.create_inner_error_context(2, new ErrorContextVariable() { { "temperature", temp_value.ToString() }, { "lower", lower_limit.ToString() } });
+                return InnerErrorContext.create_inner_error_context(3, new ErrorContextVariable() { { "temperature", temp_value.ToString() }, { "lower", lower_limit.ToString() } });
             }
             short delta = (short)(temp_value - st_test.TemperatureCali.BaseTemperature);
             

@@ -1,7 +1,7 @@
 using System.Xml.Serialization;
 using Belrelin.XML;
 using Belrelin.Common;
-using Belrelin.DI.SysFunc;
+using static Belrelin.DI.SysFunc;
 
 
 namespace Belrelin.GUI

@@ -24,7 +24,7 @@ namespace Belrelin.GUI
         public InnerErrorContext build(ProgramDeviceContext ctx, List<OpenocdInfo> infos, NvdsBuilderOutput output)
         {
             // Only process NVDS data type
-            if (ctx.dev_data_type != VolatileDeviceDataType.NVDS)
+            if (ctx.dev_data_type != VolatileDeviceDataType.BareMetal_NVDS)
             {
                 return InnerErrorContext.PASS();
             }
@@ -62,7 +62,7 @@ namespace Belrelin.GUI
             ProgramInfo nvdsTag = ctx.bare_metal_nvds_slot.Value;
 
             // ATM33 and ATM34 get no padding (0); every other ROM pads the NVDS file to 4096.
-            int alignment = (ctx.rom_version == Belrelin.Common.ROM_VERSION._ATM33 || ctx.rom_version == Belrelin.Common.ROM_VERSION._ATM34)
+            int alignment = (ctx.rom_version == Belrelin.Common.ROM_VERSION.Paris_B0 || ctx.rom_version == Belrelin.Common.ROM_VERSION.Perth)
                 ? 0
                 : 4096;
 

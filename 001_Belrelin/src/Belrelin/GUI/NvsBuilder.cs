@@ -50,7 +50,7 @@ namespace Belrelin.GUI
             if (!has_all_fields && !has_no_factory_data_fields)
             {
                 return InnerErrorContext.create_inner_error_context(
-                    (int)SpecializedErrorId.ZEPHYR_FACTORY_DATA_FIELDS_INCONSISTENT);
+                    (int)TaskProgramDeviceErrorCode.FACTORY_DATA_INFO_INCOMPLETE);
             }
 
             // If no complete set of FACTORY_DATA fields, nothing to do
@@ -75,7 +75,7 @@ namespace Belrelin.GUI
                     factoryDataSlot.region_size != factoryDataSize)
                 {
                     return InnerErrorContext.create_inner_error_context(
-                        (int)SpecializedErrorId.ZEPHYR_FACTORY_DATA_PARTITION_MISMATCH);
+                        (int)TaskProgramDeviceErrorCode.FACTORY_DATA_SLOT_MISMATCH);
                 }
 
                 if (ctx.volatile_dev_data_helper != null)
@@ -85,7 +85,7 @@ namespace Belrelin.GUI
                     if (!ctx.volatile_dev_data_helper.append_by_nvs_file(factoryDataSlot.bin_file, factoryDataSize, eraseBlockSize))
                     {
                         return InnerErrorContext.create_inner_error_context(
-                            (int)SpecializedErrorId.VOLATILE_DEV_DATA_APPEND_FAILED);
+                            (int)TaskProgramDeviceErrorCode.READ_INNER_NVS_FILE_FAIL);
                     }
                 }
                 // Set even when no helper exists, which still counts as data and leads to the
@@ -136,7 +136,7 @@ namespace Belrelin.GUI
             if (!ctx.volatile_dev_data_helper.to_nvs_file(tmpFilePath, factoryDataSize, eraseBlockSize))
             {
                 return InnerErrorContext.create_inner_error_context(
-                    (int)SpecializedErrorId.VOLATILE_DEV_DATA_TO_NVS_FILE_FAILED);
+                    (int)TaskProgramDeviceErrorCode.GEN_NVS_FILE_FAIL);
             }
 
             infos.Add(new ProgramInfo

@@ -68,7 +68,7 @@ namespace Belrelin.GUI
             // 16 bits.
             uint capToWrite = ctx.is_only_write_fixed_cap ? ctx.fixed_cap : ctx.cap;
 
-            if (ctx.chip_type == Belrelin.Common.ROM_VERSION._PARIS)
+            if (ctx.chip_type == Belrelin.Common.ROM_VERSION.Paris_B0)
             {
                 // PARIS: read-modify-write CUST_CFG
                 TLV existingTag = ctx.sec_jrnl != null ? ctx.sec_jrnl.FindTag(NvdsTags.CUST_CFG) : null;
@@ -112,7 +112,7 @@ namespace Belrelin.GUI
         private InnerErrorContext add_bd_addr(ProgramDeviceContext ctx, List<OpenocdInfo> infos, SecJrnlTagBuilderOutput output)
         {
             // A null address is an error only when writing is requested; otherwise it is ignored.
-            if (ctx.flash_nvds_method == GetInforMethod.NONE || !ctx.is_write_bdaddress_to_cali_area)
+            if (ctx.flash_nvds_method == GetInforMethod.DISABLE || !ctx.is_write_bdaddress_to_cali_area)
             {
                 return InnerErrorContext.PASS();
             }
@@ -120,7 +120,7 @@ namespace Belrelin.GUI
             if (ctx.bd_address == null)
             {
                 return InnerErrorContext.create_inner_error_context(
-                    (int)SpecializedErrorId.BD_ADDRESS_NULL);
+                    (int)TaskProgramDeviceErrorCode.BDA_NOT_SET);
             }
 
             infos.Add(new ProgramSecureJournalTag { tag = 0x01, status = 6, data = ctx.bd_address });
@@ -227,7 +227,7 @@ namespace Belrelin.GUI
             if (!File.Exists(ctx.sec_jrnl_file_path))
             {
                 return InnerErrorContext.create_inner_error_context(
-                    (int)SpecializedErrorId.SEC_JRNL_FILE_NOT_FOUND,
+                    (int)TaskProgramDeviceErrorCode.SEC_JRNL_FILE_NOT_EXIST,
                     variables: new ErrorContextVariable
                     {
                         { "sec_jrnl_file_path", ctx.sec_jrnl_file_path }
@@ -265,7 +265,7 @@ namespace Belrelin.GUI
                 }
             }
 
-            NVDSFile external_jrnl = NVDSFile.LoadSecJrnl(ctx.sec_jrnl_file_path);
+            NVDSFile external_jrnl = NVDSFile.LoadSecJrnl(ctx.sec_jrnl_file_path, false);
 
             bool is_added = false;
             foreach (var tlv in external_jrnl.Tags)
@@ -308,7 +308,7 @@ namespace Belrelin.GUI
         /// </summary>
         private void add_perth_cust_cfg(ProgramDeviceContext ctx, List<OpenocdInfo> infos, SecJrnlTagBuilderOutput output)
         {
-            if (ctx.chip_type != Belrelin.Common.ROM_VERSION._PERTH)
+            if (ctx.chip_type != Belrelin.Common.ROM_VERSION.Perth)
             {
                 return;
             }

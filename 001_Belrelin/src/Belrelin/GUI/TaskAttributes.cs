@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Windows.Controls;
 using Belrelin.XML;
 using Belrelin.Common;
 

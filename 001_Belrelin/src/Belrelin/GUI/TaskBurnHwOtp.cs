@@ -43,8 +43,8 @@ namespace Belrelin.GUI
         public override bool limited_chip_version(ROM_VERSION rom_version)
         {
             // Only MOONSTONE and SUN chips take this item.
-            if (rom_version != ROM_VERSION.MOONSTONE
-                && rom_version != ROM_VERSION.SUN)
+            if (rom_version != ROM_VERSION.Paris_B0
+                && rom_version != ROM_VERSION.Perth)
             {
                 return false;
             }

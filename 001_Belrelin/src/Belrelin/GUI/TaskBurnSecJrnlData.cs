@@ -96,7 +96,7 @@ namespace Belrelin.GUI
         /// </summary>
         public override bool limited_chip_version(ROM_VERSION rom_version)
         {
-            if (rom_version == ROM_VERSION.ATM2 || rom_version == ROM_VERSION.ATM3)
+            if (rom_version == ROM_VERSION.Sydney2_2 || rom_version == ROM_VERSION.Sydney2_3)
             {
                 return false;
             }
@@ -268,11 +268,11 @@ namespace Belrelin.GUI
                 // as unchanged and never written.
                 switch (shared_context.chip_type)
                 {
-                    case ROM_VERSION.ATM34:
+                    case ROM_VERSION.Perth:
                         cap_tlv = add_atm34_cap(nvds_obj);
                         break;
 
-                    case ROM_VERSION.ATM33:
+                    case ROM_VERSION.Paris_B0:
                         cap_tlv = add_atm33_cap(nvds_obj);
                         break;
                 }

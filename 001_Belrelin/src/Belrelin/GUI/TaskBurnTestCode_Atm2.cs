@@ -73,7 +73,7 @@ namespace Belrelin.GUI
 		{
 			// Limited to ATM1 and ATM1_ROM2; every other ROM version uses TaskBurnTestCode
 			// instead.
-			return rom_version == ROM_VERSION.ATM1 || rom_version == ROM_VERSION.ATM1_ROM2;
+			return rom_version == ROM_VERSION.Sydney2_2 || rom_version == ROM_VERSION.Sydney2_3;
 		}
 
 		public override ErrorContext set_parameter(object setting)

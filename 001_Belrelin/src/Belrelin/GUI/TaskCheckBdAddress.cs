@@ -96,7 +96,7 @@ namespace Belrelin.GUI
 			string addr_string = BitConverter.ToString(this.bd_addr).Replace("-", string.Empty);
 			DDebug("bd_address= " + addr_string);
 			chip_type = setting_cast.runtime.device.chip_type;
-			if (chip_type == ROM_VERSION.NULL)
+			if (chip_type == ROM_VERSION.ROM_not_CHECK)
 			{
 				return ERROR(ErrorCode.INVALID_CHIP_TYPE);
 			}
@@ -108,7 +108,7 @@ namespace Belrelin.GUI
 			{
 				AtmFile atmFileInfor = DIMgr.get<CLib>().GetAtmFileInfor(flash_file_path);
 
-				if(chip_type == ROM_VERSION.ATM3)
+				if(chip_type == ROM_VERSION.Sydney2_3)
 				{
 					// On ATM3 the address is the root plus the start offset; on other chips
 					// nvds_start is already absolute.
@@ -143,7 +143,7 @@ namespace Belrelin.GUI
 		{
 			// The temporary dump file is named as one to be deleted automatically.
 			AdvanceFilePath new_nvds_bin_path = EnhanceFile.GetAutoDeleteTempFileName(".bin");
-			if (chip_type != ROM_VERSION.ATMx2)
+			if (chip_type != ROM_VERSION.Sydney2_2)
 			{
 				if (AtmMeasure.Atm_MpDumpRram(this.device_id, new_nvds_bin_path.Path, this.address, this.size) != 1)
 				{

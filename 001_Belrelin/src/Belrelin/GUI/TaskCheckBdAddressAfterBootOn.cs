@@ -102,7 +102,7 @@ namespace Belrelin.GUI
 			DDebug("bd_address= " + addr_string);
 			this.time_for_boot = setting_cast.test.check_bd_address_after_boot_on.time_for_boot;
 			chip_type = setting_cast.runtime.device.chip_type;
-			if (chip_type == ROM_VERSION.NULL)
+			if (chip_type == ROM_VERSION.ROM_not_CHECK)
 			{
 				return ERROR(ErrorCode.INVALID_CHIP_TYPE);
 			}
@@ -115,7 +115,7 @@ namespace Belrelin.GUI
 			{
 				AtmFile atmFileInfor = DIMgr.get<CLib>().GetAtmFileInfor(flash_file_path);
 
-				if(chip_type == ROM_VERSION.ATM3)
+				if(chip_type == ROM_VERSION.Sydney2_3)
 				{
 					// On ATM3, nvds_start is an offset from the NVDS root, so the two are added to
 					// get the absolute address.
@@ -160,7 +160,7 @@ namespace Belrelin.GUI
 			AdvanceFilePath new_nvds_bin_path = EnhanceFile.GetAutoDeleteTempFileName(".bin");
 			// ATMx2 reads NVDS through the flash pull call, and every other chip type reads it
 			// through an RRAM dump.
-			if (chip_type != ROM_VERSION.ATMx2)
+			if (chip_type != ROM_VERSION.Sydney2_2)
 			{
 				if (AtmMeasure.Atm_MpDumpRram(this.device_id, new_nvds_bin_path.Path, this.address, this.size) != 1)
 				{

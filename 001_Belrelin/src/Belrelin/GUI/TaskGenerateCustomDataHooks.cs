@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Belrelin.Common;
 using Belrelin.DI;
-using Belrelin.DI.SysFunc;
+using static Belrelin.DI.SysFunc;
 using Belrelin.XML;
 using Belrelin.Lib;
 using static Belrelin.GUI.TaskGenerateCustomDataHooks;
@@ -251,7 +251,7 @@ namespace Belrelin.GUI
                 bool isTypeNvds = byte.TryParse(device_data_set_entry.tag.Substring(2), System.Globalization.NumberStyles.HexNumber, null, out byte tagByte);
                 // Permanent flash entries must have a tag that parses as a byte, since they are
                 // stored only as TLV items.
-                if (!isTypeNvds && device_data_set_entry.storage_region == LegacyStorageRegion.FlashPermanentRegion)
+                if (!isTypeNvds && device_data_set_entry.storage_region == LegacyStorageRegion.Persistent)
                 {
                     return ERROR((int)ErrorCode.ADD_PERMANENT_DEV_DATA_SET_FAIL, new ErrorContextVariable() { { "tag", device_data_set_entry.tag } }, msg: "run_get_device_data_set");
                 }
@@ -261,7 +261,7 @@ namespace Belrelin.GUI
 
                 // Volatile entries are added to the helper under their raw tag text before the
                 // byte check, so a rejected entry is already recorded.
-                if (device_data_set_entry.storage_region == LegacyStorageRegion.RramVolatileRegion)
+                if (device_data_set_entry.storage_region == LegacyStorageRegion.Volatile)
                 {
                     shared_context.volatile_dev_data_helper
                         .add_data(device_data_set_entry.tag, value_in_bytes);
@@ -290,7 +290,7 @@ namespace Belrelin.GUI
                     shared_context.bd_address_from = GetInforMethod.BY_EXTERNAL_PROCESS;
                 }
 
-                if (device_data_set_entry.storage_region == LegacyStorageRegion.RramVolatileRegion)
+                if (device_data_set_entry.storage_region == LegacyStorageRegion.Volatile)
                 {
                     // The pending volatile TLV file is created blank on first use and then shared
                     // across entries.
@@ -312,7 +312,7 @@ namespace Belrelin.GUI
                     }
 
                 }
-                else if (device_data_set_entry.storage_region == LegacyStorageRegion.FlashPermanentRegion)
+                else if (device_data_set_entry.storage_region == LegacyStorageRegion.Persistent)
                 {
                     // Permanent tags are appended, so duplicate tags in the output each add their
                     // own TLV.

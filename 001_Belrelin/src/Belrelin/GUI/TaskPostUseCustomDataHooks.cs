@@ -3,7 +3,7 @@ using Belrelin.Common;
 using Belrelin.Lib;
 using static Belrelin.GUI.TaskPostUseCustomDataHooks;
 using Belrelin.XML;
-using Belrelin.DI.SysFunc;
+using static Belrelin.DI.SysFunc;
 using Belrelin.DI;
 
 namespace Belrelin.GUI

@@ -68,7 +68,7 @@ namespace Belrelin.GUI
 
 		public override bool limited_chip_version(ROM_VERSION rom_version)
 		{
-			if (rom_version == ROM_VERSION.ATM1 || rom_version == ROM_VERSION.ATM1_ROM2)
+			if (rom_version == ROM_VERSION.Sydney2_2 || rom_version == ROM_VERSION.Sydney2_3)
 			{
 				return false;
 			}

@@ -66,16 +66,16 @@ namespace Belrelin.GUI
             set { this.SetToFieldAndNotifyChanged<TXRX>(ref _Txrx, value, nameof(Txrx)); }
         }
 
-        private PACKET_TYPE _PacketType;
+        private ATM_PKTTYPE _PacketType;
         
         [DisplayName]
         [Display(Order = 0)]
         [Browsable(true)]
         [Editor(typeof(EnumEditor), typeof(UITypeEditor))]
         [TypeConverter(typeof(EnumConverter))]
-        public PACKET_TYPE PacketType {
+        public ATM_PKTTYPE PacketType {
             get { return _PacketType; }
-            set { this.SetToFieldAndNotifyChanged<PACKET_TYPE>(ref _PacketType, value, nameof(PacketType)); }
+            set { this.SetToFieldAndNotifyChanged<ATM_PKTTYPE>(ref _PacketType, value, nameof(PacketType)); }
         }
 
         private ushort packetlength;
@@ -145,11 +145,11 @@ namespace Belrelin.GUI
         public TestFosByAG() : base()
         {
             Phy = new TESTPHYS(new List<TESTPHYS.E>() { TESTPHYS.E.PHY_1M });
-            Txrx = new TXRX(new List<TXRX.E>() { TXRX.E.TXRX_1_TX2 });
+            Txrx = new TXRX(new List<TXRX.E>() { TXRX.E.TX });
             PacketLength = MPConst.DEFAULT_PKT_LENGTH;
             Testtimes = MPConst.DEFAULT_FOS_TESTTIME;
-            PacketType = PACKET_TYPE.PKT_2BYTE;
-            Gain = GAIN.DB0;
+            PacketType = ATM_PKTTYPE.ATM_PKT_TYPE_PRBS9;
+            Gain = GAIN.D00DB;
         }
 
         /// <summary>

@@ -134,7 +134,7 @@ namespace Belrelin.GUI
         /// </summary>
         public TestXtalCalibration() : base()
         {
-            Gain = GAIN.DB0;
+            Gain = GAIN.D00DB;
             fixed_cap = MPConst.DEFAULT_CAP;
         }
 

@@ -1,11 +1,9 @@
 using Belrelin.Common;
-using Belrelin.Logger;
 using Belrelin.MPTool.Source.GUI;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using static Belrelin.MPTool.Events;
 
 namespace Belrelin.GUI
 {

@@ -86,7 +86,8 @@ namespace Belrelin.Lib
                 // for every object of this type, not one instance; throws if the property has no
                 // DisplayNameAttribute.
                 DisplayNameAttribute attribute = (DisplayNameAttribute)descriptor.Attributes[typeof(DisplayNameAttribute)];
-                FieldInfo fieldInfo = attribute.GetType().GetField("_displayName", BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo fieldInfo = attribute.GetType().GetField("_displayName", BindingFlags.Instance | BindingFlags.NonPublic)
+                    ?? attribute.GetType().GetField("<DisplayNameValue>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic); // Mono's name
 
                 fieldInfo.SetValue(attribute, display_name);
             }
@@ -101,7 +102,8 @@ namespace Belrelin.Lib
             foreach (PropertyDescriptor descriptor in TypeDescriptor.GetProperties(component_type))
             {
                 DisplayNameAttribute attribute = (DisplayNameAttribute)descriptor.Attributes[typeof(DisplayNameAttribute)];
-                FieldInfo fieldInfo = attribute.GetType().GetField("_displayName", BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo fieldInfo = attribute.GetType().GetField("_displayName", BindingFlags.Instance | BindingFlags.NonPublic)
+                    ?? attribute.GetType().GetField("<DisplayNameValue>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic); // Mono's name
 
                 if (descriptor.IsBrowsable)
                 {
@@ -125,7 +127,8 @@ namespace Belrelin.Lib
                 // An empty name applies the change to every property of the type.
                 if ("" != name && name != descriptor.Name) continue;
                 ReadOnlyAttribute attribute = (ReadOnlyAttribute)descriptor.Attributes[typeof(ReadOnlyAttribute)];
-                FieldInfo fieldInfo = attribute.GetType().GetField("isReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo fieldInfo = attribute.GetType().GetField("isReadOnly", BindingFlags.Instance | BindingFlags.NonPublic)
+                    ?? attribute.GetType().GetField("<IsReadOnly>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic); // Mono's name
 
                 fieldInfo.SetValue(attribute, isreadonly);
             }
@@ -205,7 +208,8 @@ namespace Belrelin.Lib
                 throw new Exception("If you want to change browsable to " + desc.ComponentType.FullName + "." + desc.Name + ", please set BrowsableAttriable first");
             }
 
-            FieldInfo fieldInfo = fie.GetType().GetField("browsable", BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo fieldInfo = fie.GetType().GetField("browsable", BindingFlags.Instance | BindingFlags.NonPublic)
+                ?? fie.GetType().GetField("<Browsable>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic); // Mono's name
 
             fieldInfo.SetValue(fie, isbrowsable);
         }

@@ -1,7 +1,7 @@
-using RennoDor;
+using Belrelin.Lib;
 using System.ComponentModel.DataAnnotations;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     public class CheckBdAddress : TestSettingVariable
     {

@@ -1,8 +1,8 @@
-using RennoDor;
+using Belrelin.Lib;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     public class CheckBdAddressAfterBootOn : TestSettingVariable
     {

@@ -1,10 +1,12 @@
+using Belrelin.Common;
+using Belrelin.Lib;
 using System;
 using System.ComponentModel;
 using System.Drawing.Design;
 using System.Windows.Forms.Design;
 using System.Windows.Forms;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// EnumEditor show built-in types in a listbox like setting of Test Power or Test Gain
@@ -40,7 +42,7 @@ namespace Belrelin.MPTool
             // options.
             foreach (var e in Enum.GetValues(value.GetType()))
             {
-                lb.Items.Add(MPUtil.GetDescription((Enum)e));
+                lb.Items.Add(((Enum)e).GetDescription());
             }
 
             lb.IntegralHeight = false;
@@ -59,7 +61,7 @@ namespace Belrelin.MPTool
             // description always resolve to the first one declared.
             foreach(var en in Enum.GetValues(value.GetType()))
             {
-                if (lb.SelectedItem.ToString() == MPUtil.GetDescription((Enum)en))
+                if (lb.SelectedItem.ToString() == ((Enum)en).GetDescription())
                 {
                     return en;
                 }

@@ -1,11 +1,10 @@
-using RennoDor;
 using Belrelin.Common;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using static Belrelin.Common.DataConverter;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Shared base for test tasks: default success results, in-order sequencing, and logging that
@@ -46,7 +45,7 @@ namespace Belrelin.MPTool
             }
         }
 
-        public abstract Dictionary<ushort, CsvResultReturnVar> result_for_csv(string[] needed_log_topics, ReturnVar<bool> ret_set_param, ReturnVar<bool> ret_run);
+        public abstract Dictionary<ushort, CsvReport> generate_csv_report(string[] needed_log_topics, ReturnVar<bool> ret_set_param, ReturnVar<bool> ret_run);
 
         public NextActionOfTask next_action()
         {

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     //http://www.color-hex.com/color-palette/8508
     public class MPBelrelinColor

@@ -5,7 +5,7 @@ using System.Runtime.ExceptionServices;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Xml.Serialization;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Holds one test flag per channel column (three) and a table of 16 rows, each holding three

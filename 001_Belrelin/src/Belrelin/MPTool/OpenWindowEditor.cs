@@ -1,10 +1,9 @@
 using System;
 using System.Drawing.Design;
-using System.Windows;
 using System.Windows.Forms;
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
-    public class OpenWindowEditor<T> : UITypeEditor where T : Form, RennoDor.IUITypeEditorWindow, new()
+    public class OpenWindowEditor<T> : UITypeEditor where T : Form, IUITypeEditorWindow, new()
     {
 
         public override Object EditValue(System.ComponentModel.ITypeDescriptorContext context,
@@ -22,7 +21,7 @@ namespace Belrelin.MPTool
 
                 // Forms without the getter interface leave the passed-in value unchanged, whatever
                 // the user did.
-                RennoDor.IUITypeEditorWindowGetter getter = f as RennoDor.IUITypeEditorWindowGetter;
+                IUITypeEditorWindowGetter getter = f as IUITypeEditorWindowGetter;
                 if (getter != null)
                 {
                     value = getter.GetFinalValue();
@@ -37,7 +36,8 @@ namespace Belrelin.MPTool
         }
     }
 
-    public class OpenWpfWindowEditor<T> : UITypeEditor where T : Window, RennoDor.IUITypeEditorWindow, new()
+#if WPF
+    public class OpenWpfWindowEditor<T> : UITypeEditor where T : Window, IUITypeEditorWindow, new()
     {
 
         public override Object EditValue(System.ComponentModel.ITypeDescriptorContext context,
@@ -48,13 +48,13 @@ namespace Belrelin.MPTool
 
             f.SetContext(context);
             f.SetServiceProvider(provider);
-            ((RennoDor.IUITypeEditorWindow)f).SetValue(value);
+            ((IUITypeEditorWindow)f).SetValue(value);
 
             f.ShowDialog();
 
             // As with the Forms editor, only a window implementing the getter can change the
             // value.
-            RennoDor.IUITypeEditorWindowGetter getter = f as RennoDor.IUITypeEditorWindowGetter;
+            IUITypeEditorWindowGetter getter = f as IUITypeEditorWindowGetter;
             if (getter != null)
             {
                 value = getter.GetFinalValue();
@@ -67,4 +67,5 @@ namespace Belrelin.MPTool
             return UITypeEditorEditStyle.Modal;
         }
     }
+#endif
 }

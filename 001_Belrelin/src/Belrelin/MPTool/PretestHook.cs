@@ -1,8 +1,7 @@
-using RennoDor;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     public class PretestHook : UnifiedExternalProcess
     {

@@ -1,5 +1,6 @@
 using Belrelin.CLI;
 using Belrelin.Common;
+using Belrelin.DI;
 using Belrelin.GUI;
 using Belrelin.Lib;
 using Belrelin.MpToolAssistant;
@@ -117,7 +118,7 @@ namespace Belrelin.MPTool
             // the first argument.
             if (args.Length == 0 || args.Contains("--gui"))
             {
-                AtmMeasure.startup_type = StartupType.GUI;
+                AtmMeasure.set_startup_type(StartupType.Gui);
                 return gui_main(args);
             }
             else if (args[0] == "SELFTEST")
@@ -126,7 +127,7 @@ namespace Belrelin.MPTool
             }
             else
             {
-                AtmMeasure.startup_type = StartupType.CMD;
+                AtmMeasure.set_startup_type(StartupType.Cli);
                 return cmd_main(args);
             }
         }

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Values live under HKEY_CURRENT_USER\Software\&lt;app_name&gt;, and every call creates that

@@ -4,18 +4,15 @@ using System.ComponentModel.Design;
 using System.Windows.Forms;
 using System.ComponentModel.DataAnnotations;
 using System.Drawing.Design;
-using System.Windows;
-using System.Windows.Documents;
 using NLog;
-using RennoDor;
-using RennoDor.Source;
-namespace Belrelin.MPTool
+using Belrelin.Lib;
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Settings for burning one-time-programmable bits. The bit positions are edited in a modal
     /// dialog, and the grid shows them as a comma-joined string.
     /// </summary>
-    public class SettingBurnAtm33Otp : TestSettingVariable
+    public class SettingBurnHwOtp : TestSettingVariable
     {
         /// <summary>
         /// This setter assigns the list directly, so replacing it raises no change notification,
@@ -26,7 +23,7 @@ namespace Belrelin.MPTool
         [Browsable(true)]
         [Editor(typeof(OpenPairsOTPEditor), typeof(UITypeEditor))]
         [TypeConverter(typeof(IEmumerableConverter))]
-        public List<int> Atm33Otp { get => _Atm33Otp; set => _Atm33Otp = value; }
+        public List<int> HwOtp { get => _HwOtp; set => _HwOtp = value; }
 
         [DisplayName]
         [Display(Order = 0)]
@@ -43,7 +40,7 @@ namespace Belrelin.MPTool
         [Browsable(true)]
         public bool is_log_after_reset { get => _is_log_after_reset; set => SetToFieldAndNotifyChanged(ref _is_log_after_reset, value); }
 
-        private List<int> _Atm33Otp = new List<int>();
+        private List<int> _HwOtp = new List<int>();
 
         private bool _is_log_before_burn = false;
         private bool _is_log_after_burn = false;
@@ -52,7 +49,7 @@ namespace Belrelin.MPTool
         /// <summary>
         /// Burning starts switched off and must be turned on explicitly.
         /// </summary>
-        public SettingBurnAtm33Otp()
+        public SettingBurnHwOtp()
         {
             IsTest = false;
         }
@@ -61,7 +58,7 @@ namespace Belrelin.MPTool
         {
             // Shows or hides every property except IsTest according to IsTest, so the switch
             // itself stays visible.
-            MPUtil.SetRrowsableExcept(typeof(SettingBurnAtm33Otp), IsTest, "IsTest");
+            MPUtil.SetRrowsableExcept(typeof(SettingBurnHwOtp), IsTest, "IsTest");
         }
 
     }

@@ -1,11 +1,11 @@
-using RennoDor;
-using JalraNor;
+using Belrelin.Lib;
+using Belrelin.XML;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Drawing.Design;
 using System.Xml.Serialization;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     public class SettingBurnTestCode : TestSettingVariable
     {
@@ -18,6 +18,8 @@ namespace Belrelin.MPTool
         private string _test_code_path = USING_DEFAULT_TEST_CODE;
 
         private MPUartSetting_Atm33 _uart_setting = new MPUartSetting_Atm33();
+
+        private bool _is_do_verify = true;
 
         public SettingBurnTestCode()
         {
@@ -32,7 +34,6 @@ namespace Belrelin.MPTool
             MPUtil.SetRrowsable(typeof(SettingBurnTestCode), false, nameof(runtime_test_code_path));
         }
 
-        [Editor(typeof(OpenWpfWindowEditor<RennoDor.Source.PropertyGridEditor.TestCodeSelector>), typeof(UITypeEditor))]
         [DisplayName]
         [Display(Order = 0)]
         [Browsable(true)]
@@ -68,10 +69,22 @@ namespace Belrelin.MPTool
         [XmlIgnore]
         public string runtime_test_code_path => _test_code_path != USING_DEFAULT_TEST_CODE ? _test_code_path : GuiXmlSetting.Inst.test_code.default_test_code.filepath;
 
+        /// <summary>
+        /// Read the programmed test code back and compare it after burning.
+        /// </summary>
+        [DisplayName]
+        [Display(Order = 1)]
+        [Browsable(true)]
+        public bool is_do_verify
+        {
+            get => _is_do_verify;
+            set => this.SetToFieldAndNotifyChanged(ref _is_do_verify, value);
+        }
+
         [DisplayName]
         [Display(Order = 2)]
         [Browsable(true)]
-        [Editor(typeof(OpenWindowEditor<EVKUartInfo>), typeof(UITypeEditor))]
+        [TypeConverter(typeof(ExpandableObjectConverter))]
         public MPUartSetting_Atm33 uart_setting
         {
             get

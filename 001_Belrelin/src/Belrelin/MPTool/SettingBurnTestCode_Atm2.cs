@@ -1,11 +1,11 @@
-using RennoDor;
-using JalraNor;
+using Belrelin.Lib;
+using Belrelin.XML;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Drawing.Design;
 using System.Xml.Serialization;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     public class SettingBurnTestCode_Atm2 : TestSettingVariable
     {
@@ -38,7 +38,6 @@ namespace Belrelin.MPTool
             MPUtil.SetRrowsable(typeof(SettingBurnTestCode_Atm2), false, nameof(runtime_program_address));
         }
 
-        [Editor(typeof(OpenWpfWindowEditor<RennoDor.Source.PropertyGridEditor.TestCodeSelector>), typeof(UITypeEditor))]
         [DisplayName]
         [Display(Order = 0)]
         [Browsable(true)]
@@ -63,7 +62,7 @@ namespace Belrelin.MPTool
                     // matching entry is found.
                     this.SetToFieldAndNotifyChanged(ref _test_code_path, value);
 
-                    XmlSetting.TestCodePath tc = GuiXmlSetting.Inst.test_code.get_test_code_by_path(value);
+                    TestCodeDescriptor tc = GuiXmlSetting.Inst.test_code.get_test_code_by_path(value);
                     if (tc != null)
                     {
                         program_address = tc.program_address;
@@ -72,7 +71,7 @@ namespace Belrelin.MPTool
                     {
                         // No known entry for this path: program_address keeps its previous value
                         // and the operator must set it by hand.
-                        System.Windows.MessageBox.Show("Please check program address!");
+                        System.Windows.Forms.MessageBox.Show("Please check program address!");
                     }
                 }
                 else
@@ -92,7 +91,6 @@ namespace Belrelin.MPTool
         [DisplayName]
         [Display(Order = 0)]
         [Browsable(true)]
-        [TypeConverter(typeof(NumHexConverter))]
         public uint program_address
         {
             get => _program_address;
@@ -109,7 +107,7 @@ namespace Belrelin.MPTool
         [DisplayName]
         [Display(Order = 2)]
         [Browsable(true)]
-        [Editor(typeof(OpenWindowEditor<EVKUartInfo>), typeof(UITypeEditor))]
+        [TypeConverter(typeof(ExpandableObjectConverter))]
         public MPUartSetting_Atmx2 uart_setting
         {
             get

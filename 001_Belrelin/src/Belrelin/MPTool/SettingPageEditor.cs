@@ -1,13 +1,13 @@
+using Belrelin.Lib;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing.Design;
 using System.Windows.Forms.Design;
 using System.Windows.Forms;
-using System.Windows.Controls;
 using System;
 using System.Xml.Schema;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     ///  SettingPageEditor provides common selection interface for selecting elf, ini, pem, NVREG binary, etc.
@@ -101,8 +101,8 @@ namespace Belrelin.MPTool
 
         public override object WhenSelectFile(OpenFileDialog dia)
         {
-            // The property receives a parsed IniFile rather than the path.
-            return new IniFile(dia.FileName);
+            // The property receives a parsed CustomTagFile rather than the path.
+            return new CustomTagFile(dia.FileName);
         }
     }
 

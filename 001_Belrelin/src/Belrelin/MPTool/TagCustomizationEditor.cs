@@ -1,10 +1,11 @@
+using Belrelin.Lib;
 using System;
 using System.ComponentModel;
 using System.Drawing.Design;
 using System.Windows.Forms.Design;
 using System.Windows.Forms;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Show selection option for user to determine which way to be taken to customize NV tags

@@ -1,14 +1,13 @@
-using BelrelinCommonLib;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
+using System.Windows.Forms;
 using static Belrelin.Common.DataConverter;
 using Belrelin.Common;
 using System.IO;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Runs an operator-set external program before testing, passing run and device details as a
@@ -22,13 +21,13 @@ namespace Belrelin.MPTool
         public override void init_runtime_runners()
         {
             // Must run before run(); cmd_runner stays null until then.
-            cmd_runner = new WinCommandRunner { logger = main_logger };
+            cmd_runner = new WinCommandRunner(main_logger);
         }
 
         public override ReturnVar<bool> set_parameter(object setting)
         {
             var tool_setting = setting as SettingObjectForUnifiedTask;
-            var pre_hook_setting = tool_setting.tester.pretest_hook;
+            var pre_hook_setting = tool_setting.test.pretest_hook;
             ext_proc_timeout = pre_hook_setting.TaskThreadTimeoutMs;
             ext_proc_cmd = pre_hook_setting.ProcessCommand;
 
@@ -40,7 +39,7 @@ namespace Belrelin.MPTool
             MDebug($"current_task_start_time= {proc_attr.current_task_start_time}");
             // A null firmware path is sent as an empty string so the JSON field is always a
             // string.
-            proc_attr.atm_file_path = tool_setting.global.programming.FlashFwPath != null ? tool_setting.global.programming.FlashFwPath : "";
+            proc_attr.atm_file_path = tool_setting.storage.programming.FlashFwPath != null ? tool_setting.storage.programming.FlashFwPath : "";
             MDebug($"atm_file_path= {proc_attr.atm_file_path}");
             foreach (var device in tool_setting.devices.Values)
             {
@@ -144,10 +143,10 @@ namespace Belrelin.MPTool
             return FunctionSuccess;
         }
 
-        public override Dictionary<ushort, CsvResultReturnVar> result_for_csv(string[] needed_log_topics, ReturnVar<bool> ret_set_param, ReturnVar<bool> ret_run)
+        public override Dictionary<ushort, CsvReport> generate_csv_report(string[] needed_log_topics, ReturnVar<bool> ret_set_param, ReturnVar<bool> ret_run)
         {
             // This step adds no per-device CSV columns.
-            return new Dictionary<ushort, CsvResultReturnVar>();
+            return new Dictionary<ushort, CsvReport>();
         }
 
         string ext_proc_cmd = "";

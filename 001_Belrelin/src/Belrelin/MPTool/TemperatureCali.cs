@@ -1,10 +1,9 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
-using RennoDor;
-using MpApilibrary;
+using Belrelin.Lib;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Temperature calibration settings: a base temperature and two offset limits, all signed

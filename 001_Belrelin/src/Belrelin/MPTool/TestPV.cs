@@ -1,12 +1,9 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using RennoDor;
-using RennoDor.Source;
-using MpApilibrary;
+using Belrelin.Lib;
 using System.Windows.Forms;
-using System.Windows;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 { 
     public class TestPV : TestSettingVariable
     {
@@ -22,7 +19,7 @@ namespace Belrelin.MPTool
                 // rejected value shows a message and keeps the old count.
                 if (value < 500 || value > 65535)
                 {
-                    System.Windows.MessageBox.Show("The test times must be set between 500~65535");
+                    MessageBox.Show("The test times must be set between 500~65535");
                     return;
                 }
                 SetToFieldAndNotifyChanged(ref pvtesttimes, value);
@@ -57,7 +54,7 @@ namespace Belrelin.MPTool
                 // leaves the field unchanged.
                 if(value > TestTimes)
                 {
-                    System.Windows.MessageBox.Show($"The upper tolerance limit must be less than the test times");
+                    MessageBox.Show($"The upper tolerance limit must be less than the test times");
                     return;
                 }
                 SetToFieldAndNotifyChanged(ref toleranceupper, value);

@@ -1,8 +1,8 @@
-using RennoDor;
+using Belrelin.Lib;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Base settings for a step that runs an external command; subclasses add their own options.

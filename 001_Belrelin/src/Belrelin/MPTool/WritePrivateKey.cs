@@ -1,9 +1,9 @@
-using RennoDor;
+using Belrelin.Lib;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Windows.Forms;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Holds up to eight key slots entered as hex text; each slot is capped at 32 bytes.
@@ -15,6 +15,17 @@ namespace Belrelin.MPTool
             // Off unless the operator enables it.
             IsTest = false;
         }
+
+        // A config file keeps only the slots that are set: loading an empty slot's text would be
+        // rejected as not hex.
+        public bool ShouldSerializestr_Slot0() => _Slot0 != null;
+        public bool ShouldSerializestr_Slot1() => _Slot1 != null;
+        public bool ShouldSerializestr_Slot2() => _Slot2 != null;
+        public bool ShouldSerializestr_Slot3() => _Slot3 != null;
+        public bool ShouldSerializestr_Slot4() => _Slot4 != null;
+        public bool ShouldSerializestr_Slot5() => _Slot5 != null;
+        public bool ShouldSerializestr_Slot6() => _Slot6 != null;
+        public bool ShouldSerializestr_Slot7() => _Slot7 != null;
 
         public void Update()
         {

@@ -12,10 +12,10 @@ namespace Belrelin.SelfTest
 	/// </summary>
 	public class CheckSettingPageText
 	{
-		ICSharpResource cs_res = null;
+		public ICSharpResource csharp_resource_module = null;
 		public void set_csharp_resource_module(ICSharpResource cs_res)
 		{
-			this.cs_res = cs_res;
+			this.csharp_resource_module = cs_res;
 		} // set_csharp_resource_module
 		public List<Type> checked_type = new List<Type>();
 		public Boolean recusive_check_prop_in_csharp_res(Type type)
@@ -32,7 +32,7 @@ namespace Belrelin.SelfTest
 			foreach (PropertyInfo prop in type.GetProperties())
 			{
 				String full_prop_name = type.Name + "_" + prop.Name;
-				if (!cs_res.contains_name(full_prop_name))
+				if (!csharp_resource_module.contains_name(full_prop_name))
 				{
 					Console.WriteLine("No " + full_prop_name);
 					b = false;

@@ -47,7 +47,7 @@ namespace Belrelin.CLI.Tests
                         .GetValue(test) as Dictionary<string, TestCodeDescriptor>;
             // The command looks up test code by the ROM version's description string, so the key
             // must match exactly.
-            dict[Common.AttributeUtils.GetDescription(Common.ROM_VERSION.ROM_VERSION_ATM33)] =
+            dict[Common.AttributeUtils.GetDescription(Common.ROM_VERSION.Paris_B0)] =
                 new CustomTestCodeDescriptor { filepath = _atm_tmp_path };
             // Overwriting the private static g_instance makes the command see this setting instead
             // of one loaded from XML.

@@ -10,15 +10,10 @@ using Belrelin.CLI;
 using Belrelin.CLI.Tests;
 using Belrelin.DI;
 using Belrelin.Lib;
-using Belrelin.PT;
-using Belrelin.PT.Impl;
 using Belrelin.XML;
 
 using Xunit;
 
-using CliAppControlMonitor = Belrelin.PT.CliAppControlMonitor;
-using CliAppControlBase = Belrelin.PT.CliAppControlBase;
-using CliAppStatus = Belrelin.PT.CliAppStatus;
 
 namespace Belrelin.CLI.Tests
 {
@@ -59,7 +54,7 @@ namespace Belrelin.CLI.Tests
             var binTypeField = typeof(CliCmd_APT_DUT_RRAM_FW).GetField("bin_type", BindingFlags.NonPublic | BindingFlags.Instance);
             // bin_type is private, so reflection is the only way in; renaming the field breaks
             // this silently until run time.
-            binTypeField.SetValue(sut, CliCmd_APT_DUT_RRAM_FW.BinType.ATM);
+            binTypeField.SetValue(sut, CliCmd_APT_DUT_RRAM_FW.BinType.Atm);
             return sut;
         }
 

@@ -7,15 +7,10 @@ using Belrelin.CLI;
 using Belrelin.CLI.Tests;
 using Belrelin.DI;
 using Belrelin.Lib;
-using Belrelin.PT;
-using Belrelin.PT.Impl;
 using Belrelin.XML;
 
 using Xunit;
 
-using CliAppControlMonitor = Belrelin.PT.CliAppControlMonitor;
-using CliAppControlBase = Belrelin.PT.CliAppControlBase;
-using CliAppStatus = Belrelin.PT.CliAppStatus;
 
 namespace Belrelin.CLI.Tests
 {

@@ -7,14 +7,9 @@ using Belrelin.CLI;
 using Belrelin.CLI.Tests;
 using Belrelin.DI;
 using Belrelin.Lib;
-using Belrelin.PT;
-using Belrelin.PT.Impl;
 
 using Xunit;
 
-using CliAppControlMonitor = Belrelin.PT.CliAppControlMonitor;
-using CliAppControlBase = Belrelin.PT.CliAppControlBase;
-using CliAppStatus = Belrelin.PT.CliAppStatus;
 
 namespace Belrelin.CLI.Tests
 {

@@ -17,16 +17,16 @@ namespace Belrelin.GUI.Tests
         /// The string forms come from ToString so that the mocked CSV rows and the registry fakes
         /// use exactly the enum member names.
         /// </summary>
-        private GuiTestItemName eSetupInit = GuiTestItemName.SETUP_INIT;
-        private string sSetupInit = GuiTestItemName.SETUP_INIT.ToString();
-        private GuiTestItemName eTestFinishedSetup = GuiTestItemName.TEST_FINISHED_SETUP;
-        private string sTestFinishedSetup = GuiTestItemName.TEST_FINISHED_SETUP.ToString();
+        private GuiTestItemName eSetupInit = GuiTestItemName.SetupInit;
+        private string sSetupInit = GuiTestItemName.SetupInit.ToString();
+        private GuiTestItemName eTestFinishedSetup = GuiTestItemName.TestFinishedSetup;
+        private string sTestFinishedSetup = GuiTestItemName.TestFinishedSetup.ToString();
 
         /// <summary>
         /// Both fake enums reuse the values 0 and 1, so a template can only be found by the pair of
         /// test item and code, never by the code alone.
         /// </summary>
-        [ErrorCodeForTestItem(GuiTestItemName.SETUP_INIT)]
+        [ErrorCodeForTestItem(GuiTestItemName.SetupInit)]
         private enum FakeErrorCode1
         {
             SUCCESS_WITH_MSG = 0,
@@ -35,7 +35,7 @@ namespace Belrelin.GUI.Tests
         private int iSUCCESS_WITH_MSG = (int)FakeErrorCode1.SUCCESS_WITH_MSG;
         private string sSUCCESS_WITH_MSG = FakeErrorCode1.SUCCESS_WITH_MSG.ToString();
 
-        [ErrorCodeForTestItem(GuiTestItemName.TEST_FINISHED_SETUP)]
+        [ErrorCodeForTestItem(GuiTestItemName.TestFinishedSetup)]
         private enum FakeErrorCode2
         {
             SUCCESS = 0,
@@ -201,7 +201,7 @@ namespace Belrelin.GUI.Tests
         {
             //Arrange
             var context = ErrorContext.create_error_context(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.SUCCESS_WITH_MSG, null);
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.SUCCESS_WITH_MSG, null);
             // No template has been added, so get_message must return "" rather than throw.
             var resolver = new TestableErrorMessageResolver();
 
@@ -218,11 +218,11 @@ namespace Belrelin.GUI.Tests
         {
             //Arrange
             var context = ErrorContext.create_error_context(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
                 new ErrorContextVariable { { "a", "apple" }, { "b", "ball" } });
             var resolver = new TestableErrorMessageResolver();
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.SUCCESS_WITH_MSG, "String for testing {a} {b}.");
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.SUCCESS_WITH_MSG, "String for testing {a} {b}.");
 
             //Act
             var result = resolver.get_message(context);
@@ -237,17 +237,17 @@ namespace Belrelin.GUI.Tests
         {
             //Arrange
             var context1 = ErrorContext.create_error_context(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
                 new ErrorContextVariable { { "a", "apple" }, { "b", "ball" } });
             // Same test item with a different code. Each code must pick its own template.
             var context2 = ErrorContext.create_error_context(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.EXCEPTION,
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.EXCEPTION,
                 new ErrorContextVariable { { "a", "apple" }, { "b", "ball" } });
             var resolver = new TestableErrorMessageResolver();
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.SUCCESS_WITH_MSG, "String for testing {a} {b}.");
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.SUCCESS_WITH_MSG, "String for testing {a} {b}.");
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.EXCEPTION, "String for testing2 {a} {b}.");
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.EXCEPTION, "String for testing2 {a} {b}.");
 
             //Act
             var result1 = resolver.get_message(context1);
@@ -265,13 +265,13 @@ namespace Belrelin.GUI.Tests
         {
             //Arrange
             var context = ErrorContext.create_error_context(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
                 new ErrorContextVariable { { "a", "apple" }, { "b", "ball" } });
             var resolver = new TestableErrorMessageResolver();
             // Code 0 is registered under TEST_FINISHED_SETUP only, so a SETUP_INIT context must
             // not fall back to it.
             resolver.testable_add_template(
-                GuiTestItemName.TEST_FINISHED_SETUP, (int)FakeErrorCode1.SUCCESS_WITH_MSG, "String for testing {a} {b}.");
+                GuiTestItemName.TestFinishedSetup, (int)FakeErrorCode1.SUCCESS_WITH_MSG, "String for testing {a} {b}.");
 
             //Act
             var result = resolver.get_message(context);
@@ -286,13 +286,13 @@ namespace Belrelin.GUI.Tests
         {
             //Arrange
             var context = ErrorContext.create_error_context(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.SUCCESS_WITH_MSG,
                 new ErrorContextVariable { { "a", "apple" }, { "b", "ball" } });
             var resolver = new TestableErrorMessageResolver();
             // The template sits under the right test item but with code 1. A request for code 0
             // must get "".
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, (int)FakeErrorCode1.EXCEPTION, "String for testing {a} {b}.");
+                GuiTestItemName.SetupInit, (int)FakeErrorCode1.EXCEPTION, "String for testing {a} {b}.");
 
             //Act
             var result = resolver.get_message(context);
@@ -309,7 +309,7 @@ namespace Belrelin.GUI.Tests
         internal static ErrorContext be(int error_code)
         {
             return ErrorContext.create_error_context(
-                GuiTestItemName.SETUP_INIT, error_code, null);
+                GuiTestItemName.SetupInit, error_code, null);
         }
 
         [Fact]
@@ -321,17 +321,17 @@ namespace Belrelin.GUI.Tests
             // backslash, as they would arrive from the CSV. get_message must turn each pair into
             // the single control character or backslash shown in the expected array.
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, 1, "The first part.\\nThe second part.");
+                GuiTestItemName.SetupInit, 1, "The first part.\\nThe second part.");
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, 2, "The first part.\\rThe second part.");
+                GuiTestItemName.SetupInit, 2, "The first part.\\rThe second part.");
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, 3, "The first part.\\tThe second part.");
+                GuiTestItemName.SetupInit, 3, "The first part.\\tThe second part.");
             // This template already holds a real double quote with no backslash before it. The
             // expected text keeps it unchanged, so a lone quote must pass through untouched.
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, 4, "The first part.\"The second part.");
+                GuiTestItemName.SetupInit, 4, "The first part.\"The second part.");
             resolver.testable_add_template(
-                GuiTestItemName.SETUP_INIT, 5, "The first part.\\\\The second part.");
+                GuiTestItemName.SetupInit, 5, "The first part.\\\\The second part.");
 
 
             //Act
@@ -394,11 +394,11 @@ namespace Belrelin.GUI.Tests
                     {
                         switch (test_item)
                         {
-                            case GuiTestItemName.SETUP_INIT:
+                            case GuiTestItemName.SetupInit:
                                 if (code == sSUCCESS_WITH_MSG) return iSUCCESS_WITH_MSG;
                                 if (code == sEXCEPTION) return iEXCEPTION;
                                 break;
-                            case GuiTestItemName.TEST_FINISHED_SETUP:
+                            case GuiTestItemName.TestFinishedSetup:
                                 if (code == sSUCCESS) return iSUCCESS;
                                 if (code == sMSG) return iMSG;
                                 break;
@@ -453,7 +453,7 @@ namespace Belrelin.GUI.Tests
                         // Every name other than SETUP_INIT maps to INVALID rather than throwing.
                         // load_templates is then expected to raise RuntimeFileLoadException, and
                         // the message must carry the raw CSV text "xxx".
-                        return GuiTestItemName.INVALID;
+                        return GuiTestItemName.InvalidItem;
                     }));
             A.CallTo(() => mock_registry.get_errorcode(A<GuiTestItemName>.Ignored, A<string>.Ignored))
                 .ReturnsLazily(new Func<GuiTestItemName, string, int>(
@@ -461,7 +461,7 @@ namespace Belrelin.GUI.Tests
                     {
                         switch (test_item)
                         {
-                            case GuiTestItemName.SETUP_INIT:
+                            case GuiTestItemName.SetupInit:
                                 if (code == sSUCCESS_WITH_MSG) return iSUCCESS_WITH_MSG;
                                 break;
                         }
@@ -496,7 +496,7 @@ namespace Belrelin.GUI.Tests
                 .ReturnsLazily(new Func<string, GuiTestItemName>(
                     (str_test_item) => {
                         if (str_test_item == sSetupInit) return eSetupInit;
-                        return GuiTestItemName.INVALID;
+                        return GuiTestItemName.InvalidItem;
                     }));
             A.CallTo(() => mock_registry.get_errorcode(A<GuiTestItemName>.Ignored, A<string>.Ignored))
                 .ReturnsLazily(new Func<GuiTestItemName, string, int>(
@@ -504,7 +504,7 @@ namespace Belrelin.GUI.Tests
                     {
                         switch (test_item)
                         {
-                            case GuiTestItemName.SETUP_INIT:
+                            case GuiTestItemName.SetupInit:
                                 if (code == sSUCCESS_WITH_MSG) return iSUCCESS_WITH_MSG;
                                 break;
                         }

@@ -17,7 +17,7 @@ namespace Belrelin.GUI.Tests
         /// <summary>
         /// 測試用的錯誤碼 enum，使用 FakeItEasy 模糊反射的內容，讓 MpTaskRegistry 可以找到這個特定的 enum
         /// </summary>
-        [ErrorCodeForTestItem(GuiTestItemName.EPD_module_test)]
+        [ErrorCodeForTestItem(GuiTestItemName.ExternalNvdsFinished)]
         enum FakeErrorCode { SUCCESS, ERROR_1, ERROR_2 };
 
         /// <summary>
@@ -80,15 +80,15 @@ namespace Belrelin.GUI.Tests
             // Both directions are checked because the maps are filled separately and one can be
             // right while the other is empty.
             Assert.True(target.errorcode_to_testitem_contains(typeof(FakeErrorCode)));
-            Assert.True(target.testitem_to_errorcode_contains(GuiTestItemName.EPD_module_test));
+            Assert.True(target.testitem_to_errorcode_contains(GuiTestItemName.ExternalNvdsFinished));
         }
 
         [Fact]
         public void get_errorcode_type__ReturnsCorrectType_WhenMappingIsExist()
         {
             MpTaskRegistryTests.TestableMpTaskRegistry target = new MpTaskRegistryTests.TestableMpTaskRegistry();
-            target.testable_add_errorcode_type_mapping(GuiTestItemName.EPD_module_test, typeof(FakeErrorCode));
-            Type result = target.get_errorcode_type(GuiTestItemName.EPD_module_test);
+            target.testable_add_errorcode_type_mapping(GuiTestItemName.ExternalNvdsFinished, typeof(FakeErrorCode));
+            Type result = target.get_errorcode_type(GuiTestItemName.ExternalNvdsFinished);
             Assert.Equal(typeof(FakeErrorCode), result);
         }
         [Fact]
@@ -96,7 +96,7 @@ namespace Belrelin.GUI.Tests
         {
             MpTaskRegistryTests.TestableMpTaskRegistry target = new MpTaskRegistryTests.TestableMpTaskRegistry();
             // A test item with no mapping gives null, not an exception.
-            Type result = target.get_errorcode_type(GuiTestItemName.EPD_module_test);
+            Type result = target.get_errorcode_type(GuiTestItemName.ExternalNvdsFinished);
             Assert.Null(result);
         }
     }

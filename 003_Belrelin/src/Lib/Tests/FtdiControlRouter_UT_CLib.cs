@@ -20,7 +20,7 @@ namespace Belrelin.Lib.Tests
             DI.DIMgr.register_service_by_instance<CLib>(_clib);
             _sut = new FtdiControlRouter();
             // Forces the native library backend so calls route to the fake CLib.
-            _sut.router_type = FtdiControlRouterType.CLIB;
+            _sut.set_router_type(FtdiControlRouterType.CLib);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace Belrelin.Lib.Tests
             DI.DIMgr.register_service_by_instance<CLib>(_clib);
             _sut = new ProgrammingRouter();
             // Selecting the CLIB backend is what routes every call below to the fake.
-            _sut.router_type = ProgrammingRouterType.CLIB;
+            _sut.set_router_type(ProgrammingRouterType.CLib);
         }
 
         [Fact]
@@ -132,9 +132,9 @@ namespace Belrelin.Lib.Tests
             A.CallTo(() => _clib.MpProgramAtm(A<ushort>._, A<string>._, A<string>._,
                 A<UserBinFileFrom>._, A<bool>._, A<bool>._, A<string>._, A<bool>._, A<bool>._,
                 A<string>._, A<bool>._, A<bool>._)).Returns(true);
-            // Null strings and UserBinFileFrom.Unknown pass because every parameter is matched
+            // Null strings and UserBinFileFrom.Atm pass because every parameter is matched
             // with A<T>._.
-            Assert.True(_sut.program_atm(0, "fw.atm", null, UserBinFileFrom.Unknown, false, false,
+            Assert.True(_sut.program_atm(0, "fw.atm", null, UserBinFileFrom.Atm, false, false,
                 null, false, false, null, false, false));
         }
 
@@ -144,7 +144,7 @@ namespace Belrelin.Lib.Tests
             A.CallTo(() => _clib.MpProgramAtm(A<ushort>._, A<string>._, A<string>._,
                 A<UserBinFileFrom>._, A<bool>._, A<bool>._, A<string>._, A<bool>._, A<bool>._,
                 A<string>._, A<bool>._, A<bool>._)).Returns(false);
-            Assert.False(_sut.program_atm(0, "fw.atm", null, UserBinFileFrom.Unknown, false, false,
+            Assert.False(_sut.program_atm(0, "fw.atm", null, UserBinFileFrom.Atm, false, false,
                 null, false, false, null, false, false));
         }
     }

@@ -24,13 +24,13 @@ namespace Belrelin.XML {
         public bool ag_uart_hard_flowcontrol = true;
 
         /// <summary>
-        /// EMPTY means no chip has been chosen; is_explicit_chip tests this.
+        /// ROM_not_CHECK means no chip has been chosen; is_explicit_chip tests this.
         /// </summary>
         [XmlElement]
-        public ROM_VERSION rom_version = ROM_VERSION.EMPTY;
+        public ROM_VERSION rom_version = ROM_VERSION.ROM_not_CHECK;
 
         [XmlElement]
-        public ROM_VERSION ag_rom_version = ROM_VERSION.ATM2;
+        public ROM_VERSION ag_rom_version = ROM_VERSION.Sydney2_3;
 
         /// <summary>
         /// EN:use secure debug.If you change secure debug, please erase first.
@@ -96,8 +96,8 @@ namespace Belrelin.XML {
         /// ag_rom_version defaults to ATM2, so is_explicit_ag_chip is true unless the file sets it
         /// to EMPTY.
         /// </summary>
-        public bool is_explicit_chip => this.rom_version != ROM_VERSION.EMPTY;
+        public bool is_explicit_chip => this.rom_version != ROM_VERSION.ROM_not_CHECK;
 
-        public bool is_explicit_ag_chip => this.ag_rom_version != ROM_VERSION.EMPTY;
+        public bool is_explicit_ag_chip => this.ag_rom_version != ROM_VERSION.ROM_not_CHECK;
     }
 }

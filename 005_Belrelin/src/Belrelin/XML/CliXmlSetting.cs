@@ -1,7 +1,6 @@
 using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.GUI;
-using Belrelin.GUI.FileManager;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
@@ -36,7 +35,7 @@ namespace Belrelin.XML {
         /// Relative form is stored in StartupSettings; SETTING_FILE_NAME is its absolute form under
         /// the base directory.
         /// </summary>
-        public static string RELATIVE_PATH = string.Format(@"{0}\{1}", XmlSettingFolder.FOLDER_NAME, XML_NAME);
+        public static string RELATIVE_PATH = Path.Combine(XmlSettingFolder.FOLDER_NAME, XML_NAME);
         public static string SETTING_FILE_NAME = System.AppDomain.CurrentDomain.BaseDirectory + RELATIVE_PATH;
 
         public static void CreateDefaultSettingFile() {
@@ -53,15 +52,15 @@ namespace Belrelin.XML {
             // Entries are keyed by the ROM_VERSION description, which becomes the test_code_map
             // key.
             x.test_codes.Add(new SdkTestCodeDescriptor() {
-                name = ROM_VERSION.ATM2.GetDescription(),
+                name = ROM_VERSION.Sydney2_3.GetDescription(),
                 sdk_name = $"x1x"
             });
             x.test_codes.Add(new SdkTestCodeDescriptor() {
-                name = ROM_VERSION.ATM33.GetDescription(),
+                name = ROM_VERSION.Paris_B0.GetDescription(),
                 sdk_name = $"33-5"
             });
             x.test_codes.Add(new SdkTestCodeDescriptor() {
-                name = ROM_VERSION.ATM34.GetDescription(),
+                name = ROM_VERSION.Perth.GetDescription(),
                 sdk_name = $"34-5"
             });
 

@@ -21,6 +21,12 @@ namespace Belrelin.XML
         [XmlAttribute("retry_counts")]
         [System.ComponentModel.DefaultValue(2)]
         public int retry_counts = 2;
+        /// <summary>
+        /// Comma-separated log topics of the step; empty means its default topics.
+        /// </summary>
+        [XmlAttribute("log_topics")]
+        [System.ComponentModel.DefaultValue("")]
+        public string log_topics = "";
 
         /// <summary>
         /// Default sequence for the atm2/atm3 families. It uses the Atm2-specific test code step,

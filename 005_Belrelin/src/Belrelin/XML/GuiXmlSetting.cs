@@ -22,15 +22,15 @@ namespace Belrelin.XML
         /// <summary>
         /// These paths are built once, at type initialization, from the application base directory.
         /// </summary>
-        public static string RELATIVE_PATH_ATM2_ATM3 = XmlSettingFolder.FOLDER_NAME + @"\" + XML_NAME_ATM2_ATM3;
+        public static string RELATIVE_PATH_ATM2_ATM3 = Path.Combine(XmlSettingFolder.FOLDER_NAME, XML_NAME_ATM2_ATM3);
         public static string SETTING_FILE_NAME_ATM2_ATM3 = AppDomain.CurrentDomain.BaseDirectory + RELATIVE_PATH_ATM2_ATM3;
 
         public static string XML_NAME_ATM33 = "GuiXmlSetting_atm33.xml";
-        public static string RELATIVE_PATH_ATM33 = XmlSettingFolder.FOLDER_NAME + @"\" + XML_NAME_ATM33;
+        public static string RELATIVE_PATH_ATM33 = Path.Combine(XmlSettingFolder.FOLDER_NAME, XML_NAME_ATM33);
         public static string SETTING_FILE_NAME_ATM33 = AppDomain.CurrentDomain.BaseDirectory + RELATIVE_PATH_ATM33;
 
         public static string XML_NAME_ATM34 = "GuiXmlSetting_atm34.xml";
-        public static string RELATIVE_PATH_ATM34 = XmlSettingFolder.FOLDER_NAME + @"\" + XML_NAME_ATM34;
+        public static string RELATIVE_PATH_ATM34 = Path.Combine(XmlSettingFolder.FOLDER_NAME, XML_NAME_ATM34);
         public static string SETTING_FILE_NAME_ATM34 = AppDomain.CurrentDomain.BaseDirectory + RELATIVE_PATH_ATM34;
 
 
@@ -79,6 +79,12 @@ namespace Belrelin.XML
 
         [XmlElement]
         public bool enable_tx_per_test = false;
+
+        /// <summary>
+        /// Shows the notices about risky settings (HW OTP, battery) after a setting file loads.
+        /// </summary>
+        [XmlElement]
+        public bool pop_risky_action_message = true;
 
         public static GuiXmlSetting Inst
         {

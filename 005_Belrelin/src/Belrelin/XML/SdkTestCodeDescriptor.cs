@@ -39,7 +39,8 @@ namespace Belrelin.XML
         [XmlIgnore]
         public override String filepath
         {
-            // Gives "" when the SDK entry can't be found.
+            // Gives "" when the SDK entry can't be found. A relative path is taken from the
+            // folder of SdkValues.xml.
             get
             {
                 if (SdkValues.Inst == null)
@@ -54,7 +55,7 @@ namespace Belrelin.XML
                     }
                     else
                     {
-                        return SdkValues.Inst.test_code_map[sdk_name].filepath;
+                        return Belrelin.Common.PathLib.get_absolute_path(SdkValues.Inst.test_code_map[sdk_name].filepath, SdkValues.folder);
                     }
                 }
             }

@@ -28,7 +28,7 @@ namespace Belrelin.XML {
         /// above it.
         /// </summary>
         public static string folder = Directory.CreateDirectory(System.AppDomain.CurrentDomain.BaseDirectory).Parent.FullName;
-        public static string file_name = folder + "\\SdkValues.xml";
+        public static string file_name = Path.Combine(folder, "SdkValues.xml");
 
         public static void LoadSettings() {
             if (!File.Exists(file_name)) {

@@ -7,10 +7,10 @@ namespace Belrelin.XML
     {
         public static string FOLDER_NAME = "xml_setting";
         /// <summary>
-        /// Built once from the application base directory, which already ends with a separator, so
-        /// it gives "&lt;base&gt;xml_setting\".
+        /// Built once from the application base directory; it ends with a separator, so file names
+        /// are appended directly.
         /// </summary>
-        public static string FOLDER_PATH = AppDomain.CurrentDomain.BaseDirectory + FOLDER_NAME + "\\";
+        public static string FOLDER_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FOLDER_NAME) + Path.DirectorySeparatorChar;
 
         public static void check_and_create_xml_setting_folder()
         {
