@@ -27,7 +27,7 @@ namespace Belrelin.UnitTest
             {
                 hw_otp_enabled = false,
                 hw_otp_indexes = new List<int>(),
-                battery_setting = BatterySetting.LE1_8V_DEFAULT
+                battery_setting = BatterySetting.LE1_8V_VBATLI
             };
             var tags = new List<OpenocdInfo>();
             var output = new HwOtpBuilderOutput();
@@ -52,7 +52,7 @@ namespace Belrelin.UnitTest
             {
                 hw_otp_enabled = true,
                 hw_otp_indexes = new List<int> { 24, 25 },
-                battery_setting = BatterySetting.LE1_8V_DEFAULT
+                battery_setting = BatterySetting.LE1_8V_VBATLI
             };
             var tags = new List<OpenocdInfo>();
             var output = new HwOtpBuilderOutput();
@@ -77,7 +77,7 @@ namespace Belrelin.UnitTest
             {
                 hw_otp_enabled = false,
                 hw_otp_indexes = new List<int>(),
-                battery_setting = BatterySetting.LE1_8V_RECHARGEABLE
+                battery_setting = BatterySetting.LE1_8V_RECHARGE_VBAT
             };
             var tags = new List<OpenocdInfo>();
             var output = new HwOtpBuilderOutput();
@@ -121,7 +121,7 @@ namespace Belrelin.UnitTest
             {
                 hw_otp_enabled = false,
                 hw_otp_indexes = new List<int>(),
-                battery_setting = BatterySetting.NEGATIVE5_2V
+                battery_setting = BatterySetting.G1_8V_VBATLI
             };
             var tags = new List<OpenocdInfo>();
             var output = new HwOtpBuilderOutput();
@@ -140,7 +140,7 @@ namespace Belrelin.UnitTest
             {
                 hw_otp_enabled = false,
                 hw_otp_indexes = new List<int>(),
-                battery_setting = BatterySetting.NEGATIVE5_2V
+                battery_setting = BatterySetting.G1_8V_VBATLI
             };
             var tags = new List<OpenocdInfo>();
             var output = new HwOtpBuilderOutput();

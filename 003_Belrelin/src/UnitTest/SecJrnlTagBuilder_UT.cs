@@ -183,7 +183,7 @@ namespace Belrelin.UnitTest
             var existingNvdsFile = new NVDSFile();
             // The existing entry and the new entry share the tag id but differ in value (0x41 vs
             // 0x42). Skipping must therefore key on the tag id, not on matching contents.
-            existingNvdsFile.OverwriteTag(new TLV(NvdsTags.TAG_ID_PRIVKEY, 6, new byte[] { 0x41 }), false);
+            existingNvdsFile.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41 }), false);
 
             var ctx = new ProgramDeviceContext
             {
@@ -196,7 +196,7 @@ namespace Belrelin.UnitTest
                 secjrnl_rule = new SecJrnlRules { is_default_skip_when_exist = true },
                 addition_permanent_nvds = new List<TLV>
                 {
-                    new TLV(NvdsTags.TAG_ID_PRIVKEY, 6, new byte[] { 0x42 }) // same tag — should be skipped
+                    new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x42 }) // same tag — should be skipped
                 }
             };
             var tags = new List<OpenocdInfo>();
@@ -204,7 +204,7 @@ namespace Belrelin.UnitTest
             builder.build(ctx, tags, new SecJrnlTagBuilderOutput());
 
             Assert.DoesNotContain(
-                tags.OfType<ProgramSecureJournalTag>(), x => x.tag == (byte)NvdsTags.TAG_ID_PRIVKEY);
+                tags.OfType<ProgramSecureJournalTag>(), x => x.tag == (byte)NvdsTags.DEVNAME);
         }
 
         [Fact]
@@ -220,7 +220,7 @@ namespace Belrelin.UnitTest
                 secjrnl_rule = new SecJrnlRules { is_default_need_lock = true },
                 addition_permanent_nvds = new List<TLV>
                 {
-                    new TLV(NvdsTags.TAG_ID_USER_DATA, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 })
+                    new TLV(NvdsTags.PMU_WKUP, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 })
                 }
             };
             var tags = new List<OpenocdInfo>();
@@ -229,7 +229,7 @@ namespace Belrelin.UnitTest
 
             // FirstOrDefault returns null if the tag is missing. In that case the next line throws
             // instead of failing the assertion, which still fails the test.
-            var jrnlTag = tags.OfType<ProgramSecureJournalTag>().FirstOrDefault(x => x.tag == (byte)NvdsTags.TAG_ID_USER_DATA);
+            var jrnlTag = tags.OfType<ProgramSecureJournalTag>().FirstOrDefault(x => x.tag == (byte)NvdsTags.PMU_WKUP);
             Assert.True(jrnlTag.locked, "External NVDS tag should be locked when is_default_need_lock=true");
         }
 
@@ -243,7 +243,7 @@ namespace Belrelin.UnitTest
             {
                 // Write a file that already has TAG_ID_USER_DATA (183)
                 var existingFile = new NVDSFile();
-                existingFile.OverwriteTag(new TLV(NvdsTags.TAG_ID_USER_DATA, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false);
+                existingFile.OverwriteTag(new TLV(NvdsTags.PMU_WKUP, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false);
                 // The journal file must exist on disk, because the builder reads
                 // sec_jrnl_file_path rather than taking the NVDSFile object.
                 existingFile.ToTmpFile(tmpFile, 0);
@@ -252,7 +252,7 @@ namespace Belrelin.UnitTest
                 var sameNvdsFile = new NVDSFile();
                 // A separate instance with the same tag id and identical bytes stands in for the
                 // device's current journal, which drives the skip rule.
-                sameNvdsFile.OverwriteTag(new TLV(NvdsTags.TAG_ID_USER_DATA, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false);
+                sameNvdsFile.OverwriteTag(new TLV(NvdsTags.PMU_WKUP, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false);
 
                 var ctx = new ProgramDeviceContext
                 {
@@ -272,7 +272,7 @@ namespace Belrelin.UnitTest
                 builder.build(ctx, tags, output);
 
                 Assert.DoesNotContain(
-                    tags.OfType<ProgramSecureJournalTag>(), x => x.tag == (byte)NvdsTags.TAG_ID_USER_DATA);
+                    tags.OfType<ProgramSecureJournalTag>(), x => x.tag == (byte)NvdsTags.PMU_WKUP);
                 // is_sec_jrnl_file_tags_added must reflect what was actually emitted, not merely
                 // that the file was read.
                 Assert.False(output.is_sec_jrnl_file_tags_added, "No tags should be reported added when all file tags are skipped");

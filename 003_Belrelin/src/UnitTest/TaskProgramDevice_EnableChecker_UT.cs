@@ -1,6 +1,6 @@
 using System.Reflection;
 using Belrelin.GUI;
-using Belrelin.GUI.TaskProgramDevice;
+using static Belrelin.GUI.TaskProgramDevice;
 using Belrelin.Lib;
 using Xunit;
 
@@ -22,11 +22,11 @@ namespace Belrelin.UnitTest
             // Defaults that do not cause is_enabled() to return true
             MPSetting.Inst.storage.programming.FlashFwPath = "";
             MPSetting.Inst.storage.programming.user_bin_file_from = UserBinFileFrom.Atm;
-            MPSetting.Inst.storage.FlashNvdsTags.Method = GetInforMethod.FromJLink;
+            MPSetting.Inst.storage.FlashNvdsTags.Method = GetInforMethod.DISABLE;
             MPSetting.Inst.storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.No;
             MPSetting.Inst.test.XtalCal.IsTest = false;
             MPSetting.Inst.test.XtalCal.WriteToCaliData = false;
-            MPSetting.Inst.storage.calibration.calibration_target = MPStStorage_Calibration.DataTarget.nvds;
+            MPSetting.Inst.storage.calibration.calibration_target = MPStStorage_Calibration.DataTarget.MP_region;
             MPSetting.Inst.test.burn_sec_jrnl_file.IsTest = false;
             MPSetting.Inst.test.read_lna_tia_cali_result.IsTest = false;
             // Zero is the value treated as "not set". Any nonzero value, for example 1, enables
@@ -36,7 +36,7 @@ namespace Belrelin.UnitTest
             // The list lives on the singleton, so indexes added by an earlier test would remain
             // unless it is cleared here.
             MPSetting.Inst.test.burn_hw_otp.HwOtp.Clear();
-            MPSetting.Inst.others.battery_setting = BatterySetting.DEFAULT;
+            MPSetting.Inst.others.battery_setting = BatterySetting.NOT_SELECT;
         }
 
         [Fact]
@@ -80,7 +80,7 @@ namespace Belrelin.UnitTest
         [Fact]
         public void external_nvds__returns_true()
         {
-            MPSetting.Inst.storage.FlashNvdsTags.Method = GetInforMethod.External;
+            MPSetting.Inst.storage.FlashNvdsTags.Method = GetInforMethod.BY_EXTERNAL_PROCESS;
             // The External method is set up together with a command string rather than on its own.
             MPSetting.Inst.storage.FlashNvdsTags.GetCmd = "dummy_cmd";
 
@@ -91,7 +91,7 @@ namespace Belrelin.UnitTest
         [Fact]
         public void nvds_by_ui__returns_true()
         {
-            MPSetting.Inst.storage.FlashNvdsTags.Method = GetInforMethod.SetUI;
+            MPSetting.Inst.storage.FlashNvdsTags.Method = GetInforMethod.BY_UI;
 
             var checker = new TaskEnableChecker();
             Assert.True(checker.is_enabled());
@@ -104,7 +104,7 @@ namespace Belrelin.UnitTest
             // written to calibration data, and the target is sec_jrnl.
             MPSetting.Inst.test.XtalCal.IsTest = true;
             MPSetting.Inst.test.XtalCal.WriteToCaliData = true;
-            MPSetting.Inst.storage.calibration.calibration_target = MPStStorage_Calibration.DataTarget.sec_jrnl;
+            MPSetting.Inst.storage.calibration.calibration_target = MPStStorage_Calibration.DataTarget.OTP_SecJrnl;
 
             var checker = new TaskEnableChecker();
             Assert.True(checker.is_enabled());
@@ -163,7 +163,7 @@ namespace Belrelin.UnitTest
         {
             // Any value other than DEFAULT should enable the step. MCU is used here as the
             // example.
-            MPSetting.Inst.others.battery_setting = BatterySetting.MCU;
+            MPSetting.Inst.others.battery_setting = BatterySetting.G1_8V_VBATLI;
 
             var checker = new TaskEnableChecker();
             Assert.True(checker.is_enabled());

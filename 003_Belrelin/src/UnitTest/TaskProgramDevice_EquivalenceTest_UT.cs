@@ -38,7 +38,7 @@ namespace Belrelin.UnitTest
 
             var task_registry = A.Fake<MpTaskRegistry>();
             A.CallTo(() => task_registry.found_test_item_for_class(A<string>._))
-                .ReturnsLazily(() => GuiTestItemName.Unknown);
+                .ReturnsLazily(() => GuiTestItemName.InvalidItem);
             DIMgr.register_service_by_instance<MpTaskRegistry>(task_registry);
 
             DIMgr.register_static_function<DI.SysFunc.File__Exists>(File.Exists);
@@ -91,12 +91,12 @@ namespace Belrelin.UnitTest
             st_storage.programming.FlashFwPath = fw;
             st_storage.programming.UserBinFilePath = "";
             st_storage.programming.user_bin_file_from = UserBinFileFrom.Atm;
-            st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Close;
+            st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
 
             var shared_context = new SharedContext(null, A.Fake<ISharedContextNotifier>());
             shared_context.nvds_pending_burn = new NVDSFile();
             shared_context.nvds_pending_burn.OverwriteTag(
-                new TLV(NvdsTags.DEVICE_NAME, 6, new byte[] { 0x41 }), false, -1);
+                new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41 }), false, -1);
             shared_context.addition_permanent_nvds = new List<TLV>();
             shared_context.bins_pending_burn = new List<ProgramInfo>();
             shared_context.chip_type = rom_version;
@@ -124,14 +124,14 @@ namespace Belrelin.UnitTest
             st_storage.programming.FlashFwPath = "";
             st_storage.programming.UserBinFilePath = "";
             st_storage.programming.user_bin_file_from = UserBinFileFrom.Atm;
-            st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Close;
+            st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
             st_storage.programming.TypingNvdsStart = 0x00078000;
             st_storage.programming.TypingNvdsSize = 0;
 
             var shared_context = new SharedContext(null, A.Fake<ISharedContextNotifier>());
             shared_context.nvds_pending_burn = new NVDSFile();
             shared_context.nvds_pending_burn.OverwriteTag(
-                new TLV(NvdsTags.DEVICE_NAME, 6, new byte[] { 0x41 }), false, -1);
+                new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41 }), false, -1);
             shared_context.addition_permanent_nvds = new List<TLV>();
             shared_context.bins_pending_burn = new List<ProgramInfo>();
             shared_context.chip_type = rom_version;
@@ -237,7 +237,7 @@ namespace Belrelin.UnitTest
                     string file = (string)call.Arguments[1];
                     StringBuilder ratchet = (StringBuilder)call.Arguments[2];
                     var temp_nvds = new NVDSFile();
-                    temp_nvds.OverwriteTag(new TLV(NvdsTags.CALI_DATA_START, 6, new byte[] { 0x00 }), false, -1);
+                    temp_nvds.OverwriteTag(new TLV(NvdsTags.CALI, 6, new byte[] { 0x00 }), false, -1);
                     temp_nvds.ToTmpFile(file, 0);
                     _temp_files.Add(file);
                     _dump_ratchet_value = 5;
@@ -344,7 +344,7 @@ namespace Belrelin.UnitTest
                     && inputs.shared_context.nvds_pending_burn.Tags != null
                     && inputs.shared_context.nvds_pending_burn.Tags.Count > 0)))
             {
-                var err = new MPItem(inputs.device_id, 0) { Param = new object[] {
+                var err = new MPItem(inputs.device_id, 0, ExecuteSituation.Always) { Param = new object[] {
                     new TaskItemReport(reporter.report_func), fw, inputs.st_storage.programming.UserBinFilePath,
                     inputs.st_storage.programming.user_bin_file_from }};
                 var r = dev.running_programming_fw_nvds(err);
@@ -352,7 +352,7 @@ namespace Belrelin.UnitTest
             }
             else if (download_fw)
             {
-                var err = new MPItem(inputs.device_id, 0) { Param = new object[] {
+                var err = new MPItem(inputs.device_id, 0, ExecuteSituation.Always) { Param = new object[] {
                     new TaskItemReport(reporter.report_func), fw, inputs.st_storage.programming.UserBinFilePath,
                     inputs.st_storage.programming.user_bin_file_from }};
                 var r = dev.running_programming_fw(err);
@@ -360,7 +360,7 @@ namespace Belrelin.UnitTest
             }
             else if (download_nvds)
             {
-                var err = new MPItem(inputs.device_id, 0) { Param = new object[] {
+                var err = new MPItem(inputs.device_id, 0, ExecuteSituation.Always) { Param = new object[] {
                     new TaskItemReport(reporter.report_func), inputs.st_storage }};
                 var r = dev.running_programming_nvds(err);
                 Assert.True(r.is_pass, string.Format("Path A running_programming_nvds failed: {0}", r));
@@ -369,7 +369,7 @@ namespace Belrelin.UnitTest
             var sec = new TaskBurnSecJrnlData();
             sec.shared_context = inputs.shared_context;
             sec.set_logger(MPLoggerService.Main, MPLoggerService.LOG(showName));
-            sec.mp_item = new MPItem(inputs.device_id,0) { RunPageWordsFromSetting = "SecJrnlData" };
+            sec.mp_item = new MPItem(inputs.device_id, 0, ExecuteSituation.Always) { RunPageWordsFromSetting = "SecJrnlData" };
             var er = sec.set_parameter(make_setting(inputs));
             Assert.True(er.is_pass, string.Format("Path A TaskBurnSecJrnlData.set_parameter failed: {0}", er));
             var sr = sec.run();
@@ -380,7 +380,7 @@ namespace Belrelin.UnitTest
                 var sec_file = new TaskBurnSecJrnlFile();
                 sec_file.shared_context = inputs.shared_context;
                 sec_file.set_logger(MPLoggerService.Main, MPLoggerService.LOG(showName));
-                sec_file.mp_item = new MPItem(inputs.device_id,0) { RunPageWordsFromSetting = "SecJrnlFile" };
+                sec_file.mp_item = new MPItem(inputs.device_id, 0, ExecuteSituation.Always) { RunPageWordsFromSetting = "SecJrnlFile" };
                 var er2 = sec_file.set_parameter(make_setting(inputs));
                 Assert.True(er2.is_pass, string.Format("Path A TaskBurnSecJrnlFile.set_parameter failed: {0}", er2));
                 var sr2 = sec_file.run();
@@ -392,7 +392,7 @@ namespace Belrelin.UnitTest
                 var otp = new TaskBurnHwOtp();
                 otp.shared_context = inputs.shared_context;
                 otp.set_logger(MPLoggerService.Main, MPLoggerService.LOG(showName));
-                otp.mp_item = new MPItem(inputs.device_id,0) { RunPageWordsFromSetting = "HwOtp" };
+                otp.mp_item = new MPItem(inputs.device_id, 0, ExecuteSituation.Always) { RunPageWordsFromSetting = "HwOtp" };
                 var er3 = otp.set_parameter(make_setting(inputs));
                 Assert.True(er3.is_pass, string.Format("Path A TaskBurnHwOtp.set_parameter failed: {0}", er3));
                 var sr3 = otp.run();
@@ -737,7 +737,7 @@ namespace Belrelin.UnitTest
                 inputs.st_test.XtalCal.WriteToCaliData = true;
                 MPSetting.Inst.test.XtalCal.IsTest = true;
                 MPSetting.Inst.test.XtalCal.WriteToCaliData = true;
-                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.FROM_BDADDRESS;
+                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.CaliDataArea;
                 inputs.st_test.burn_hw_otp.IsTest = true;
                 inputs.st_test.burn_hw_otp.HwOtp.Add(0x18);
                 inputs.st_test.burn_hw_otp.HwOtp.Add(0x19);
@@ -757,7 +757,7 @@ namespace Belrelin.UnitTest
                 inputs.st_test.XtalCal.WriteToCaliData = true;
                 MPSetting.Inst.test.XtalCal.IsTest = true;
                 MPSetting.Inst.test.XtalCal.WriteToCaliData = true;
-                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.FROM_BDADDRESS;
+                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.CaliDataArea;
                 return inputs;
             });
         }
@@ -769,7 +769,7 @@ namespace Belrelin.UnitTest
             {
                 var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.shared_context.addition_permanent_nvds.Add(
-                    new TLV(NvdsTags.DEVICE_NAME, 6, new byte[] { 0x54, 0x65, 0x73, 0x74 }));
+                    new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x54, 0x65, 0x73, 0x74 }));
                 inputs.shared_context.lna_tia_cali_result = new byte[48];
                 inputs.shared_context.lna_tia_cali_result[0] = 0x01;
                 inputs.shared_context.lna_tia_cali_result[1] = 0x02;
@@ -905,7 +905,7 @@ namespace Belrelin.UnitTest
                 inputs.st_test.XtalCal.WriteToCaliData = true;
                 MPSetting.Inst.test.XtalCal.IsTest = true;
                 MPSetting.Inst.test.XtalCal.WriteToCaliData = true;
-                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.FROM_BDADDRESS;
+                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.CaliDataArea;
                 inputs.st_test.burn_hw_otp.IsTest = true;
                 inputs.st_test.burn_hw_otp.HwOtp.Add(0x1a);
                 return inputs;
@@ -935,21 +935,21 @@ namespace Belrelin.UnitTest
                 inputs.shared_context.lna_tia_cali_result[0] = 0x0a;
                 inputs.shared_context.lna_tia_cali_result[1] = 0x0b;
                 inputs.shared_context.addition_permanent_nvds.Add(
-                    new TLV(NvdsTags.DEVICE_NAME, 6, new byte[] { 0x58 }));
+                    new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x58 }));
                 inputs.st_test.XtalCal.IsTest = true;
                 inputs.st_test.XtalCal.WriteToCaliData = true;
                 MPSetting.Inst.test.XtalCal.IsTest = true;
                 MPSetting.Inst.test.XtalCal.WriteToCaliData = true;
-                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.FROM_BDADDRESS;
+                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.CaliDataArea;
                 string sec_file = make_temp_sec_jrnl_file(
-                    sec_jrnl_entry(NvdsTags.BDADDRESS, new byte[] { 0xaa, 0xbb, 0xcc, 0xdd, 0xee, 0xff, 0x11, 0x22 }));
+                    sec_jrnl_entry(NvdsTags.BDADDR, new byte[] { 0xaa, 0xbb, 0xcc, 0xdd, 0xee, 0xff, 0x11, 0x22 }));
                 inputs.st_test.burn_sec_jrnl_file.IsTest = true;
                 inputs.st_test.burn_sec_jrnl_file.sec_jrnl_bin = sec_file;
                 inputs.st_storage.permanent_data.secjrnl_rule.is_default_need_lock = false;
                 inputs.st_test.burn_hw_otp.IsTest = true;
                 inputs.st_test.burn_hw_otp.HwOtp.Add(0x18);
                 inputs.st_test.burn_hw_otp.HwOtp.Add(0x1a);
-                inputs.st_others.battery_setting = BatterySetting.Fixed3v0;
+                inputs.st_others.battery_setting = BatterySetting.G1_8V_VBATLI;
                 return inputs;
             });
         }
@@ -1042,7 +1042,7 @@ namespace Belrelin.UnitTest
             assert_paths_equivalent("10_mpbin_fw_only_battery_noop", () =>
             {
                 var inputs = make_fw_only_inputs(ROM_VERSION.Perth, ".mpbin");
-                inputs.st_others.battery_setting = BatterySetting.Fixed1v8;
+                inputs.st_others.battery_setting = BatterySetting.LE1_8V_VBATLI;
                 return inputs;
             });
         }
@@ -1063,7 +1063,7 @@ namespace Belrelin.UnitTest
             {
                 var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 inputs.shared_context.bd_address = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 };
-                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.FROM_BDADDRESS;
+                inputs.st_storage.FlashNvdsTags.IsWriteBdaddress = NVDSTags.WriteBdaTarget.CaliDataArea;
                 MPSetting.Inst.test.XtalCal.IsTest = false;
                 return inputs;
             });
@@ -1076,7 +1076,7 @@ namespace Belrelin.UnitTest
             {
                 var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 string sec_file = make_temp_sec_jrnl_file(
-                    sec_jrnl_entry(NvdsTags.RSSI_BIG_REC_TCTRAND, new byte[] { 0x01, 0x02, 0x03, 0x04 }));
+                    sec_jrnl_entry(NvdsTags.ATE, new byte[] { 0x01, 0x02, 0x03, 0x04 }));
                 inputs.st_test.burn_sec_jrnl_file.IsTest = true;
                 inputs.st_test.burn_sec_jrnl_file.sec_jrnl_bin = sec_file;
                 inputs.st_storage.permanent_data.secjrnl_rule.is_default_skip_when_exist = true;
@@ -1086,14 +1086,14 @@ namespace Belrelin.UnitTest
                         StringBuilder ratchet = (StringBuilder)call.Arguments[2];
                         var temp_nvds = new NVDSFile();
                         temp_nvds.OverwriteTag(
-                            new TLV(NvdsTags.RSSI_BIG_REC_TCTRAND, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
+                            new TLV(NvdsTags.ATE, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
                         temp_nvds.ToTmpFile(file, 0);
                         _temp_files.Add(file);
                         _dump_ratchet_value = 5;
                         ratchet.Append(_dump_ratchet_value.ToString());
                     }).Returns(true);
                 var existing = new NVDSFile();
-                existing.OverwriteTag(new TLV(NvdsTags.RSSI_BIG_REC_TCTRAND, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
+                existing.OverwriteTag(new TLV(NvdsTags.ATE, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
                 inputs.shared_context.sec_jrnl = existing;
                 return inputs;
             });
@@ -1106,7 +1106,7 @@ namespace Belrelin.UnitTest
             {
                 var inputs = make_fw_only_inputs(ROM_VERSION.Perth, ".atm");
                 string sec_file = make_temp_sec_jrnl_file(
-                    sec_jrnl_entry(NvdsTags.BDADDRESS, new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 }));
+                    sec_jrnl_entry(NvdsTags.BDADDR, new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 }));
                 inputs.st_test.burn_sec_jrnl_file.IsTest = true;
                 inputs.st_test.burn_sec_jrnl_file.sec_jrnl_bin = sec_file;
                 return inputs;

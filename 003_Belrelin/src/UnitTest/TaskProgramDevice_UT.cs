@@ -28,7 +28,7 @@ namespace Belrelin.UnitTest {
 			// Returning Invalid for every class name keeps the task from matching any GUI test
 			// item during these tests.
 			A.CallTo (() => task_registry.found_test_item_for_class (A<string>._))
-				.Returns (GuiTestItemName.Invalid);
+				.Returns (GuiTestItemName.InvalidItem);
 			DIMgr.register_service_by_instance<MpTaskRegistry> (task_registry);
 
 			A.CallTo (() => _clib.MpProgramBins (
@@ -102,7 +102,7 @@ namespace Belrelin.UnitTest {
 			// FakeItEasy ignores the value of a ref argument when it matches the call;
 			// AssignsOutAndRefParameters sets the list that the task receives through the ref
 			// parameter.
-			A.CallTo (() => _clib.GetBinsFromAtm (ref dummy_bins, A<string> ._))
+			A.CallTo (() => _clib.GetBinsFromAtm (out dummy_bins, A<string> ._))
 				.Returns (true)
 				.AssignsOutAndRefParameters (bins);
 
@@ -110,7 +110,7 @@ namespace Belrelin.UnitTest {
 			var nvds = new NVDSFile ();
 			// A non-empty NVDS pending burn makes the task produce an NVDS bin along with APP, so
 			// the test can expect both entries.
-			nvds.OverwriteTag (new TLV (NvdsTags.FastClockConfiguration,
+			nvds.OverwriteTag (new TLV (NvdsTags.XTAL_CAL,
 				6, new byte[] { 0x54 }));
 			var setting = make_setting ("test.atm", nvds_pending_burn: nvds);
 
@@ -206,13 +206,13 @@ namespace Belrelin.UnitTest {
 			A.CallTo (() => _clib.GetAtmFileInfor (A<string>._))
 				.Returns (new AtmFile { is_zephyr = false, has_rram = true });
 			List<ProgramInfo> dummy_bins = null;
-			A.CallTo (() => _clib.GetBinsFromAtm (ref dummy_bins, A<string> ._))
+			A.CallTo (() => _clib.GetBinsFromAtm (out dummy_bins, A<string> ._))
 				.Returns (true)
 				.AssignsOutAndRefParameters (new List<ProgramInfo> ());
 
 			var capture = capture_mp_program_bins_infos (true);
 			var nvds = new NVDSFile ();
-			nvds.OverwriteTag (new TLV (NvdsTags.FastClockConfiguration,
+			nvds.OverwriteTag (new TLV (NvdsTags.XTAL_CAL,
 				6, new byte[] { 0x54 }));
 			var setting = make_setting ("test.atm",
 				nvds_pending_burn: nvds,
@@ -263,8 +263,8 @@ namespace Belrelin.UnitTest {
 			// The flag maps onto one of two write targets: true selects the calibration storage
 			// and false selects the manufacturing area.
 			storage.FlashNvdsTags.IsWriteBdaddress = is_write_bdaddress_to_cali_area
-				? NVDSTags.WriteBdaTarget.CaliculationStorage
-				: NVDSTags.WriteBdaTarget.ManufacturingArea;
+				? NVDSTags.WriteBdaTarget.CaliDataArea
+				: NVDSTags.WriteBdaTarget.Nvds;
 
 			var setting = new SettingObjectForParallelTask {
 				storage = storage,
@@ -329,7 +329,7 @@ namespace Belrelin.UnitTest {
 					partition_map = partition_map
 				});
 			List<ProgramInfo> dummy = null;
-			A.CallTo (() => _clib.GetBinsFromAtm (ref dummy, A<string> ._))
+			A.CallTo (() => _clib.GetBinsFromAtm (out dummy, A<string> ._))
 				.Returns (true)
 				.AssignsOutAndRefParameters (bins);
 
@@ -440,7 +440,7 @@ namespace Belrelin.UnitTest {
 			A.CallTo (() => _clib.GetAtmFileInfor (A<string>._))
 				.Returns (new AtmFile { is_zephyr = false, has_rram = true });
 			List<ProgramInfo> dummy = null;
-			A.CallTo (() => _clib.GetBinsFromAtm (ref dummy, A<string> ._))
+			A.CallTo (() => _clib.GetBinsFromAtm (out dummy, A<string> ._))
 				.Returns (false);
 
 			var task = new TaskProgramDevice ();
@@ -473,7 +473,7 @@ namespace Belrelin.UnitTest {
 			setting.test.XtalCal.IsTest = true;
 			setting.test.XtalCal.WriteToCaliData = true;
 			setting.storage.calibration.calibration_target =
-				MPStStorage_Calibration.DataTarget.CaliculationStorage;
+				MPStStorage_Calibration.DataTarget.OTP_SecJrnl;
 			// The global MPSetting is set to the opposite value, so the pass can only come from
 			// the per-task setting and not from the global instance.
 			MPSetting.Inst.test.XtalCal.IsTest = false;
@@ -505,7 +505,7 @@ namespace Belrelin.UnitTest {
 			var result = task.set_parameter (setting);
 
 			Assert.True (result.is_fail);
-			Assert.Equal ((int) ErrorContext.ErrorCode.ATM_FIRMWARE_NOT_EXIST,
+			Assert.Equal ((int) TaskProgramDeviceErrorCode.ATM_NOT_EXIST,
 				result.error_code);
 		}
 
@@ -520,7 +520,7 @@ namespace Belrelin.UnitTest {
 			A.CallTo (() => _clib.GetAtmFileInfor (A<string>._))
 				.Returns (new AtmFile { is_zephyr = false, has_rram = true });
 			List<ProgramInfo> dummy = null;
-			A.CallTo (() => _clib.GetBinsFromAtm (ref dummy, A<string> ._))
+			A.CallTo (() => _clib.GetBinsFromAtm (out dummy, A<string> ._))
 				.Returns (false);
 
 			var storage = new MPStStorage ();
@@ -542,7 +542,7 @@ namespace Belrelin.UnitTest {
 			var result = task.set_parameter (setting);
 
 			Assert.True (result.is_fail);
-			Assert.Equal ((int) ErrorContext.ErrorCode.ATM_FILE_DOWNLOAD_BIN_FIAL,
+			Assert.Equal ((int) TaskProgramDeviceErrorCode.GET_BIN_FROM_ATM_FAIL,
 				result.error_code);
 		}
 
@@ -563,7 +563,7 @@ namespace Belrelin.UnitTest {
 			var result = task.run ();
 
 			Assert.True (result.is_fail);
-			Assert.Equal ((int) ErrorContext.ErrorCode.PROGRAM_BINS_FAIL,
+			Assert.Equal ((int) TaskProgramDeviceErrorCode.PROGRAM_BINS_FAIL,
 				result.error_code);
 		}
 	}

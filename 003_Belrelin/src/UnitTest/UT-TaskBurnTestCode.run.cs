@@ -37,7 +37,7 @@ namespace Belrelin.UnitTest
 
             var task_registry = A.Fake<MpTaskRegistry>();
             A.CallTo(() => task_registry.found_test_item_for_class(A<string>._))
-                .Returns(GuiTestItemName.gui_test_item_test_code);
+                .Returns(GuiTestItemName.BurnTestCode);
             DIMgr.register_service_by_instance<MpTaskRegistry>(task_registry);
 
             inject_gui_xml_setting();
@@ -71,7 +71,7 @@ namespace Belrelin.UnitTest
             };
             List<ProgramInfo> dummy = null;
             // The ref list is replaced by bins on every call, whatever was passed in.
-            A.CallTo(() => _clib.GetBinsFromAtm(ref dummy, A<string>._))
+            A.CallTo(() => _clib.GetBinsFromAtm(out dummy, A<string>._))
                 .Returns(true)
                 .AssignsOutAndRefParameters(bins);
         }
@@ -112,7 +112,7 @@ namespace Belrelin.UnitTest
 
             var sut = new TaskBurnTestCode();
             sut.shared_context = ctx;
-            sut.mp_item = new MPItem(TEST_DEV_ID, 0, ExecuteSituation.MP_NORM);
+            sut.mp_item = new MPItem(TEST_DEV_ID, 0, ExecuteSituation.Always);
             sut.set_logger(_logger, _logger);
             // set_parameter must follow mp_item and the logger, as in the set_parameter facts.
             sut.set_parameter(setting);
@@ -152,7 +152,7 @@ namespace Belrelin.UnitTest
 
             Assert.True(err.is_fail);
             // The error code is compared as int against the enum value.
-            Assert.Equal((int)E__InnerErrorContext.CANT_FIND_SECJRNL, err.error_code);
+            Assert.Equal((int)TaskBurnTestCode.ErrorCode.CANT_FIND_SECJRNL, err.error_code);
         }
 
         [Fact]
@@ -177,7 +177,7 @@ namespace Belrelin.UnitTest
             // copy.
             var raw = DataConverter.ToBytes(cust_cfg);
             var sec_jrnl_tlv = new TLV(
-                NvdsTags.TAG_PERTH_CUST_CFG,
+                NvdsTags.CUST_CFG,
                 TLV.NOT_LOCKED_ERASED,
                 raw);
 
@@ -191,7 +191,7 @@ namespace Belrelin.UnitTest
             Assert.NotNull(_captured_infos);
             var tags = _captured_infos
                 .OfType<ProgramSecureJournalTag>()
-                .Where(x => x.tag == (uint)NvdsTags.TAG_PERTH_CUST_CFG)
+                .Where(x => x.tag == (uint)NvdsTags.CUST_CFG)
                 .ToList();
             // Exactly one CUST_CFG tag must reach the programmer, never a duplicate.
             Assert.Single(tags);

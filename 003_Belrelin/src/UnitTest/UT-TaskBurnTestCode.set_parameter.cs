@@ -33,7 +33,7 @@ namespace Belrelin.UnitTest {
             // Any class name maps to the test-code item, so the task finds its GUI entry whatever
             // name it asks for.
             A.CallTo(() => task_registry.found_test_item_for_class(A<string>._))
-                .Returns(GuiTestItemName.gui_test_item_test_code);
+                .Returns(GuiTestItemName.BurnTestCode);
             DIMgr.register_service_by_instance<MpTaskRegistry>(task_registry);
 
             inject_gui_xml_setting();
@@ -60,7 +60,7 @@ namespace Belrelin.UnitTest {
         private void setup_sut(TaskBurnTestCode sut)
         {
             // mp_item must carry the same device id as the runtime setting built in make_setting.
-            sut.mp_item = new MPItem(TEST_DEV_ID, 0, ExecuteSituation.MP_NORM);
+            sut.mp_item = new MPItem(TEST_DEV_ID, 0, ExecuteSituation.Always);
             sut.set_logger(_logger, _logger);
         }
 

@@ -32,7 +32,7 @@ namespace RennoDor
         /// </summary>
         ~BelrelinMpXmlSetting() {
             // 对象销毁的时候自动保存配置
-            Belrelin.MPTool.XmlSer.Inst.SerializeObject(SETTING_FILE_NAME, g_instance);
+            Belrelin.XML.XmlSer.Inst.SerializeObject(SETTING_FILE_NAME, g_instance);
         }
 
         // 单例函数
@@ -52,7 +52,7 @@ namespace RennoDor
         public static void CreateDefaultSettingFile() {
 
             // 使用默认参数创建一个对象，然后将该对象的参数序列化到配置文件中
-            Belrelin.MPTool.XmlSer.Inst.SerializeObject(SETTING_FILE_NAME, new BelrelinMpXmlSetting());
+            Belrelin.XML.XmlSer.Inst.SerializeObject(SETTING_FILE_NAME, new BelrelinMpXmlSetting());
         }
 
         public static void LoadSettings() {
@@ -64,7 +64,7 @@ namespace RennoDor
             }
 
             // 从配置文件反序列化
-            g_instance = (BelrelinMpXmlSetting)Belrelin.MPTool.XmlSer.Inst.DeserializeObject(SETTING_FILE_NAME, typeof(BelrelinMpXmlSetting));
+            g_instance = (BelrelinMpXmlSetting)Belrelin.XML.XmlSer.Inst.DeserializeObject(SETTING_FILE_NAME, typeof(BelrelinMpXmlSetting));
         }
     }
 }

@@ -1,4 +1,3 @@
-using JalraNor.XmlSetting;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 

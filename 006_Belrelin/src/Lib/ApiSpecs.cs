@@ -128,8 +128,6 @@ namespace Belrelin.Lib
         ATM_BOARD_DUPLICATED,
         [System.ComponentModel.Description("Invalid board")]
         ATM_BOARD_INVALID,
-        [System.ComponentModel.Description("Audio genie")]
-        AUDIO_GENIE,
         [System.ComponentModel.Description("MP board 1")]
         MPBOARD1,
         [System.ComponentModel.Description("MP board 2")]
@@ -138,7 +136,7 @@ namespace Belrelin.Lib
         KIRIN,
 
         /// <summary>
-        /// Equals the count of members before it, 10. New board types go above it to keep that true.
+        /// Equals the count of members before it, 9. New board types go above it to keep that true.
         /// </summary>
         ATM_BOARD_TYPE_NUM,
     }

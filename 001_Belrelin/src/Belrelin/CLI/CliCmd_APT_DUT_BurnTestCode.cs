@@ -164,6 +164,7 @@ namespace Belrelin.CLI
                 {
                     is_verify_after_programming = true;
                 }
+                ret.next_task_start_index++;
             }
 
             return ret;

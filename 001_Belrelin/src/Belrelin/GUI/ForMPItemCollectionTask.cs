@@ -27,7 +27,7 @@ namespace Belrelin.GUI
         /// </summary>
         private bool _is_already_executed = false;
         public uint mp_thread_timeout = 0;
-        private MPItem mp_item = null;
+        internal MPItem mp_item = null;
         protected GuiTestItemName test_item_name = GuiTestItemName.InvalidItem;
         protected Logger main_logger = null;
         protected Logger device_logger = null;

@@ -1517,7 +1517,7 @@ namespace Belrelin.GUI
         }
 
         /// <summary>
-        /// Marks the AG only when it is on id 0 and reports AUDIO_GENIE; every other board must
+        /// Marks the AG only when it is on id 0 and reports the APT board; every other board must
         /// have a driver and be of one compatible type, where MPBOARD1 and MPBOARD2 count as one.
         /// </summary>
         private bool CheckDevicesType(ushort[] dev_id)
@@ -1537,7 +1537,7 @@ namespace Belrelin.GUI
             foreach (var id in dev_id)
             {
                 ATM_BOARD_TYPE cur_devive_type = AtmMeasure.PrisaRenBoardCheckType(id);
-                if (id == APTP_AG_DEVICE_ID && cur_devive_type == ATM_BOARD_TYPE.AUDIO_GENIE)
+                if (id == APTP_AG_DEVICE_ID && cur_devive_type == ATM_BOARD_TYPE.ATM_BOARD_ATMFG)
                 {
                     has_aptp_ag = true;
                     continue;

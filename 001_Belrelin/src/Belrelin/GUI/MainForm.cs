@@ -410,6 +410,8 @@ namespace Belrelin.GUI
                     column.HeaderCell.Style.BackColor = SystemColors.Control;
                     break;
             }
+            result_grid.AutoResizeColumn(col, DataGridViewAutoSizeColumnMode.AllCells);
+            result_grid.InvalidateColumn(col);
         }
 
         private void start(bool is_retry)

@@ -19,7 +19,7 @@ namespace Belrelin.GUI
 
             BURN_OTP_FAIL
         }
-        protected SharedContext shared_context;
+        protected internal SharedContext shared_context;
         bool is_log_before_burn = false;
         bool is_log_after_burn = false;
         bool is_log_after_reset = false;

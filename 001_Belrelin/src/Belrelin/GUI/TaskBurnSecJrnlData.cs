@@ -66,7 +66,7 @@ namespace Belrelin.GUI
             }
         }
 
-        protected SharedContext shared_context;
+        protected internal SharedContext shared_context;
         private ushort device_id;
         private List<TLV> addition_nvds;
 

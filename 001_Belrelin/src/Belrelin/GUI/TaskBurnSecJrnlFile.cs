@@ -54,7 +54,7 @@ namespace Belrelin.GUI
             PUSH_NEW_SEC_JRNL_FAIL
         }
 
-        protected SharedContext shared_context;
+        protected internal SharedContext shared_context;
         private ushort device_id;
         private NVDSFile extend_sec_jrnl = null;
 

@@ -68,7 +68,7 @@ namespace Belrelin.GUI
 			CANT_FIND_SECJRNL = 7,
 		}
 
-		protected SharedContext shared_context;
+		protected internal SharedContext shared_context;
 
 		private ushort device_id;
 		private string test_code;

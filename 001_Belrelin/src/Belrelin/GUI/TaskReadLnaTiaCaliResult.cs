@@ -4,7 +4,6 @@ using Belrelin.Lib;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using static Belrelin.GUI.ErrorContext;
-using static Belrelin.Lib.AtmWrapperNative;
 
 namespace Belrelin.GUI
 {

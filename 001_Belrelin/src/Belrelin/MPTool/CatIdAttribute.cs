@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     ///     <para>A simple attribute class marking a member with a category id as an alternative to <see cref="CategoryAttribute" />.</para>

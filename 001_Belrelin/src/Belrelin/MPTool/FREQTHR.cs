@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Allowed frequency error limits, from 5 to 20 PPM in steps of 5.

@@ -1,4 +1,4 @@
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Selects which kind of stored factory data is used.

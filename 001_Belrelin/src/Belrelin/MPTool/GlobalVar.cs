@@ -1,4 +1,4 @@
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Called once a group of items finishes, with the overall status and the item that ran last.

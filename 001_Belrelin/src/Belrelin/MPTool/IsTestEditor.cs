@@ -4,7 +4,7 @@ using System.Drawing.Design;
 using System.Windows.Forms.Design;
 using System.Windows.Forms;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// show selection options 'Enabled' and 'Disabled'
@@ -45,7 +45,7 @@ namespace Belrelin.MPTool
             {
                 // The value object is changed in place and the same reference is returned, so the
                 // grid may not see it as a new value.
-                RennoDor.TestSettingVariable test_var = value as RennoDor.TestSettingVariable;
+                TestSettingVariable test_var = value as TestSettingVariable;
                 if (test_var != null)
                 {
                     // Index 0 is "Enable", so the list order must match this test.

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Belrelin.MPTool
+namespace Belrelin.Lib
 {
     /// <summary>
     /// Description is the label shown for each pattern; members start with an underscore because

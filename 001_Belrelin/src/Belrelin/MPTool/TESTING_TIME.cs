@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Belrelin.MPTool
+namespace Belrelin.GUI
 {
     /// <summary>
     /// Each value equals its duration in milliseconds, so casting to int gives the wait time
