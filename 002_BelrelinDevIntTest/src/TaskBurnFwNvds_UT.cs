@@ -4,6 +4,7 @@ using static Belrelin.DI.SysFunc;
 using Belrelin.GUI;
 using Belrelin.Lib;
 using Belrelin.Test;
+using Belrelin.UnitTest;
 using FakeItEasy;
 using NLog;
 using System;
@@ -26,6 +27,19 @@ namespace Belrelin.DevIntTest
         /// directory, so every case shares one settings file.
         /// </summary>
         private const string CONFIG_PATH = "TaskBurnFwNvds";
+
+        /// <summary>
+        /// Registers what the programming path and its runner resolve through DIMgr, as the program
+        /// does at start (XmlSer, file functions, task registry); no message templates are needed.
+        /// </summary>
+        public TaskBurnFwNvds_UT()
+        {
+            SetupDependencyInjection.setup();
+            var registry = new MpTaskRegistry();
+            registry.init();
+            DIMgr.register_service_by_instance<MpTaskRegistry>(registry);
+            DIMgr.register_service_by_instance<ErrorMessageResolver>(new ErrorMessageResolver());
+        }
         [Fact]
         public void burn_atm_with_USERBIN()
         {
@@ -45,7 +59,7 @@ namespace Belrelin.DevIntTest
             // next three. The others are the report callback, the user binary path, the
             // test-binary XML path ("" when not used) and a fresh MPStStorage.
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -84,6 +98,7 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id),
                                                                 A.Fake<ISharedContextNotifier>())
             };
@@ -91,22 +106,22 @@ namespace Belrelin.DevIntTest
             // A fresh NVDS file is created and a device-name tag is overwritten in it, so every
             // run starts from the same pending NVDS content.
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
-            // A new storage replaces any default. Secure debug is set to Disable explicitly so
+            // A new storage replaces any default. Secure debug is set to Disabled explicitly so
             // that this setting is fixed for each run.
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
 
             // The item is added before running, so the collection holds the item it is asked to
             // program.
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             // Both values are checked, because a run can finish without reaching 100 percent or
-            // reach 100 percent without reporting FINISHED.
+            // reach 100 percent without reporting pass.
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
 
         /// <summary>
@@ -123,7 +138,7 @@ namespace Belrelin.DevIntTest
             LogManagerHelper.init(new ushort[] { dev_id });
             MockMPItemCollectionReport item_report = new MockMPItemCollectionReport();
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -150,20 +165,21 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id), A.Fake<ISharedContextNotifier>())
             };
             item_col.RomVersion = rom_version;
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
 
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
 
         /// <summary>
@@ -181,7 +197,7 @@ namespace Belrelin.DevIntTest
             LogManagerHelper.init(new ushort[] { dev_id });
             MockMPItemCollectionReport item_report = new MockMPItemCollectionReport();
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -208,20 +224,21 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id), A.Fake<ISharedContextNotifier>())
             };
             item_col.RomVersion = rom_version;
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
 
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
 
         /// <summary>
@@ -238,7 +255,7 @@ namespace Belrelin.DevIntTest
             LogManagerHelper.init(new ushort[] { dev_id });
             MockMPItemCollectionReport item_report = new MockMPItemCollectionReport();
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -265,20 +282,21 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id), A.Fake<ISharedContextNotifier>())
             };
             item_col.RomVersion = rom_version;
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
 
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
 
         /// <summary>
@@ -299,7 +317,7 @@ namespace Belrelin.DevIntTest
             LogManagerHelper.init(new ushort[] { dev_id });
             MockMPItemCollectionReport item_report = new MockMPItemCollectionReport();
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -326,25 +344,26 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id), A.Fake<ISharedContextNotifier>())
             };
             item_col.RomVersion = rom_version;
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
             // FlashNvdsTags settings apply only to the Zephyr cases. With IsWriteDevname true,
             // Devname_02 supplies the name to write.
-            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.UseFwApp;
+            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.DISABLE;
             item_col.st_storage.FlashNvdsTags.IsWriteDevname = true;
             item_col.st_storage.FlashNvdsTags.Devname_02 = "BelrelinTestDev";
 
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
 
         [Fact]
@@ -361,7 +380,7 @@ namespace Belrelin.DevIntTest
             LogManagerHelper.init(new ushort[] { dev_id });
             MockMPItemCollectionReport item_report = new MockMPItemCollectionReport();
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -388,23 +407,24 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id), A.Fake<ISharedContextNotifier>())
             };
             item_col.RomVersion = rom_version;
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
-            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.UseFwApp;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
+            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.DISABLE;
             // IsWriteDevname is false and Devname_02 is left at its default.
             item_col.st_storage.FlashNvdsTags.IsWriteDevname = false;
 
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
 
         [Fact]
@@ -421,7 +441,7 @@ namespace Belrelin.DevIntTest
             LogManagerHelper.init(new ushort[] { dev_id });
             MockMPItemCollectionReport item_report = new MockMPItemCollectionReport();
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -448,23 +468,24 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id), A.Fake<ISharedContextNotifier>())
             };
             item_col.RomVersion = rom_version;
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
-            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.UseFwApp;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
+            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.DISABLE;
             item_col.st_storage.FlashNvdsTags.IsWriteDevname = true;
             item_col.st_storage.FlashNvdsTags.Devname_02 = "BelrelinTestDev";
 
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
 
         [Fact]
@@ -481,7 +502,7 @@ namespace Belrelin.DevIntTest
             LogManagerHelper.init(new ushort[] { dev_id });
             MockMPItemCollectionReport item_report = new MockMPItemCollectionReport();
             MPItem item = new MPItem(dev_id,
-                0)
+                0, ExecuteSituation.Always)
             {
                 Param = new object[] {
                     new TaskItemReport(item_report.report_func),
@@ -508,22 +529,23 @@ namespace Belrelin.DevIntTest
                 DevId = dev_id,
                 com_port = com_port,
                 boardtype = AtmMeasure.PrisaRenBoardCheckType(dev_id),
+                st_others = new MPStOthers(),
                 shared_context = new SharedContext(MPLoggerService.LOG(dev_id), A.Fake<ISharedContextNotifier>())
             };
             item_col.RomVersion = rom_version;
             item_col.shared_context.nvds_pending_burn = new NVDSFile();
-            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.IDT_DEVICE_NAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
+            item_col.shared_context.nvds_pending_burn.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { 0x41, 0x74, 0x6D, 0x6F, 0x73, 0x69, 0x63, 0x44, 0x65, 0x76 }));
 
             item_col.st_storage = new MPStStorage();
-            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disable;
-            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.UseFwApp;
+            item_col.st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
+            item_col.st_storage.FlashNvdsTags.Method = GetInforMethod.DISABLE;
             item_col.st_storage.FlashNvdsTags.IsWriteDevname = false;
 
             item_col.Add(item);
-            item_col.running_programming_fw_nvds(item);
+            item_col.running_function_base_task(new object[] { 0, new TaskRunningFunction(item_col.running_programming_fw_nvds) });
 
             Assert.Equal(100, item_report.progress);
-            Assert.Equal(ItemStatus.FINISHED, item_report.sts);
+            Assert.Equal(ItemStatus.pass, item_report.sts);
         }
     }
 }

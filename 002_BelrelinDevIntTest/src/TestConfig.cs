@@ -14,12 +14,19 @@ namespace Belrelin.DevIntTest
         IConfiguration config;
         const string TEST_CONFIG_DIR = "TestConfigFiles";
 
+        /// <summary>
+        /// Each run gives the board stand-in (stubs/board) a fresh state folder before any board call.
+        /// </summary>
+        static TestConfig()
+        {
+            Environment.SetEnvironmentVariable("MPTOOL_BOARD_DIR", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+        }
+
         public TestConfig(string path)
         {
             string BaseDirectory = Directory.GetCurrentDirectory();
-            // The path is built with backslashes, so it resolves as a Windows path. A missing file
-            // fails here with the full path in the message.
-            path = BaseDirectory + @"\" + TEST_CONFIG_DIR + @"\" + path + ".json";
+            // A missing file fails here with the full path in the message.
+            path = Path.Combine(BaseDirectory, TEST_CONFIG_DIR, path + ".json");
             if (!File.Exists(path))
             {
                 throw new FileNotFoundException("Can't find config file \"" + path + "\"");
@@ -38,7 +45,7 @@ namespace Belrelin.DevIntTest
         public static T LoadJsonConfig<T>(string json_file_name)
         {
             string BaseDirectory = Directory.GetCurrentDirectory();
-            var path = BaseDirectory + @"\" + TEST_CONFIG_DIR + @"\" + json_file_name + ".json";
+            var path = Path.Combine(BaseDirectory, TEST_CONFIG_DIR, json_file_name + ".json");
             var json = File.ReadAllText(path);
             return JsonConvert.DeserializeObject<T>(json);
         }

@@ -1,4 +1,3 @@
-
 namespace Belrelin.Common
 {
     public interface IWinCommandRunner

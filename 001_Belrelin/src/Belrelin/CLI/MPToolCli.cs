@@ -1285,7 +1285,7 @@ namespace Belrelin.CLI
                             }
                             // gain array is different, pick the max of the chip
                             byte MaxGain = 11;
-                            // ATK60 caps the gain index at 7. Every other ROM caps it at 11. The
+                            // ATM2/ATM3 (x1x) caps the gain index at 7. Every other ROM caps it at 11. The
                             // choice comes from the globally set rom_version, not from the board
                             // being addressed.
                             switch (CliGlobalValue.Inst.rom_version)
@@ -1518,7 +1518,7 @@ namespace Belrelin.CLI
                                         #region args version
                                         // When a path is given, the start address is mandatory and
                                         // must be plain decimal, because UInt32.Parse takes no
-                                        // "0x". Without a path, only ATK50 or ATK60 chips fall
+                                        // "0x". Without a path, only ATM2/ATM3 (x0x, x1x) chips fall
                                         // back to the default test code.
                                         if (args.Length >= 4)
                                         {
@@ -1542,8 +1542,8 @@ namespace Belrelin.CLI
                                                 ret = false;
                                                 break;
                                             }
-                                            // The default RAM code is looked up under the ATK60
-                                            // description for both ATK50 and ATK60 chips.
+                                            // The default RAM code is looked up under the x1x
+                                            // description for both x0x and x1x chips.
                                             string description = AttributeUtils.GetDescription(ROM_VERSION.Sydney2_3);
                                             if (CliXmlSetting.Inst.test_code_map.ContainsKey(description) == false)
                                             {
@@ -2001,7 +2001,7 @@ namespace Belrelin.CLI
             PostMessage(ConsoleWindowHnd, WM_KEYDOWN, VK_RETURN, 0);
             // Without a console window nothing wakes ReadLine, so the loop must not keep the
             // process alive.
-            if (ConsoleWindowHnd == IntPtr.Zero && cli != null)
+            if (ConsoleWindowHnd == IntPtr.Zero && cli != null && cli.IsAlive)
                 cli.IsBackground = true;
             isRunning = false;
         }
