@@ -54,21 +54,54 @@ static log_cb_t g_log;
 static uint32_t g_level = LV_INFO;
 static char g_pem[32][1024];
 
-#define LOCK pthread_mutex_lock(&g_mu)
-#define RET(v) do { int32_t r_ = (v); pthread_mutex_unlock(&g_mu); return r_; } while (0)
+/* log lines made under the lock are handed to the callback once the outermost call unlocks */
+typedef struct
+{
+    uint32_t lv;
+    int dev;
+    char *msg;
+} pend_t;
+static __thread pend_t *g_pend;
+static __thread int g_npend, g_depth;
+
+static void lock(void)
+{
+    pthread_mutex_lock(&g_mu);
+    g_depth++;
+}
+
+static void unlock(void)
+{
+    int i;
+    pthread_mutex_unlock(&g_mu);
+    if (--g_depth) return;
+    for (i = 0; i < g_npend; i++)
+    {
+        if (g_log) g_log(g_pend[i].lv, g_pend[i].dev, g_pend[i].msg, 0);
+        free(g_pend[i].msg);
+    }
+    g_npend = 0;
+}
+
+#define LOCK lock()
+#define RET(v) do { int32_t r_ = (v); unlock(); return r_; } while (0)
 #define DEV(d) LOCK; if (!dev_ok(d)) RET(0)
 
 static void blog(int dev, uint32_t lv, const char *fmt, ...)
 {
     char m[1024];
     va_list ap;
+    if (!g_log || lv > g_level) return;
     va_start(ap, fmt);
     vsnprintf(m, sizeof m, fmt, ap);
     va_end(ap);
-    if (g_log && lv <= g_level)
+    if (!g_depth)
     {
         g_log(lv, dev, m, 0);
+        return;
     }
+    g_pend = realloc(g_pend, (g_npend + 1) * sizeof *g_pend);
+    g_pend[g_npend++] = (pend_t){lv, dev, strdup(m)};
 }
 
 /* ---- strings ---- */
@@ -1012,7 +1045,7 @@ API void SetSecureDebugPem(uint16_t dev, WSTR pemfile)
     LOCK;
     snprintf(g_pem[dev & 31], sizeof g_pem[0], "%s", u8(pemfile));
     blog(dev, LV_INFO, "secure debug PEM: %s", g_pem[dev & 31]);
-    pthread_mutex_unlock(&g_mu);
+    unlock();
 }
 
 /* ======================= E. Dump, read, erase ======================= */
@@ -1454,7 +1487,7 @@ API void RegisterLogPrintCb(log_cb_t log, wlog_cb_t wlog)
 {
     LOCK;
     g_log = log;
-    pthread_mutex_unlock(&g_mu);
+    unlock();
 }
 
 API void SetLogLevel(uint32_t level)

@@ -80,6 +80,11 @@ namespace Belrelin.MpToolAssistant
             // Quotes are removed so the name cannot close the quoted argument early. Null becomes
             // an empty name.
             string safe_name = (exe_name ?? "").Replace("\"", "");
+            // taskkill and tskill are Windows commands; elsewhere there is nothing to run.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return;
+            }
             // The tskill fallback runs only when taskkill throws, for example when it cannot
             // start. A nonzero taskkill exit code does not trigger it.
             try
