@@ -1049,9 +1049,11 @@ API void SetSecureDebugPem(uint16_t dev, WSTR pemfile)
 }
 
 /* ======================= E. Dump, read, erase ======================= */
+/* size 0 dumps from the address to the end of the flash */
 API int32_t Atm_MpFlashDumpDUT(uint16_t dev, WSTR file, uint32_t address, uint32_t size)
 {
     DEV(dev);
+    if (!size && mem_size(dev, "flash") > ADDR(address)) size = mem_size(dev, "flash") - ADDR(address);
     RET(mem_to_file(dev, "flash", ADDR(address), size, u8(file)));
 }
 
@@ -1363,6 +1365,7 @@ API int32_t Atm_RfTestEnd(uint16_t dev, uint32_t role, uint16_t *pkt_num)
 {
     DEV(dev);
     *pkt_num = ini_num(dev, "rf_action", 0) == 2 ? (uint16_t)ini_num(dev, "per_rx", 1500) : 0;
+    ini_setn(dev, "rf_ended", ini_num(dev, "rf_action", 0));
     ini_setn(dev, "rf_action", 0);
     RET(1);
 }
@@ -1377,7 +1380,8 @@ API int32_t Atm_RfTestingReadRssi(uint16_t dev, uint32_t role, int8_t *rssi)
 API int32_t Atm_RfTransmitterReadCount(uint16_t dev, uint32_t role, uint32_t *count)
 {
     DEV(dev);
-    *count = ini_num(dev, "rf_action", 0) == 1 ? (uint32_t)ini_num(dev, "per_tx", 1500) : 0;
+    /* the TX count stays readable after the test ends, until the next start */
+    *count = (ini_num(dev, "rf_action", 0) ? ini_num(dev, "rf_action", 0) : ini_num(dev, "rf_ended", 0)) == 1 ? (uint32_t)ini_num(dev, "per_tx", 1500) : 0;
     RET(1);
 }
 

@@ -3,7 +3,7 @@
 # layout sets <mp_tool_assistant_path>). It speaks the same protocol: one JSON object per line on
 # stdin ({"type":"task","name":...,"task_index":n,"args":[...]} or {"type":"exit"}) and on stdout
 # (task_runner_start, task_run_start, task_run_finished {ret}, task_runner_finished, and
-# task_event "report_current" {current}). Instead of a Keysight 34465A it "measures" the board
+# task_event "report_current" {current}). Instead of a meter it "measures" the board
 # stand-in: the current is the sum of the key current= (amperes, default 0.001) of every DUT whose
 # dut.ini says power=1, in $MPTOOL_BOARD_DIR or ./board_state of the working directory.
 import glob

@@ -1157,7 +1157,7 @@ namespace Belrelin.GUI
         {
             if (Setting.LogDirectory == null || !Directory.Exists(Setting.LogDirectory))
             {
-                string directory = Directory.GetCurrentDirectory() + "\\logs\\production\\";
+                string directory = Path.Combine(Directory.GetCurrentDirectory(), "logs", "production") + Path.DirectorySeparatorChar;
                 Directory.CreateDirectory(directory);
                 Setting.LogDirectory = directory;
             }

@@ -62,7 +62,6 @@ namespace Belrelin.GUI
 
         private readonly int ui_thread_id = Thread.CurrentThread.ManagedThreadId;
         private readonly HashSet<ushort> logged_devices = new HashSet<ushort>();
-        private bool settings_locked = true;
 
         public MainForm()
         {
@@ -528,7 +527,6 @@ namespace Belrelin.GUI
 
         private void set_settings_locked(bool locked)
         {
-            settings_locked = locked;
             test_grid.Enabled = !locked;
             others_grid.Enabled = !locked;
             storage_grid.Enabled = !locked;

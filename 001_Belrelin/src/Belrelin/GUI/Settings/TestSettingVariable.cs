@@ -10,6 +10,7 @@ namespace Belrelin.GUI
     /// Base of the per-item settings of the setting page: the IsTest switch and the change
     /// notification the setting page and MPFactory listen to.
     /// </summary>
+    [TypeConverter(typeof(ExpandableObjectConverter))]
     public class TestSettingVariable : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
