@@ -1056,6 +1056,7 @@ namespace Belrelin.GUI
             DTrace("call PrisaRen32kCrystalTest");
             bool ret;
             ret = AtmMeasure.PrisaRen32kCrystalTest(DevId);
+            ti.LogResult = new string[] { ret ? "pass" : "fail" };
             if (false == ret)
             {
                 return InnerErrorContext.create_inner_error_context(1);
@@ -2392,12 +2393,12 @@ namespace Belrelin.GUI
         /// </summary>
         private bool process_csv_log(MPItem item)
         {
-            if (item.LogResult.Count() != item.LogTopic.Count())
+            if ((item.LogResult?.Length ?? 0) != (item.LogTopic?.Length ?? 0))
             {
                 MPLoggerService.LOG("main").Error("The count of the test result is different between LogTopic, please notify the developer.");
                 return false;
             }
-            for (int i = 0; i < item.LogTopic.Count(); i++)
+            for (int i = 0; i < (item.LogTopic?.Length ?? 0); i++)
             {
                 _csv_log[item.LogTopic[i]] = item.LogResult[i];
             }
@@ -4393,6 +4394,7 @@ namespace Belrelin.GUI
                 return InnerErrorContext.create_inner_error_context(1);
             }              
 
+            ti.LogResult[0] = "pass";
             return InnerErrorContext.PASS(null);
         }
 

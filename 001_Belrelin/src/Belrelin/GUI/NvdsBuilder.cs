@@ -61,8 +61,8 @@ namespace Belrelin.GUI
             // Bare-metal overlay NVDS into the predefined NVDS region.
             ProgramInfo nvdsTag = ctx.bare_metal_nvds_slot.Value;
 
-            // ATM33 and ATM34 get no padding (0); every other ROM pads the NVDS file to 4096.
-            int alignment = (ctx.rom_version == Belrelin.Common.ROM_VERSION.Paris_B0 || ctx.rom_version == Belrelin.Common.ROM_VERSION.Perth)
+            // Flash ROMs (Sydney) get no padding (0); RRAM ROMs pad the NVDS file to 4096.
+            int alignment = (ctx.rom_version == Belrelin.Common.ROM_VERSION.Sydney2_2 || ctx.rom_version == Belrelin.Common.ROM_VERSION.Sydney2_3)
                 ? 0
                 : 4096;
 

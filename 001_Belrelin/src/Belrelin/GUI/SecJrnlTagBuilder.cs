@@ -112,7 +112,7 @@ namespace Belrelin.GUI
         private InnerErrorContext add_bd_addr(ProgramDeviceContext ctx, List<OpenocdInfo> infos, SecJrnlTagBuilderOutput output)
         {
             // A null address is an error only when writing is requested; otherwise it is ignored.
-            if (ctx.flash_nvds_method == GetInforMethod.DISABLE || !ctx.is_write_bdaddress_to_cali_area)
+            if (!ctx.is_write_bdaddress_to_cali_area)
             {
                 return InnerErrorContext.PASS();
             }

@@ -141,13 +141,13 @@ namespace Belrelin.GUI
 
                 if (fw_output.is_mpbin)
                 {
-                    DInfo("Burn " + Path.GetFileName(_ctx.fw_file_path));
+                    device_logger?.Info("Burn " + Path.GetFileName(_ctx.fw_file_path));
                     if (!DIMgr.get<CLib>().MpProgram_mpbin(_ctx.device_id, _ctx.fw_file_path, true, _ctx.erase_fully_flash, "", false, _ctx.is_use_ram_code))
                     {
                         return ERROR(TaskProgramDeviceErrorCode.PROGRAM_BINS_FAIL);
                     }
                 }
-                DTrace("call MpProgramBins with " + infos.Count + " entries");
+                device_logger?.Trace("call MpProgramBins with " + infos.Count + " entries");
                 if (!DIMgr.get<CLib>().MpProgramBins(_ctx.device_id, infos, true, _ctx.is_use_ram_code, _ctx.erase_fully_flash, secure_debug_pem, true, false))
                 {
                     return ERROR(TaskProgramDeviceErrorCode.PROGRAM_BINS_FAIL);
@@ -163,7 +163,7 @@ namespace Belrelin.GUI
 
             if (is_change_pem_after_programming)
             {
-                DInfo("Change PEM of secure debug to \"" + pem_after_programming + "\"");
+                device_logger?.Info("Change PEM of secure debug to \"" + pem_after_programming + "\"");
                 DIMgr.get<CLib>().SetSecureDebugPem(_ctx.device_id, pem_after_programming);
             }
             return PASS();

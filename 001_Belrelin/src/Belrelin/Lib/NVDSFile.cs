@@ -48,8 +48,9 @@ namespace Belrelin.Lib
         {
             get
             {
-                // Needs at least one protected tag, otherwise index -1 throws. Gives the byte just
-                // past the last protected value; for example, offset 40 with Len 10 gives 50.
+                // Gives the byte just past the last protected value; for example, offset 40 with
+                // Len 10 gives 50. With no protected tag the loaded ratchet stays as it is.
+                if (count_protect_tags == 0) return ratchetValue;
                 TLV tlv = tags[count_protect_tags - 1];
 
                 return tlv._offset + tlv.Len;

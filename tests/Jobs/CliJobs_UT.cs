@@ -1,0 +1,113 @@
+using Belrelin.Common;
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Belrelin.Test.Jobs
+{
+    /// <summary>
+    /// The CLI jobs A-F, each run as a user runs them (`mono MPTool.exe ...`, exit code 1 =
+    /// success) against the board stand-in; each test gets its own program copy and board state.
+    /// </summary>
+    public class CliJobs_UT : IDisposable
+    {
+        private readonly JobRunner mp = new JobRunner();
+
+        public void Dispose() => mp.Dispose();
+
+        [Fact]
+        public void A_chip_type_is_saved_and_set_on_the_dut_by_the_next_run()
+        {
+            Assert.Equal(1, mp.run("GLOBAL CHIP_TYPE atm2"));
+            Assert.Contains("<rom_version>Sydney2_3</rom_version>", File.ReadAllText(Path.Combine(mp.app_dir, "xml_setting", "CliGlobalValue.xml")));
+
+            Assert.Equal(1, mp.run("APT 1 DUT VERSION"));
+            Assert.Contains("rom_version=" + (int)ROM_VERSION.Sydney2_3 + "\n", mp.dut_ini(1));
+        }
+
+        [Fact]
+        public void B_disc_lists_the_boards_and_power_on_off_switches_the_dut()
+        {
+            File.WriteAllText(Path.Combine(mp.board_dir, "boards.txt"), "3 5\n");
+            Assert.Equal(3, mp.run("APT DISC"));
+            Assert.Contains("Board DevID: 3.", mp.output);
+            Assert.Contains("Board DevID: 5.", mp.output);
+
+            Assert.Equal(1, mp.run("APT 5 POWER_ON"));
+            Assert.Contains("power=1\n", mp.dut_ini(5));
+            Assert.Equal(1, mp.run("APT 5 POWER_OFF"));
+            Assert.Contains("power=0\n", mp.dut_ini(5));
+        }
+
+        [Fact]
+        public void C_rf_test_results_follow_the_measured_values()
+        {
+            Assert.Equal(1, mp.run("GLOBAL CHIP_TYPE Atm34"));
+            Assert.Equal(1, mp.run("APT 1 DUT TEST WURX CHECK_RX_COUNT 50 50"));
+            mp.set_dut(1, "wurx_count", "10");
+            Assert.NotEqual(1, mp.run("APT 1 DUT TEST WURX CHECK_RX_COUNT 50 50"));
+
+            Assert.Equal(1, mp.run("APT 1 MP TEST ADV 00:11:22:33:44:55"));
+            mp.set_dut(1, "rf_link_ok", "0");
+            Assert.NotEqual(1, mp.run("APT 1 MP TEST ADV 00:11:22:33:44:55"));
+        }
+
+        [Fact]
+        public void D_programmed_bytes_dump_back_erase_gives_ff_and_otp_set_sets_the_bits()
+        {
+            var data = Enumerable.Range(0, 256).Select(i => (byte)(i * 7 + 1)).ToArray();
+            File.WriteAllBytes(mp.file("in.bin"), data);
+            string[] cmds =
+            {
+                "GLOBAL CHIP_TYPE Atm34",
+                $"APT 1 DUT FLASH BIN {mp.file("in.bin")} 0x10000 0x1000",
+                $"APT 1 DUT FLASH DUMP BIN {mp.file("f1.bin")} 0x10000 0x100",
+                "APT 1 DUT FLASH CHIP_ERASE",
+                $"APT 1 DUT FLASH DUMP BIN {mp.file("f2.bin")} 0x10000 0x100",
+                $"APT 1 DUT RRAM BIN {mp.file("in.bin")} 0x20000 0x1000",
+                $"APT 1 DUT RRAM DUMP BIN {mp.file("r1.bin")} 0x20000 0x100",
+                "APT 1 DUT RRAM ERASE 0x20000 0x1000",
+                $"APT 1 DUT RRAM DUMP BIN {mp.file("r2.bin")} 0x20000 0x100",
+                "APT 1 DUT OTP_SET 3 5",
+                "EXIT",
+            };
+            mp.run("CLI", string.Join("\n", cmds) + "\n");
+
+            Assert.DoesNotContain("Fail", mp.output);
+            Assert.Equal(data, File.ReadAllBytes(mp.file("f1.bin")));
+            Assert.All(File.ReadAllBytes(mp.file("f2.bin")), b => Assert.Equal(0xFF, b));
+            Assert.Equal(data, File.ReadAllBytes(mp.file("r1.bin")));
+            Assert.All(File.ReadAllBytes(mp.file("r2.bin")), b => Assert.Equal(0xFF, b));
+            Assert.Contains("hw_otp=0x28\n", mp.dut_ini(1));
+        }
+
+        [Fact]
+        public void E_nvds_file_built_from_blank_and_tag_add_shows_the_tag()
+        {
+            string blank = mp.file("blank.nvds"), tagged = mp.file("tagged.nvds");
+            mp.run("CLI", $"FILE NVDS {blank} BLANK\nFILE NVDS {blank} TAG ADD 01 001122334455 {tagged}\nFILE NVDS {tagged} SHOW TAG 01\nEXIT\n");
+
+            Assert.DoesNotContain("Fail", mp.output);
+            Assert.Contains("00 11 22 33 44 55", mp.output);
+        }
+
+        [Fact]
+        public void F_script_run_programs_the_atm_that_file_atm_show_describes()
+        {
+            var app = Enumerable.Range(0, 512).Select(i => (byte)(255 - i % 251)).ToArray();
+            File.WriteAllBytes(mp.file("app.bin"), app);
+            File.WriteAllText(mp.file("fw.atm"), "[atm]\nfamily=Atm34\nname=job_fw\nsdk_ver=5.0.0\nhas_nvds=false\n[partition_map]\nAPP=0x20000\n" +
+                "[bin APP]\nfile=app.bin\nbin_addr=0x20000\nregion_start=0x20000\nregion_size=0x1000\nstorage_base_address=0x0\nwrite_type=Rram\n");
+            File.WriteAllText(mp.file("program.xml"), "<CliScriptInfo><Name>program</Name><Params><atm>fw.atm</atm></Params></CliScriptInfo>");
+
+            Assert.Equal(1, mp.run($"FILE ATM {mp.file("fw.atm")} SHOW"));
+            Assert.Contains("name=job_fw", mp.output);
+            Assert.Contains("APP=0x20000", mp.output);
+
+            Assert.Equal(1, mp.run($"SCRIPT {mp.file("program.xml")} RUN 1"));
+            Assert.Equal(1, mp.run($"APT 1 DUT RRAM DUMP BIN {mp.file("out.bin")} 0x20000 0x200"));
+            Assert.Equal(app, File.ReadAllBytes(mp.file("out.bin")));
+        }
+    }
+}
