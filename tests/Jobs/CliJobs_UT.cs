@@ -8,14 +8,18 @@ namespace Belrelin.Test.Jobs
 {
     /// <summary>
     /// The CLI jobs A-F, each run as a user runs them (`mono MPTool.exe ...`, exit code 1 =
-    /// success) against the board stand-in; each test gets its own program copy and board state.
+    /// success) against the board stand-in; each test gets its own program copy and board state
+    /// (one class each, so that they run side by side).
     /// </summary>
-    public class CliJobs_UT : IDisposable
+    public abstract class CliJob : IDisposable
     {
-        private readonly JobRunner mp = new JobRunner();
+        protected readonly JobRunner mp = new JobRunner();
 
         public void Dispose() => mp.Dispose();
+    }
 
+    public class CliJobA_UT : CliJob
+    {
         [Fact]
         public void A_chip_type_is_saved_and_set_on_the_dut_by_the_next_run()
         {
@@ -24,8 +28,15 @@ namespace Belrelin.Test.Jobs
 
             Assert.Equal(1, mp.run("APT 1 DUT VERSION"));
             Assert.Contains("rom_version=" + (int)ROM_VERSION.Sydney2_3 + "\n", mp.dut_ini(1));
-        }
 
+            Assert.NotEqual(1, mp.run("GLOBAL CHIP_TYPE atm9"));
+            Assert.Contains("InvalidParameter", mp.output);
+            Assert.Contains("<rom_version>Sydney2_3</rom_version>", File.ReadAllText(Path.Combine(mp.app_dir, "xml_setting", "CliGlobalValue.xml")));
+        }
+    }
+
+    public class CliJobB_UT : CliJob
+    {
         [Fact]
         public void B_disc_lists_the_boards_and_power_on_off_switches_the_dut()
         {
@@ -39,7 +50,10 @@ namespace Belrelin.Test.Jobs
             Assert.Equal(1, mp.run("APT 5 POWER_OFF"));
             Assert.Contains("power=0\n", mp.dut_ini(5));
         }
+    }
 
+    public class CliJobC_UT : CliJob
+    {
         [Fact]
         public void C_rf_test_results_follow_the_measured_values()
         {
@@ -52,7 +66,10 @@ namespace Belrelin.Test.Jobs
             mp.set_dut(1, "rf_link_ok", "0");
             Assert.NotEqual(1, mp.run("APT 1 MP TEST ADV 00:11:22:33:44:55"));
         }
+    }
 
+    public class CliJobD_UT : CliJob
+    {
         [Fact]
         public void D_programmed_bytes_dump_back_erase_gives_ff_and_otp_set_sets_the_bits()
         {
@@ -81,7 +98,59 @@ namespace Belrelin.Test.Jobs
             Assert.All(File.ReadAllBytes(mp.file("r2.bin")), b => Assert.Equal(0xFF, b));
             Assert.Contains("hw_otp=0x28\n", mp.dut_ini(1));
         }
+    }
 
+    public class CliJobD1_UT : CliJob
+    {
+        [Fact]
+        public void D1_flash_fw_programs_an_atm_of_the_dut_chip_and_refuses_one_of_another()
+        {
+            var app = Enumerable.Range(0, 512).Select(i => (byte)(i % 253)).ToArray();
+            File.WriteAllBytes(mp.file("app.bin"), app);
+            string atm = "[atm]\nname={0}\nsdk_ver=5.0.0\n[bin APP]\nfile=app.bin\nbin_addr=0x40000\nregion_start=0x40000\nregion_size=0x1000\nwrite_type=Flash\n";
+            File.WriteAllText(mp.file("atm33.atm"), string.Format(atm, "ATM33xx-5_app"));
+            File.WriteAllText(mp.file("atm34.atm"), string.Format(atm, "ATM34xx-5_app"));
+            Assert.Equal(1, mp.run("GLOBAL CHIP_TYPE Atm34"));
+
+            Assert.NotEqual(1, mp.run($"APT 1 DUT FLASH FW {mp.file("atm33.atm")}"));
+            Assert.Contains("Chip type is different", mp.output);
+            Assert.Equal(1, mp.run($"APT 1 DUT FLASH DUMP BIN {mp.file("out.bin")} 0x40000 0x200"));
+            Assert.All(File.ReadAllBytes(mp.file("out.bin")), b => Assert.Equal(0xFF, b));
+
+            Assert.Equal(1, mp.run($"APT 1 DUT FLASH FW {mp.file("atm34.atm")}"));
+            Assert.Equal(1, mp.run($"APT 1 DUT FLASH DUMP BIN {mp.file("out.bin")} 0x40000 0x200"));
+            Assert.Equal(app, File.ReadAllBytes(mp.file("out.bin")));
+        }
+    }
+
+    public class CliJobD18_UT : CliJob
+    {
+        [Fact]
+        public void D18_a_journal_pushed_locked_keeps_its_tags_against_a_later_push()
+        {
+            string blank = mp.file("j0.bin"), first = mp.file("j1.bin"), second = mp.file("j2.bin");
+            string[] cmds =
+            {
+                "GLOBAL CHIP_TYPE Atm34",
+                $"FILE SECJRNL {blank} BLANK",
+                $"FILE SECJRNL {blank} TAG ADD 21 A1B2C3 {first}",
+                $"FILE SECJRNL {first} TAG ADD 21 D4E5F6 {second}",
+                $"APT 1 DUT SECJRNL PUSH_LOCK {first}",
+                "APT 1 DUT SECJRNL TAG 21",
+                $"APT 1 DUT SECJRNL PUSH {second}",
+                "APT 1 DUT SECJRNL TAG 21",
+                "EXIT",
+            };
+            mp.run("CLI", string.Join("\n", cmds) + "\n");
+
+            Assert.Contains("Push NVDS failed.", mp.output);
+            Assert.Equal(2, mp.output.Split(new[] { "Secure journal(21): A1B2C3" }, StringSplitOptions.None).Length - 1);
+            Assert.DoesNotContain("D4E5F6", mp.output);
+        }
+    }
+
+    public class CliJobE_UT : CliJob
+    {
         [Fact]
         public void E_nvds_file_built_from_blank_and_tag_add_shows_the_tag()
         {
@@ -91,7 +160,10 @@ namespace Belrelin.Test.Jobs
             Assert.DoesNotContain("Fail", mp.output);
             Assert.Contains("00 11 22 33 44 55", mp.output);
         }
+    }
 
+    public class CliJobF_UT : CliJob
+    {
         [Fact]
         public void F_script_run_programs_the_atm_that_file_atm_show_describes()
         {

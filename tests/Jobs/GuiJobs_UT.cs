@@ -1,10 +1,8 @@
 using Belrelin.GUI;
-using Belrelin.XML;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -18,37 +16,57 @@ namespace Belrelin.Test.Jobs
 
     /// <summary>
     /// GUI mode has no start without an operator (--auto_test only repeats once a run has
-    /// ended), so the program's own Main runs here in-process with "--gui --auto_test", under
-    /// xvfb-run, and the test presses Start in the main window as the operator does.
+    /// ended), so MPTool.exe runs here as `MPTool.exe --gui --auto_test` in an application
+    /// domain of its own (its folder, its config), under xvfb-run, and the test presses Start in
+    /// the main window as the operator does.
     /// </summary>
     [Collection("GuiJobs")]
     public class GuiJobs_UT
     {
         [Fact]
-        public void Start_runs_the_mp_flow_and_a_failed_dut_is_logged_as_fail_in_the_next_auto_run()
+        public void Start_runs_the_mp_flow_and_the_next_auto_run_logs_a_failed_dut()
         {
             using (var mp = new JobRunner())
             {
-                string cwd = Environment.CurrentDirectory;
+                // the Atm34 layout under a name of its own (the recent config files are kept per
+                // layout name in the user's registry), saved as default so no dialog opens
+                string startup = Path.Combine(mp.app_dir, "xml_setting", "StartupSettings.xml");
+                File.WriteAllText(startup, File.ReadAllText(startup).Replace("<GuiOptions>",
+                    "<GuiOptions default=\"JobsTest\"><option name=\"JobsTest\" path=\"xml_setting\\GuiXmlSetting_atm34.xml\" />"));
                 Environment.SetEnvironmentVariable("MPTOOL_BOARD_DIR", mp.board_dir);
-                Environment.CurrentDirectory = mp.root;
-                // the layout the operator saved as default, so no layout dialog opens
-                Belrelin.DI.SetupDependencyInjection.setup();
-                StartupSettings.Inst.gui_xml_files.default_choose = "Atm34";
-                var main = typeof(MainForm).Assembly.GetType("Belrelin.MPTool.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-                var gui = new Thread(() => main.Invoke(null, new object[] { new[] { "--gui", "--auto_test" } }));
+                string cwd = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = mp.app_dir;
+                var domain = AppDomain.CreateDomain("MPTool", null, new AppDomainSetup
+                {
+                    ApplicationBase = mp.app_dir + Path.DirectorySeparatorChar,
+                    ConfigurationFile = Path.Combine(mp.app_dir, "MPTool.exe.config"),
+                });
+                Exception error = null;
+                var gui = new Thread(() =>
+                {
+                    try
+                    {
+                        domain.ExecuteAssembly(Path.Combine(mp.app_dir, "MPTool.exe"), new[] { "--gui", "--auto_test" });
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                });
                 gui.SetApartmentState(ApartmentState.STA);
                 gui.Start();
-                Form form = null;
                 try
                 {
-                    wait_for(() => Application.OpenForms.Count > 0 && MPFactory.Inst.state == MPFactory.ToolState.Wait4Start);
-                    form = Application.OpenForms[0];
-                    DevelopAngel.Inst.auto_test_interval = 300;
-                    form.Invoke((Action)(() => find_button(form, "Start").PerformClick()));
-
-                    string dir = Path.Combine(mp.root, "logs", "production");
-                    Func<string[]> rows = () => Directory.GetFiles(dir, "*.csv").SelectMany(File.ReadAllLines).Skip(1).ToArray();
+                    // the production log (its header) is made once the boards are found and the
+                    // window waits for Start; only then is this assembly loaded into the program's
+                    // domain, whose task registry is built from the assemblies loaded at start
+                    string dir = Path.Combine(mp.app_dir, "logs", "production");
+                    Func<string[]> logs = () => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.csv") : new string[0];
+                    Func<string[]> rows = () => logs().SelectMany(f => File.ReadAllLines(f).Skip(1)).ToArray();
+                    wait_for(() => error != null || logs().Length > 0);
+                    Assert.Null(error);
+                    domain.DoCallBack(press_start);
+                    Assert.Null(domain.GetData("error"));
                     wait_for(() => rows().Length >= 1);
                     Assert.StartsWith("1, ", rows()[0]);
                     Assert.Contains(", pass, ", rows()[0]);
@@ -59,11 +77,37 @@ namespace Belrelin.Test.Jobs
                 }
                 finally
                 {
-                    DevelopAngel.Inst.is_auto_test = false;
-                    if (form != null) form.Invoke((Action)form.Close);
+                    domain.DoCallBack(close);
                     gui.Join(30000);
                     Environment.CurrentDirectory = cwd;
                 }
+            }
+        }
+
+        /// <summary>Runs inside the program's domain: waits for the main window, then presses Start.</summary>
+        private static void press_start()
+        {
+            var sw = Stopwatch.StartNew();
+            while (!(Application.OpenForms.Count > 0 && MPFactory.Inst.state == MPFactory.ToolState.Wait4Start))
+            {
+                if (sw.ElapsedMilliseconds > 60000)
+                {
+                    AppDomain.CurrentDomain.SetData("error", "the main window did not reach Wait4Start: " + Application.OpenForms.Count + " " + (Application.OpenForms.Count > 0 ? MPFactory.Inst.state.ToString() : ""));
+                    return;
+                }
+                Thread.Sleep(200);
+            }
+            var form = Application.OpenForms[0];
+            form.Invoke((Action)(() => find_button(form, "Start").PerformClick()));
+        }
+
+        private static void close()
+        {
+            DevelopAngel.Inst.is_auto_test = false;
+            if (Application.OpenForms.Count > 0)
+            {
+                var form = Application.OpenForms[0];
+                form.Invoke((Action)form.Close);
             }
         }
 
@@ -83,7 +127,7 @@ namespace Belrelin.Test.Jobs
             var sw = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(sw.ElapsedMilliseconds < 60000, "timed out; forms " + Application.OpenForms.Count + (Application.OpenForms.Count > 0 ? ", state " + MPFactory.Inst.state : ""));
+                Assert.True(sw.ElapsedMilliseconds < 60000, "timed out");
                 Thread.Sleep(200);
             }
         }

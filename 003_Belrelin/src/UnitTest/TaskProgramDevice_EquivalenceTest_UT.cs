@@ -1076,7 +1076,7 @@ namespace Belrelin.UnitTest
             {
                 var inputs = make_base_inputs(ROM_VERSION.Perth, ".atm");
                 string sec_file = make_temp_sec_jrnl_file(
-                    sec_jrnl_entry(NvdsTags.ATE, new byte[] { 0x01, 0x02, 0x03, 0x04 }));
+                    sec_jrnl_entry(NvdsTags.TEMPERATURE_CALI, new byte[] { 0x01, 0x02, 0x03, 0x04 }));
                 inputs.st_test.burn_sec_jrnl_file.IsTest = true;
                 inputs.st_test.burn_sec_jrnl_file.sec_jrnl_bin = sec_file;
                 inputs.st_storage.permanent_data.secjrnl_rule.is_default_skip_when_exist = true;
@@ -1086,14 +1086,14 @@ namespace Belrelin.UnitTest
                         StringBuilder ratchet = (StringBuilder)call.Arguments[2];
                         var temp_nvds = new NVDSFile();
                         temp_nvds.OverwriteTag(
-                            new TLV(NvdsTags.ATE, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
+                            new TLV(NvdsTags.TEMPERATURE_CALI, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
                         temp_nvds.ToTmpFile(file, 0);
                         _temp_files.Add(file);
                         _dump_ratchet_value = 5;
                         ratchet.Append(_dump_ratchet_value.ToString());
                     }).Returns(true);
                 var existing = new NVDSFile();
-                existing.OverwriteTag(new TLV(NvdsTags.ATE, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
+                existing.OverwriteTag(new TLV(NvdsTags.TEMPERATURE_CALI, 6, new byte[] { 0x01, 0x02, 0x03, 0x04 }), false, -1);
                 inputs.shared_context.sec_jrnl = existing;
                 return inputs;
             });

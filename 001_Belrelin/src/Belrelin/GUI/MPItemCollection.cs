@@ -668,7 +668,7 @@ namespace Belrelin.GUI
                     Topic = tp,
                     func = new TaskRunningFunction(running_fostest),
                     Param = new object[] { new TaskItemReport(CbByItem), phy, fos_setting },
-                    DescCommon = AttributeUtils.GetDescription(test.AGFosTest.Gain) + ", " + String.Format("{0}, + {1} PPM", fos_setting.Channels.ToString(), fos_setting.FreThr)
+                    DescCommon = AttributeUtils.GetDescription(test.AGFosTest.Gain) + ", " + String.Format("{0}, + {1} PPM", String.Join(",", fos_setting.Channels), fos_setting.FreThr)
                 };
                 item.LogTopic = new string[3];
                 item.LogTopic[0] = AttributeUtils.GetDescription(item.Topic);
@@ -2237,7 +2237,7 @@ namespace Belrelin.GUI
                 // Each external process gets its own topic value, offset by its index.
                 task_topic = (ItemTopic)(38 + ext_proc_index);
 
-                String base_topic = item_setting.ToString();
+                String base_topic = task_topic.GetDescription();
                 if (item_setting.topic != "")
                 {
                     base_topic = item_setting.topic;
@@ -4033,7 +4033,7 @@ namespace Belrelin.GUI
 
         private InnerErrorContext process_volatile_device_data_nvds(List<OpenocdInfo> infos, String nvds_tmp_file)
         {
-            ProgramInfo? found_nvds = (ProgramInfo?)infos.Find(e => e is ProgramInfo && ((ProgramInfo)e).write_type == "Flash");
+            ProgramInfo? found_nvds = (ProgramInfo?)infos.Find(e => e is ProgramInfo && ((ProgramInfo)e).bin_name == "NVDS");
             if (!found_nvds.HasValue)
             {
                 return InnerErrorContext.PASS(null);

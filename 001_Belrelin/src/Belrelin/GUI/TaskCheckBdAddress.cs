@@ -143,7 +143,7 @@ namespace Belrelin.GUI
 		{
 			// The temporary dump file is named as one to be deleted automatically.
 			AdvanceFilePath new_nvds_bin_path = EnhanceFile.GetAutoDeleteTempFileName(".bin");
-			if (chip_type != ROM_VERSION.Sydney2_2)
+			if (chip_type != ROM_VERSION.Sydney2_2 && chip_type != ROM_VERSION.Sydney2_3)
 			{
 				if (AtmMeasure.Atm_MpDumpRram(this.device_id, new_nvds_bin_path.Path, this.address, this.size) != 1)
 				{

@@ -160,7 +160,7 @@ namespace Belrelin.GUI
 			AdvanceFilePath new_nvds_bin_path = EnhanceFile.GetAutoDeleteTempFileName(".bin");
 			// ATMx2 reads NVDS through the flash pull call, and every other chip type reads it
 			// through an RRAM dump.
-			if (chip_type != ROM_VERSION.Sydney2_2)
+			if (chip_type != ROM_VERSION.Sydney2_2 && chip_type != ROM_VERSION.Sydney2_3)
 			{
 				if (AtmMeasure.Atm_MpDumpRram(this.device_id, new_nvds_bin_path.Path, this.address, this.size) != 1)
 				{

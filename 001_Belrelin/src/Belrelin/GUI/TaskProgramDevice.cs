@@ -99,17 +99,21 @@ namespace Belrelin.GUI
             {
                 return ERROR(TaskProgramDeviceErrorCode.ATM_NOT_EXIST, new ErrorContextVariable() { { "program_fw_file_path", _ctx.fw_file_path } });
             }
-            if (Path.GetExtension(_ctx.fw_file_path).ToUpper() == ".ATM")
+            bool is_atm = Path.GetExtension(_ctx.fw_file_path).ToUpper() == ".ATM";
+            if (is_atm)
             {
                 _ctx.atm_file_info = DIMgr.get<CLib>().GetAtmFileInfor(_ctx.fw_file_path);
                 _ctx.dev_data_type = _ctx.atm_file_info.is_zephyr ? VolatileDeviceDataType.Zephyr_NVS : VolatileDeviceDataType.BareMetal_NVDS;
-                if (!DIMgr.get<CLib>().GetBinsFromAtm(out _ctx.raw_bins, _ctx.fw_file_path))
-                {
-                    return ERROR(TaskProgramDeviceErrorCode.GET_BIN_FROM_ATM_FAIL, new ErrorContextVariable() { { "program_fw_file_path", _ctx.fw_file_path } });
-                }
-                _ctx.bare_metal_nvds_slot = find_slot("NVDS");
-                _ctx.zephyr_factory_data_slot = find_slot("FACTORY_DATA");
             }
+            // The bins of an .mpbin image are read the same way, so they go into the one program list.
+            bool ret = is_atm ? DIMgr.get<CLib>().GetBinsFromAtm(out _ctx.raw_bins, _ctx.fw_file_path)
+                : DIMgr.get<CLib>().GetBinsFromMpbin(out _ctx.raw_bins, _ctx.fw_file_path);
+            if (!ret)
+            {
+                return ERROR(TaskProgramDeviceErrorCode.GET_BIN_FROM_ATM_FAIL, new ErrorContextVariable() { { "program_fw_file_path", _ctx.fw_file_path } });
+            }
+            _ctx.bare_metal_nvds_slot = find_slot("NVDS");
+            _ctx.zephyr_factory_data_slot = find_slot("FACTORY_DATA");
             return PASS();
         }
 
@@ -139,14 +143,6 @@ namespace Belrelin.GUI
                 if (x.is_pass) x = new HwOtpBuilder().build(_ctx, infos, hw_otp_output);
                 if (x.is_fail) return ERROR(x);
 
-                if (fw_output.is_mpbin)
-                {
-                    device_logger?.Info("Burn " + Path.GetFileName(_ctx.fw_file_path));
-                    if (!DIMgr.get<CLib>().MpProgram_mpbin(_ctx.device_id, _ctx.fw_file_path, true, _ctx.erase_fully_flash, "", false, _ctx.is_use_ram_code))
-                    {
-                        return ERROR(TaskProgramDeviceErrorCode.PROGRAM_BINS_FAIL);
-                    }
-                }
                 device_logger?.Trace("call MpProgramBins with " + infos.Count + " entries");
                 if (!DIMgr.get<CLib>().MpProgramBins(_ctx.device_id, infos, true, _ctx.is_use_ram_code, _ctx.erase_fully_flash, secure_debug_pem, true, false))
                 {
@@ -210,7 +206,7 @@ namespace Belrelin.GUI
                 return !string.IsNullOrEmpty(prog.FlashFwPath)
                     || prog.user_bin_file_from == UserBinFileFrom.UserBinSettingFile || prog.user_bin_file_from == UserBinFileFrom.MergeUserBinAndAtmFile
                     || nvds_tags.IsNeedGetExternalNvds
-                    || nvds_tags.Method == GetInforMethod.BY_UI
+                    || nvds_tags.Method != GetInforMethod.DISABLE
                     || (st.test.XtalCal.IsTest && st.test.XtalCal.WriteToCaliData && st.storage.calibration.calibration_target == MPStStorage_Calibration.DataTarget.OTP_SecJrnl)
                     || nvds_tags.is_write_bdaddress_to_cali_area
                     || st.test.burn_sec_jrnl_file.IsTest

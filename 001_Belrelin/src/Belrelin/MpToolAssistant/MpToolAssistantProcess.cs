@@ -248,7 +248,8 @@ namespace Belrelin.MpToolAssistant
             var te = JsonConvert.DeserializeObject<TaskEvent<CurrentReport>>(json_str);
 
             var delta_time = DateTime.Now - time_start_measure_current;
-            current_reports.Add(new CurrentInfo()
+            // The reader thread adds while get_current reads, so both hold the list's lock.
+            lock (current_reports) current_reports.Add(new CurrentInfo()
             {
                 timimg = (int)Math.Round(delta_time.TotalMilliseconds),
                 current = te.context.current,
@@ -257,7 +258,7 @@ namespace Belrelin.MpToolAssistant
 
         public void start_measure_current(string address, float range, float resolution)
         {
-            current_reports.Clear();
+            lock (current_reports) current_reports.Clear();
             time_start_measure_current = DateTime.Now;
 
             // Each send_task blocks until the helper reports task_runner_finished, so the meter is
@@ -280,6 +281,7 @@ namespace Belrelin.MpToolAssistant
 
             int count = 0;
             float sum = 0;
+            lock (current_reports)
             for (int i = current_reports.Count - 1; i >= 0; i--)
             {
                 if (current_reports[i].timimg < timing_begin)

@@ -66,10 +66,12 @@ namespace Belrelin.CLI.Tests
         void setup_chip_info_mock()
         {
             bool out_flash = false;
-            // The out argument is only a placeholder for matching; AssignsOutAndRefParameters
-            // decides the value the caller receives, here false.
+            // The chip answers as an ATM33xx-5, the ROM version whose test code the constructor
+            // registers. The out argument is only a placeholder for matching;
+            // AssignsOutAndRefParameters decides the value the caller receives, here false.
             A.CallTo(() => _clib.MpChipInfo(
                     A<ushort>._, A<bool>._, A<bool>._, A<System.Text.StringBuilder>._, A<int>._, out out_flash))
+                .Invokes(call => call.GetArgument<System.Text.StringBuilder>(3).Append("ATM33XX-5"))
                 .Returns(true)
                 .AssignsOutAndRefParameters(false);
         }
