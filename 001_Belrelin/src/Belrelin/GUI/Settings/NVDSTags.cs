@@ -124,10 +124,11 @@ namespace Belrelin.GUI
         // CurrBdaddr and Left come after Bdaddr_01 and Total, which restart the sequence, so a
         // loaded config file keeps its progress.
         /// <summary>
-        /// Next address of the sequence that no device has consumed.
+        /// Next address of the sequence that no device has consumed. It moves together with Left,
+        /// whose change notification refreshes the setting page.
         /// </summary>
         [DisplayName, Display(Order = 1), Browsable(true), ReadOnly(true)]
-        public string CurrBdaddr { get => _CurrBdaddr; set => set(ref _CurrBdaddr, value); }
+        public string CurrBdaddr { get => _CurrBdaddr; set => _CurrBdaddr = value; }
 
         [DisplayName, Display(Order = 1), Browsable(true), ReadOnly(true)]
         public uint Left { get => _Left; set => set(ref _Left, value); }
