@@ -52,6 +52,12 @@ typedef int32_t (*wlog_cb_t)(uint32_t level, int32_t devid, const uint16_t *msg,
 static pthread_mutex_t g_mu = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 static log_cb_t g_log;
 static uint32_t g_level = LV_INFO;
+/* the interface traces (UART command timeouts; programmer writes and TCL timeouts) log at INFO
+ * while set_uart_log_to_info / set_openocd_log_to_info are on, else at DEBUG */
+static BOOL32 g_uart_info, g_ocd_info;
+#define UART_LV (g_uart_info ? LV_INFO : LV_DBG)
+#define OCD_LV (g_ocd_info ? LV_INFO : LV_DBG)
+
 static char g_pem[32][1024];
 
 /* log lines made under the lock are handed to the callback once the outermost call unlocks */
@@ -355,7 +361,7 @@ static int mem_write(int dev, const char *st, uint32_t addr, const uint8_t *b, l
     memcpy(m + addr, b, n);
     int ok = fsave(mem_file(dev, st), m, have);
     free(m);
-    blog(dev, LV_DBG, "%s: wrote 0x%lx bytes at 0x%x", st, n, addr);
+    blog(dev, OCD_LV, "%s: wrote 0x%lx bytes at 0x%x", st, n, addr);
     return ok;
 }
 
@@ -1506,29 +1512,38 @@ API int32_t Atm_MpDutMonitorLog(uint16_t dev, int32_t enabled)
     RET(1);
 }
 
-API int32_t set_uart_log_to_info(BOOL32 on) { return 1; }
-API int32_t set_openocd_log_to_info(BOOL32 on) { return 1; }
+API int32_t set_uart_log_to_info(BOOL32 on)
+{
+    g_uart_info = on;
+    return 1;
+}
+
+API int32_t set_openocd_log_to_info(BOOL32 on)
+{
+    g_ocd_info = on;
+    return 1;
+}
 
 API int32_t atm_set_default_tcl_timeout(uint32_t timeout)
 {
-    blog(-1, LV_DBG, "default TCL timeout %u ms", timeout);
+    blog(-1, OCD_LV, "default TCL timeout %u ms", timeout);
     return 1;
 }
 
 API int32_t atm_add_exclude_proc(WSTR proc, uint32_t timeout)
 {
-    blog(-1, LV_DBG, "TCL timeout of %s: %u ms", u8(proc), timeout);
+    blog(-1, OCD_LV, "TCL timeout of %s: %u ms", u8(proc), timeout);
     return 1;
 }
 
 API void Atm_SetDutCommandTimeout(uint16_t dev, uint32_t timeout)
 {
-    blog(dev, LV_DBG, "DUT command timeout %u ms", timeout);
+    blog(dev, UART_LV, "DUT command timeout %u ms", timeout);
 }
 
 API void Atm_SetGoldenCommandTimeout(uint16_t dev, uint32_t timeout)
 {
-    blog(dev, LV_DBG, "golden command timeout %u ms", timeout);
+    blog(dev, UART_LV, "golden command timeout %u ms", timeout);
 }
 
 /* ======================= Windows console calls of MPToolCli (no console window here) ======================= */
