@@ -33,8 +33,8 @@ namespace Belrelin.Test.Jobs
                 string startup = Path.Combine(mp.app_dir, "xml_setting", "StartupSettings.xml");
                 File.WriteAllText(startup, File.ReadAllText(startup).Replace("<GuiOptions>",
                     "<GuiOptions default=\"JobsTest\"><option name=\"JobsTest\" path=\"xml_setting\\GuiXmlSetting_atm34.xml\" />"));
+                string board_dir = Environment.GetEnvironmentVariable("MPTOOL_BOARD_DIR"), cwd = Environment.CurrentDirectory;
                 Environment.SetEnvironmentVariable("MPTOOL_BOARD_DIR", mp.board_dir);
-                string cwd = Environment.CurrentDirectory;
                 Environment.CurrentDirectory = mp.app_dir;
                 var domain = AppDomain.CreateDomain("MPTool", null, new AppDomainSetup
                 {
@@ -80,6 +80,7 @@ namespace Belrelin.Test.Jobs
                     domain.DoCallBack(close);
                     gui.Join(30000);
                     Environment.CurrentDirectory = cwd;
+                    Environment.SetEnvironmentVariable("MPTOOL_BOARD_DIR", board_dir);
                 }
             }
         }

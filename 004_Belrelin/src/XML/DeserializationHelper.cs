@@ -17,10 +17,6 @@ namespace Belrelin.XML
     {
         public static void InvokeAfterXmlDeserialized(object obj)
         {
-            if (obj == null)
-            {
-                return;
-            }
             foreach (var method in obj.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 if (method.GetCustomAttribute<AfterXmlDeserializedAttribute>() == null)

@@ -229,14 +229,7 @@ namespace Belrelin.GUI
                 return;
             }
             if (!IsHandleCreated || IsDisposed || Disposing) return;
-            try
-            {
-                BeginInvoke(action);
-            }
-            catch (InvalidOperationException)
-            {
-                // The window closed between the check and the call.
-            }
+            BeginInvoke(action);
         }
 
         private void on_property_changed(object sender, PropertyChangedEventArgs e)

@@ -85,30 +85,23 @@ namespace Belrelin.GUI
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        /// What the first barcode input is: nothing (click start), a serial number, or the value
-        /// of NVDS tag 01 (BD address) or 02 (device name). Only one can be chosen.
+        /// A barcode input that is one of its named choices; two of them are the value of NVDS
+        /// tag 01 (BD address) and 02 (device name). Its text is the chosen name.
         /// </summary>
-        public class StartOption : bools_array
+        public class BarcodeChoice : bools_array
         {
-            public enum E { ClickStart, SN, Tag01, Tag02 };
+            private readonly int tag01_index;
+            private readonly int tag02_index;
 
-            public StartOption() : base(4, true)
+            public BarcodeChoice(int num, int tag01_index, int tag02_index) : base(num, true)
             {
-                names[(int)E.ClickStart] = "Click start";
-                names[(int)E.SN] = "Barcode as SN";
-                names[(int)E.Tag01] = "Barcode as tag 01 (BD address)";
-                names[(int)E.Tag02] = "Barcode as tag 02 (device name)";
-                set((int)E.ClickStart, true);
-            }
-
-            public bool IsSn()
-            {
-                return get((int)E.SN);
+                this.tag01_index = tag01_index;
+                this.tag02_index = tag02_index;
             }
 
             public bool IsTag()
             {
-                return get((int)E.Tag01) || get((int)E.Tag02);
+                return get(tag01_index) || get(tag02_index);
             }
 
             /// <summary>
@@ -116,7 +109,7 @@ namespace Belrelin.GUI
             /// </summary>
             public int GetTagTag()
             {
-                return get((int)E.Tag01) ? 0x01 : get((int)E.Tag02) ? 0x02 : 0;
+                return get(tag01_index) ? 0x01 : get(tag02_index) ? 0x02 : 0;
             }
 
             public override string ToString()
@@ -130,37 +123,41 @@ namespace Belrelin.GUI
         }
 
         /// <summary>
+        /// What the first barcode input is: nothing (click start), a serial number, or the value
+        /// of NVDS tag 01 (BD address) or 02 (device name). Only one can be chosen.
+        /// </summary>
+        public class StartOption : BarcodeChoice
+        {
+            public enum E { ClickStart, SN, Tag01, Tag02 };
+
+            public StartOption() : base(4, (int)E.Tag01, (int)E.Tag02)
+            {
+                names[(int)E.ClickStart] = "Click start";
+                names[(int)E.SN] = "Barcode as SN";
+                names[(int)E.Tag01] = "Barcode as tag 01 (BD address)";
+                names[(int)E.Tag02] = "Barcode as tag 02 (device name)";
+                set((int)E.ClickStart, true);
+            }
+
+            public bool IsSn()
+            {
+                return get((int)E.SN);
+            }
+        }
+
+        /// <summary>
         /// What the second barcode input is: nothing, or the value of NVDS tag 01 or 02.
         /// </summary>
-        public class SecondInput : bools_array
+        public class SecondInput : BarcodeChoice
         {
             public enum E { None, Tag01, Tag02 };
 
-            public SecondInput() : base(3, true)
+            public SecondInput() : base(3, (int)E.Tag01, (int)E.Tag02)
             {
                 names[(int)E.None] = "None";
                 names[(int)E.Tag01] = "Tag 01 (BD address)";
                 names[(int)E.Tag02] = "Tag 02 (device name)";
                 set((int)E.None, true);
-            }
-
-            public bool IsTag()
-            {
-                return get((int)E.Tag01) || get((int)E.Tag02);
-            }
-
-            public int GetTagTag()
-            {
-                return get((int)E.Tag01) ? 0x01 : get((int)E.Tag02) ? 0x02 : 0;
-            }
-
-            public override string ToString()
-            {
-                for (int i = 0; i < cnt(); i++)
-                {
-                    if (get(i)) return names[i];
-                }
-                return "";
             }
         }
 

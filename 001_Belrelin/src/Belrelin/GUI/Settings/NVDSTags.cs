@@ -15,7 +15,7 @@ namespace Belrelin.GUI
     /// NVDS tags written for each device: BD address (random or from a sequence), device name,
     /// TX power, a tag file, and the external commands that supply device data.
     /// </summary>
-    public class NVDSTags : INotifyPropertyChanged
+    public class NVDSTags : MPStStorageGroup
     {
         public enum WriteBdaTarget
         {
@@ -26,8 +26,6 @@ namespace Belrelin.GUI
             [Description("Calibration data area")]
             CaliDataArea,
         }
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         private string _ADVData_0B = "";
         private string _Bdaddr_01 = "00:00:00:00:00:00";
@@ -64,12 +62,6 @@ namespace Belrelin.GUI
         public NVDSTags()
         {
             MPUtil.PropertyNameFilled(GetType());
-        }
-
-        private void set<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string name = null)
-        {
-            field = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
 
         [DisplayName, Display(Order = 0), Browsable(true)]

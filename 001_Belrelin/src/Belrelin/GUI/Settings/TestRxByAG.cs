@@ -94,12 +94,20 @@ namespace Belrelin.GUI
         /// </summary>
         public void GetCriteria(ushort devid, out int[] rssi_min, out int[] rssi_max)
         {
+            fill_rssi_criteria(GoldenRssi, RssiToleranceLower, RssiToleranceUpper, out rssi_min, out rssi_max);
+        }
+
+        /// <summary>
+        /// The same limits, rssi - lower to rssi + upper, for every channel slot.
+        /// </summary>
+        internal static void fill_rssi_criteria(int rssi, int lower, int upper, out int[] rssi_min, out int[] rssi_max)
+        {
             rssi_min = new int[MPSettingTeseter_RFChannel.CHANNEL_COUNTS];
             rssi_max = new int[MPSettingTeseter_RFChannel.CHANNEL_COUNTS];
             for (int i = 0; i < rssi_min.Length; i++)
             {
-                rssi_min[i] = GoldenRssi - RssiToleranceLower;
-                rssi_max[i] = GoldenRssi + RssiToleranceUpper;
+                rssi_min[i] = rssi - lower;
+                rssi_max[i] = rssi + upper;
             }
         }
 

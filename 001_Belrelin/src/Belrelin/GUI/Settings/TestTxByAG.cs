@@ -99,13 +99,7 @@ namespace Belrelin.GUI
 
         public void GetCriteria(ushort devid, MPStOthers others, out int[] rssi_min, out int[] rssi_max)
         {
-            rssi_min = new int[MPSettingTeseter_RFChannel.CHANNEL_COUNTS];
-            rssi_max = new int[MPSettingTeseter_RFChannel.CHANNEL_COUNTS];
-            for (int i = 0; i < rssi_min.Length; i++)
-            {
-                rssi_min[i] = GoldenRssi + Threshold - RssiToleranceLower;
-                rssi_max[i] = GoldenRssi + Threshold + RssiToleranceUpper;
-            }
+            TestRxByAG.fill_rssi_criteria(GoldenRssi + Threshold, RssiToleranceLower, RssiToleranceUpper, out rssi_min, out rssi_max);
         }
 
         public string TestDescString(MPStOthers others, int[] rssi_min, int[] rssi_max)
