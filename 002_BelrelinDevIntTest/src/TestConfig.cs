@@ -20,6 +20,8 @@ namespace Belrelin.DevIntTest
         static TestConfig()
         {
             Environment.SetEnvironmentVariable("MPTOOL_BOARD_DIR", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            // The services the program registers at start (CLib among them), whichever test runs first.
+            Belrelin.DI.SetupDependencyInjection.setup();
         }
 
         public TestConfig(string path)

@@ -12,13 +12,17 @@ namespace Belrelin.Test
     {
         public static void init(params ushort[] devids)
         {
-            MPLoggerService.AddMainFileLogger();
-            foreach (ushort dev_id in devids)
+            // test classes run in parallel, and the logging configuration is changed and walked here
+            lock (typeof(LogManagerHelper))
             {
-                MPLoggerService.AddDeviceFileLogger(dev_id);
+                MPLoggerService.AddMainFileLogger();
+                foreach (ushort dev_id in devids)
+                {
+                    MPLoggerService.AddDeviceFileLogger(dev_id);
+                }
+                MPLoggerService.UpdateLogStartTime();
+                AtmMeasure.PrisaRenMiscLogCbReg(new LogDelegate(log_cb), new WLogDelegate(log_cb));
             }
-            MPLoggerService.UpdateLogStartTime();
-            AtmMeasure.PrisaRenMiscLogCbReg(new LogDelegate(log_cb), new WLogDelegate(log_cb));
         }
 
         public static bool log_cb(Level level, int dev_id, string msg, LogContextType log_context_type)
