@@ -230,7 +230,7 @@ static const char *DEFAULT_INI =
     "flash_protected=0\nflash_can_protect=1\nflash_size=0x100000\nrram_size=0x100000\nram_size=0x40000\n"
     "secjrnl_size=0x1000\nratchet=0\nhw_otp=0x0\ncap=32\nxtal_cap=32\nxtal_fdelta=0\nxtal_hz_per_step=1000\n"
     "fos=0\nrssi=-60\nper_tx=1500\nper_rx=1500\nrf_link_ok=1\nxtal32k_ok=1\nwurx_count=100\n"
-    "gadc_volt=3.0\ngadc_raw=2048\ngadc_cali=0\ngadc_cali_result=0\npv_counts=\ntemperature=25\ntemperature_ready=1\n"
+    "gadc_volt=2.5\ngadc_raw=2048\ngadc_cali=0\ngadc_cali_result=0\npv_counts=\ntemperature=25\ntemperature_ready=1\n"
     "gyro_self=00 00 00 00 00 20 E8 03 E8 03 E8 03 00 00 00 00 00 00 88 13 88 13 88 13 00 00 00 00 00 00 00 00 00 00 00 00\n"
     "gyro_cali=00 00 00 00 00 00\nlna_tia=0,0,0,0,0,0,0,0,0,0,0,0\npower=0\npins=0\n";
 
