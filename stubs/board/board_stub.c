@@ -717,9 +717,13 @@ API int32_t Atm_NormalReset(uint16_t dev)
     RET(reset_dut(dev));
 }
 
+static void set_pins(uint16_t dev, int mask, int on);
+
+/* Resets the DUT when asked and powers it (VBAT, VCCIO and LS high). */
 API int32_t Atm_MpResetAndPowerControl(uint16_t dev, BOOL32 hw_reset, BOOL32 swd_wakeup)
 {
     DEV(dev);
+    set_pins(dev, 0x38, 1);
     RET(hw_reset ? reset_dut(dev) : 1);
 }
 
