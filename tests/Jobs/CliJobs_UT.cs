@@ -33,6 +33,27 @@ namespace Belrelin.Test.Jobs
             Assert.Contains("InvalidParameter", mp.output);
             Assert.Contains("<rom_version>Sydney2_3</rom_version>", File.ReadAllText(Path.Combine(mp.app_dir, "xml_setting", "CliGlobalValue.xml")));
         }
+
+        [Fact]
+        public void A5_log_finished_for_one_device_leaves_another_devices_failed_log_to_be_found()
+        {
+            Assert.Equal(1, mp.run("GLOBAL CHIP_TYPE Atm34"));
+            foreach (int dev in new[] { 0, 1 })
+            {
+                Assert.Equal(1, mp.run($"APT {dev} DUT TEST WURX CHECK_RX_COUNT 50 50"));
+                mp.set_dut(dev, "wurx_count", "10");
+                Assert.NotEqual(1, mp.run($"APT {dev} DUT TEST WURX CHECK_RX_COUNT 50 50"));
+            }
+
+            Assert.Equal(1, mp.run("LOG FINISHED 0"));
+            System.Threading.Thread.Sleep(1100);
+            Assert.Equal(1, mp.run("APT 0 POWER_ON"));
+            Assert.Equal(1, mp.run("LOG FINISHED 1"));
+
+            var logs = Directory.GetFiles(Path.Combine(mp.app_dir, "logs", "xml")).Select(Path.GetFileName).ToArray();
+            Assert.Contains(logs, f => f.StartsWith("(0000)_CLI_") && f.EndsWith("_failed.xml"));
+            Assert.Contains(logs, f => f.StartsWith("(0001)_CLI_") && f.EndsWith("_failed.xml"));
+        }
     }
 
     public class CliJobB_UT : CliJob
@@ -123,6 +144,25 @@ namespace Belrelin.Test.Jobs
         }
     }
 
+    public class CliJobD2_UT : CliJob
+    {
+        [Fact]
+        public void D2_flash_both_with_an_elf_writes_the_firmware_and_the_nvds_at_their_addresses()
+        {
+            var fw = Enumerable.Range(0, 512).Select(i => (byte)(i % 249)).ToArray();
+            var nvds = Enumerable.Range(0, 64).Select(i => (byte)(i * 3 + 5)).ToArray();
+            File.WriteAllBytes(mp.file("fw.elf"), fw);
+            File.WriteAllBytes(mp.file("nvds.bin"), nvds);
+            Assert.Equal(1, mp.run("GLOBAL CHIP_TYPE Atm34"));
+
+            Assert.Equal(1, mp.run($"APT 1 DUT FLASH BOTH {mp.file("fw.elf")} {mp.file("nvds.bin")} 0x10000 0x1000 0x30000 0x1000"));
+            Assert.Equal(1, mp.run($"APT 1 DUT FLASH DUMP BIN {mp.file("fw_out.bin")} 0x10000 0x200"));
+            Assert.Equal(fw, File.ReadAllBytes(mp.file("fw_out.bin")));
+            Assert.Equal(1, mp.run($"APT 1 DUT FLASH DUMP BIN {mp.file("nvds_out.bin")} 0x30000 0x40"));
+            Assert.Equal(nvds, File.ReadAllBytes(mp.file("nvds_out.bin")));
+        }
+    }
+
     public class CliJobD18_UT : CliJob
     {
         [Fact]
@@ -180,6 +220,17 @@ namespace Belrelin.Test.Jobs
             Assert.Equal(1, mp.run($"SCRIPT {mp.file("program.xml")} RUN 1"));
             Assert.Equal(1, mp.run($"APT 1 DUT RRAM DUMP BIN {mp.file("out.bin")} 0x20000 0x200"));
             Assert.Equal(app, File.ReadAllBytes(mp.file("out.bin")));
+
+            // REPEAT_CLI runs the command the given number of times.
+            Assert.Equal(1, mp.run($"REPEAT_CLI 2 SCRIPT {mp.file("program.xml")} RUN 1"));
+            Assert.Contains("RUN SCRIPT " + mp.file("program.xml") + " RUN 1 2 times:", mp.output);
+            Assert.Equal(2, mp.output.Split(new[] { "Success" }, StringSplitOptions.None).Length - 1);
+
+            // An interactive session runs the commands read from stdin and ends on EXIT.
+            string session = $"APT 1 DUT RRAM ERASE 0x20000 0x1000\nSCRIPT {mp.file("program.xml")} RUN 1\n" +
+                $"APT 1 DUT RRAM DUMP BIN {mp.file("out2.bin")} 0x20000 0x200\nEXIT\n";
+            Assert.Equal(0, mp.run("CLI", session));
+            Assert.Equal(app, File.ReadAllBytes(mp.file("out2.bin")));
         }
     }
 }

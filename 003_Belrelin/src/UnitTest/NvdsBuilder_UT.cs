@@ -253,5 +253,19 @@ namespace Belrelin.UnitTest
             Assert.True(actualSize >= 0x1000, $"Paris_B0 NVDS file must be >= 0x1000 bytes due to offset " +
                 $"padding, but got {actualSize} bytes.");
         }
+
+        [Fact]
+        public void overwriting_a_tag_stored_with_a_two_byte_length_by_a_short_value_reloads_the_new_value()
+        {
+            var first = NVDSFile.get_blank_flash_rram_nvds_file();
+            first.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, Enumerable.Repeat((byte)'A', 200).ToArray()));
+            var loaded = NVDSFile.load_flash_rram_nvds_file(first.ToTmpFile());
+
+            Assert.True(loaded.OverwriteTag(new TLV(NvdsTags.DEVNAME, 6, new byte[] { (byte)'B' })));
+            var reloaded = NVDSFile.load_flash_rram_nvds_file(loaded.ToTmpFile());
+
+            Assert.True(reloaded.is_valid);
+            Assert.Equal(new byte[] { (byte)'B' }, reloaded.FindTag(NvdsTags.DEVNAME).Value);
+        }
     }
 }

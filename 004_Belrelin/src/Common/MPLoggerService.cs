@@ -327,7 +327,7 @@ namespace Belrelin.Common
         /// </summary>
         public static void RefreshCliLoggerTime(ushort devid)
         {
-            string timestamp = System.DateTime.Now.ToString("yyyyMMddhhmmss");
+            string timestamp = System.DateTime.Now.ToString("yyyyMMddHHmmss");
             // 如果是面向全局的
             if (devid == ALL_DEVICE)
             {
@@ -493,9 +493,9 @@ namespace Belrelin.Common
                     }
                 }
             }
-            // The global time file is removed whatever devid is. File.Delete does not throw when
-            // it is missing, and the next global lookup writes a fresh timestamp.
-            File.Delete(CliNLogLoggerTimeFilePath);
+            // The finished id's own time file is removed (the global one for ALL_DEVICE). File.Delete
+            // does not throw when it is missing, and the next lookup writes a fresh timestamp.
+            File.Delete(devid == ALL_DEVICE ? CliNLogLoggerTimeFilePath : GetDeviceCliTimeFilePath(devid));
         }
 
         #endregion

@@ -117,10 +117,9 @@ namespace Belrelin.CLI
 
         public override ReturnVar<CommandStatus> Run()
         {
-            // When the chip type cannot be read this still returns Success, so the stored AG ROM
-            // version keeps its earlier value.
+            // When the chip type cannot be read the stored AG ROM version keeps its earlier value.
             if (!AtmMeasure.AtmAgChipType(out Common.ROM_VERSION version))
-                return new ReturnVar<CommandStatus> { msg = "Get AG chip type fail.", ret = CommandStatus.Success };
+                return new ReturnVar<CommandStatus> { msg = "Get AG chip type fail.", ret = CommandStatus.Fail };
             CliGlobalValue.Inst.ag_rom_version = version;
             // Persisting here lets later commands in separate runs see the AG ROM version.
             CliGlobalValue.Inst.save_values();

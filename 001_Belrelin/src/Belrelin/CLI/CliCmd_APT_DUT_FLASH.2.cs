@@ -388,9 +388,7 @@ namespace Belrelin.CLI
             }
             else
             {
-                // The ELF path passes only the firmware address and size; the parsed NVDS file,
-                // address and size are not sent with this call.
-                if (!DIMgr.get<CLib>().Atm_MpProgramFlashToDUT_elf(this.devid, this.filename, this.fw_addr, this.fw_max_size, this.erase_upgrade_data, this.use_chip_erase))
+                if (!DIMgr.get<CLib>().Atm_MpProgramFlashNvdsToDUT_elf(this.devid, this.filename, this.fw_addr, this.fw_max_size, this.nvds_filename, this.nvds_addr, this.nvds_max_size, this.erase_upgrade_data, this.use_chip_erase))
                 {
                     ret.ret = CommandStatus.Fail;
                     ret.msg = "Write ELF & NVDS failed.";

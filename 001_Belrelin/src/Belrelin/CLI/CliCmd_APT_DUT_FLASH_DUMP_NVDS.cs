@@ -57,10 +57,10 @@ namespace Belrelin.CLI
             // size.
             ret.next_task_start_index += 1;
 
-            // A missing size needs eight tokens. The message still names <addr>.
+            // A missing size needs eight tokens.
             if (param.Length < 8)
             {
-                ret.msg = CMD + "\nessential parameter <addr> missing.";
+                ret.msg = CMD + "\nessential parameter <size> missing.";
                 ret.ret = CommandStatus.InvalidParameter;
                 return ret;
             }

@@ -57,10 +57,10 @@ namespace Belrelin.CLI
             ret.next_task_start_index += 1;
 
 
-            // The size needs eight tokens, although the message names <addr>.
+            // The size needs eight tokens.
             if (param.Length < 8)
             {
-                ret.msg = CMD + "\nessential parameter <addr> missing.";
+                ret.msg = CMD + "\nessential parameter <size> missing.";
                 ret.ret = CommandStatus.InvalidParameter;
                 return ret;
             }

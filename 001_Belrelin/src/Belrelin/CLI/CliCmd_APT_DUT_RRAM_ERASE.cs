@@ -26,11 +26,10 @@ namespace Belrelin.CLI
                 return setParamRetVar;
             }
 
-            // Seven tokens are needed: APT, id, DUT, RRAM, ERASE, addr and size. The message
-            // mentions a bin file, but the command expects addr and size.
+            // Seven tokens are needed: APT, id, DUT, RRAM, ERASE, addr and size.
             if (param.Length < (5 + 2))
             {
-                setParamRetVar.msg = CMD + $"\nessential parameter <bin file> missing.";
+                setParamRetVar.msg = CMD + $"\nessential parameter <addr> <size> missing.";
                 setParamRetVar.ret = CommandStatus.InvalidParameter;
                 return setParamRetVar;
             }

@@ -56,8 +56,7 @@ namespace Belrelin.CLI
                 this.control_flow += control + " ";
                 setParamRetVar.next_task_start_index++;
             }
-            // The trimmed result is discarded, so the trailing space stays in control_flow.
-            control_flow.TrimEnd(null);
+            control_flow = control_flow.TrimEnd(null);
             return setParamRetVar;
         }
 

@@ -154,14 +154,12 @@ namespace Belrelin.CLI
                 }
             }
 
-            // The action must be uppercase. Unlike the other commands, it is not compared through
-            // ToUpper.
-            if(args[1] == "REFRESH")
+            if(args[1].ToUpper() == "REFRESH")
             {
                 MPLoggerService.RefreshCliLoggerTime(device_id);
                 return CommandStatus.Success;
             }
-            else if (args[1] == "FINISHED")
+            else if (args[1].ToUpper() == "FINISHED")
             {
                 MPLoggerService.FinishCliLog(device_id);
                 return CommandStatus.Success;
@@ -1705,9 +1703,7 @@ namespace Belrelin.CLI
                                         string size = null;
                                         if (args.Length == 6)
                                         {
-                                            // The usage text shown on a bad address is the NVDS
-                                            // one, not the PNVDS one.
-                                            if (!get_addr_pair(CMD_DUT_FLASH_NVDS_USAGE, args[4], args[5], out start, out size, ref err_msg))
+                                            if (!get_addr_pair(CMD_DUT_FLASH_PNVDS_USAGE, args[4], args[5], out start, out size, ref err_msg))
                                             {
                                                 return CommandStatus.InvalidParameter;
                                             }

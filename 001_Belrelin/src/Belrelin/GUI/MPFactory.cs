@@ -1205,9 +1205,7 @@ namespace Belrelin.GUI
         private bool SaveResult2ProductionLog()
         {
             StreamWriter swTemp = null;
-            // hh is a 12-hour value, so morning and evening runs can produce the same update file
-            // name.
-            string temp_process_result_csv = Setting.LogDirectory + "update_" + DateTime.Now.ToString("yyMMddhhmmss") + ".csv";
+            string temp_process_result_csv = Setting.LogDirectory + "update_" + DateTime.Now.ToString("yyMMddHHmmss") + ".csv";
             if (Setting.others.hasUpdateFinalResultCommand)
             {
                 swTemp = File.CreateText(temp_process_result_csv);

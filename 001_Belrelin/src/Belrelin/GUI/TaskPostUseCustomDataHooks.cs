@@ -88,9 +88,7 @@ namespace Belrelin.GUI
             device_id = setting_per_task.runtime.device.device_id;
 
             xml_attr = new ExtProcAttr();
-            // "hh" is the 12-hour clock with no AM/PM marker, so a morning and an afternoon start
-            // at the same clock time produce the same string.
-            xml_attr.current_task_start_time = DateTime.Now.ToString("yyyy_MM_dd_hh_mm_ss");
+            xml_attr.current_task_start_time = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
             xml_attr.sn = setting_per_task.runtime.device.sn;
             xml_attr.barcode_text = setting_per_task.runtime.device.barcode_text;
             xml_attr.atm_file_path = MPSetting.Inst.storage.programming.FlashFwPath;

@@ -438,6 +438,7 @@ namespace Belrelin.Lib
                     {
                         //非otp overwrite
                         fd.Len = tlv.Len;
+                        fd._orilen = tlv._orilen;
                         fd._status = tlv._status;
                         fd.Value = tlv.Value;
                         fd.Readable = tlv.Readable;

@@ -32,10 +32,9 @@ namespace Belrelin.GUI
             ext_proc_cmd = pre_hook_setting.ProcessCommand;
 
             proc_attr = new PreTestHookAttr();
-            // "hh" is the 12-hour clock with no AM/PM, so 09:00 and 21:00 both give "09".
-            proc_attr.mp_test_start_time = tool_setting.start_click_time.ToString("yyyy_MM_dd_hh_mm_ss");
+            proc_attr.mp_test_start_time = tool_setting.start_click_time.ToString("yyyy_MM_dd_HH_mm_ss");
             MDebug($"mp_test_start_time= {proc_attr.mp_test_start_time}");
-            proc_attr.current_task_start_time = tool_setting.test_item_start_time.ToString("yyyy_MM_dd_hh_mm_ss");
+            proc_attr.current_task_start_time = tool_setting.test_item_start_time.ToString("yyyy_MM_dd_HH_mm_ss");
             MDebug($"current_task_start_time= {proc_attr.current_task_start_time}");
             // A null firmware path is sent as an empty string so the JSON field is always a
             // string.
