@@ -117,26 +117,27 @@ namespace Belrelin.Lib
     }
 
     /// <summary>
-    /// TX power. D6DB..._P2DB are -6 dBm to +2 dBm in the order of ATM2_ATM3_GAIN (D00DB is 0 dBm,
-    /// value 5); D0DB leaves the beacon power in an NVDS unchanged.
+    /// TX power, sent as gain index 0..7: D6DB..._P2DB are -20, -10, -6, -4, -2, 0, +2, +4 dBm in
+    /// the order of ATM2_ATM3_GAIN (D00DB is 0 dBm, value 5); D0DB leaves the beacon power in an
+    /// NVDS unchanged.
     /// </summary>
     public enum GAIN
     {
-        [Description("-6 dBm")]
+        [Description("-20 dBm")]
         D6DB,
-        [Description("-4 dBm")]
+        [Description("-10 dBm")]
         D4DB,
-        [Description("-3 dBm")]
+        [Description("-6 dBm")]
         D3DB,
-        [Description("-2 dBm")]
+        [Description("-4 dBm")]
         D2DB,
-        [Description("-1 dBm")]
+        [Description("-2 dBm")]
         D1DB,
         [Description("0 dBm")]
         D00DB,
-        [Description("+1 dBm")]
-        _P1DB,
         [Description("+2 dBm")]
+        _P1DB,
+        [Description("+4 dBm")]
         _P2DB,
         [Description("Unchanged")]
         D0DB,

@@ -242,7 +242,7 @@ namespace Belrelin.GUI
                     new ErrorContextVariable() { { "exception_msg", ex.Message }, { "stack_trace", ex.StackTrace } }
                         );
             }
-            // Terminate is only logged here; this method still returns PASS.
+            // Terminate is logged here and returns PASS; running_class_base_task reports it.
             if (next_action() == NextActionOfTask.Terminate)
             {
                 DInfo("Next action is " + NextActionOfTask.Terminate.ToString() + ", terminate the following tests");

@@ -77,9 +77,7 @@ namespace Belrelin.GUI {
                     log_topics = log_topics,
                 };
                 if (item_name == GuiTestItemName.ExternalProcess) {
-                    // The limit trips when a fifth external item is met, so only 4 are accepted,
-                    // though the message says 5 and CsvLog reserves 5 columns.
-                    if (this.external_test_count == 4) { // is full
+                    if (this.external_test_count == 5) { // is full
                         var error_msg = "External process just support 5 times , if you need more tasks, please notify the developer.";
                         MessageBox.Show(error_msg);
                         throw new Exception(error_msg);

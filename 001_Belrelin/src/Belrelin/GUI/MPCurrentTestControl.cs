@@ -325,11 +325,16 @@ namespace Belrelin.GUI
 
         public void wait_measure_current_start()
         {
-            // A new measuring thread is started only while no measurement is running.
-            if (!start_current_test)
+            // A new measuring thread is started only while no measurement is running. The flag is
+            // set under the lock before the thread starts, so devices arriving together start one.
+            lock (this)
             {
-                thread_current = new Thread(new ThreadStart(wait_measure_devices_current));
-                thread_current.Start();
+                if (!start_current_test)
+                {
+                    start_current_test = true;
+                    thread_current = new Thread(new ThreadStart(wait_measure_devices_current));
+                    thread_current.Start();
+                }
             }
         }
 

@@ -517,10 +517,8 @@ namespace Belrelin.GUI
                             ret = false;
                         }
                     }
-                    // With a valid custom tag file this returns here, so the device count,
-                    // duplicate barcode, secure debug, OTP and battery checks below are not
-                    // reached.
-                    return ret;
+                    // Only a failed tag check returns here; otherwise the checks below still run.
+                    if (!ret) return false;
                 }
             }
             else
@@ -544,10 +542,10 @@ namespace Belrelin.GUI
                 }
             }
 
-            if (others.gui.IsCheckBarcodeDuplicate)
+            // BarText is null when DutReady is called by auto test: there are no barcodes to compare.
+            if (others.gui.IsCheckBarcodeDuplicate && BarText != null)
             {
                 HashSet<string> set = new HashSet<string>();
-                // BarText may be null when DutReady is called by auto test; this loop then throws.
                 foreach (string barcode in BarText)
                 {
                     if (!set.Add(barcode))
@@ -1319,32 +1317,12 @@ namespace Belrelin.GUI
                 {
                     update_cmd = $"\"{update_cmd}\"";
                 }
-                using (Process myProcess = new Process())
+                // The same runner as the hooks, with the result file as the last argument; a
+                // non-zero exit moves the flow to UpdateResultFail, the rows are already written to
+                // the production log either way.
+                if (new WinCommandRunner(MPLoggerService.LOG("main")).run($"{update_cmd} \"{temp_process_result_csv}\"") != 0)
                 {
-                    myProcess.StartInfo.FileName = "cmd.exe";
-                    // cmd /c takes the text inside the outer quotes literally; the result file is
-                    // the last argument and stderr goes into stdout for the log.
-                    myProcess.StartInfo.Arguments = $"/c \"{update_cmd} \"{temp_process_result_csv}\"\" 2>&1";
-                    myProcess.StartInfo.UseShellExecute = false;
-                    myProcess.StartInfo.WorkingDirectory = Directory.GetCurrentDirectory();
-                    myProcess.StartInfo.RedirectStandardOutput = true;
-                    myProcess.StartInfo.RedirectStandardError = true;
-
-                    MPLoggerService.LOG("main").Info($"Prepare call [cmd.exe {myProcess.StartInfo.Arguments}]");
-                    MPLoggerService.LOG("main").Info($"Working directory: {myProcess.StartInfo.WorkingDirectory}");
-                    myProcess.Start();
-                    myProcess.WaitForExit();
-                    MPLoggerService.LOG("main").Info("===== Update command print start =======\n\n"
-                        + myProcess.StandardOutput.ReadToEnd());
-                    MPLoggerService.LOG("main").Log(myProcess.ExitCode == 0 ? LogLevel.Info : LogLevel.Error,
-                        $"Update command exit code: {myProcess.ExitCode}");
-                    MPLoggerService.LOG("main").Info("===== Update command print end =======");
-                    // A non-zero exit moves the flow to UpdateResultFail; the rows are already
-                    // written to the production log either way.
-                    if (myProcess.ExitCode != 0)
-                    {
-                        return false;
-                    }
+                    return false;
                 }
             }
             return true;

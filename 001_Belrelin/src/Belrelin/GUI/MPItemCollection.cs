@@ -1736,6 +1736,7 @@ namespace Belrelin.GUI
                 }
                 ti.LogResult[1] += "DisSwd";
             }
+            ti.LogResult[0] = "pass";
             return InnerErrorContext.PASS(null);
         }
 
@@ -2210,6 +2211,12 @@ namespace Belrelin.GUI
             if (x.error_occur_function != "")
             {
                 msg += " in " + x.error_occur_function;
+            }
+            // A passed task that answers Terminate reports terminate, which stops the following items.
+            if (x.is_pass && task_ins.next_action() == NextActionOfTask.Terminate)
+            {
+                cb(ref ti, 100, ItemStatus.terminate, ti.TopicOnTestPage + " success, and terminate following test.");
+                return;
             }
             cb(ref ti, 100, x.is_pass ? ItemStatus.pass : ItemStatus.fail, msg);
         }
@@ -2778,7 +2785,7 @@ namespace Belrelin.GUI
             DTrace("Create PSEQ_XTAL_BITS0 with final cap value");
             tlv = nvm.FindTag(NvdsTags.CUST_CFG);
             cust_cfg_value_arr = get_atm2_atm3_cust_cfg_array(ref push_nvds, trim_cap_write_to_otp, tlv);
-            push_nvds = push_nvds || fix_x0x_pmu2_reg_addr(ref cust_cfg_value_arr, ref finalmsg);
+            push_nvds = fix_x0x_pmu2_reg_addr(ref cust_cfg_value_arr, ref finalmsg) || push_nvds;
             if( tlv!=null)
             {
                 // This reads back the low copy of the old cap as (Value[0] >> 1) & 0x1F; shift
@@ -3096,9 +3103,8 @@ namespace Belrelin.GUI
             }
             finally
             {
-                // The pass/fail text here follows ret, the last hardware call. The returned result
-                // follows ret_otp.
-                String msg = ret ? "pass" : "fail";
+                // The pass/fail text follows ret_otp, the returned result.
+                String msg = ret_otp == ErrorCodeBurnCalData.SUCCESS ? "pass" : "fail";
                 msg += postString != "" ? ". " + postString + "\n" : null;
                 if (otpTag != null && (!ret))
                 {

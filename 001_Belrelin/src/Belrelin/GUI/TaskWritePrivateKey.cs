@@ -76,14 +76,14 @@ namespace Belrelin.GUI
 			return true;
 		}
 
-		/// <summary>
-		/// Slots are appended on every set_parameter call and never cleared, so calling it again on
-		/// the same instance adds eight more entries.
-		/// </summary>
 		private List<byte[]> slots = new List<byte[]>();
 
+		/// <summary>
+		/// Rebuilds the slot list on each call, so a reused instance writes each slot once.
+		/// </summary>
 		public override ErrorContext set_parameter(object setting)
 		{
+			slots = new List<byte[]>();
 			var setting_cast = setting as SettingObjectForParallelTask;
 
 			device_id = setting_cast.runtime.device.device_id;

@@ -18,7 +18,7 @@ namespace Belrelin.GUI
         private string _MeterInterface = "";
         private float _MeterRange = 0.01f;
         private float _MeterResolution = 0.000001f;
-        private bool _DelayAfterVM = true;
+        private int _DelayAfterVM = 0;
 
         public TestCurrent()
         {
@@ -32,7 +32,8 @@ namespace Belrelin.GUI
         public float ToleranceUpper_Each { get => _ToleranceUpper_Each; set => SetToFieldAndNotifyChanged(ref _ToleranceUpper_Each, value); }
 
         /// <summary>
-        /// 0: lower range, 1: upper range.
+        /// 0: lower range (each device is measured alone), 1: upper range (all devices are measured
+        /// together).
         /// </summary>
         [DisplayName, Display(Order = 0), Browsable(true)]
         public int MeasureRange { get => _MeasureRange; set => SetToFieldAndNotifyChanged(ref _MeasureRange, value); }
@@ -62,10 +63,10 @@ namespace Belrelin.GUI
         public float MeterResolution { get => _MeterResolution; set => SetToFieldAndNotifyChanged(ref _MeterResolution, value); }
 
         /// <summary>
-        /// Wait until the supply has settled after VM is switched before measuring.
+        /// Delay in milliseconds after VM is switched, before measuring.
         /// </summary>
         [DisplayName, Display(Order = 0), Browsable(true)]
-        public bool DelayAfterVM { get => _DelayAfterVM; set => SetToFieldAndNotifyChanged(ref _DelayAfterVM, value); }
+        public int DelayAfterVM { get => _DelayAfterVM; set => SetToFieldAndNotifyChanged(ref _DelayAfterVM, value); }
 
         public void Update()
         {
@@ -80,24 +81,28 @@ namespace Belrelin.GUI
             return ToleranceUpper_All > 0 && ToleranceUpper_Each > 0;
         }
 
-        public void GetCriteria(out float all_criteria, out float each_criteria, out int measure_range_type, out int read_interval,
-            out string meter_io, out float meter_range, out float resolution, out bool is_setting_stability, out int timeout)
+        /// <summary>
+        /// The slots as the flow reads them: read interval, read timeout, ..., the all-devices
+        /// measure-range flag and the delay after VM.
+        /// </summary>
+        public void GetCriteria(out float all_criteria, out float each_criteria, out int read_interval, out int read_timeout,
+            out string meter_io, out float meter_range, out float resolution, out bool is_measure_range_all_device, out int delay_after_vm)
         {
             all_criteria = ToleranceUpper_All;
             each_criteria = ToleranceUpper_Each;
-            measure_range_type = MeasureRange;
             read_interval = ReadInterval;
+            read_timeout = ReadTimeout;
             meter_io = MeterInterface;
             meter_range = MeterRange;
             resolution = MeterResolution;
-            is_setting_stability = DelayAfterVM;
-            timeout = ReadTimeout;
+            is_measure_range_all_device = MeasureRange != 0;
+            delay_after_vm = DelayAfterVM;
         }
 
-        public string TestDescString(float all_criteria, float each_criteria, int measure_range_type, int read_interval,
-            string meter_io, float meter_range, float resolution, bool is_setting_stability, int timeout)
+        public string TestDescString(float all_criteria, float each_criteria, int read_interval, int read_timeout,
+            string meter_io, float meter_range, float resolution, bool is_measure_range_all_device, int delay_after_vm)
         {
-            return $"All<={all_criteria}, Each<={each_criteria}, Range {measure_range_type}, Timeout {timeout}ms";
+            return $"All<={all_criteria}, Each<={each_criteria}, Range {(is_measure_range_all_device ? 1 : 0)}, Timeout {read_timeout}ms";
         }
     }
 }
