@@ -33,6 +33,11 @@ namespace Belrelin.Test.Jobs
                 s.others.gui.BarcodeLength = 17;
                 s.others.HWResetSetting = HWResetCtrl.VM;
                 s.storage.programming.FlashFwPath = @"C:\images\app.elf";
+                // an NVDS value with a 0x00 byte (a zero-padded name), shown as text on the page
+                var name = new byte[] { (byte)'M', (byte)'P', 0x00, 0x00 };
+                s.storage.programming.nvds_file_from = MPStStorage_Programming.NvdsFileFrom.BinFile;
+                s.storage.programming.FlashNvdsBin = NVDSFile.get_blank_flash_rram_nvds_file();
+                s.storage.programming.FlashNvdsBin.OverwriteTag(new TLV(NvdsTags.DEVNAME, TLV.NOT_LOCKED_ERASED, name));
                 var tags = s.storage.FlashNvdsTags;
                 tags.Bdaddr_01 = "11:22:33:44:55:66";
                 tags.Total = 10;
@@ -48,6 +53,7 @@ namespace Belrelin.Test.Jobs
                 Assert.Equal(17, s.others.gui.BarcodeLength);
                 Assert.Equal(HWResetCtrl.VM, s.others.HWResetSetting);
                 Assert.Equal(@"C:\images\app.elf", s.storage.programming.FlashFwPath);
+                Assert.Equal(name, s.storage.programming.FlashNvdsBin.FindTag(NvdsTags.DEVNAME).Value);
                 tags = s.storage.FlashNvdsTags;
                 Assert.Equal(("11:22:33:44:55:66", 10u, "11:22:33:44:55:67", 9u), (tags.Bdaddr_01, tags.Total, tags.CurrBdaddr, tags.Left));
             }

@@ -115,6 +115,25 @@ namespace Belrelin.UnitTest
             Assert.False(output.is_battery_otp_added);
         }
         [Fact]
+        public void build_battery_otp_not_emitted_when_not_atm_route()
+        {
+            var ctx = new ProgramDeviceContext
+            {
+                hw_otp_enabled = false,
+                hw_otp_indexes = new List<int>(),
+                battery_setting = BatterySetting.NOT_SELECT
+            };
+            var tags = new List<OpenocdInfo>();
+            var output = new HwOtpBuilderOutput();
+
+            var builder = new HwOtpBuilder();
+            builder.build(ctx, tags, output);
+
+            Assert.False(output.is_battery_otp_added);
+            Assert.Empty(tags);
+        }
+
+        [Fact]
         public void build_battery_otp_emitted_when_atm_route()
         {
             var ctx = new ProgramDeviceContext

@@ -90,14 +90,14 @@ namespace Belrelin.GUI
                 return tmp;
             }
             else {
-                // Other bools_array types are changed in place and the same object is returned.
-                for (int ii = 0; ii < tmp.cnt(); ++ii)
-                    tmp.set(ii, false);
+                // Other bools_array types also get a new object of their type, so the change is
+                // raised.
+                var rtmp = (bools_array)Activator.CreateInstance(value.GetType());
                 foreach (int i in items.CheckedIndices)
                 {
-                    tmp.set(i, true);
+                    rtmp.set(i, true);
                 }
-                return tmp;
+                return rtmp;
             }
         }
 

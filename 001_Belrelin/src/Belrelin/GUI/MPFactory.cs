@@ -1510,6 +1510,8 @@ namespace Belrelin.GUI
             }
 
             ATM_BOARD_TYPE global_board_type = ATM_BOARD_TYPE.ATM_BOARD_INVALID;
+            // Each check starts anew, so a golden board or APT that is gone is no longer counted.
+            has_aptp_ag = has_apt = false;
             foreach (var id in dev_id)
             {
                 ATM_BOARD_TYPE cur_devive_type = AtmMeasure.PrisaRenBoardCheckType(id);

@@ -106,7 +106,7 @@ namespace Belrelin.GUI
             var file_menu = new ToolStripMenuItem("File");
             file_menu.DropDownItems.Add("Open config...", null, (s, e) => open_config());
             file_menu.DropDownItems.Add("Save config", null, (s, e) => MPFactory.Inst.SaveConfig(MPSetting.Inst.ConfigFile));
-            file_menu.DropDownItems.Add("Save config as...", null, (s, e) => MPFactory.Inst.SaveConfig(null));
+            file_menu.DropDownItems.Add("Save config as...", null, (s, e) => { MPFactory.Inst.SaveConfig(null); update_title(); });
             file_menu.DropDownItems.Add(recent_menu);
             file_menu.DropDownItems.Add("Clear recent files", null, (s, e) => MPFactory.Inst.ClearRecentConfigFiles());
             file_menu.DropDownItems.Add(new ToolStripSeparator());

@@ -167,7 +167,7 @@ namespace Belrelin.Lib
         /// <summary>
         /// Only Readable shows in the grid; Tag, Len and Value are hidden by Browsable(false).
         /// </summary>
-        [DataAnnotations.Display(Order = 2),TypeConverter(typeof(ParseCollectionConverter))]
+        [DataAnnotations.Display(Order = 2),TypeConverter(typeof(ParseCollectionConverter)), System.Xml.Serialization.XmlIgnore]
         public ParseCollection Readable { get; set; }
 
         private int _tag;

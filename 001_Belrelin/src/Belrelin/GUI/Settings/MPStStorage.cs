@@ -1,5 +1,7 @@
+using Belrelin.Common;
 using Belrelin.DI;
 using Belrelin.Lib;
+using Belrelin.XML;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Drawing.Design;
@@ -53,6 +55,7 @@ namespace Belrelin.GUI
         public MPStStorage_PermanentData permanent_data { get => _permanent_data; set => set(ref _permanent_data, value); }
 
         [DisplayName, Display(Order = 4), Browsable(true), TypeConverter(typeof(ExpandableObjectConverter))]
+        [Editor(typeof(TagCustomizationEditor), typeof(UITypeEditor))]
         public NVDSTags FlashNvdsTags { get => _FlashNvdsTags; set => set(ref _FlashNvdsTags, value); }
 
         [DisplayName, Display(Order = 5), Browsable(true), TypeConverter(typeof(ExpandableObjectConverter))]
@@ -107,7 +110,7 @@ namespace Belrelin.GUI
             TIMESTAMP_GEN_TYPE_MANUAL,
         }
 
-        private DataTarget _calibration_target = DataTarget.OTP;
+        private DataTarget? _calibration_target;
         private bool _IsCapOtpForce;
         private bool _IsWriteBdaddrToMpregion;
         private bool _IsWriteBdaddrToOtp;
@@ -123,9 +126,18 @@ namespace Belrelin.GUI
             MPUtil.PropertyNameFilled(GetType());
         }
 
+        /// <summary>
+        /// Until set, the target that the loaded layout's chip family needs: the secure journal for
+        /// ATM33 and ATM34, OTP otherwise.
+        /// </summary>
         [DisplayName, Display(Order = 0), Browsable(true)]
         [Editor(typeof(EnumEditor), typeof(UITypeEditor)), TypeConverter(typeof(EnumConverter))]
-        public DataTarget calibration_target { get => _calibration_target; set => set(ref _calibration_target, value); }
+        public DataTarget calibration_target
+        {
+            get => _calibration_target ?? (GuiXmlSetting.loaded_setting_path != null &&
+                (GuiXmlSetting.Inst.chip_family == ROM_GROUP.ATM33 || GuiXmlSetting.Inst.chip_family == ROM_GROUP.ATM34) ? DataTarget.OTP_SecJrnl : DataTarget.OTP);
+            set => set(ref _calibration_target, value);
+        }
 
         [DisplayName, Display(Order = 0), Browsable(true)]
         public bool IsCapOtpForce { get => _IsCapOtpForce; set => set(ref _IsCapOtpForce, value); }
@@ -288,6 +300,7 @@ namespace Belrelin.GUI
         private string _FlashFwPath = "";
         private bool _EraseFullyFlash;
         private NVDSFile _FlashNvdsBin;
+        private NVDSFile _FwNvds;
         private bool _IndepenFlashNvdsBin;
         private NvdsFileFrom _nvds_file_from = NvdsFileFrom.FwFile;
         private bool _IsKeepMpRegion;
@@ -317,8 +330,21 @@ namespace Belrelin.GUI
         [DisplayName, Display(Order = 0), Browsable(true)]
         public bool EraseFullyFlash { get => _EraseFullyFlash; set => set(ref _EraseFullyFlash, value); }
 
+        /// <summary>
+        /// The NVDS that the flow customises: with nvds_file_from FwFile the one decoded from
+        /// FlashFwPath (decoded again when the path changes), with BinFile the chosen NVDS bin.
+        /// </summary>
         [DisplayName, Display(Order = 0), Browsable(true), Editor(typeof(OpenNVDSBinEditor), typeof(UITypeEditor))]
-        public NVDSFile FlashNvdsBin { get => _FlashNvdsBin; set => set(ref _FlashNvdsBin, value); }
+        public NVDSFile FlashNvdsBin
+        {
+            get
+            {
+                if (nvds_file_from == NvdsFileFrom.BinFile) return _FlashNvdsBin;
+                if (_FwNvds?.BinFile != FlashFwPath) _FwNvds = File.Exists(FlashFwPath) ? NVDSFile.load_flash_rram_nvds_from_atm(FlashFwPath) : null;
+                return _FwNvds;
+            }
+            set => set(ref _FlashNvdsBin, value);
+        }
 
         [DisplayName, Display(Order = 0), Browsable(true)]
         public bool IndepenFlashNvdsBin { get => _IndepenFlashNvdsBin; set => set(ref _IndepenFlashNvdsBin, value); }

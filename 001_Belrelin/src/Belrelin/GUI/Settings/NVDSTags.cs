@@ -68,7 +68,7 @@ namespace Belrelin.GUI
         public bool IsEnabled { get => _IsEnabled; set => set(ref _IsEnabled, value); }
 
         [DisplayName, Display(Order = 0), Browsable(true)]
-        [Editor(typeof(TagCustomizationEditor), typeof(UITypeEditor))]
+        [Editor(typeof(EnumEditor), typeof(UITypeEditor)), TypeConverter(typeof(EnumConverter))]
         public GetInforMethod Method { get => _Method; set => set(ref _Method, value); }
 
         [DisplayName, Display(Order = 1), Browsable(true)]
