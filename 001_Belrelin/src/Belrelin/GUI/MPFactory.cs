@@ -209,6 +209,7 @@ namespace Belrelin.GUI
                 case "secure_debug_status":
                 case "secure_debug_pem":
                 case "OtpNvdsBin":
+                case "Hwcfg":
                 case "Total":
                 case "Left":
                 case "TxPower":
