@@ -2137,8 +2137,8 @@ namespace Belrelin.GUI
                 addition_nvds.Add(new TLV(NvdsTags.DEVNAME, TLV.NOT_LOCKED_ERASED, Encoding.UTF8.GetBytes(nametmp)));
 
             // GetCurTag also sets CurTagIdx, which the later consume and remand calls use to find
-            // this tag.
-            TLV cust_tag_file_tlv = st_storage.FlashNvdsTags.CustomTagFile?.GetCurTag(out CurTagIdx);
+            // this tag; asked again before the run ends, it gives this device the same tag.
+            TLV cust_tag_file_tlv = st_storage.FlashNvdsTags.CustomTagFile?.GetCurTag(DevId, out CurTagIdx);
             CurDesc = GenearteUiDesc(nametmp, cust_tag_file_tlv);
             if (cust_tag_file_tlv != null)
                 addition_nvds.Add(cust_tag_file_tlv);

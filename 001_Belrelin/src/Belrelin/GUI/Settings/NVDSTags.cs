@@ -287,6 +287,8 @@ namespace Belrelin.GUI
         public string path = "";
         private List<TLV> tags;
         private List<State> states;
+        // the device that each handed-out line went to
+        private List<ushort> holders;
 
         public CustomTagFile()
         {
@@ -302,6 +304,7 @@ namespace Belrelin.GUI
         {
             tags = new List<TLV>();
             states = new List<State>();
+            holders = new List<ushort>();
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
                 return;
@@ -323,6 +326,7 @@ namespace Belrelin.GUI
                 }
                 tags.Add(new TLV((NvdsTags)t, TLV.NOT_LOCKED_ERASED, value));
                 states.Add(State.Free);
+                holders.Add(0);
             }
         }
 
@@ -332,20 +336,26 @@ namespace Belrelin.GUI
         }
 
         /// <summary>
-        /// The first free tag, marked as handed out; idx is its line. Null when none is left.
+        /// The tag that this device already holds, else the first free tag, handed out to it; idx
+        /// is its line. Null when none is left.
         /// </summary>
-        public TLV GetCurTag(out uint idx)
+        public TLV GetCurTag(ushort dev, out uint idx)
         {
             ensure_loaded();
             lock (states)
             {
                 int i = states.IndexOf(State.Free);
+                for (int n = 0; n < states.Count; n++)
+                {
+                    if (states[n] == State.Preused && holders[n] == dev) i = n;
+                }
                 if (i < 0)
                 {
                     idx = uint.MaxValue;
                     return null;
                 }
                 states[i] = State.Preused;
+                holders[i] = dev;
                 idx = (uint)i;
                 return tags[i];
             }
@@ -390,10 +400,13 @@ namespace Belrelin.GUI
             return tags.Count > 0;
         }
 
+        /// <summary>
+        /// True when every line is used up; a handed-out line is still there for its device's run.
+        /// </summary>
         public bool IsOut()
         {
             ensure_loaded();
-            return !states.Contains(State.Free);
+            return states.All(s => s == State.Used);
         }
 
         public override string ToString()
