@@ -89,6 +89,8 @@ namespace Belrelin.UnitTest
 
             var st_storage = new MPStStorage();
             st_storage.programming.FlashFwPath = fw;
+            // the OTP target of a layout without a chip family (another class may have loaded one)
+            st_storage.calibration.calibration_target = MPStStorage_Calibration.DataTarget.OTP;
             st_storage.programming.UserBinFilePath = "";
             st_storage.programming.user_bin_file_from = UserBinFileFrom.Atm;
             st_storage.programming.secure_debug_status = MPStStorage_Programming.SecureDebugType.Disabled;
