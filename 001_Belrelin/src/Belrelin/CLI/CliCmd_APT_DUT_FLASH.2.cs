@@ -37,7 +37,7 @@ namespace Belrelin.CLI
                 ret.ret = CommandStatus.InvalidParameter;
                 return ret;
             }
-            else if (param.Length < arg_start_index)
+            else if (param.Length < 7)
             {
                 ret.msg = CliCmd_APT_DUT_FLASH_DUMP_BIN.CMD + " parameter missing";
                 ret.ret = CommandStatus.InvalidParameter;
@@ -197,9 +197,9 @@ namespace Belrelin.CLI
                 ret.ret = CommandStatus.InvalidParameter;
                 return ret;
             }
-            else if (param.Length <= 5)
+            else if (param.Length <= 6)
             {
-                ret.msg = CliCmd_APT_DUT_FLASH_FW_BOTH.CMD + "\nessential parameter <elf file> or <atm file> missing.";
+                ret.msg = CliCmd_APT_DUT_FLASH_FW_BOTH.CMD + "\nessential parameter <elf file> or <atm file> or <nvds file> missing.";
                 ret.ret = CommandStatus.InvalidParameter;
                 return ret;
             }
