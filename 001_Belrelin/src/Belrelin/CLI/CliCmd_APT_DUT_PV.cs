@@ -30,15 +30,19 @@ namespace Belrelin.CLI {
             if (param.Count() == PREFIX_ARG_COUNTS) {
                 return setParamRetVar;
             }
-            // Convert.ToUInt16 throws on text that is not a number or is above 65535, so the upper
-            // bound below never rejects anything.
-            this.test_times = Convert.ToUInt16(param[4]);
-            if (this.test_times < 500 || this.test_times > 65535) {
+            // Text that is not a number is rejected here; a number out of range gets the message below.
+            if (!int.TryParse(param[4], out int times)) {
+                setParamRetVar.msg = "param 4 is not test times";
+                setParamRetVar.ret = CommandStatus.InvalidParameter;
+                return setParamRetVar;
+            }
+            if (times < 500 || times > 65535) {
                 setParamRetVar.msg = "The test times must be set between 500~65535";
                 // An out-of-range count is reported as Fail rather than InvalidParameter.
                 setParamRetVar.ret = CommandStatus.Fail;
                 return setParamRetVar;
             }
+            this.test_times = (ushort)times;
             setParamRetVar.next_task_start_index++;
             return setParamRetVar;
         }
