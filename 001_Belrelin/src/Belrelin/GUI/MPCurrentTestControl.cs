@@ -85,6 +85,8 @@ namespace Belrelin.GUI
                 // Failed devices count as reported, the same as ready ones. Any failure switches
                 // the run to per-device measurement, so one bad device cannot hide inside a total
                 // reading.
+                lock (waiting_devices)
+                {
                 foreach (KeyValuePair<UInt16, devices_status> wait_dev in waiting_devices)
                 {
                     if (wait_dev.Value != devices_status.not_ready)
@@ -103,6 +105,7 @@ namespace Belrelin.GUI
                             is_measure_induvial_current = true;
                         }
                     }
+                }
                 }
 
                 // With 4 devices and only 3 reported, ready_count is 3 against a count of 4, so
@@ -243,7 +246,10 @@ namespace Belrelin.GUI
 
         public void set_device_status(ushort dev_id, devices_status status)
         {
-            waiting_devices[dev_id] = status;
+            lock (waiting_devices)
+            {
+                waiting_devices[dev_id] = status;
+            }
         }
 
         public void measure_each_device_current()
@@ -319,7 +325,10 @@ namespace Belrelin.GUI
             MPLoggerService.LOG("main").Info(String.Format("Device {0} ready", device_id));
             // A later report from the same device overwrites its earlier status. Each report also
             // wakes the waiting thread.
-            waiting_devices[device_id] = is_fail_occurred ? devices_status.fail: devices_status.ready;
+            lock (waiting_devices)
+            {
+                waiting_devices[device_id] = is_fail_occurred ? devices_status.fail: devices_status.ready;
+            }
             EventWaitDeviceReady.Set();
         }
 
@@ -413,6 +422,8 @@ namespace Belrelin.GUI
                 if (thread_current.IsAlive)
                 {
                     thread_current.Abort();
+                    MpToolAssistantProcess.Inst.stop_measure_current();
+                    start_current_test = false;
                 }
             }
         }
