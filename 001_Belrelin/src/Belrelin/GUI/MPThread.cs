@@ -25,6 +25,7 @@ namespace Belrelin.GUI
             if (completedTask == task)
             {
                 Console.WriteLine("Task completed in time");
+                await task;
             }
             else
             {
@@ -65,6 +66,8 @@ namespace Belrelin.GUI
             // state change starts. An exception from WaitAsync or tout_cb would skip this release
             // and block later callers.
             _state_task_semaphore.Release();
+            if (completedTask == task)
+                await task;
         }
 
         /// <summary>
@@ -90,9 +93,15 @@ namespace Belrelin.GUI
                 Console.WriteLine("Task timed out");
                 MPLoggerService.LOG("main").Error("{0} timeout", fun.Method.Name);
                 cancellationTokenSource.Cancel(); // 请求取消
-                // Rethrows any exception or cancellation raised by fun, so tout_cb is then not
+                // Rethrows any exception other than cancellation raised by fun, so tout_cb is then not
                 // reached.
-                await task; // 等待任务完成（如果它可以被取消）
+                try
+                {
+                    await task; // 等待任务完成（如果它可以被取消）
+                }
+                catch (OperationCanceledException)
+                {
+                }
                 tout_cb?.Invoke(parm);
             }
         }
