@@ -133,7 +133,8 @@ namespace Belrelin.GUI
             string tmpFilePath = Belrelin.Common.EnhanceFile.GetTempFileName(".tmp").Path;
             output.nvs_tmp_path = tmpFilePath;
 
-            if (!ctx.volatile_dev_data_helper.to_nvs_file(tmpFilePath, factoryDataSize, eraseBlockSize))
+            if (ctx.volatile_dev_data_helper == null ||
+                !ctx.volatile_dev_data_helper.to_nvs_file(tmpFilePath, factoryDataSize, eraseBlockSize))
             {
                 return InnerErrorContext.create_inner_error_context(
                     (int)TaskProgramDeviceErrorCode.GEN_NVS_FILE_FAIL);
