@@ -12,7 +12,7 @@ namespace Belrelin.GUI
         {
             // Visibility of the other settings follows IsTest, with IsTest itself excluded by name
             // so it stays shown.
-            Belrelin.Lib.MPUtil.SetRrowsableExcept(typeof(TestVBat), IsTest, nameof(IsTest));
+            Belrelin.Lib.MPUtil.SetRrowsableExcept(typeof(SettingReadLnaTiaCalResult), IsTest, nameof(IsTest));
         }
         /// <summary>
         /// Initialization
