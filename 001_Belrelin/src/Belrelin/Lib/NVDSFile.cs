@@ -179,13 +179,12 @@ namespace Belrelin.Lib
                             _content[i] ^= 0xff;
                     }
 
-                    // A wrong signature returns here with tags null and is_valid false, before the
-                    // empty-collection fallback at the end of this method.
+                    // A wrong signature returns here with an empty tag list and is_valid false.
                     if (!_content.Take(4).ToArray().SequenceEqual(new byte[] { 0x4E, 0x56, 0x44, 0x53 }))
                     {
                         fs.Close();
                         _content = null;
-                        tags = null;
+                        tags = new TLVCollection();
                         return;
                     }
                     tags = new TLVCollection();
@@ -322,6 +321,7 @@ namespace Belrelin.Lib
             ret.isotp = isotp;
             ret.ratchetValue = ratchetValue;
             ret.isDumpFromEVK = isDumpFromEVK;
+            ret.count_protect_tags = count_protect_tags;
 
             if (tags != null)
             {
