@@ -306,7 +306,7 @@ namespace Belrelin.Lib
                         if (len > 0)
                         {
                             string name = string.Format(string.Format("type{0:X2}", value[idx + 1]));
-                            pc.Add(new Parse(len, name, string.Concat(Array.ConvertAll(value.Skip(idx).Take(len).ToArray(), x => x.ToString("X2"))), idx));
+                            pc.Add(new Parse(len, name, string.Concat(Array.ConvertAll(value.Skip(idx + 1).Take(len).ToArray(), x => x.ToString("X2"))), idx));
                             // The beacon record has type 0xFF, length 0x1A, a 16-bit little-endian
                             // field of 0x004C, then 0x02. ibeacon_idx becomes the record's last
                             // byte: a record at idx 3 spans 3..29, so ibeacon_idx = 29.
