@@ -1164,6 +1164,10 @@ namespace Belrelin.MPTool
                 finalStreamWriter = File.CreateText(update_filename);
                 finalStreamWriter.WriteLine(CsvLog.Inst.CsvFileHeader());
             }
+            if (_curPlogSw == null)
+            {
+                ResetProductionLogFile();
+            }
             foreach (var device in Devices)
             {
                 if (!device.is_need_report)
@@ -1279,10 +1283,11 @@ namespace Belrelin.MPTool
                     MPLoggerService.LOG("main").Info("Prepare call [cmd.exe " + cmd.StartInfo.Arguments + "]");
                     MPLoggerService.LOG("main").Info("Working directory: " + cmd.StartInfo.WorkingDirectory);
                     cmd.Start();
-                    // Output is read only after WaitForExit. Redirected output that fills the pipe
-                    // buffer blocks the child, and this wait never returns.
+                    // Output is read before WaitForExit so redirected output cannot fill the pipe
+                    // buffer and block the child.
+                    string cmd_output = cmd.StandardOutput.ReadToEnd();
                     cmd.WaitForExit();
-                    MPLoggerService.LOG("main").Info("===== Update command print start =======\n\n" + cmd.StandardOutput.ReadToEnd());
+                    MPLoggerService.LOG("main").Info("===== Update command print start =======\n\n" + cmd_output);
                     MPLoggerService.LOG("main").Log(cmd.ExitCode==0? LogLevel.Info : LogLevel.Error,
                             String.Format("Update command exit code: {0}", cmd.ExitCode));
                     MPLoggerService.LOG("main").Info("===== Update command print end =======");
