@@ -1439,6 +1439,11 @@ namespace Belrelin.MPTool
                 DTrace("Call PrisaRenOtpProgramHwBits BIT_INDEX_OF_IGNORE_32KHZ_XTAL_CHECK");
                 ret = PrisaRenOtpProgramHwBits(DevId, OTP_HW_BIT_INDEX.BIT_INDEX_OF_IGNORE_32KHZ_XTAL_CHECK);
                 if (ret) { item.LogResult[1] += "Ignore32kCheck"; }
+                if (ret == false)
+                {
+                    cb(ref item, 100, ItemStatus.fail, "Fail !");
+                    return;
+                }
             }
 
             if (MpSettingGlobal.otp.Hwcfg.Inst(MPSettingGlobal_Otp.HwCfg.E.Disable_Swd))
@@ -1730,6 +1735,8 @@ namespace Belrelin.MPTool
 
             cb(ref item, 0, ItemStatus.running, "started.");
 
+            external_otp_nvds.Clear();
+
             // call_external_process_lock is static, so only one external process runs at a time
             // across all boards.
             RennoDor.ExternalNvds external_result = null;
@@ -1782,8 +1789,9 @@ namespace Belrelin.MPTool
                         "Working directory: " + proc.StartInfo.WorkingDirectory
                         );
                     proc.Start();
+                    string cmd_output = proc.StandardOutput.ReadToEnd();
                     proc.WaitForExit();
-                    DInfo("===== Got Nvds command print start =======\n" + proc.StandardOutput.ReadToEnd());
+                    DInfo("===== Got Nvds command print start =======\n" + cmd_output);
                     DLog(proc.ExitCode == 0 ? NLog.LogLevel.Info : NLog.LogLevel.Error,
                         String.Format("Update command exit code: {0}", proc.ExitCode));
 
@@ -1930,8 +1938,9 @@ namespace Belrelin.MPTool
                         "Working directory: " + proc.StartInfo.WorkingDirectory
                         );
                     proc.Start();
+                    string cmd_output = proc.StandardOutput.ReadToEnd();
                     proc.WaitForExit();
-                    DInfo("===== Notify got Nvds finished command print start =======\n" + proc.StandardOutput.ReadToEnd());
+                    DInfo("===== Notify got Nvds finished command print start =======\n" + cmd_output);
                     DLog(proc.ExitCode == 0 ? NLog.LogLevel.Info : NLog.LogLevel.Error,
                         String.Format("Update command exit code: {0}", proc.ExitCode));
                     DInfo("===== Notify got Nvds finished command print end =======");
@@ -2108,7 +2117,7 @@ namespace Belrelin.MPTool
                 }
 
                 // from_atm_and_user_bin and only_from_user_bin drop every Flash bin of the image.
-                // from_atm_and_user_bin and only_from_atm add the bins listed in the user bin
+                // from_atm_and_user_bin and only_from_user_bin add the bins listed in the user bin
                 // file.
                 if (user_bin_file_from == AtmMeasure.UserBinFileFrom.from_atm_and_user_bin ||
                     user_bin_file_from == AtmMeasure.UserBinFileFrom.only_from_user_bin)
@@ -2129,7 +2138,7 @@ namespace Belrelin.MPTool
                     }
                 }
                 if (user_bin_file_from == AtmMeasure.UserBinFileFrom.from_atm_and_user_bin ||
-                    user_bin_file_from == AtmMeasure.UserBinFileFrom.only_from_atm)
+                    user_bin_file_from == AtmMeasure.UserBinFileFrom.only_from_user_bin)
                 {
                     JalraNor.UserBins user_bins = JalraNor.UserBins.Load(user_bin);
                     foreach (var bin in user_bins.bins)
@@ -2636,7 +2645,7 @@ namespace Belrelin.MPTool
                     // push_nvds enters as false, and the helpers set it when the tag has to be
                     // rewritten.
                     cust_cfg_value_arr = get_sydney_cust_cfg_array(ref push_nvds, cap_value, old_cust_cfg);
-                    push_nvds = push_nvds || fix_sydney2_2_pmu2_reg_addr(ref cust_cfg_value_arr, ref finalmsg);
+                    push_nvds = fix_sydney2_2_pmu2_reg_addr(ref cust_cfg_value_arr, ref finalmsg) || push_nvds;
 
                     if (old_cust_cfg != null)
                     {
@@ -2987,10 +2996,11 @@ namespace Belrelin.MPTool
             }
             catch
             {
+                success = false;
             }
             finally
             {
-                // Reached on every path after the Sydney 2.3 check, since the catch is empty. The
+                // Reached on every path after the Sydney 2.3 check, since the catch does not rethrow. The
                 // pass or fail report is built only here.
                 finalmessage = success == true ? "pass" : "fail";
                 finalmessage += failmessage != "" ? ". " + failmessage + "\n" : null;
@@ -5648,7 +5658,8 @@ namespace Belrelin.MPTool
                 new MPItem(DevId, Index, MPItem.ExecuteSituation.Always)
                 {
                     Topic = ItemTopic.Tester_Current_Wait,
-                    LogTopic = null,
+                    LogTopic = new String[0],
+                    LogResult = new String[0],
                     func = this.running_currenttest_wait,
                     Param = new object[] {
                         new MPItem.TaskItemReport(CbByItem),
