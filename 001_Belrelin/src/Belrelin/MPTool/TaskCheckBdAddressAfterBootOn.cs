@@ -52,7 +52,7 @@ namespace Belrelin.MPTool
             string firmware_path = temp_setting.global.programming.FlashFwPath;
             // The NVDS location is taken from a .ATM firmware file first, then from an explicit
             // start and size, and otherwise set_parameter fails.
-            if (firmware_path != "" && firmware_path.ToUpper().EndsWith(".ATM"))
+            if (!string.IsNullOrEmpty(firmware_path) && firmware_path.ToUpper().EndsWith(".ATM"))
             {
                 AtmMeasure.AtmFile fileinfo = AtmMeasure.GetAtmFileInfor(firmware_path);
                 if (chip_type == ROM_VERSION.ROM_VERSION_ATM33)
