@@ -53,6 +53,8 @@ namespace Belrelin.MPTool
         public static async Task StateChageTaskRunAsync(ThreadStart fun, uint tout_sec, ThreadStart tout_cb = null)
         {
           await _state_task_semaphore.WaitAsync();
+          try
+          {
           Task task = Task.Run(() => fun());
 
           // The timeout starts only after the semaphore is acquired, so time spent queued behind
@@ -72,10 +74,14 @@ namespace Belrelin.MPTool
                   tout_cb();
               }
           }
-            // Release is not in a finally block, so an exception from tout_cb leaves the semaphore
-            // held and every later call waits forever. On timeout the slot is released while the
+          }
+          finally
+          {
+            // Release is in a finally block, so an exception from tout_cb still frees the
+            // semaphore. On timeout the slot is released while the
             // timed-out job may still be running, so the next job can overlap it.
             _state_task_semaphore.Release();
+          }
         }
         /// <summary>
         /// The job gets a token that cancels itself after tout_sec seconds, for example 5 becomes
@@ -103,9 +109,15 @@ namespace Belrelin.MPTool
                 // Cancel is requested before waiting on the job. If the job ignores the token, the
                 // await below waits until the job finishes by itself.
                 cancellationTokenSource.Cancel();
-                // A job that ends by throwing OperationCanceledException rethrows here, so tout_cb
-                // is then skipped and the exception reaches the caller.
-                await task;
+                // A job that ends by throwing OperationCanceledException is treated as cancelled,
+                // and tout_cb still runs.
+                try
+                {
+                    await task;
+                }
+                catch (OperationCanceledException)
+                {
+                }
 
                 if (tout_cb != null)
                 {
