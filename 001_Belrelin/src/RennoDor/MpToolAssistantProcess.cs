@@ -161,8 +161,7 @@ namespace RennoDor
 
         /// <summary>
         /// Output must be redirected before Start for the reader thread to use StandardOutput.
-        /// Error is redirected too but never read, so a helper that writes a lot to stderr could
-        /// block once that pipe fills.
+        /// Error is redirected too and drained in the background, so the stderr pipe never fills.
         /// </summary>
         public void open_assistant_process(string exe_path)
         {
@@ -175,6 +174,7 @@ namespace RennoDor
             proc.StartInfo.RedirectStandardError = true;
 
             proc.Start();
+            proc.BeginErrorReadLine();
 
             thread_catch_output = new Thread(got_process_output);
             thread_catch_output.Start();
@@ -321,10 +321,10 @@ namespace RennoDor
         /// </summary>
         public void stop()
         {
-            send_exit();
-            is_running_thread_catch_output = false;
             if (proc == null)
                 return;
+            send_exit();
+            is_running_thread_catch_output = false;
 
             if (!proc.WaitForExit(1000))
             {
