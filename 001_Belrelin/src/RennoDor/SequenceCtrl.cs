@@ -192,6 +192,11 @@ namespace Belrelin.GUI
                     lock (allow_dev_lock)
                     {
                         wait_dev_list.Remove(DevId);
+                        if (allow_dev == DevId)
+                        {
+                            wait_handle.WaitOne(0);
+                            return true;
+                        }
                     }
                     return false;
                 }
