@@ -194,9 +194,14 @@ namespace RennoDor.Source.CliTask
             }
             else
             {
-                // Convert.ToUInt16 throws on non-numeric input or on values above 65535, so the
+                // Non-numeric input and values above 65535 are rejected here, so the
                 // upper-bound check below can never fail on its own.
-                test_times = Convert.ToUInt16(param[4]);
+                if (!ushort.TryParse(param[4], out test_times))
+                {
+                    ret.msg = "param 4 is not test times";
+                    ret.ret = CommandStatus.InvalidParameter;
+                    return ret;
+                }
                 // Below 500 the command is rejected with Fail rather than InvalidParameter.
                 if (test_times < 500 || test_times > ushort.MaxValue)
                 {
