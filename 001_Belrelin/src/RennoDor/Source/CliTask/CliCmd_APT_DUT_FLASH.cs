@@ -255,6 +255,11 @@ namespace RennoDor.Source.CliTask
 
             ret.next_task_start_index++;
 
+            is_atm_file = false;
+            erase_upgrade_data = true;
+            use_chip_erase = false;
+            is_use_ram_code = false;
+
             // The file form is chosen by a case-insensitive ".atm" extension. Any other file is
             // treated as ELF and needs four more numeric arguments.
             if (filename.ToUpper().EndsWith(".ATM"))
