@@ -20,9 +20,9 @@ namespace RennoDor.Source.CliTask
         public String atm_file_path = "";
         [CliScriptParamDesc("nvds", "The path of the nvds of the *.bin file.")]
         public String independent_nvds_file = "";
-        [CliScriptParamDesc("nvds_start", "The address of the nvds. If the atm file has NVDS address, this parameter will be ignored.", typeof(BoolConverter))]
+        [CliScriptParamDesc("nvds_start", "The address of the nvds. If the atm file has NVDS address, this parameter will be ignored.", typeof(UIntConverter))]
         public UInt32 nvds_start = 0;
-        [CliScriptParamDesc("nvds_size", "The size of the nvds. If the atm file has NVDS size, this parameter will be ignored.", typeof(BoolConverter))]
+        [CliScriptParamDesc("nvds_size", "The size of the nvds. If the atm file has NVDS size, this parameter will be ignored.", typeof(UIntConverter))]
         public UInt32 nvds_size = 0;
         [CliScriptParamDesc("replaced_user_data", "The path of the independent user data of the *.xml file.")]
         public String independent_user_data_xml = "";
