@@ -32,6 +32,7 @@ namespace RennoDor.Source.MPFlow
 
         private Thread thread = null;
         private Thread thread_current = null;
+        private readonly object start_lock = new object();
         private MPSettingCustomize custom_setting = null;
         private EventWaitHandle EventWaitDeviceReady = new EventWaitHandle(false, EventResetMode.ManualReset);
 
@@ -97,6 +98,7 @@ namespace RennoDor.Source.MPFlow
                 is_measure_induvial_current = false;
                 is_measure_all_current = false;
 
+                lock (waiting_devices)
                 foreach (var dev_status in waiting_devices)
                 {
                     if (dev_status.Value != devices_status.not_ready)
@@ -354,16 +356,21 @@ namespace RennoDor.Source.MPFlow
 
             // A repeat report for the same device overwrites its status, so it is never counted
             // twice.
-            waiting_devices[device_id] = is_fail_occurred ? devices_status.fail : devices_status.ready;
+            lock (waiting_devices)
+                waiting_devices[device_id] = is_fail_occurred ? devices_status.fail : devices_status.ready;
             EventWaitDeviceReady.Set();
         }
 
         public void wait_measure_current_start()
         {
-            if (!start_current_test)
+            lock (start_lock)
             {
-                thread_current = new Thread(wait_measure_devices_current);
-                thread_current.Start();
+                if (!start_current_test)
+                {
+                    start_current_test = true;
+                    thread_current = new Thread(wait_measure_devices_current);
+                    thread_current.Start();
+                }
             }
         }
 
