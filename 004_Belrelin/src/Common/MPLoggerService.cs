@@ -49,6 +49,8 @@ namespace Belrelin.Common
 
         private static System.Action func_clean_richtextbox = null;
 
+        private static readonly object _configLock = new object();
+
         #endregion
 
         #region Logger Name Definitions and interfaces
@@ -93,6 +95,7 @@ namespace Belrelin.Common
         private static void AddRule(LogLevel minLevel, LogLevel maxLevel, Target target, string loggerNamePattern = "*")
         {
             // 取出别的线程setup的logger配置（通过LogManager静态成员获取）
+            lock (_configLock) {
             NLog.Config.LoggingConfiguration currentConfiguration = LogManager.Configuration;
 
             // 如果还没有被任何线程setup过，就新建一个
@@ -103,6 +106,7 @@ namespace Belrelin.Common
 
             // 把logger配置交给LogManager静态成员
             LogManager.Configuration = currentConfiguration;
+            }
         }
 
         public static void AddMainFileLogger() { AddRule(MinLogLevelForFile, MaxLogLevelForFile, MainFileTarget(), MAIN_LOGGER_KEY); }
@@ -148,6 +152,7 @@ namespace Belrelin.Common
                 func_clean_richtextbox();
             }
 
+            lock (_configLock) {
             if (LogManager.Configuration == null) { return; }
             NLog.Config.LoggingConfiguration conf = LogManager.Configuration;
 
@@ -234,6 +239,7 @@ namespace Belrelin.Common
             // Assigning the configuration back makes NLog apply the rebuilt rules to loggers that
             // already exist.
             LogManager.Configuration = conf;
+            }
         }
 
         /// <summary>
@@ -242,6 +248,7 @@ namespace Belrelin.Common
         /// <param name="name"></param>
         public static void RemoveLog(string name)
         {
+            lock (_configLock) {
             if (LogManager.Configuration == null) { return; }
             NLog.Config.LoggingConfiguration conf = LogManager.Configuration;
             conf.RemoveTarget(name);
@@ -251,6 +258,7 @@ namespace Belrelin.Common
                 if (conf.LoggingRules[i].LoggerNamePattern == name)
                     conf.LoggingRules.RemoveAt(i);
             LogManager.Configuration = conf;
+            }
         }
 
         /// <summary>
@@ -261,6 +269,7 @@ namespace Belrelin.Common
         /// <param name="maxLevel"></param>
         public static void SetLoggingLevels(string name, LogLevel minLevel, LogLevel maxLevel)
         {
+            lock (_configLock) {
             if (LogManager.Configuration == null) { return; }
             NLog.Config.LoggingConfiguration conf = LogManager.Configuration;
             foreach (var t in conf.LoggingRules)
@@ -268,6 +277,7 @@ namespace Belrelin.Common
                     t.SetLoggingLevels(minLevel, maxLevel);
             // Reassigning makes the changed level ranges take effect on loggers already created.
             LogManager.Configuration = conf;
+            }
         }
 
         public static FileTarget MainFileTarget()
@@ -360,7 +370,7 @@ namespace Belrelin.Common
                 if (!System.IO.File.Exists(CliNLogLoggerTimeFilePath))
                 {
                     // 创建
-                    RefreshCliLoggerTime(devid);
+                    System.IO.File.WriteAllText(CliNLogLoggerTimeFilePath, System.DateTime.Now.ToString("yyyyMMddHHmmss"));
                 }
                 // 返回全局内容
                 return System.IO.File.ReadAllText(CliNLogLoggerTimeFilePath);
@@ -505,6 +515,7 @@ namespace Belrelin.Common
         /// </summary>
         public static void UpdateLogStartTime()
         {
+            lock (_configLock) {
             // An empty configuration is installed so the variable below has somewhere to live;
             // AddRule later extends this same configuration.
             if (LogManager.Configuration == null) { LogManager.Configuration = new LoggingConfiguration(); }
@@ -525,6 +536,7 @@ namespace Belrelin.Common
 
             // Step 2. update ${var:test_start_time}
             LogManager.Configuration.Variables["test_start_time"] = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+            }
         }
     }
 }
