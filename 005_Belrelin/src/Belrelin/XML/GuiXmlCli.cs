@@ -39,7 +39,11 @@ namespace Belrelin.XML {
         public void ReadXml(System.Xml.XmlReader reader) {
             // The wrapper element is consumed first; every child element after it becomes one
             // entry, keyed by its element name.
+            bool is_empty = reader.IsEmptyElement;
             reader.ReadStartElement();
+            if (is_empty) {
+                return;
+            }
             while (reader.IsStartElement()) {
                 string field_property_name = reader.Name;
                 //cli不用listview所以不用转描述， 直接输入成员名称
@@ -47,7 +51,6 @@ namespace Belrelin.XML {
                 // Add throws if the same element name appears twice.
                 this.Add(field_property_name, member_value);
             }
-            // An empty Params element written as a self-closing tag has no end tag to read here.
             reader.ReadEndElement();
         }
 
