@@ -21,8 +21,13 @@ namespace RennoDor
 
         public void ReadXml(XmlReader reader)
         {
-            // Consumes the wrapper start tag. An empty wrapper such as <Params/> has no end tag,
-            // so the ReadEndElement below would throw on it.
+            // An empty wrapper such as <Params/> has no end tag, so it is consumed here and nothing more is read.
+            if (reader.IsEmptyElement)
+            {
+                reader.Read();
+                return;
+            }
+            // Consumes the wrapper start tag.
             reader.ReadStartElement();
             while (reader.IsStartElement())
             {
