@@ -254,8 +254,8 @@ namespace RennoDor
                 else
                 {
                     // Multi-bit entries without options, such as range entries, leave options
-                    // null, and iterating a null list here throws.
-                    foreach (ParisOtpGui.Options j in i.options)
+                    // null, and are treated here as having no options to check.
+                    foreach (ParisOtpGui.Options j in i.options ?? Enumerable.Empty<ParisOtpGui.Options>())
                     {
                         if (j.bit_values.Count() != bit_count)
                         {
