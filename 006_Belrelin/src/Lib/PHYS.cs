@@ -23,8 +23,8 @@ namespace Belrelin.Lib
         {
             names[(int)E.PHY_1M]    = "1M";
             names[(int)E.PHY_2M]    = "2M";
-            names[(int)E.PHY_S8]    = "512K";
-            names[(int)E.PHY_S2]    = "125K";
+            names[(int)E.PHY_S8]    = "125K";
+            names[(int)E.PHY_S2]    = "500K";
         }
         public PHYS(List<E> enabledlist) : this()
         {
@@ -41,8 +41,8 @@ namespace Belrelin.Lib
             string x = "";
             if (get((int)E.PHY_1M))     x += "1M ";
             if (get((int)E.PHY_2M))     x += "2M ";
-            if (get((int)E.PHY_S8))     x += "512K ";
-            if (get((int)E.PHY_S2))     x += "125K ";
+            if (get((int)E.PHY_S8))     x += "125K ";
+            if (get((int)E.PHY_S2))     x += "500K ";
             return x;
         }
     }
