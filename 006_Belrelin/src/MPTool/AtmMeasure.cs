@@ -675,7 +675,9 @@ namespace Belrelin.MPTool
             // enumerated list.
             bool found = true;
             //check if the device is not in list
-            foreach (ushort id in PrisaRenBoardEnum())
+            ushort[] ids = new ushort[MaxDeviceCounts + 1];
+            int cnt = Atm_EnumMpBoard(ids, ids.Length);
+            foreach (ushort id in ids.Take(cnt))
             {
                 if (dev_id == id)
                 {
