@@ -16,7 +16,7 @@ namespace MPToolUnitTest
 #endif
         public TestConfig(string path)
         {
-            path = $"{TEST_CONFIG_DIR}" + "\\" + path + ".json";
+            path = Path.Combine(TEST_CONFIG_DIR, path + ".json");
             if (!File.Exists(path)) {
                 throw new FileNotFoundException($"Can't find config file \"{path}\"");
             }
