@@ -63,6 +63,11 @@ namespace RennoDor.Source.CliTask
                 return ret;
             }
 
+            this.is_atm_file = false;
+            this.is_use_ram_code = false;
+            this.erase_upgrade_data = true;
+            this.use_chip_erase = false;
+
             // The file kind is decided only by the .ATM extension, ignoring case; anything else is
             // treated as ELF.
             if (this.filename.ToUpper().EndsWith(".ATM"))
