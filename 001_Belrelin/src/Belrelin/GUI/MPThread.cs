@@ -49,8 +49,10 @@ namespace Belrelin.GUI
             await _state_task_semaphore.WaitAsync();
 
             Task task = Task.Run(() => fun());
-
-            Task completedTask = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(tout_sec)));
+            Task completedTask;
+            try
+            {
+            completedTask = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(tout_sec)));
 
             if (completedTask == task)
             {
@@ -62,10 +64,13 @@ namespace Belrelin.GUI
                 MPLoggerService.LOG("main").Error("{0} timeout", fun.Method.Name);
                 tout_cb?.Invoke();
             }
+            }
+            finally
+            {
             // Released after timeout too, so a timed-out fun may still be running when the next
-            // state change starts. An exception from WaitAsync or tout_cb would skip this release
-            // and block later callers.
+            // state change starts. An exception from tout_cb still releases it.
             _state_task_semaphore.Release();
+            }
             if (completedTask == task)
                 await task;
         }
