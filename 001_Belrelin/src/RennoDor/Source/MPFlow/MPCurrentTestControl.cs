@@ -276,7 +276,8 @@ namespace RennoDor.Source.MPFlow
 
         public void set_device_status(UInt16 dev_id, MPCurrentTestControl.devices_status status)
         {
-            waiting_devices[dev_id] = status;
+            lock (waiting_devices)
+                waiting_devices[dev_id] = status;
         }
 
         /// <summary>
@@ -445,6 +446,8 @@ namespace RennoDor.Source.MPFlow
             if ((thread_current != null) && thread_current.IsAlive)
             {
                 thread_current.Abort();
+                MpToolAssistantProcess.Inst.stop_measure_current();
+                start_current_test = false;
             }
         }
     }
