@@ -132,6 +132,8 @@ namespace Belrelin.MpToolAssistant
             proc.StartInfo.RedirectStandardOutput = true; //  MtaApi
             proc.StartInfo.RedirectStandardError = true; // MtaApi
             proc.Start();
+            // stderr is drained in the background, so a helper that writes much there never blocks.
+            proc.BeginErrorReadLine();
 
             // Replies are read on their own thread because send_task blocks the caller until the
             // reply arrives.
@@ -352,15 +354,15 @@ namespace Belrelin.MpToolAssistant
 
         public void stop()
         {
+            if (proc == null)
+            {
+                return;
+            } // if
             send_exit();
 
             // 警告：！！
             // python 的 asyncio 不能通过标准输入关闭
             is_running_thread_catch_output = false;
-            if (proc == null)
-            {
-                return;
-            } // if
 
             // Gives the helper 1 s to exit after the exit message before killing it.
             if (!proc.WaitForExit(1000))
