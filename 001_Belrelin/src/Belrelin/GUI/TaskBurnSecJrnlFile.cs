@@ -134,10 +134,8 @@ namespace Belrelin.GUI
                 return ERROR(ErrorCode.PULL_SEC_JRNL_FAIL);
             }
 
-            // Unlike BurnSecJrnlData, is_valid is not checked here; only a null tag list is
-            // treated as an invalid chip journal.
             NVDSFile nvds_obj = NVDSFile.load_serjrnl_file(sec_jrnl_file.Path, Convert.ToInt32(n_bytes_str.ToString()));
-            if (nvds_obj.Tags == null)
+            if (!nvds_obj.is_valid)
             {
                 return ERROR(ErrorCode.INVALID_SEC_JRNNL_IN_CHIP);
             }
