@@ -304,6 +304,8 @@ namespace Belrelin.GUI
                     if (tlv != null)
                     {
                         tlv.Value = value_in_bytes;
+                        tlv.Len = value_in_bytes.Length;
+                        tlv._orilen = null;
                     }
                     else
                     {
