@@ -57,7 +57,7 @@ namespace Belrelin.MPTool
             string fw_path = set_obj.global.programming.FlashFwPath;
             // An .ATM firmware file takes priority over the NvdsStart/NvdsSize settings; the
             // settings are used only when no .ATM path is given.
-            if (fw_path != "" && fw_path.ToUpper().EndsWith(".ATM"))
+            if (!string.IsNullOrEmpty(fw_path) && fw_path.ToUpper().EndsWith(".ATM"))
             {
                 var file = AtmMeasure.GetAtmFileInfor(fw_path);
                 // On Omega_B the file's nvds_start is relative to nvds_root_address, so both are
