@@ -11,9 +11,9 @@ namespace Belrelin.GUI
 
         public void Update()
         {
-            // Shows or hides the TestVBat properties according to IsTest, leaving IsTest itself
+            // Shows or hides this setting's properties according to IsTest, leaving IsTest itself
             // visible.
-            MPUtil.SetRrowsableExcept(typeof(TestVBat), IsTest, nameof(IsTest));
+            MPUtil.SetRrowsableExcept(typeof(SettingReadLnaTiaCaliResult), IsTest, nameof(IsTest));
         }
     }
 }
