@@ -3100,6 +3100,9 @@ namespace Belrelin.GUI
             }
             catch
             {
+                // A re-read tag too short to index fails the item instead of keeping the pull's success.
+                if (ret_otp == ErrorCodeBurnCalData.SUCCESS)
+                    ret_otp = ErrorCodeBurnCalData.INVALID_DEVICE_OTP_NVDS;
             }
             finally
             {
