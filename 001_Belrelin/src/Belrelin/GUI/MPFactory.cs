@@ -650,12 +650,12 @@ namespace Belrelin.GUI
 
             using (Process process = Process.Start(processInfo))
             {
-                process.WaitForExit();
-
-                // Output is read after WaitForExit; a batch writing more than the pipe buffer
-                // would block before exiting.
+                // Both streams are read before WaitForExit, so a batch writing more than the pipe
+                // buffer does not block before exiting.
+                var error_task = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                string error = error_task.Result;
 
                 if (process.ExitCode != 0)
                 {
