@@ -142,6 +142,26 @@ namespace Belrelin.Test.Jobs
             Assert.Equal(1, mp.run($"APT 1 DUT FLASH DUMP BIN {mp.file("out.bin")} 0x40000 0x200"));
             Assert.Equal(app, File.ReadAllBytes(mp.file("out.bin")));
         }
+
+        [Fact]
+        public void D_a_command_missing_its_file_or_given_a_count_that_is_no_number_is_refused_and_the_session_goes_on()
+        {
+            File.WriteAllBytes(mp.file("fw.elf"), new byte[64]);
+            string[] cmds =
+            {
+                "APT 1 DUT FLASH DUMP BIN",
+                $"APT 1 DUT FLASH BOTH {mp.file("fw.elf")}",
+                "APT 1 DUT PV_GET abc",
+                "APT 1 DUT PV_GET 70000",
+                "EXIT",
+            };
+            Assert.Equal(0, mp.run("CLI", string.Join("\n", cmds) + "\n"));
+
+            Assert.Contains("DUMP BIN <bin file> (<addr>) (<size>) parameter missing", mp.output);
+            Assert.Contains("<elf file> or <atm file> or <nvds file> missing.", mp.output);
+            Assert.Contains("param 4 is not test times", mp.output);
+            Assert.Contains("The test times must be set between 500~65535", mp.output);
+        }
     }
 
     public class CliJobD2_UT : CliJob
@@ -231,6 +251,11 @@ namespace Belrelin.Test.Jobs
                 $"APT 1 DUT RRAM DUMP BIN {mp.file("out2.bin")} 0x20000 0x200\nEXIT\n";
             Assert.Equal(0, mp.run("CLI", session));
             Assert.Equal(app, File.ReadAllBytes(mp.file("out2.bin")));
+
+            // An empty parameter list keeps the elements after it.
+            File.WriteAllText(mp.file("empty.xml"), "<CliScriptInfo><Params/><Name>program</Name></CliScriptInfo>");
+            Assert.NotEqual(1, mp.run($"SCRIPT {mp.file("empty.xml")} RUN 1"));
+            Assert.Contains("The script \"program\" need set parameter \"atm\".", mp.output);
         }
     }
 }
