@@ -54,6 +54,24 @@ namespace Belrelin.Test.Jobs
             Assert.Contains(logs, f => f.StartsWith("(0000)_CLI_") && f.EndsWith("_failed.xml"));
             Assert.Contains(logs, f => f.StartsWith("(0001)_CLI_") && f.EndsWith("_failed.xml"));
         }
+
+        [Fact]
+        public void A5_log_finished_for_all_leaves_the_time_of_a_device_still_running()
+        {
+            Assert.Equal(1, mp.run("GLOBAL CHIP_TYPE Atm34"));
+            System.Threading.Thread.Sleep(1100);
+            Assert.Equal(1, mp.run("APT 1 DUT TEST WURX CHECK_RX_COUNT 50 50"));
+            mp.set_dut(1, "wurx_count", "10");
+            Assert.NotEqual(1, mp.run("APT 1 DUT TEST WURX CHECK_RX_COUNT 50 50"));
+
+            Assert.Equal(1, mp.run("LOG FINISHED"));
+            System.Threading.Thread.Sleep(1100);
+            Assert.Equal(1, mp.run("APT 0 POWER_ON"));
+            Assert.Equal(1, mp.run("LOG FINISHED 1"));
+
+            var logs = Directory.GetFiles(Path.Combine(mp.app_dir, "logs", "xml")).Select(Path.GetFileName).ToArray();
+            Assert.Contains(logs, f => f.StartsWith("(0001)_CLI_") && f.EndsWith("_failed.xml"));
+        }
     }
 
     public class CliJobB_UT : CliJob
