@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace Belrelin.Common
 {
     /// <summary>
-    /// The members of DataConverter that the older file (006_Belrelin/src/MPTool/DataConverter.cs)
+    /// The members of DataConverter that the older file (DataConverter.Unsigned.cs)
     /// lacks: hex text, signed and flagged parsing, and struct/byte conversions.
     /// </summary>
     public static partial class DataConverter
