@@ -2249,13 +2249,13 @@ namespace Belrelin.GUI
                 {
                     base_topic = item_setting.topic;
                 }
-                var tlt = item_setting.log_topics != null ? item_setting.log_topics.ToList() : new List<String>();
+                var topics = item_setting.log_topics != null ? item_setting.log_topics.ToList() : new List<String>();
                 // Log columns for an external process are the base topic, then <base>_ExitCode,
                 // then the configured topics. For example, topic "Ext" with {"A"} gives {"Ext",
                 // "Ext_ExitCode", "A"}.
-                tlt.Insert(0, base_topic);
-                tlt.Insert(1, base_topic + "_ExitCode");
-                log_topics = tlt.ToArray();
+                topics.Insert(0, base_topic);
+                topics.Insert(1, base_topic + "_ExitCode");
+                log_topics = topics.ToArray();
             }
             if (dele_check_enable == null) return null;
             if (!dele_check_enable()) return new MPItem[0];
@@ -3277,7 +3277,7 @@ namespace Belrelin.GUI
         public InnerErrorContext running_atm2_atm3_testvbat(MPItem ti)
         {
             ti.LogResult = new String[] { "fail", "XX" };
-            float miu = 0;
+            float volt = 0;
             short gadc = 0;
             uint reg = 0;
 
@@ -3298,16 +3298,16 @@ namespace Belrelin.GUI
                 return InnerErrorContext.create_inner_error_context(6);
             }
             DTrace("Call PrisaRenMiscGadcChResultGet");
-            ret = AtmMeasure.PrisaRenMiscGadcChResultGet(DevId, ATM_ROLE.DUT, (byte)0, ref miu, ref gadc, ref reg);
+            ret = AtmMeasure.PrisaRenMiscGadcChResultGet(DevId, ATM_ROLE.DUT, (byte)0, ref volt, ref gadc, ref reg);
             if (ret == false)
             {
                 ti.LogResult[1] = "GGF";
                 return InnerErrorContext.create_inner_error_context(7);
             }
-            DInfo(String.Format("{0} v, 0x{1:X}", miu, reg));
-            ti.LogResult[1] = String.Format("{0}", miu);
+            DInfo(String.Format("{0} v, 0x{1:X}", volt, reg));
+            ti.LogResult[1] = String.Format("{0}", volt);
 
-            ret = ((Math.Abs(r.Volt - miu)) <= (r.Threshold * r.Volt));
+            ret = ((Math.Abs(r.Volt - volt)) <= (r.Threshold * r.Volt));
             // When the reading is out of range and auto calibration is on, a new calibration is
             // measured and written into the CALI tag in OTP.
             if (ret == false && r.AutoCaliEn)

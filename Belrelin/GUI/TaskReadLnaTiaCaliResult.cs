@@ -73,8 +73,8 @@ namespace Belrelin.GUI
         {
             // Expects a SettingObjectForParallelTask; with any other type the cast gives null and
             // the next line throws.
-            var spftr = setting as SettingObjectForParallelTask;
-            device_id = spftr.runtime.device.device_id;
+            var setting_cast = setting as SettingObjectForParallelTask;
+            device_id = setting_cast.runtime.device.device_id;
             return PASS();
         }
 

@@ -116,8 +116,8 @@ namespace Belrelin.GUI
             set {
                 // Clamps to MPConst.MIN_FREQ_THR..MAX_FREQ_THR. The field starts at 5 without
                 // passing through this clamp.
-                var revaluerev = value > MPConst.MAX_FREQ_THR ? MPConst.MAX_FREQ_THR : value < MPConst.MIN_FREQ_THR ? MPConst.MIN_FREQ_THR : value;
-                this.SetToFieldAndNotifyChanged<uint>(ref _freqthr, revaluerev, nameof(FreThr));
+                var clamped = value > MPConst.MAX_FREQ_THR ? MPConst.MAX_FREQ_THR : value < MPConst.MIN_FREQ_THR ? MPConst.MIN_FREQ_THR : value;
+                this.SetToFieldAndNotifyChanged<uint>(ref _freqthr, clamped, nameof(FreThr));
             }
         }
         #endregion

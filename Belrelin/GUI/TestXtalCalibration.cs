@@ -86,8 +86,8 @@ namespace Belrelin.GUI
             get { return _freqthr; }
             set {
                 // Clamps to 5..50, so 3 becomes 5 and 80 becomes 50.
-                var revaluerev = value > 50 ? (uint)50 : value < 5 ? (uint)5 : value;
-                this.SetToFieldAndNotifyChanged<uint>(ref _freqthr, revaluerev, nameof(FreThr));
+                var clamped = value > 50 ? (uint)50 : value < 5 ? (uint)5 : value;
+                this.SetToFieldAndNotifyChanged<uint>(ref _freqthr, clamped, nameof(FreThr));
             }
         }
 
