@@ -1397,8 +1397,8 @@ namespace Belrelin.CLI
                             }
                             byte channel = String2Byte(args[2]);
                             byte sample = String2Byte(args[3]);
-                            float volt = 2.5f;
-                            float ratio = 3.2f;
+                            float volt = MPConst.DEFAULT_CALIBRATION_VOLT;
+                            float ratio = MPConst.DEFAULT_CALIBRATION_RATIO;
                             // Volt and ratio are overridden only when both are given. Five
                             // arguments keep the 2.5 and 3.2 defaults. Unparsable floats become 0
                             // through String2Float.

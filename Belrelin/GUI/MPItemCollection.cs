@@ -2242,7 +2242,7 @@ namespace Belrelin.GUI
                 // instead of the registry's check.
                 dele_check_enable = () => { return MPSetting.Inst.test.ExtProc[ext_proc_index].IsTest; };
                 // Each external process gets its own topic value, offset by its index.
-                task_topic = (ItemTopic)(38 + ext_proc_index);
+                task_topic = (ItemTopic)((int)ItemTopic.External1 + ext_proc_index);
 
                 String base_topic = task_topic.GetDescription();
                 if (item_setting.topic != "")
@@ -2726,7 +2726,7 @@ namespace Belrelin.GUI
             {
                 bBdaddr = true;
                 DTrace($"add bdaddr={shared_context.bd_address} to nvm");
-                nvm.OverwriteTag(new TLV(NvdsTags.BDADDR, 6, shared_context.bd_address));
+                nvm.OverwriteTag(new TLV(NvdsTags.BDADDR, TLV.NOT_LOCKED_ERASED, shared_context.bd_address));
             }
 
             // When none of the four parts applied, the chip's OTP is left untouched and the item
@@ -3905,7 +3905,7 @@ namespace Belrelin.GUI
             {
                 hasupdate = true;
                 DTrace($"add bdaddr=" + MPUtil.BDADDR2String(shared_context.bd_address, "") + " to mp_reigion nvm");
-                nvdsfile.OverwriteTag(new TLV(NvdsTags.BDADDR, 6, shared_context.bd_address));
+                nvdsfile.OverwriteTag(new TLV(NvdsTags.BDADDR, TLV.NOT_LOCKED_ERASED, shared_context.bd_address));
             }
 
             if (st_storage.calibration.IsWriteCapToMpregion)
@@ -3931,7 +3931,7 @@ namespace Belrelin.GUI
                     targetcap = (byte)shared_context.cap;
                 }
                 DTrace($"{capmsg} to mp_region");
-                nvdsfile.OverwriteTag(new TLV(NvdsTags.MPR_XTAL_CAP, 6, new byte[2] { targetcap, targetcap }));
+                nvdsfile.OverwriteTag(new TLV(NvdsTags.MPR_XTAL_CAP, TLV.NOT_LOCKED_ERASED, new byte[2] { targetcap, targetcap }));
             }
 
             if (hasupdate)

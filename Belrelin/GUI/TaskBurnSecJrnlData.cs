@@ -144,7 +144,7 @@ namespace Belrelin.GUI
                 }
                 DTrace(string.Format("add bdaddr={0} to ", s_obj.runtime.device.current_BD_address) + "addition_nvds");
                 // The BD address goes in as a 6-byte TLV under the BDADDR tag.
-                addition_nvds.Add(new TLV(NvdsTags.BDADDR, 6, s_obj.runtime.device.current_BD_address));
+                addition_nvds.Add(new TLV(NvdsTags.BDADDR, TLV.NOT_LOCKED_ERASED, s_obj.runtime.device.current_BD_address));
             }
 
             foreach (var one in shared_context.addition_permanent_nvds)
