@@ -189,8 +189,7 @@ namespace Belrelin.GUI
             setting.runtime = runtime_settings;
             setting.start_click_time = runtime_settings.test_flow_start_time;
             setting.test_item_start_time = start;
-            ErrorContext set_param_ret = set_parameter(setting);
-            return set_param_ret;
+            return set_parameter(setting);
         }
 
         /// <summary>

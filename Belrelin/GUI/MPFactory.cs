@@ -1144,8 +1144,7 @@ namespace Belrelin.GUI
                 if (reader.EndOfStream) {
                     return "";
                 }
-                var head_line = reader.ReadLine();
-                return head_line;
+                return reader.ReadLine();
             }
         }
         /// <summary>

@@ -1537,7 +1537,7 @@ namespace Belrelin.GUI
             DTrace("Call PrisaRenRamFwProgram");
             bool ret = false;
             // 460800 is passed as 0. Any other configured rate is passed as it is.
-            uint bdrate = GuiXmlSetting.Inst.baudrate == 460800 ? 0 : (uint)GuiXmlSetting.Inst.baudrate;
+            uint bdrate = GuiXmlSetting.Inst.baudrate == 460800 ? 0 : GuiXmlSetting.Inst.baudrate;
             var uart_setting = st_test.burn_test_code_atm2.uart_setting;
             byte u_tx = uart_setting.Tx;
             byte u_rx = uart_setting.Rx;
@@ -4214,8 +4214,7 @@ namespace Belrelin.GUI
             }
 
             DInfo(String.Format("Test Count: {0}", count));
-            String tmpstr = String.Format("Test Count:{0}", count);
-            ti.LogResult[1] = tmpstr;
+            ti.LogResult[1] = String.Format("Test Count:{0}", count);
             
             if (count < countLowerLimitValue)
             {

@@ -128,7 +128,7 @@ namespace Belrelin.GUI
 			}
 
 			// 460800 maps to 0 and other rates pass through unchanged, matching the Atm2 task.
-			baudrate = (GuiXmlSetting.Inst.baudrate == (UInt32)(460800)) ? 0 : (UInt32)GuiXmlSetting.Inst.baudrate;
+			baudrate = (GuiXmlSetting.Inst.baudrate == (UInt32)(460800)) ? 0 : GuiXmlSetting.Inst.baudrate;
 
 			is_use_fast_load = setting_cast.storage.programming.IsUseRamCode;
 			is_verify_after_programming = burn_test_code.is_do_verify;

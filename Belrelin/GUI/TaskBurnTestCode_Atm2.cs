@@ -113,7 +113,7 @@ namespace Belrelin.GUI
 
 			// A configured rate of 460800 is sent as 0, and any other rate is passed as-is. For
 			// example, 921600 is sent as 921600, but 460800 is sent as 0.
-			baudrate = (GuiXmlSetting.Inst.baudrate == (UInt32)(460800)) ? 0 : (UInt32)GuiXmlSetting.Inst.baudrate;
+			baudrate = (GuiXmlSetting.Inst.baudrate == (UInt32)(460800)) ? 0 : GuiXmlSetting.Inst.baudrate;
 
 			return PASS();
 		}

@@ -41,8 +41,7 @@ namespace Belrelin.GUI
 
         public string TestDescString()
         {
-            string ret = string.Format($"Base temperature: {BaseTemperature}");
-            return ret;
+            return string.Format($"Base temperature: {BaseTemperature}");
         }
 
         public override string ToString()

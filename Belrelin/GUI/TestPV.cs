@@ -90,8 +90,7 @@ namespace Belrelin.GUI
 
         public string TestDescString(ushort tolerence_lower, ushort tolerence_upper, ushort test_times)
         {
-            string ret = string.Format("Tolerence_Lower:{0}, Tolerence_Upper:{1}, Test_Times:{2}", tolerence_lower, tolerence_upper,test_times);
-            return ret;
+            return string.Format("Tolerence_Lower:{0}, Tolerence_Upper:{1}, Test_Times:{2}", tolerence_lower, tolerence_upper,test_times);
         }
 
         public override string ToString()

@@ -426,8 +426,7 @@ namespace Belrelin.Lib
         {
             get
             {
-                TLV tlv = collection[index];
-                return tlv._name;
+                return collection[index]._name;
             }
         }
 

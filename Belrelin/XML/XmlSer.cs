@@ -73,8 +73,7 @@ namespace Belrelin.XML
             using (var writer = new Utf8StringWrite())
             {
                 xmlSerializer.Serialize(writer, input, ns);
-                string str_output = writer.ToString();
-                return str_output;
+                return writer.ToString();
             }
         }
 
