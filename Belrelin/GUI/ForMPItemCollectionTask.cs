@@ -210,8 +210,8 @@ namespace Belrelin.GUI
                 ErrorContext ret_set_param = set_param(start, runtime_settings);
                 DDebug("Finished " + this.GetType().Name + " set_param, " + (ret_set_param.is_pass ? "success" : "fail"));
 
-                // Stays null when set_param fails; generate_csv_report implementations then read
-                // ret_run.is_fail, which throws and is caught as UNEXPECTED_EXCEPTION.
+                // Stays null when set_param fails; generate_csv_report implementations test
+                // ret_set_param first, so they don't read it then.
                 ErrorContext ret_run = null;
                 //测试
                 if (ret_set_param.is_pass)

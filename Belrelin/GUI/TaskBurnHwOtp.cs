@@ -94,7 +94,7 @@ namespace Belrelin.GUI
         {
             CsvReportContext csv_report = new CsvReportContext();
 
-            // ret_run is null when set_param failed, so this dereference throws in that case.
+            // ret_run is null when set_param failed; the || then never reads it.
             if (ret_set_param.is_fail || ret_run.is_fail)
             {
                 csv_report[needed_log_topics[0]] = "fail";
