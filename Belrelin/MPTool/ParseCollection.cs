@@ -204,7 +204,7 @@ namespace Belrelin.MPTool
                             string type = string.Format($"type{val[idx + 1]:X2}");
                             content.Add(new Parse(len, type,
                                 String.Concat(
-                                    (from x in val.Skip(idx).Take(len + 1) select x.ToString("X2")).ToArray()),
+                                    (from x in val.Skip(idx + 1).Take(len) select x.ToString("X2")).ToArray()),
                                 idx));
                             // A type 0xFF element of length 26 whose next two bytes read
                             // little-endian as 0x004C and whose following byte is 0x02 sets
