@@ -32,9 +32,10 @@ namespace Belrelin.CLI
             full_param_str = string.Join(",", param);
             UInt16 num;
 
-            // The id must parse as an unsigned 16-bit value; a negative, non-numeric or too-large
-            // token such as 70000 makes the command unknown rather than invalid.
-            if (UInt16.TryParse(param[arg_start_index + 1], out num))
+            // The id must be given and parse as an unsigned 16-bit value; a missing, negative,
+            // non-numeric or too-large token such as 70000 makes the command unknown rather than
+            // invalid.
+            if (param.Length > arg_start_index + 1 && UInt16.TryParse(param[arg_start_index + 1], out num))
             {
                 devid = num;
 

@@ -171,6 +171,7 @@ namespace Belrelin.Test.Jobs
                 $"APT 1 DUT FLASH BOTH {mp.file("fw.elf")}",
                 "APT 1 DUT PV_GET abc",
                 "APT 1 DUT PV_GET 70000",
+                "APT",
                 "EXIT",
             };
             Assert.Equal(0, mp.run("CLI", string.Join("\n", cmds) + "\n"));
@@ -179,6 +180,7 @@ namespace Belrelin.Test.Jobs
             Assert.Contains("<elf file> or <atm file> or <nvds file> missing.", mp.output);
             Assert.Contains("param 4 is not test times", mp.output);
             Assert.Contains("The test times must be set between 500~65535", mp.output);
+            Assert.Matches(@"InvalidParameter:\r?\nAPT\r?\n", mp.output);
         }
     }
 

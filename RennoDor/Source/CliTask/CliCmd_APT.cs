@@ -23,7 +23,7 @@ namespace RennoDor.Source.CliTask
             full_param_str = String.Join(",", param);
 
             ushort tmp_dev_id = 0;
-            if (ushort.TryParse(param[arg_start_index + 1], out tmp_dev_id))
+            if (param.Length > arg_start_index + 1 && ushort.TryParse(param[arg_start_index + 1], out tmp_dev_id))
             {
                 devid = tmp_dev_id;
                 return new SetParamRetVar
@@ -33,8 +33,8 @@ namespace RennoDor.Source.CliTask
                     next_task_start_index = arg_start_index + 2
                 };
             }
-            // If the DevID is not a number, the result is UnknownCommand with no next index,
-            // rather than InvalidParameter.
+            // If the DevID is missing or not a number, the result is UnknownCommand with no next
+            // index, rather than InvalidParameter.
             return new SetParamRetVar { ret = CommandStatus.UnknownCommand };
         }
 
