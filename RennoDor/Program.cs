@@ -256,6 +256,18 @@ namespace RennoDor
 
             GuiXmlSetting.LoadSettings(select_gui_xml_file);
 
+            // Single instance
+            bool runone;
+            // The mutex is taken before the helper is started, so a second copy stops before it
+            // touches the running copy's helper.
+            Mutex mutex = new Mutex(true, "BelrelinMPTool", out runone);
+            if (!runone)
+            {
+                MessageBox.Show("Another MP Tool is already running.");
+                MPToolCli.StopCli();
+                return 1;
+            }            
+
             if (GuiXmlSetting.Inst.has_mp_tool_assistant)
             {
                 var exe_name = Path.GetFileName(GuiXmlSetting.Inst.mp_tool_assistant_path);
@@ -264,18 +276,6 @@ namespace RennoDor
                 MpToolAssistantProcess.Inst.kill_all_process(exe_name);
                 MpToolAssistantProcess.Inst.open_assistant_process(GuiXmlSetting.Inst.mp_tool_assistant_path);
             }
-
-            // Single instance
-            bool runone;
-            // The mutex is taken after the helper is started, so a second copy kills the running
-            // copy's helper before it finds it cannot run.
-            Mutex mutex = new Mutex(true, "BelrelinMPTool", out runone);
-            if (!runone)
-            {
-                MessageBox.Show("Another MP Tool is already running.");
-                MPToolCli.StopCli();
-                return 1;
-            }            
 
             Application.ThreadException += new ThreadExceptionEventHandler(Form1_UIThreadException);
 

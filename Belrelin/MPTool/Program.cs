@@ -267,15 +267,6 @@ namespace Belrelin.MPTool
 
             SetupDependencyInjection.init_when_gui_launched();
             GuiXmlSetting.LoadSettings(config_path);
-            if (GuiXmlSetting.Inst.has_mp_tool_assistant)
-            {
-                // Any assistant already running under the same file name is killed before a fresh
-                // one is opened.
-                var file_name = Path.GetFileName(GuiXmlSetting.Inst.mp_tool_assistant_path);
-                MpToolAssistantProcess.Inst.kill_all_process(file_name);
-                MpToolAssistantProcess.Inst.open_assistant_process(GuiXmlSetting.Inst.mp_tool_assistant_path);
-            }
-
             // Named mutex requested as initially owned. When createNew is false another process
             // already holds the name, so this launch stops.
             Mutex mutex = new Mutex(true, "BelrelinMPTool", out bool createNew);
@@ -284,6 +275,15 @@ namespace Belrelin.MPTool
                 System.Windows.Forms.MessageBox.Show("Another MP Tool is already running.");
                 MPToolCli.StopCli();
                 return 1;
+            }
+
+            if (GuiXmlSetting.Inst.has_mp_tool_assistant)
+            {
+                // Any assistant already running under the same file name is killed before a fresh
+                // one is opened.
+                var file_name = Path.GetFileName(GuiXmlSetting.Inst.mp_tool_assistant_path);
+                MpToolAssistantProcess.Inst.kill_all_process(file_name);
+                MpToolAssistantProcess.Inst.open_assistant_process(GuiXmlSetting.Inst.mp_tool_assistant_path);
             }
 
             // Add the event handler for handling UI thread exceptions to the event.
