@@ -3702,8 +3702,8 @@ namespace Belrelin.GUI
             // update infos if user_bin_from is NONE or FWBIN
             if (user_bin_from == UserBinFileFrom.SkipUserData || user_bin_from == UserBinFileFrom.UserBinSettingFile)
             {
-                // Every ProgramInfo of write type Flash is collected here and removed below. With
-                // FWBIN the bins from the user bin file are then added in their place.
+                // Every ProgramInfo of write type Flash but the NVDS is collected here and removed
+                // below. With FWBIN the bins from the user bin file are then added in their place.
                 List<ProgramInfo> stayed_bins = new List<ProgramInfo>();
                 foreach (OpenocdInfo openocdinfo in infos)
                 {
@@ -3712,7 +3712,7 @@ namespace Belrelin.GUI
                         continue;
                     }
                     ProgramInfo info = (ProgramInfo)openocdinfo;
-                    if (info.write_type == "Flash")
+                    if (info.write_type == "Flash" && info.bin_name != "NVDS")
                     {
                         stayed_bins.Add(info);
                     }

@@ -2116,7 +2116,8 @@ namespace Belrelin.MPTool
                     }
                 }
 
-                // from_atm_and_user_bin and only_from_user_bin drop every Flash bin of the image.
+                // from_atm_and_user_bin and only_from_user_bin drop every Flash bin of the image
+                // but the NVDS.
                 // from_atm_and_user_bin and only_from_user_bin add the bins listed in the user bin
                 // file.
                 if (user_bin_file_from == AtmMeasure.UserBinFileFrom.from_atm_and_user_bin ||
@@ -2127,7 +2128,7 @@ namespace Belrelin.MPTool
                     var remove_flash = new List<Belrelin.Lib.ProgramInfo>();
                     foreach (var info in results)
                     {
-                        if (info.write_type == "Flash")
+                        if (info.write_type == "Flash" && info.bin_name != "NVDS")
                         {
                             remove_flash.Add(info);
                         }
