@@ -440,9 +440,7 @@ namespace RennoDor.Source.CliTask
             }
             else
             {
-                // Only the firmware address and size go to this call; the NVDS file and its
-                // address and size are not passed.
-                if (AtmMeasure.Atm_MpProgramFlashToDUT_elf(devid, filename, fw_addr, fw_max_size, erase_upgrade_data, use_chip_erase) != 1)
+                if (AtmMeasure.Atm_MpProgramFlashNvdsToDUT_elf(devid, filename, fw_addr, fw_max_size, nvds_filename, nvds_addr, nvds_max_size, erase_upgrade_data, use_chip_erase) != 1)
                 {
                     ret.ret = CommandStatus.Fail;
                     ret.msg = "Write ELF & NVDS failed.";                   
