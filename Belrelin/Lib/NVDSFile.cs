@@ -111,6 +111,8 @@ namespace Belrelin.Lib
             var nvds_file = new NVDSFile();
             nvds_file.isotp = true;
             nvds_file.ratchetValue = 0;
+            // A blank OTP image: every raw byte 0, the inverse of an erased 0xff.
+            nvds_file._content = new byte[4096];
             return nvds_file;
         }
 
@@ -580,8 +582,8 @@ namespace Belrelin.Lib
                 //最后4个为otp末尾的不区分的 以便给EVK识别
                 for (int i = 4096 - 4; i < 4096; i++)
                 {
-                    // Copies the last four bytes from the loaded content, which therefore must
-                    // hold at least 4096 bytes from an OTP load.
+                    // Copies the last four bytes from the loaded content, which holds 4096 bytes
+                    // for an OTP file, loaded or blank.
                     outs[i] = _content[i];
                 }
             }
